@@ -16,7 +16,7 @@ namespace CompanyGym
         static float Cycles(GymSession session, double now, int count)
         {
             if (session == null || session.Resting) return 0;
-            float full = session.SetSeconds * session.Tempo;
+            float full = (float)session.SetSeconds * session.Tempo;
             float t = Mathf.Clamp((float)(now - session.Started) * session.Tempo, 0, full);
             float left = full - t, pedal = t < .32f ? t * t / .64f :
                 left < .32f ? full - .32f - left * left / .64f : t - .16f;
@@ -32,7 +32,7 @@ namespace CompanyGym
             if (session == null || session.Resting) return 0;
             // Elapsed time is clamped to the set length, so the rep count stops at Tempo ×
             // RepetitionsPerSet / 10 × SetSeconds.
-            return Mathf.Clamp((float)(now - session.Started), 0, session.SetSeconds) *
+            return Mathf.Clamp((float)(now - session.Started), 0, (float)session.SetSeconds) *
                    session.Tempo * GymWorld.RepetitionsPerSet(session.Station) / 10f;
         }
 
