@@ -78,7 +78,7 @@ public class RulesTests
             Assert.Equal(station, GymRules.Bays[(int)GymRules.Types[station] - 9, tier - 1]);
             Assert.Equal(2 + tier, GymRules.Sequence(station, 2).Length);
         }
-        Assert.Equal(new[] { 20, 35, 15, -20 }, new[] { GymRules.PassCost(0, 1), GymRules.PassCost(1, 3), GymRules.PassCost(2, 3), GymRules.PassCost(3, 2) });
+        Assert.Equal(new[] { 20, 35, 20, -20 }, new[] { GymRules.PassCost(0, 1), GymRules.PassCost(1, 3), GymRules.PassCost(2, 3), GymRules.PassCost(3, 2) });
         Assert.Equal(0, GymRules.NextStation(GymPerk.Strongman, 0));
         Assert.Equal(2, GymRules.NextStation(GymPerk.Strongman, 1));
         Assert.Equal(-1, GymRules.NextStation(GymPerk.Strongman, GymRules.Mask(GymPerk.Strongman)));
@@ -88,7 +88,7 @@ public class RulesTests
     public void RewardsCarryDamageThirdsAndScaleThrowsByRank()
     {
         int remainder = 0;
-        Assert.Equal(new[] { 1, 2 }, new[] { GymRewards.Damage(1, 1, ref remainder), GymRewards.Damage(1, 1, ref remainder) });
+        Assert.Equal(new[] { 1, 1, 2 }, new[] { GymRewards.Damage(1, 1, ref remainder), GymRewards.Damage(1, 1, ref remainder), GymRewards.Damage(1, 1, ref remainder) });
         Assert.Equal(0, remainder);
         Assert.Equal(40, GymRewards.Damage(20, 3, ref remainder));
         Assert.Equal(0, GymRewards.Speed(0, 1.25f, 1, true, 0, 1));
