@@ -209,7 +209,7 @@ public sealed class GymPlugin : BaseUnityPlugin
                 changed = true;
                 continue;
             }
-            if (seat == (int)Facility.CoffeeMachine)
+            if (seat == (int)Facility.Coffee)
             {
                 if (Now >= CoffeeStarted + CupImpactTime && LastCupBreak < CoffeeStarted)
                 {
@@ -251,7 +251,7 @@ public sealed class GymPlugin : BaseUnityPlugin
         if (leave)
         {
             int seat = SeatOf(client);
-            if (seat < 0 || seat == (int)Facility.CoffeeMachine) return;
+            if (seat < 0 || seat == (int)Facility.Coffee) return;
             if (seat == (int)Facility.Toilet)
             {
                 if (ToiletLeaving > 0) return;

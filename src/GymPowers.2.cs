@@ -84,6 +84,6 @@ namespace CompanyGym
         /// </summary>
         [HarmonyPatch(typeof(PlayerControllerB), nameof(PlayerControllerB.DamagePlayerFromOtherClientServerRpc)), HarmonyPrefix]
         static bool PlayerHit(PlayerControllerB __instance, int __0, Vector3 __1, int __2) =>
-            !Applying && !(GymPlugin.Instance?.Powers?.SendMelee(null, __instance, __0, __1, true, -1) ?? false);
+            Applying || !(GymPlugin.Instance?.Powers?.SendMelee(null, __instance, __0, __1, true, -1) ?? false);
     }
 }

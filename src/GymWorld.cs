@@ -290,10 +290,10 @@ namespace CompanyGym
 		}
 
 		/// <summary>
-		/// Zones are facility types counted from Treadmill, so zone types must follow Treadmill in
+		/// Zones are perk types counted from Strongman, so zone types must follow Strongman in
 		/// order.
 		/// </summary>
-		static int ZoneOf(int station) => (int)GymRules.Types[station] - (int)Facility.Treadmill;
+		static int ZoneOf(int station) => (int)GymRules.Types[station] - (int)GymPerk.Strongman;
 
 		void PlaceStation(int station)
 		{
