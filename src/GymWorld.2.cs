@@ -14,11 +14,11 @@ internal sealed partial class GymWorld : IDisposable
     {
         var bracket = Fixture("Break table", -3.65f, 10.5f, 0f);
         Box(bracket, "Tabletop", new Vector3(0f, 0.87f, 0f),
-            new Vector3(1.45f, 0.12f, 1.13f), maple, collide: true);
+            new Vector3(1.45f, 0.12f, 1.13f), maple, collider: true);
         foreach (float x in new[] { -0.55f, 0.55f })
         {
             foreach (float z in new[] { -0.42f, 0.42f })
-                Box(bracket, "Table leg", new Vector3(x, 0.42f, z), new Vector3(0.08f, 0.84f, 0.08f), steel, collide: true);
+                Box(bracket, "Table leg", new Vector3(x, 0.42f, z), new Vector3(0.08f, 0.84f, 0.08f), steel, collider: true);
         }
         // The chairs face each other, 1.1 m either side of the table centre at z 10.5.
         Seat(Facility.ChairLeft, -3.65f, 9.4f, 0f, 0.56f);
@@ -26,9 +26,9 @@ internal sealed partial class GymWorld : IDisposable
 
         var counter = Fixture("Galley", -2.62f, 13.38f, 0f);
         Box(counter, "Cabinets", new Vector3(0f, 0.49f, 0f),
-            new Vector3(3.26f, 0.98f, 0.84f), maple, collide: true);
+            new Vector3(3.26f, 0.98f, 0.84f), maple, collider: true);
         Box(counter, "Countertop", new Vector3(0f, 1.00f, 0f),
-            new Vector3(3.40f, 0.09f, 0.96f), enamel, collide: true);
+            new Vector3(3.40f, 0.09f, 0.96f), enamel, collider: true);
         foreach (float x in new[] { -1.12f, 0.00f, 1.12f })
             Box(counter, "Cabinet pull", new Vector3(x, 0.77f, -0.44f), new Vector3(0.32f, 0.045f, 0.04f), chrome);
 
@@ -41,7 +41,7 @@ internal sealed partial class GymWorld : IDisposable
         Pipe(counter, new Vector3(-0.83f, 1.42f, 0.30f), new Vector3(-0.83f, 1.42f, 0.02f), 0.027f, chrome);
 
         var coffee = Group(counter, "Coffee machine", new Vector3(0.90f, 1.05f, 0f));
-        Box(coffee, "Espresso body", new Vector3(0f, 0.38f, 0.08f), new Vector3(0.61f, 0.76f, 0.44f), red, collide: true);
+        Box(coffee, "Espresso body", new Vector3(0f, 0.38f, 0.08f), new Vector3(0.61f, 0.76f, 0.44f), red, collider: true);
         Box(coffee, "Drip tray", new Vector3(0f, 0.055f, -0.20f), new Vector3(0.60f, 0.07f, 0.26f), chrome);
         Box(coffee, "Brew head", new Vector3(0f, 0.49f, -0.18f), new Vector3(0.40f, 0.13f, 0.24f), steel);
         BuildCoffeeCup(coffee, counter);
@@ -52,30 +52,30 @@ internal sealed partial class GymWorld : IDisposable
         CoffeePoster();
 
         var fridge = Fixture("Refrigerator", -4.94f, 13.32f, 0f);
-        Box(fridge, "Fridge back", new Vector3(0f, 0.98f, 0.40f), new Vector3(1.08f, 1.96f, 0.13f), enamel, collide: true);
+        Box(fridge, "Fridge back", new Vector3(0f, 0.98f, 0.40f), new Vector3(1.08f, 1.96f, 0.13f), enamel, collider: true);
         foreach (float x in new[] { -0.51f, 0.51f })
-            Box(fridge, "Liner", new Vector3(x, 0.98f, 0f), new Vector3(0.07f, 1.95f, 0.84f), enamel, collide: true);
+            Box(fridge, "Liner", new Vector3(x, 0.98f, 0f), new Vector3(0.07f, 1.95f, 0.84f), enamel, collider: true);
         foreach (float y in new[] { 0.09f, 0.52f, 0.99f, 1.46f, 1.90f })
-            Box(fridge, "Shelf", new Vector3(0f, y, 0f), new Vector3(1.04f, 0.07f, 0.84f), enamel, collide: true);
+            Box(fridge, "Shelf", new Vector3(0f, y, 0f), new Vector3(1.04f, 0.07f, 0.84f), enamel, collider: true);
         foreach (float x in new[] { -0.28f, 0f, 0.28f })
             Primitive(fridge, "Chilled can", PrimitiveType.Cylinder, new Vector3(x, 0.70f, -0.16f), new Vector3(0.15f, 0.13f, 0.15f), zonePaint[2]);
 
         // The pivot is the door's hinge edge. The door box is offset 0.55 from it, so rotating
         // this group swings the door around that edge.
         fridgeDoor = Group(fridge, "Hinged door", new Vector3(-0.55f, 0f, -0.46f));
-        Box(fridgeDoor, "Door", new Vector3(0.55f, 0.98f, 0f), new Vector3(1.09f, 1.95f, 0.09f), enamel, collide: true);
+        Box(fridgeDoor, "Door", new Vector3(0.55f, 0.98f, 0f), new Vector3(1.09f, 1.95f, 0.09f), enamel, collider: true);
         Box(fridgeDoor, "Handle", new Vector3(0.97f, 1.12f, -0.08f), new Vector3(0.07f, 0.48f, 0.09f), steel);
         Control(Facility.Fridge, fridge, new Vector3(0f, 0.99f, -0.53f), new Vector3(1.10f, 1.76f, 0.22f),
             "Otwórz / zamknij lodówkę", "Open / close fridge");
 
         var listening = Fixture("Music terminal", 0.53f, 12.9f, 0f);
         Box(listening, "Writing desk", new Vector3(0f, 0.94f, 0.04f),
-            new Vector3(1.53f, 0.085f, 0.89f), maple, collide: true);
+            new Vector3(1.53f, 0.085f, 0.89f), maple, collider: true);
         foreach (float x in new[] { -0.67f, 0.67f })
-            Box(listening, "Desk pedestal", new Vector3(x, 0.46f, 0.04f), new Vector3(0.08f, 0.92f, 0.75f), steel, collide: true);
+            Box(listening, "Desk pedestal", new Vector3(x, 0.46f, 0.04f), new Vector3(0.08f, 0.92f, 0.75f), steel, collider: true);
         // One desktop computer is the terminal. The tower stands under the
         // writing desk and the monitor sits on the top.
-        Box(listening, "PC tower", new Vector3(0.44f, 0.41f, -0.04f), new Vector3(0.35f, 0.75f, 0.64f), enamel, collide: true);
+        Box(listening, "PC tower", new Vector3(0.44f, 0.41f, -0.04f), new Vector3(0.35f, 0.75f, 0.64f), enamel, collider: true);
         for (int i = 0; i < 4; i++)
             Box(listening, "Intake", new Vector3(0.44f, 0.28f + i * 0.05f, -0.367f), new Vector3(0.24f, 0.018f, 0.014f), dark);
         Box(listening, "Floppy drive", new Vector3(0.44f, 0.64f, -0.368f), new Vector3(0.24f, 0.055f, 0.015f), rubber);
@@ -208,7 +208,7 @@ internal sealed partial class GymWorld : IDisposable
     {
         var plant = Fixture("Quayside fern", x, z, 0f);
         Primitive(plant, "Planter", PrimitiveType.Cylinder, new Vector3(0f, 0.25f, 0f),
-                  new Vector3(0.48f, 0.25f, 0.48f), red, collide: true);
+                  new Vector3(0.48f, 0.25f, 0.48f), red, collider: true);
         for (int i = 0; i < 9; i++)
         {
             // 2.4 rad is about 137.5°, the golden angle, so the nine fronds spread around the pot

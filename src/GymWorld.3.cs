@@ -133,7 +133,7 @@ namespace CompanyGym
         /// </summary>
         Mesh RailEnd(MeshFilter filter, Mesh original, float boundary, bool left)
         {
-            Mesh mesh = GymMeshReadback.Read(original);
+            Mesh mesh = GymMeshReadback.Read(original, null, null, null);
             temporaryMeshes.Add(mesh);
             Vector3[] vertices = mesh.vertices;
             for (int i = 0; i < vertices.Length; i++)

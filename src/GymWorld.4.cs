@@ -185,7 +185,7 @@ internal sealed partial class GymWorld : IDisposable
             displayPalette.SetPixels32(phosphors);
             // Passing true frees the CPU copy, so the palette cannot be rewritten later.
             displayPalette.Apply(false, true);
-            displayInk = Mat(Color.white);
+            displayInk = Mat(Color.white, 0f, 0f);
             // Without the HDRP unlit shader the palette goes on the default material's base map.
             Shader unlit = Shader.Find("HDRP/Unlit");
             if (unlit)

@@ -159,7 +159,7 @@ Material Mat(Color color, float metallic, float smooth)
 		return m;
 	}
 
-Transform Primitive(Transform parent, string name, PrimitiveType type, Vector3 position, Vector3 scale, Material mat, bool collider)
+Transform Primitive(Transform parent, string name, PrimitiveType type, Vector3 position, Vector3 scale, Material mat, bool collider = false)
 	{
 		GameObject g = GameObject.CreatePrimitive(type);
 		g.name = name;

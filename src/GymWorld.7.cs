@@ -30,7 +30,7 @@ internal sealed partial class GymWorld : System.IDisposable
         enum Pixel
         {
             Night, Panel, Tile, Rule, Mist, Chalk, Orange, Lime, Aqua, Violet,
-            Rust, Olive, Teal, Plum
+            Rust, Olive, Teal, Plum, Rose = Orange, Coral = Rust, Gold = Orange
         }
         /// <summary>
         /// Collects flat screen graphics into one mesh. Colour comes from UVs into a palette

@@ -343,9 +343,9 @@ namespace CompanyGym
 			return transform;
 		}
 
-		Transform Part(string name, float x, float y, float z, float w, float h, float d, Material material, bool solid = true)
+		Transform Part(string name, float x, float y, float z, float w, float h, float d, Material material, bool collider = true)
 		{
-			return Box(hall, name, new Vector3(x, y, z), new Vector3(w, h, d), material, solid);
+			return Box(hall, name, new Vector3(x, y, z), new Vector3(w, h, d), material, collider);
 		}
 
 		Material Luminous(Color color, float glow)
