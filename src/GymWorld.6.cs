@@ -284,6 +284,123 @@ void Rack(Transform t, float height, float z)
 		}
 	}
 
+/// <summary>
+/// Builds a station's machine in its frame: x across, +z toward the aisle. Moving parts sit
+/// directly under the station, because Render writes their localPosition there.
+/// </summary>
+void Build(int station)
+	{
+		Transform t = Stations[station];
+		switch (station)
+		{
+			case 0:
+				// The bench is pushed 0.2 toward the head so the hips (z -0.16) lie on the hip cushion
+				// and the feet (z -0.55) reach the floor past it. Racked bars are 2 m long so their
+				// ends lie on the hooks, which reach 0.18 toward -z: each rack stands 0.09 toward +z
+				// of the bar's rest spot, its hooks 0.053 under it (1.23 here for the bar at 1.28).
+				Bench(Group(t, "Press bench", new Vector3(0f, 0f, 0.2f)), false);
+				Rack(t, 1.33f, 0.99f);
+				equipment[station] = Barbell(t, 2f);
+				break;
+			case 1:
+				// The platform top is at 0.09, where the deadlift feet stand.
+				Box(t, "Lifting platform", new Vector3(0f, 0.06f, 0.1f), new Vector3(2.2f, 0.06f, 1.2f), dark);
+				equipment[station] = Barbell(t);
+				break;
+			case 2:
+				Bench(t, true);
+				Rack(t, 1.29f, 0.33f);
+				equipment[station] = Barbell(t, 2f);
+				break;
+			case 3:
+				// The shelf top at 0.76 carries the dumbbells at their 0.86 rest spot.
+				Box(t, "Dumbbell shelf", new Vector3(0f, 0.395f, -0.8f), new Vector3(1.2f, 0.73f, 0.42f), steel);
+				for (int side = 0; side < 2; side++) dumbbells[station, side] = Dumbbell(t);
+				break;
+			case 4:
+				Rack(t, 2f, -0.53f);
+				equipment[station] = Barbell(t, 2f);
+				break;
+			case 5:
+				// The bar runs through the grip points at 2.48.
+				foreach (float x in new[] { -0.8f, 0.8f })
+				{
+					Pipe(t, new Vector3(x, 0.03f, -0.45f), new Vector3(x, 2.56f, -0.45f), 0.045f, steel);
+					Pipe(t, new Vector3(x, 0.05f, -0.95f), new Vector3(x, 0.05f, 0.05f), 0.045f, steel);
+				}
+				soundOrigins[station] = Pipe(t, new Vector3(-0.8f, 2.48f, -0.45f), new Vector3(0.8f, 2.48f, -0.45f), 0.018f, chrome);
+				break;
+			case 6:
+				// RenderBelt runs the treads at 0.253 over the deck; the running feet land at 0.38.
+				soundOrigins[station] = Box(t, "Treadmill deck", new Vector3(0f, 0.19f, 0f), new Vector3(0.72f, 0.1f, 2.05f), dark);
+				for (int i = 0; i < beltTreads.Length; i++) beltTreads[i] = Box(t, "Belt tread", new Vector3(0f, 0.253f, i * 0.16f - 0.96f), new Vector3(0.62f, 0.02f, 0.15f), rubber, false);
+				foreach (float x in new[] { -0.41f, 0.41f })
+				{
+					Box(t, "Side rail", new Vector3(x, 0.2f, 0f), new Vector3(0.1f, 0.14f, 2.1f), steel);
+					Pipe(t, new Vector3(x, 0.27f, 0.98f), new Vector3(x, 1.3f, 0.85f), 0.035f, steel);
+					Pipe(t, new Vector3(x, 1.05f, 0.2f), new Vector3(x, 1.05f, 0.88f), 0.025f, chrome);
+				}
+				Box(t, "Treadmill console", new Vector3(0f, 1.32f, 0.85f), new Vector3(0.9f, 0.14f, 0.3f), dark);
+				Transform screen = Group(t, "Stride screen", new Vector3(0f, 1.32f, 0.695f));
+				Box(screen, "Step counter glass", Vector3.zero, new Vector3(0.32f, 0.12f, 0.01f), rubber, false);
+				treadmillSteps = Text(screen, "00", new Vector3(0f, 0f, -0.008f), 0.08f, ScreenAccent, false);
+				strideScreen = screen.gameObject;
+				break;
+			case 7:
+				// The beam runs across the station with its top at 0.41, under the feet at 0.51.
+				soundOrigins[station] = Box(t, "Balance beam", new Vector3(0f, 0.35f, 0.06f), new Vector3(2.1f, 0.12f, 0.14f), red);
+				foreach (float x in new[] { -0.8f, 0.8f }) Box(t, "Beam support", new Vector3(x, 0.16f, 0.06f), new Vector3(0.1f, 0.26f, 0.5f), steel);
+				break;
+			case 8:
+				// The jump lands with the feet at 0.58 and z 0.43, so the box top is at 0.48.
+				soundOrigins[station] = Box(t, "Plyometric box", new Vector3(0f, 0.255f, 0.45f), new Vector3(0.8f, 0.45f, 0.6f), red);
+				break;
+			case 9:
+				// Render slides the seat along the rail and pulls the handle on a cable from the
+				// flywheel housing at (0, 0.71, 0.75).
+				Box(t, "Seat rail", new Vector3(0f, 0.33f, -0.1f), new Vector3(0.14f, 0.06f, 1.7f), chrome);
+				foreach (float z in new[] { -0.9f, 0.62f }) Box(t, "Rail leg", new Vector3(0f, 0.165f, z), new Vector3(0.5f, 0.27f, 0.08f), steel);
+				Box(t, "Foot stretcher", new Vector3(0f, 0.285f, 0.52f), new Vector3(0.62f, 0.03f, 0.3f), rubber);
+				Box(t, "Flywheel housing", new Vector3(0f, 0.5f, 0.9f), new Vector3(0.5f, 0.6f, 0.3f), dark);
+				equipment[station] = Box(t, "Sliding seat", new Vector3(0f, 0.44f, -0.13f), new Vector3(0.36f, 0.08f, 0.32f), red, false);
+				dumbbells[station, 0] = Pipe(t, new Vector3(-0.33f, 0.98f, 0.55f), new Vector3(0.33f, 0.98f, 0.55f), 0.02f, dark, false);
+				rowCable = Pipe(t, new Vector3(0f, 0.71f, 0.75f), new Vector3(0f, 0.98f, 0.55f), 0.006f, dark, false);
+				break;
+			case 10:
+				// The crank turns about (0, 0.46, 0.12); the saddle sits under the hips and the bar
+				// under the grips at 1.53.
+				Primitive(t, "Flywheel housing", PrimitiveType.Cylinder, new Vector3(0f, 0.46f, 0.12f), new Vector3(0.36f, 0.2f, 0.36f), dark, true).localRotation = Quaternion.Euler(0f, 0f, 90f);
+				Pipe(t, new Vector3(0f, 0.06f, -0.45f), new Vector3(0f, 0.06f, 0.55f), 0.04f, steel);
+				foreach (float z in new[] { -0.45f, 0.55f }) Pipe(t, new Vector3(-0.3f, 0.06f, z), new Vector3(0.3f, 0.06f, z), 0.04f, steel);
+				Pipe(t, new Vector3(0f, 0.06f, 0.12f), new Vector3(0f, 1.08f, -0.22f), 0.035f, steel);
+				Pipe(t, new Vector3(0f, 0.46f, 0.12f), new Vector3(0f, 1.53f, 0.43f), 0.035f, steel);
+				Box(t, "Saddle", new Vector3(0f, 1.11f, -0.24f), new Vector3(0.24f, 0.07f, 0.3f), red);
+				Pipe(t, new Vector3(-0.38f, 1.53f, 0.43f), new Vector3(0.38f, 1.53f, 0.43f), 0.018f, chrome);
+				for (int side = 0; side < 2; side++)
+				{
+					float x = side == 0 ? -0.21f : 0.21f;
+					crankArms[side] = Pipe(t, new Vector3(x, 0.46f, 0.12f), new Vector3(x, 0.26f, 0.12f), 0.015f, chrome, false);
+					dumbbells[station, side] = Box(t, "Pedal", new Vector3(x, 0.26f, 0.12f), new Vector3(0.1f, 0.025f, 0.12f), dark, false);
+				}
+				break;
+			case 11:
+				// The foot plates ride an ellipse about (0, 0.3, 0.12); the arms rock under the
+				// grips at 1.71.
+				Box(t, "Base rail", new Vector3(0f, 0.08f, 0.15f), new Vector3(0.16f, 0.1f, 1.6f), steel);
+				Box(t, "Drive housing", new Vector3(0f, 0.42f, 0.12f), new Vector3(0.2f, 0.5f, 0.5f), dark);
+				Pipe(t, new Vector3(0f, 0.13f, 0.9f), new Vector3(0f, 1.45f, 0.66f), 0.04f, steel);
+				Box(t, "Console", new Vector3(0f, 1.5f, 0.66f), new Vector3(0.36f, 0.2f, 0.08f), dark);
+				for (int side = 0; side < 2; side++)
+				{
+					float x = side == 0 ? -0.36f : 0.36f;
+					ellipticalArms[side] = Pipe(t, new Vector3(x, 0.3f, 0.28f), new Vector3(x, 1.6f, 0.41f), 0.022f, steel, false);
+					ellipticalSleeves[side] = Pipe(t, new Vector3(x, 1.59f, 0.41f), new Vector3(x, 1.83f, 0.41f), 0.028f, rubber, false);
+					dumbbells[station, side] = Box(t, "Foot plate", new Vector3(x * 0.67f, 0.3f, 0.12f), new Vector3(0.13f, 0.03f, 0.32f), dark, false);
+				}
+				break;
+		}
+	}
+
 void Interaction(int station)
 	{
 		var gameObject = new GameObject($"Workout interaction {station}");
