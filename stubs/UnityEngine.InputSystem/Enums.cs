@@ -1,0 +1,34 @@
+// Stand-in for Unity's Input System (UnityEngine.InputSystem): Key, GamepadButton and InputActionType, named and numbered as Unity's.
+namespace UnityEngine.InputSystem
+{
+    // Unity's aliases (AltGr, LeftWindows, ...) are left out so each key prints one name in configs.
+    public enum Key
+    {
+        None, Space, Enter, Tab, Backquote, Quote, Semicolon, Comma, Period, Slash, Backslash, LeftBracket, RightBracket, Minus, Equals,
+        A, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
+        Digit1, Digit2, Digit3, Digit4, Digit5, Digit6, Digit7, Digit8, Digit9, Digit0,
+        LeftShift, RightShift, LeftAlt, RightAlt, LeftCtrl, RightCtrl, LeftMeta, RightMeta, ContextMenu, Escape,
+        LeftArrow, RightArrow, UpArrow, DownArrow, Backspace, PageDown, PageUp, Home, End, Insert, Delete, CapsLock, NumLock, PrintScreen,
+        ScrollLock, Pause, NumpadEnter, NumpadDivide, NumpadMultiply, NumpadPlus, NumpadMinus, NumpadPeriod, NumpadEquals,
+        Numpad0, Numpad1, Numpad2, Numpad3, Numpad4, Numpad5, Numpad6, Numpad7, Numpad8, Numpad9,
+        F1, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12, OEM1, OEM2, OEM3, OEM4, OEM5, IMESelected
+    }
+
+    public enum InputActionType { Value, Button, PassThrough }
+}
+
+namespace UnityEngine.InputSystem.LowLevel
+{
+    public enum GamepadButton
+    {
+        DpadUp, DpadDown, DpadLeft, DpadRight, North, East, South, West, LeftStick, RightStick,
+        LeftShoulder, RightShoulder, Start, Select, LeftTrigger = 32, RightTrigger = 33,
+        Y = North, Triangle = North, B = East, Circle = East, A = South, Cross = South, X = West, Square = West
+    }
+}
+
+namespace UnityEngine.InputSystem.UI
+{
+    // Only imported by the plug-in; the namespace needs a type.
+    public class InputSystemUIInputModule : MonoBehaviour { }
+}
