@@ -25,6 +25,14 @@ namespace UnityEngine
             set => projection = value;
         }
 
+        // Viewport x, y in 0..1 across the view (from projectionMatrix); z is the distance in front of the camera.
+        public Vector3 WorldToViewportPoint(Vector3 position)
+        {
+            var v = Quaternion.Inverse(transform.rotation) * (position - transform.position);
+            var c = projectionMatrix * new Vector4(v.x, v.y, -v.z, 1);
+            return new Vector3((c.x / c.w + 1) / 2, (c.y / c.w + 1) / 2, v.z);
+        }
+
         // The first enabled camera tagged "MainCamera" on an active object.
         public static Camera main => Active().FirstOrDefault(c => c.CompareTag("MainCamera"));
         internal static Camera[] Active() => FindObjectsOfType<Camera>().Where(c => c.enabled).OrderBy(c => c.depth).ToArray();

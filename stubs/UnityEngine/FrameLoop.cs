@@ -163,7 +163,7 @@ namespace UnityEngine
                 {
                     WaitForFixedUpdate => phase == 1 && c.tick < fixedTick,
                     WaitForEndOfFrame => phase == 2 && c.tick < endTick,
-                    WaitForSeconds => phase == 0 && c.frame < Time.frameCount && Time.now >= c.due,
+                    WaitForSeconds => phase == 0 && c.frame < Time.frameCount && Time.now >= c.due - 1e-6,
                     Coroutine other => phase == 0 && other.done,
                     _ => phase == 0 && c.frame < Time.frameCount
                 };

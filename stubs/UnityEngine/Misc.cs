@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine): LayerMask with a fixed layer table.
+// Stand-in for the Unity engine (UnityEngine): LayerMask with a fixed layer table; Animator (a type only).
 using System;
 
 namespace UnityEngine
@@ -21,4 +21,6 @@ namespace UnityEngine
             return m;
         }
     }
+
+    public class Animator : Behaviour { }
 }
