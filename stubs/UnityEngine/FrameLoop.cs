@@ -102,10 +102,10 @@ namespace UnityEngine
             foreach (var b in all) if (b.m_started && b.isActiveAndEnabled) b.Call(msg);
         }
 
-        // Stand-in only: back to a fresh engine (objects, scenes, Time, player loop).
+        // Stand-in only: back to a fresh engine. Objects are destroyed first (their OnDisable/OnDestroy still see the
+        // other stand-ins' state), then scenes, Time and the player loop are reset, then Resetting is raised.
         public static void Reset()
         {
-            Resetting?.Invoke();
             foreach (var o in Object.live.Values.OrderBy(o => o.GetInstanceID()).ToArray())
                 if (o is GameObject g && g.transform.parent is null) Object.Kill(g);
             foreach (var o in Object.live.Values.ToArray()) o.Die();
@@ -115,6 +115,7 @@ namespace UnityEngine
             SceneManager.Reset();
             Loop.Reset();
             Time.Reset();
+            Resetting?.Invoke();
         }
 
         internal static Coroutine Start(MonoBehaviour m, IEnumerator routine)
