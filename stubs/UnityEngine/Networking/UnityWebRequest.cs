@@ -38,11 +38,9 @@ namespace UnityEngine.Networking
         public void Dispose() { downloadHandler?.Dispose(); downloadHandler = null; }
     }
 
-    public class UnityWebRequestAsyncOperation
+    public class UnityWebRequestAsyncOperation : AsyncOperation
     {
         public UnityWebRequest webRequest { get; }
-        public bool isDone => webRequest.isDone;
-        public float progress => isDone ? 1 : 0;
         internal UnityWebRequestAsyncOperation(UnityWebRequest request) => webRequest = request;
     }
 
