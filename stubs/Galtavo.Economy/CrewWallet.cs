@@ -12,8 +12,8 @@ namespace Galtavo.Economy
         static string loadedFile;
         static Dictionary<string, long> wallets = new Dictionary<string, long>();
 
-        public static void Attach(GameObject host) { EngineLoop.Resetting -= Forget; EngineLoop.Resetting += Forget; }
-        static void Forget() { loadedFile = null; wallets = new Dictionary<string, long>(); }
+        static CrewWallet() => EngineLoop.Resetting += () => { loadedFile = null; wallets = new Dictionary<string, long>(); };
+        public static void Attach(GameObject host) { }
 
         // One identity per person, from the name the host gives the player; null while unknown, never "".
         public static string Key(PlayerControllerB p) => p && !string.IsNullOrEmpty(p.playerUsername) ? "player:" + p.playerUsername : null;

@@ -40,11 +40,10 @@ namespace Unity.Netcode
         volatile float hostNow;
         long nextClient;
 
+        static NetworkManager() => EngineLoop.Resetting += () => { if (Singleton is not null) Singleton.Shutdown(); Singleton = null; };
         public NetworkManager() { CustomMessagingManager = new CustomMessagingManager(this); }
-        void Awake() { if (!Singleton) Singleton = this; Hook(); }
+        void Awake() { if (!Singleton) Singleton = this; }
         void OnDestroy() { Shutdown(); if (Singleton == this) Singleton = null; }
-        static void Hook() { EngineLoop.Resetting -= OnEngineReset; EngineLoop.Resetting += OnEngineReset; }
-        static void OnEngineReset() { if (Singleton is not null) Singleton.Shutdown(); Singleton = null; }
 
         // Stand-in only: host on 127.0.0.1:port (port 0: offline, no socket). Client ids 1, 2, ... are given to clients.
         public bool StartHost(int port)
@@ -55,7 +54,7 @@ namespace Unity.Netcode
             if (port != 0)
             {
                 listener = new TcpListener(IPAddress.Loopback, port);
-                listener.Start();
+                try { listener.Start(); } catch (SocketException) { Shutdown(); return false; }
                 var l = listener; var q = inbox;
                 new Thread(() => Accept(l, q)) { IsBackground = true }.Start();
             }
@@ -117,7 +116,7 @@ namespace Unity.Netcode
 
         void Begin(bool host, ulong id)
         {
-            Shutdown(); Hook();
+            Shutdown();
             Singleton = this;
             IsServer = host; IsClient = IsListening = true; LocalClientId = id;
             FakeOutbox.Clear(); nextClient = 0; lastTick = 0;
