@@ -16,7 +16,6 @@ namespace Unity.Netcode
         public int Position => b.Position;
         public int Length => Math.Max(b.Position, b.Length);
         public int Capacity => b.Data.Length;
-        public int MaxCapacity => b.Max;
         public byte[] ToArray() => b.Data.AsSpan(0, Length).ToArray();
         public void Dispose() { }
 

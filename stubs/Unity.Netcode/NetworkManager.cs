@@ -192,6 +192,7 @@ namespace Unity.Netcode
                     if (payload.Length != n) break;
                     q.Enqueue(() =>
                     {
+                        if (IsServer ? !links.TryGetValue(l.Id, out var known) || known != l : l != server) return; // dropped link
                         if (!IsServer) { syncHost = time; syncLocal = Time.unscaledTime; }
                         if (kind == Message) Deliver(name, l.Id, payload);
                     });
