@@ -5,7 +5,7 @@ namespace UnityEngine
 {
     public static class GUI
     {
-        // Stand-in only: "text @ rect" of every non-empty label drawn this frame (rect in GUI coordinates, before matrix).
+        // Stand-in only: "text @ (x, y, w, h)" of every non-empty label drawn this frame (rect in GUI coordinates, before matrix).
         public static readonly List<string> Drawn = new List<string>();
         public static Color color { get; set; } = Color.white;
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
@@ -21,7 +21,7 @@ namespace UnityEngine
         public static void Label(Rect position, string text) => Label(position, text, skin.label);
         public static void Label(Rect position, string text, GUIStyle style)
         {
-            if (!string.IsNullOrEmpty(text)) Drawn.Add(text + " @ " + position);
+            if (!string.IsNullOrEmpty(text)) Drawn.Add(System.FormattableString.Invariant($"{text} @ ({position.x}, {position.y}, {position.width}, {position.height})"));
         }
     }
 
