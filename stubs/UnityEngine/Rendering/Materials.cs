@@ -27,13 +27,19 @@ namespace UnityEngine
 
     public class Material : Object
     {
-        readonly Dictionary<string, object> values = new();
-        readonly HashSet<string> keywords = new();
+        Dictionary<string, object> values = new();
+        HashSet<string> keywords = new();
         public Material(Shader shader) { this.shader = shader; }
         public Material(Material source)
         {
             shader = source.shader; name = source.name;
             values = new(source.values); keywords = new(source.keywords);
+        }
+        protected internal override Object Duplicate()
+        {
+            var m = (Material)base.Duplicate();
+            m.values = new(values); m.keywords = new(keywords);
+            return m;
         }
         public Shader shader { get; set; }
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
