@@ -11,7 +11,6 @@ namespace Unity.Collections
         public NativeArray(int length, Allocator allocator) { items = new T[length]; }
         public NativeArray(T[] array, Allocator allocator) { items = (T[])array.Clone(); }
         public int Length => items?.Length ?? 0;
-        public bool IsCreated => items != null;
         public T this[int index] { get => items[index]; set => items[index] = value; }
         public void Dispose() => items = null;
     }

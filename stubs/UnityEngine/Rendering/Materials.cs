@@ -134,15 +134,13 @@ namespace UnityEngine
 
     public sealed class RenderTexture : Texture
     {
-        bool created;
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite)
         { this.width = width; this.height = height; this.depth = depth; this.format = format; }
         public int depth;
         public RenderTextureFormat format;
         public TextureDimension dimension = TextureDimension.Tex2D;
-        public bool Create() => created = true;
-        public void Release() => created = false;
-        public bool IsCreated() => created;
+        public bool Create() => true;
+        public void Release() { }
     }
 
     public sealed class Sprite : Object { }

@@ -12,13 +12,9 @@ namespace UnityEngine.Rendering
     public enum DepthBits { None = 0, Depth8 = 8, Depth16 = 16, Depth24 = 24, Depth32 = 32 }
     public enum TextureDimension { Unknown = -1, None = 0, Any = 1, Tex2D = 2, Tex3D = 3, Cube = 4, Tex2DArray = 5, CubeArray = 6 }
 
-    public class CommandBuffer : IDisposable
+    public class CommandBuffer
     {
-        public string name;
         public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int submeshIndex = 0, int shaderPass = -1, MaterialPropertyBlock properties = null) { }
-        public void Clear() { }
-        public void Release() { }
-        public void Dispose() { }
     }
 
     public struct RTHandleProperties { public Vector4 rtHandleScale; }
