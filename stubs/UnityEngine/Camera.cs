@@ -10,6 +10,7 @@ namespace UnityEngine
         public int cullingMask = -1;
         public float depth, nearClipPlane = 0.3f, farClipPlane = 1000f, fieldOfView = 60f, aspect = 16f / 9f;
         public bool orthographic, useOcclusionCulling = true, allowHDR = true, allowMSAA = true;
+        public RenderTexture targetTexture;
 
         // Perspective from fieldOfView, aspect and the clip planes until one is assigned.
         public Matrix4x4 projectionMatrix
