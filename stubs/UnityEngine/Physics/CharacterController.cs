@@ -16,7 +16,7 @@ namespace UnityEngine
 
         internal override Physics.Shape Shape(Vector3 p, Quaternion q)
         {
-            Vector3 s = Physics.Abs(Scale), c = p + q * Physics.Mul(center, Scale);
+            Vector3 s = Physics.Abs(Scale), c = p + q * Vector3.Scale(center, Scale);
             float r = radius * Mathf.Max(s.x, s.z), half = Mathf.Max(height * .5f * s.y, r);
             return Physics.Shape.Capsule(c - Vector3.up * (half - r), c + Vector3.up * (half - r), r);
         }

@@ -41,7 +41,7 @@ namespace UnityEngine
         internal override Physics.Shape Shape(Vector3 p, Quaternion q)
         {
             Vector3 s = Scale;
-            return Physics.Shape.Box(p + q * Physics.Mul(center, s), q, Physics.Abs(Physics.Mul(size, s)) * .5f);
+            return Physics.Shape.Box(p + q * Vector3.Scale(center, s), q, Physics.Abs(Vector3.Scale(size, s)) * .5f);
         }
     }
 
@@ -51,7 +51,7 @@ namespace UnityEngine
         public float radius = .5f;
         internal override Physics.Shape Shape(Vector3 p, Quaternion q)
         {
-            Vector3 s = Physics.Abs(Scale), c = p + q * Physics.Mul(center, Scale);
+            Vector3 s = Physics.Abs(Scale), c = p + q * Vector3.Scale(center, Scale);
             return Physics.Shape.Capsule(c, c, radius * Mathf.Max(s.x, Mathf.Max(s.y, s.z)));
         }
     }
@@ -63,9 +63,9 @@ namespace UnityEngine
         public int direction = 1;
         internal override Physics.Shape Shape(Vector3 p, Quaternion q)
         {
-            Vector3 s = Physics.Abs(Scale), c = p + q * Physics.Mul(center, Scale);
+            Vector3 s = Physics.Abs(Scale), c = p + q * Vector3.Scale(center, Scale);
             int d = Mathf.Clamp(direction, 0, 2);
-            float along = Physics.C(s, d), across = Mathf.Max(Physics.C(s, (d + 1) % 3), Physics.C(s, (d + 2) % 3));
+            float along = s[d], across = Mathf.Max(s[(d + 1) % 3], s[(d + 2) % 3]);
             float r = radius * across, half = Mathf.Max(height * .5f * along, r);
             Vector3 axis = q * Physics.Unit(d) * (half - r);
             return Physics.Shape.Capsule(c - axis, c + axis, r);
