@@ -14,9 +14,9 @@ namespace UnityEngine
         // Clearance kept from other colliders; contacts within 2 * Gap below count as ground.
         const float Gap = .01f;
 
-        internal override Physics.Shape Shape(Vector3 p, Quaternion q)
+        internal override Physics.Shape Shape(Matrix4x4 m)
         {
-            Vector3 s = Physics.Abs(Scale), c = p + q * Vector3.Scale(center, Scale);
+            Vector3 c = m.MultiplyPoint3x4(center), s = Physics.Scale(m);
             float r = radius * Mathf.Max(s.x, s.z), half = Mathf.Max(height * .5f * s.y, r);
             return Physics.Shape.Capsule(c - Vector3.up * (half - r), c + Vector3.up * (half - r), r);
         }
@@ -24,8 +24,8 @@ namespace UnityEngine
         // Up by the step offset, across with sliding, then down to the wanted height: PhysX's three passes, roughly.
         public CollisionFlags Move(Vector3 motion)
         {
-            if (!enabled || !gameObject.activeInHierarchy) return CollisionFlags.None;
-            var t = transform; Vector3 start = t.position; var s = Shape(start, t.rotation);
+            if (!enabled || !m_go || !m_go.activeInHierarchy) return CollisionFlags.None;
+            var t = transform; Vector3 start = t.position; var s = Shape();
             Vector3 a = s.a - start, b = s.b - start; float r = s.r;
             var obstacles = Physics.Obstacles(this, s, motion, stepOffset + 4 * r + .1f);
             Vector3 p = Physics.Depenetrate(obstacles, start, a, b, r, Gap), q = p;

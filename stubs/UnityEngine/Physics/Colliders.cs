@@ -27,31 +27,27 @@ namespace UnityEngine
         public bool enabled = true, isTrigger;
         public PhysicMaterial sharedMaterial;
         public Collider() { Physics.Add(this); }
+        protected internal override Object Duplicate() { var c = (Collider)base.Duplicate(); Physics.Add(c); return c; }
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
         public Bounds bounds { get { var s = Shape(); return new Bounds((s.min + s.max) * .5f, s.max - s.min); } }
-        internal Physics.Shape Shape() { var t = transform; return Shape(t.position, t.rotation); }
-        // World shape of this collider if its transform stood at (p, q).
-        internal virtual Physics.Shape Shape(Vector3 p, Quaternion q) => Physics.Shape.Box(p, q, Vector3.zero);
-        internal Vector3 Scale => transform.lossyScale;
+        internal Physics.Shape Shape() => Shape(transform.localToWorldMatrix);
+        // World shape of this collider under the local-to-world matrix m.
+        internal virtual Physics.Shape Shape(Matrix4x4 m) => Physics.Shape.Box(m, Vector3.zero, Vector3.zero);
     }
 
     public class BoxCollider : Collider
     {
         public Vector3 center, size = new Vector3(1, 1, 1);
-        internal override Physics.Shape Shape(Vector3 p, Quaternion q)
-        {
-            Vector3 s = Scale;
-            return Physics.Shape.Box(p + q * Vector3.Scale(center, s), q, Physics.Abs(Vector3.Scale(size, s)) * .5f);
-        }
+        internal override Physics.Shape Shape(Matrix4x4 m) => Physics.Shape.Box(m, center, size);
     }
 
     public class SphereCollider : Collider
     {
         public Vector3 center;
         public float radius = .5f;
-        internal override Physics.Shape Shape(Vector3 p, Quaternion q)
+        internal override Physics.Shape Shape(Matrix4x4 m)
         {
-            Vector3 s = Physics.Abs(Scale), c = p + q * Vector3.Scale(center, Scale);
+            Vector3 c = m.MultiplyPoint3x4(center), s = Physics.Scale(m);
             return Physics.Shape.Capsule(c, c, radius * Mathf.Max(s.x, Mathf.Max(s.y, s.z)));
         }
     }
@@ -61,14 +57,12 @@ namespace UnityEngine
         public Vector3 center;
         public float radius = .5f, height = 2;
         public int direction = 1;
-        internal override Physics.Shape Shape(Vector3 p, Quaternion q)
+        internal override Physics.Shape Shape(Matrix4x4 m)
         {
-            Vector3 s = Physics.Abs(Scale), c = p + q * Vector3.Scale(center, Scale);
             int d = Mathf.Clamp(direction, 0, 2);
-            float along = s[d], across = Mathf.Max(s[(d + 1) % 3], s[(d + 2) % 3]);
-            float r = radius * across, half = Mathf.Max(height * .5f * along, r);
-            Vector3 axis = q * Physics.Unit(d) * (half - r);
-            return Physics.Shape.Capsule(c - axis, c + axis, r);
+            Vector3 c = m.MultiplyPoint3x4(center), s = Physics.Scale(m), axis = m.MultiplyVector(Physics.Unit(d)).normalized;
+            float r = radius * Mathf.Max(s[(d + 1) % 3], s[(d + 2) % 3]), half = Mathf.Max(height * .5f * s[d], r);
+            return Physics.Shape.Capsule(c - axis * (half - r), c + axis * (half - r), r);
         }
     }
 }
