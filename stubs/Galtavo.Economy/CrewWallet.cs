@@ -8,7 +8,7 @@ namespace Galtavo.Economy
 {
     public static class CrewWallet
     {
-        public const string SaveKey = "Galtavo.Economy.Wallets";
+        const string SaveKey = "Galtavo.Economy.Wallets";
         static string loadedFile;
         static Dictionary<string, long> wallets = new Dictionary<string, long>();
 
@@ -51,9 +51,12 @@ namespace Galtavo.Economy
             string file = File ?? "";
             if (file == loadedFile) return wallets;
             loadedFile = file; wallets = new Dictionary<string, long>();
-            if (file != "" && ES3.KeyExists(SaveKey, file))
-                try { foreach (var e in JsonConvert.DeserializeObject<Dictionary<string, long>>(ES3.Load<string>(SaveKey, file)) ?? wallets) wallets[e.Key] = System.Math.Max(0, e.Value); }
-                catch (JsonException) { }
+            try
+            {
+                if (file != "" && ES3.KeyExists(SaveKey, file))
+                    foreach (var e in JsonConvert.DeserializeObject<Dictionary<string, long>>(ES3.Load<string>(SaveKey, file)) ?? wallets) wallets[e.Key] = System.Math.Max(0, e.Value);
+            }
+            catch (System.Exception) { wallets.Clear(); }
             return wallets;
         }
     }
