@@ -93,13 +93,14 @@ namespace GameNetcodeStuff
             Vector3 velocity = move * speed * sprintMultiplier;
             velocity += externalForces * pushPlayerForce;
             externalForces = Vector3.MoveTowards(externalForces, Vector3.zero, 12f * Time.deltaTime);
-            if (thisController.isGrounded && !isJumping) { fallValue = -7f; fallValueUncapped = -7f; }
+            if (thisController.isGrounded && !isJumping || inSpecialInteractAnimation) { fallValue = -7f; fallValueUncapped = -7f; }
             else { fallValue = Mathf.Max(fallValue - gravity * Time.deltaTime, -50f); fallValueUncapped -= gravity * Time.deltaTime; }
             velocity.y = fallValue;
             float height = isCrouching ? 1.5f : 2.4f;
             thisController.height = height;
             thisController.center = new Vector3(0f, height * .5f, 0f);
-            thisController.Move(velocity * Time.deltaTime);
+            // Held in an animation (seat, station): the controller is not driven.
+            if (!inSpecialInteractAnimation) thisController.Move(velocity * Time.deltaTime);
             gameplayCamera.transform.localPosition = new Vector3(0f, height - .3f, 0f);
             serverPlayerPosition = transform.parent ? transform.parent.InverseTransformPoint(transform.position) : transform.position;
             Strides(true);
@@ -158,7 +159,7 @@ namespace GameNetcodeStuff
             else
             {
                 PlayFootstepSound();
-                if (NetworkManager.Singleton && NetworkManager.Singleton.IsServer) PlayFootstepServer();
+                if (IsServer) PlayFootstepServer();
             }
         }
 

@@ -12,7 +12,6 @@ public class SelectableLevel : Object
 {
     public string sceneName = "", PlanetName = "";
     public bool planetHasTime = true;
-    public int levelID;
 }
 
 public class StartOfRound : NetworkBehaviour
@@ -137,5 +136,10 @@ public class SoundManager : MonoBehaviour
     public AudioMixer diageticMixer;
 
     static SoundManager() { EngineLoop.Resetting += () => Instance = null; }
-    void Awake() => Instance = this;
+
+    void Awake()
+    {
+        Instance = this;
+        if (!diageticMixer) diageticMixer = new AudioMixer { name = "Diagetic" };
+    }
 }
