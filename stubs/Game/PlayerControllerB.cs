@@ -72,7 +72,7 @@ namespace GameNetcodeStuff
             return go;
         }
 
-        // The plain game loop. Rewritten by the plug-in's transpiler: see the rule notes in inventory/hud-patches-audio.md 3.3.
+        // The plain game loop. The plug-in's GymTrainingPatches.ApplyTraining rewrites it: each IL shape it matches occurs once.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Update()
         {
