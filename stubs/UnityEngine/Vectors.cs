@@ -107,7 +107,8 @@ namespace UnityEngine
         {
             if (string.IsNullOrEmpty(f)) f = def;
             p ??= CultureInfo.InvariantCulture.NumberFormat;
-            return "(" + string.Join(", ", Array.ConvertAll(v, e => e.ToString(f, p))) + ")";
+            // As the engine's runtime: fixed-point digits are rounded from the float's 7 significant digits (-2.645f gives -2.65).
+            return "(" + string.Join(", ", Array.ConvertAll(v, e => f[0] is 'F' or 'f' && float.IsFinite(e) && Math.Abs(e) < 1e27f ? ((decimal)e).ToString(f, p) : e.ToString(f, p))) + ")";
         }
     }
 
