@@ -136,7 +136,7 @@ namespace Example
         void StartSession()
         {
             var network = Make<NetworkManager>("NetworkManager");
-            if (!network.StartHost(Options.Port)) throw new IOException("port " + Options.Port + " is busy");
+            if (!network.StartHost(Options.Port)) { Dispose(); throw new IOException("Port " + Options.Port + " is busy."); }
             Print(Options.Port == 0 ? "Hosting offline." : "Hosting on 127.0.0.1:" + Options.Port + ".");
             var manager = Make<GameNetworkManager>("GameNetworkManager");
             manager.currentSaveFileName = SaveFile;

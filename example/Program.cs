@@ -11,7 +11,10 @@ namespace Example
             try { options = Options.Parse(args); }
             catch (ArgumentException e) { Console.Error.WriteLine(e.Message + "\n" + Options.Usage); return 2; }
             if (options.Client) { Console.WriteLine("client mode comes with the multiplayer issue"); return 2; }
-            using var host = new Host(options, Console.Out);
+            Host host;
+            try { host = new Host(options, Console.Out); }
+            catch (System.IO.IOException e) { Console.Error.WriteLine(e.Message); return 1; }
+            using var _ = host;
             for (string line; (line = Console.ReadLine()) != null;)
                 if (!host.Run(line)) break;
             return 0;
