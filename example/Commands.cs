@@ -271,9 +271,10 @@ namespace Example
                 Print("label: " + (Clean(t.text) is var s && s.Length > 90 ? s.Substring(0, 89) + "…" : s));
             foreach (var (source, clip, volume) in AudioSource.Playing.Where(p => p.clip && (p.source.transform.position - at).magnitude <= 10).OrderBy(p => p.clip.name))
                 Print("sound: " + clip.name + " at " + F(volume) + ", " + F((source.transform.position - at).magnitude) + " m");
+            Print(level.IsValid() ? "ship: landed on " + landing.PlanetName : "ship: in orbit, day " + Round.daysPlayed);
             if (level.IsValid() && level.name == CompanyScene) Print("gym: " + (placed ?? "not placed"));
             Print("player: " + at.ToString("F2") + ", facing " + Mathf.RoundToInt(Player.transform.eulerAngles.y) + ", stamina " + F(Player.sprintMeter) + ", health " + Player.health
-                + (Player.isPlayerDead ? ", dead" : "") + (Player.currentlyHeldObjectServer ? ", holding " + Player.currentlyHeldObjectServer.name : ""));
+                + (Player.isPlayerDead ? ", dead" : "") + (Player.quickMenuManager && Player.quickMenuManager.isMenuOpen ? ", menu open" : "") + (Player.currentlyHeldObjectServer ? ", holding " + Player.currentlyHeldObjectServer.name : ""));
         }
     }
 }

@@ -154,6 +154,7 @@ namespace Example
             for (int i = 0; i < players.Length; i++) players[i] = MakePlayer(i);
             Player = manager.localPlayerController = players[0];
             Round.allPlayerScripts = players;
+            if (ES3.KeyExists("DaysPlayed", SaveFile)) Round.daysPlayed = ES3.Load<int>("DaysPlayed", SaveFile);
             roundObject.GetComponent<NetworkObject>().Spawn();
             Make<RoundManager>("RoundManager");
             Make<SoundManager>("SoundManager");
