@@ -19,8 +19,8 @@ namespace Example
 {
     public partial class Host
     {
-        public const string Usage = "commands: land company | land moon NAME | leave | endday | wait SECONDS | goto TEXT | goto X Y Z | face DEGREES | interact [TEXT]"
-            + " | press KEY | hold KEY | release KEY | button GAMEPADBUTTON | walk FORWARD RIGHT SECONDS [sprint] | jump | grab ITEM [WEIGHT] | drop | die"
+        public const string Usage = "commands: land company | land moon NAME | leave | endday | wait SECONDS | goto TEXT | goto X Y Z | face DEGREES [PITCH] | interact [TEXT]"
+            + " | press KEY | hold KEY | release KEY | button GAMEPADBUTTON | walk FORWARD RIGHT SECONDS [sprint] [KEY@SECONDS...] | jump | grab ITEM [WEIGHT] | take ITEM | use | drop | die"
             + " | credit BM | save | resetsave | show | quit";
         static readonly FieldInfo CameraPitch = typeof(GameNetcodeStuff.PlayerControllerB).GetField("cameraUp", BindingFlags.Instance | BindingFlags.NonPublic);
         Scene level;
@@ -50,15 +50,17 @@ namespace Example
                     case "endday": if (level.IsValid()) Leave(); Round.ShipInOrbit(); Frames(5); Print("Day " + Round.daysPlayed + " begins in orbit."); break;
                     case "wait": Frames(Mathf.RoundToInt(Number(a[0]) / Step)); break;
                     case "goto": Goto(a, rest); break;
-                    case "face": Player.transform.rotation = Quaternion.Euler(0, Number(a[0]), 0); Frames(1); break;
+                    case "face": Face(Number(a[0]), a.Length > 1 ? Number(a[1]) : 0); break;
                     case "interact": Interact(rest); break;
                     case "press": Keyboard.current.Tap(KeyOf(a[0])); Frames(2); break;
                     case "hold": Keyboard.current.Press(KeyOf(a[0])); Frames(1); break;
                     case "release": Keyboard.current.Release(KeyOf(a[0])); Frames(1); break;
                     case "button": Button(a[0]); break;
-                    case "walk": Walk(Number(a[0]), Number(a[1]), Number(a[2]), a.Length > 3 && a[3] == "sprint"); break;
+                    case "walk": Walk(Number(a[0]), Number(a[1]), Number(a[2]), a.Length > 3 && a[3] == "sprint", a.Skip(3).Where(w => w.Contains('@'))); break;
                     case "jump": Jump(); break;
                     case "grab": Grab(a[0], a.Length > 1 ? Number(a[1]) : 1); break;
+                    case "take": Take(rest); break;
+                    case "use": Use(); break;
                     case "drop": Drop(); break;
                     case "die": Player.KillPlayer(Vector3.zero, true, CauseOfDeath.Unknown); Frames(5); Print(Player.isPlayerDead ? "You died." : "Still alive."); break;
                     case "credit":
@@ -199,12 +201,12 @@ namespace Example
             Frames(2);
         }
 
-        void Walk(float forward, float right, float seconds, bool sprint)
+        void Walk(float forward, float right, float seconds, bool sprint, IEnumerable<string> taps)
         {
             var move = InputSystem.actions.FindAction("Move");
             if (sprint) Keyboard.current.Press(Key.LeftShift);
             move.Feed(new Vector2(right, forward));
-            Frames(Mathf.RoundToInt(seconds / Step));
+            WalkFrames(seconds, taps);
             move.Feed(Vector2.zero);
             if (sprint) Keyboard.current.Release(Key.LeftShift);
             Frames(1);
@@ -226,15 +228,7 @@ namespace Example
 
         void Grab(string name, float weight)
         {
-            var go = new GameObject(name) { layer = LayerMask.NameToLayer("Props") };
-            go.transform.position = Player.localItemHolder.position;
-            go.AddComponent<BoxCollider>().size = new Vector3(.3f, .3f, .3f);
-            go.AddComponent<NetworkObject>();
-            bool shovel = name.Equals("shovel", StringComparison.OrdinalIgnoreCase);
-            var item = shovel ? go.AddComponent<Shovel>() : go.AddComponent<GrabbableObject>();
-            item.itemProperties = new Item { name = name, itemName = name, weight = weight, isScrap = !shovel, spawnPrefab = go };
-            go.GetComponent<NetworkObject>().Spawn();
-            Player.GrabObject(item);
+            Player.GrabObject(Item(name, Player.localItemHolder.position, weight, !name.Equals("shovel", StringComparison.OrdinalIgnoreCase)));
             Frames(2);
             Print("Holding " + name + " (weight " + F(weight) + ").");
         }
@@ -271,6 +265,7 @@ namespace Example
                 Print("label: " + (Clean(t.text) is var s && s.Length > 90 ? s.Substring(0, 89) + "…" : s));
             foreach (var (source, clip, volume) in AudioSource.Playing.Where(p => p.clip && (p.source.transform.position - at).magnitude <= 10).OrderBy(p => p.clip.name))
                 Print("sound: " + clip.name + " at " + F(volume) + ", " + F((source.transform.position - at).magnitude) + " m");
+            ShowCourse(at);
             Print(level.IsValid() ? "ship: landed on " + landing.PlanetName : "ship: in orbit, day " + Round.daysPlayed);
             if (level.IsValid() && level.name == CompanyScene) Print("gym: " + (placed ?? "not placed"));
             Print("player: " + at.ToString("F2") + ", facing " + Mathf.RoundToInt(Player.transform.eulerAngles.y) + ", stamina " + F(Player.sprintMeter) + ", health " + Player.health

@@ -138,6 +138,7 @@ namespace Example
             var network = Make<NetworkManager>("NetworkManager");
             if (!network.StartHost(Options.Port)) { Dispose(); throw new IOException("Port " + Options.Port + " is busy."); }
             Print(Options.Port == 0 ? "Hosting offline." : "Hosting on 127.0.0.1:" + Options.Port + ".");
+            Physics.IgnoreLayerCollision(LayerMask.NameToLayer("Player"), LayerMask.NameToLayer("Props")); // items never push players
             var manager = Make<GameNetworkManager>("GameNetworkManager");
             manager.currentSaveFileName = SaveFile;
             var roundObject = new GameObject("StartOfRound");

@@ -40,6 +40,7 @@ namespace Example
                 Box("Lower dock", null, new Vector3(65, Top - 1.1f, -50), new Vector3(30, 1, 100), "Colliders");
                 Box("Shipping container", null, new Vector3(15.5f, Top + 1.295f, -85), new Vector3(2.44f, 2.59f, 12.2f), "Room");
             }
+            Course();
             SceneManager.SetActiveScene(was);
         }
 
