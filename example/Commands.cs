@@ -21,7 +21,7 @@ namespace Example
     {
         public const string Usage = "commands: land company | land moon NAME | leave | endday | wait SECONDS | goto TEXT | goto X Y Z | face DEGREES | interact [TEXT]"
             + " | press KEY | hold KEY | release KEY | button GAMEPADBUTTON | walk FORWARD RIGHT SECONDS [sprint] | jump | grab ITEM [WEIGHT] | drop | die"
-            + " | credit BM | save | resetsave | show | quit";
+            + " | credit BM | save | resetsave | show [body] | quit";
         static readonly FieldInfo CameraPitch = typeof(GameNetcodeStuff.PlayerControllerB).GetField("cameraUp", BindingFlags.Instance | BindingFlags.NonPublic);
         Scene level;
         string placed;
@@ -68,7 +68,7 @@ namespace Example
                         break;
                     case "save": GameNetworkManager.Instance.SaveGame(); Frames(1); Print("Saved " + SaveFile + "."); break;
                     case "resetsave": GameNetworkManager.Instance.ResetSavedGameValues(); Frames(1); Print("Reset " + SaveFile + "."); break;
-                    case "show": Show(); break;
+                    case "show": if (rest == "body") ShowBody(); else Show(); break;
                     case "quit": return false;
                     default: Print(Usage); break;
                 }
@@ -266,11 +266,12 @@ namespace Example
             var ahead = Player.TriggerAhead();
             if (ahead) Print("trigger: " + ahead.name + ": " + Tip(ahead) + (Player.TriggerInReach(out string reason) ? "" : " (" + reason + ")"));
             Vector3 eye = Player.gameplayCamera.transform.position, at = Player.transform.position;
-            foreach (var t in Object.FindObjectsOfType<TextMeshPro>().Where(t => t.enabled && Clean(t.text).Length > 0 && (t.transform.position - eye).magnitude <= 4)
+            foreach (var t in Object.FindObjectsOfType<TextMeshPro>().Where(t => t.enabled && Clean(t.text).Length > 0 && (t.transform.position - eye).magnitude <= 4 && !(t.transform.parent && t.transform.parent.name.StartsWith("Training poster ")))
                 .OrderBy(t => (t.transform.position - eye).magnitude))
                 Print("label: " + (Clean(t.text) is var s && s.Length > 90 ? s.Substring(0, 89) + "…" : s));
             foreach (var (source, clip, volume) in AudioSource.Playing.Where(p => p.clip && (p.source.transform.position - at).magnitude <= 10).OrderBy(p => p.clip.name))
                 Print("sound: " + clip.name + " at " + F(volume) + ", " + F((source.transform.position - at).magnitude) + " m");
+            ShowGym();
             Print(level.IsValid() ? "ship: landed on " + landing.PlanetName : "ship: in orbit, day " + Round.daysPlayed);
             if (level.IsValid() && level.name == CompanyScene) Print("gym: " + (placed ?? "not placed"));
             Print("player: " + at.ToString("F2") + ", facing " + Mathf.RoundToInt(Player.transform.eulerAngles.y) + ", stamina " + F(Player.sprintMeter) + ", health " + Player.health

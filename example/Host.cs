@@ -156,6 +156,7 @@ namespace Example
             Round.allPlayerScripts = players;
             if (ES3.KeyExists("DaysPlayed", SaveFile)) Round.daysPlayed = ES3.Load<int>("DaysPlayed", SaveFile);
             roundObject.GetComponent<NetworkObject>().Spawn();
+            AddLooks();
             Make<RoundManager>("RoundManager");
             Make<SoundManager>("SoundManager");
             Make<IngamePlayerSettings>("IngamePlayerSettings");
@@ -176,7 +177,7 @@ namespace Example
             p.playerUsername = slot == 0 ? Options.Name : "Player #" + slot;
             p.isPlayerControlled = slot == 0;
             p.gameplayCamera.enabled = slot == 0;
-            Rig(p);
+            Rig(p.thisPlayerModel, p.transform);
             go.GetComponent<NetworkObject>().Spawn();
             return p;
         }
@@ -184,6 +185,7 @@ namespace Example
         public void Dispose()
         {
             SceneManager.sceneLoaded -= Build;
+            UnityEngine.Rendering.RenderPipelineManager.endCameraRendering -= Drawn;
             EngineLoop.Reset();
             ManualLogSource.Sink = null;
             EngineLoop.Log = previousLog;

@@ -68,11 +68,10 @@ namespace Example
 
         // The model: a readable mesh of one box per bone (from the bone to its first child, or upward for the head),
         // each vertex fully on its bone, with bind poses taken where the rig stands now.
-        static void Rig(PlayerControllerB p)
+        static void Rig(SkinnedMeshRenderer model, Transform body)
         {
-            var model = p.thisPlayerModel;
             var root = new GameObject("metarig").transform;
-            root.SetParent(p.transform, false);
+            root.SetParent(body, false);
             var bones = new Dictionary<string, Transform>();
             var list = new Transform[Bones.Count];
             for (int i = 0; i < list.Length; i++)
@@ -80,7 +79,7 @@ namespace Example
                 var (name, parent, at, _) = Bones[i];
                 var t = list[i] = bones[name] = new GameObject(name).transform;
                 t.SetParent(parent == null ? root : bones[parent], false);
-                t.position = p.transform.TransformPoint(at);
+                t.position = body.TransformPoint(at);
             }
             var vertices = new List<Vector3>(); var triangles = new List<int>(); var weights = new List<BoneWeight>();
             var toModel = model.transform.worldToLocalMatrix;
