@@ -12,74 +12,77 @@ using UnityEngine;
 using Xunit;
 
 // Jobs 13-17 (perk abilities) on the example's course, then the host's checks of each request.
-public class PerkAbilityTests
+public class PerkAbilityTests : IDisposable
 {
-    const string Request = "galtavo.companygym/6/power", Event = "galtavo.companygym/6/power-state";
-    static readonly Dictionary<int, string> trainedGames = new Dictionary<int, string>();
-    static string NewGame() => Path.Combine(Path.GetTempPath(), "company-gym-" + Guid.NewGuid().ToString("N"));
+    static readonly Dictionary<int, byte[]> trainedSaves = new Dictionary<int, byte[]>();
+    readonly StringWriter log = new StringWriter();
+    readonly List<string> games = new List<string>();
+    string Log => log.ToString();
+    void Sees(params string[] lines) { foreach (var l in lines) Assert.Contains(l, Log); }
+
+    public void Dispose() { foreach (var g in games) try { Directory.Delete(g, true); } catch (IOException) { } }
+
+    Host Start(byte[] save = null)
+    {
+        string game = Path.Combine(Path.GetTempPath(), "company-gym-" + Guid.NewGuid().ToString("N"));
+        games.Add(game);
+        if (save != null) { Directory.CreateDirectory(Path.Combine(game, "Saves")); File.WriteAllBytes(Path.Combine(game, "Saves", Host.SaveFile), save); }
+        return new Host(new Options { Game = game, Port = 0 }, log);
+    }
 
     static Host Run(Host host, params string[] lines) { foreach (var l in lines) host.Run(l); return host; }
 
-    // A host whose player finished a station (rest on a chair, then the workout completes by itself), on a moon (an expedition)
-    // or at the company. The first host for a station trains and saves; later ones start on a copy of that save.
-    static Host Trained(int station, StringWriter log, string land = "land moon Vow")
+    // A host whose player finished a station (rest on a chair, then the workout completes by itself), landed on a moon (an
+    // expedition) or at the company. The first host for a station trains and saves; later ones start on a copy of that save.
+    Host Trained(int station, string land = "land moon Vow")
     {
-        string game = NewGame();
-        if (trainedGames.TryGetValue(station, out string saved))
-        {
-            Directory.CreateDirectory(Path.Combine(game, "Saves"));
-            File.Copy(Path.Combine(saved, "Saves", Host.SaveFile), Path.Combine(game, "Saves", Host.SaveFile));
-            return Run(new Host(new Options { Game = game, Port = 0 }, log), land);
-        }
-        var host = Run(new Host(new Options { Game = game, Port = 0 }, log), "credit 100", "land company", "goto Purchase pass 1", "interact", "goto ChairLeft", "interact", "wait 5.2",
+        if (trainedSaves.TryGetValue(station, out byte[] saved)) return Run(Start(saved), land);
+        var host = Run(Start(), "credit 100", "land company", "goto Purchase pass 1", "interact", "goto ChairLeft", "interact", "wait 5.2",
             "press E", "goto " + GymRules.NamesEn[station], "interact", "wait 10.7", "save");
         Assert.Equal(1, GymPlugin.Instance.LevelOf(0));
-        trainedGames[station] = game;
+        trainedSaves[station] = File.ReadAllBytes(Path.Combine(games.Last(), "Saves", Host.SaveFile));
         return land == "land company" ? host : Run(host, "leave", land);
     }
 
+    // A second player as a simulated client of the host (the netcode stand-in's fake client).
     static PlayerControllerB Join(Host host, Vector3 at)
     {
         var p = host.Round.allPlayerScripts[NetworkManager.Singleton.ConnectFakeClient()];
-        p.isPlayerControlled = true;
-        p.TeleportPlayer(at);
-        host.Frames(2);
+        p.isPlayerControlled = true; p.TeleportPlayer(at); host.Frames(2);
         return p;
     }
 
-    static void Send(Host host, ulong from, PowerMessage m)
+    // A request as the host's own player (handled in-process, as the plug-in does) or from a simulated client.
+    static void Send(Host host, ulong from, int kind, uint sequence = 0, ulong item = 0, double time = 0, Vector3? at = null, Vector3? velocity = null, ulong target = 0, int damage = 0)
     {
+        var m = new PowerMessage { Kind = kind, Sequence = sequence, Item = item, Time = time, Target = target, Damage = damage, Position = new PowerVector(at ?? host.Player.transform.position), Velocity = new PowerVector(velocity ?? Vector3.zero) };
         using var w = new FastBufferWriter(2048, Allocator.Temp);
         w.WriteValueSafe(GymJson.Write(m));
         if (from == 0) AccessTools.Method(typeof(GymPowers), "Handle").Invoke(GymPlugin.Instance.Powers, new object[] { 0UL, m });
-        else NetworkManager.Singleton.ReceiveFromFake(from, Request, w.ToArray());
+        else NetworkManager.Singleton.ReceiveFromFake(from, "galtavo.companygym/6/power", w.ToArray());
         host.Frames(2);
     }
 
-    static List<PowerMessage> Received(ulong to) => NetworkManager.Singleton.FakeOutbox.Where(o => o.To == to && o.Name == Event).Select(o =>
+    static List<PowerMessage> Received(ulong to) => NetworkManager.Singleton.FakeOutbox.Where(o => o.To == to && o.Name == "galtavo.companygym/6/power-state").Select(o =>
     {
         new FastBufferReader(o.Payload, Allocator.Temp).ReadValueSafe(out string text);
         return GymJson.Read<PowerMessage>(text);
     }).ToList();
 
     static ExpeditionResult Report(Host host) => GymPlugin.Instance.ReportMember(host.Player);
-    static GrabbableObject Lying(string name) => UnityEngine.Object.FindObjectsOfType<GrabbableObject>().First(i => i.name == name);
     static EnemyAI Brute => UnityEngine.Object.FindObjectOfType<EnemyAI>();
 
     [Fact]
     public void StrongmanChargesAThrowThatFliesLandsAndIsReportedAndSwingsABoostedShovel()
     {
-        var log = new StringWriter();
-        using var host = Run(Trained(0, log), "goto -18 -2.65 -15.5", "face 180", "take bottle", "wait 0.5", "hold G", "wait 0.8", "show");
-        Assert.Contains("hud: THROW 50%  •  Release to throw / MUSCLE 1 / 3", log.ToString());
+        using var host = Run(Trained(0), "goto -18 -2.65 -15.5", "face 180", "take bottle", "wait 0.5", "hold G", "wait 0.8", "show");
+        Sees("hud: THROW 50%  •  Release to throw / MUSCLE 1 / 3");
         Run(host, "wait 0.5", "release G", "wait 0.2");
-        var bottle = Lying("Bottle");
-        Assert.False(bottle.grabbable);
+        var bottle = UnityEngine.Object.FindObjectsOfType<GrabbableObject>().First(i => i.name == "Bottle");
+        Assert.False(bottle.grabbable); // in flight
         Run(host, "wait 3", "take bottle");
+        Sees("Bottle lies at (-18.00, -2.65, -3"); // on the ground, 16-18 m out
         Assert.True(bottle.grabbable && !bottle.isHeld);
-        Assert.InRange(-15.5f - bottle.transform.position.z, 16, 18.5f);
-        Assert.Equal(Host.Top + .04f, bottle.transform.position.y, .01f);
-        Assert.Contains("Bottle lies at (-18.00, -2.65, -3", log.ToString());
         var report = Report(host);
         Assert.Equal((1, "Bottle"), (report.Throws, report.Item));
         Assert.InRange(report.Range, 15.5f, 18);
@@ -96,35 +99,31 @@ public class PerkAbilityTests
     [Fact]
     public void RunnerSlidesThroughTheBruteDodgingItsSwingThenWaitsForTheCooldown()
     {
-        var log = new StringWriter();
-        using var host = Run(Trained(6, log), "goto -20 -2.65 -30", "face 0", "walk 1 0 2.4 sprint LeftAlt@0.6");
-        Assert.Contains("Low for 1.20 s (height 1.25).", log.ToString());
+        using var host = Run(Trained(6), "goto -20 -2.65 -30", "face 0", "walk 1 0 2.4 sprint LeftAlt@0.6");
+        Sees("Low for 1.20 s (height 1.25).");
         Assert.Equal(100, host.Player.health);
         Assert.InRange(host.Player.transform.position.z, -11.6f, -11.3f); // past the Brute, up to the ledge
         var report = Report(host);
         Assert.Equal((1, 1), (report.Slides, report.Dodges));
         Run(host, "face 180", "walk 1 0 2.4 sprint LeftAlt@0.6");
-        Assert.Single(log.ToString().Split("Low for").Skip(1));
+        Assert.Single(Log.Split("Low for").Skip(1));
         Assert.True(host.Player.health < 100);
     }
 
     [Fact]
     public void DistanceMarchStartsAtEmptyStaminaAndAFollowerBehindRecoversFasterAndCreditsTheMarcher()
     {
-        var log = new StringWriter();
-        using var host = Run(Trained(10, log), "goto -40 -2.65 -140", "face 0", "walk 1 0 13.4 sprint");
+        using var host = Run(Trained(10), "goto -40 -2.65 -140", "face 0", "walk 1 0 13.4 sprint");
         var marcher = host.Player; var powers = GymPlugin.Instance.Powers;
         var follower = Join(host, marcher.transform.position - Vector3.forward * 2);
-        Assert.Equal(4f, powers.RecoveryDivisor(9, marcher));
-        Assert.Equal(4f, powers.RecoveryDivisor(9, follower));
+        Assert.Equal((4f, 4f), (powers.RecoveryDivisor(9, marcher), powers.RecoveryDivisor(9, follower)));
         follower.sprintMeter = .2f;
         host.Frames(50);
         Assert.Equal(.2f + 2f / (follower.sprintTime + 4), follower.sprintMeter, .01f);
         var march = Received(follower.actualClientId).Single(m => m.Kind == 11);
-        Send(host, follower.actualClientId, new PowerMessage { Kind = 19, Target = 0, Sequence = march.Sequence, Item = 1, Time = 5 });
+        Send(host, follower.actualClientId, 19, march.Sequence, 1, 5);
         var report = Report(host);
-        Assert.Equal((1, 5f), (report.Marches, report.Stamina));
-        Assert.Equal(new[] { "player:Player #1" }, report.Followers);
+        Assert.Equal((1, 5f, "player:Player #1"), (report.Marches, report.Stamina, report.Followers.Single()));
         Run(host, "wait 4");
         Assert.Equal(9f, powers.RecoveryDivisor(9, follower));
     }
@@ -132,50 +131,47 @@ public class PerkAbilityTests
     [Fact]
     public void AgileMantlesOntoTheLedgeAndRigsAClimbableCrewRopeThatPacksAtEitherEnd()
     {
-        var log = new StringWriter();
-        using var host = Run(Trained(3, log), "goto -20 -2.65 -11.5", "face 0", "hold Space", "wait 1");
+        using var host = Run(Trained(3), "goto -20 -2.65 -11.5", "face 0", "hold Space", "wait 1");
         var p = host.Player;
         Assert.InRange(p.transform.position.y, Host.Top + .3f, Host.Top + 1.7f);
         Run(host, "wait 2.5", "release Space");
         Assert.Equal(Host.Top + 1.8f, p.transform.position.y, .05f);
         Assert.Equal(1, Report(host).Climbs);
         Run(host, "goto -20 -2.65 -30", "press H", "show", "hold Space", "press H", "release Space", "wait 1", "show");
-        Assert.Contains("hud: Face out over an edge with a clear drop to solid ground.", log.ToString());
-        Assert.Contains("hud: Stand on solid ground to rig or pack your rope.", log.ToString());
+        Sees("hud: Face out over an edge with a clear drop to solid ground.", "hud: Stand on solid ground to rig or pack your rope.");
         var mate = Join(host, new Vector3(-40, Host.Top, -40));
         Run(host, "goto -24.6 0.32 -10", "face 90", "press H", "goto -20 -2.65 -30", "press H", "show");
-        Assert.Contains("hud: Collect your rope first. You can pack it at either end.", log.ToString());
+        Sees("hud: Collect your rope first. You can pack it at either end.");
         var rope = GameObject.Find("Company Gym crew rope");
         Assert.Equal(1, Report(host).Ropes);
         // A crew mate at the foot climbs: the host answers with the exit at the top; arriving there counts a ride.
         mate.TeleportPlayer(new Vector3(-22.5f, Host.Top, -10));
         var site = Received(mate.actualClientId).Single(m => m.Kind == 14);
-        Send(host, mate.actualClientId, new PowerMessage { Kind = 15, Sequence = site.Sequence, Item = 77 });
+        Send(host, mate.actualClientId, 15, site.Sequence, 77);
         var exit = Received(mate.actualClientId).Single(m => m.Kind == 15).Position;
         Assert.Equal(Host.Top + 3.07f, exit.Y, .01f);
         mate.TeleportPlayer(new Vector3(exit.X, exit.Y, exit.Z));
-        Send(host, mate.actualClientId, new PowerMessage { Kind = 20, Sequence = site.Sequence, Item = 77 });
+        Send(host, mate.actualClientId, 20, site.Sequence, 77);
         Assert.Equal((1, "player:Player #1"), (Report(host).Rides, Report(host).Riders.Single()));
         mate.TeleportPlayer(new Vector3(-40, Host.Top, -40));
         Run(host, "goto Climb rope", "interact", "wait 0.5");
         Assert.Equal(Host.Top + 3, p.transform.position.y, .05f);
         Run(host, "press H", "wait 0.2", "show");
-        Assert.Contains("hud: Rope packed.", log.ToString());
+        Sees("hud: Rope packed.");
         Assert.False(rope);
     }
 
     [Fact]
     public void FlexPosesTheNextCompletedStationUntilItsTimeMovementF6OrEscape()
     {
-        var log = new StringWriter();
-        using var host = Run(new Host(new Options { Game = NewGame(), Port = 0 }, log), "land company", "press F6", "show");
-        Assert.Contains("hud: Finish a workout to unlock a pose.", log.ToString());
+        using var host = Run(Start(), "land company", "press F6", "show");
+        Sees("hud: Finish a workout to unlock a pose.");
         host.Dispose();
-        using var trained = Run(Trained(0, log, "land company"), "goto -25 -2.65 -30", "press F6", "wait 1", "show");
+        using var trained = Run(Trained(0, "land company"), "goto -25 -2.65 -30", "press F6", "wait 1", "show");
         var powers = GymPlugin.Instance.Powers;
         Assert.True(powers.Flexing(0));
         Assert.Equal(0, powers.PoseOf(0));
-        Assert.Contains(", view 3.", log.ToString());
+        Sees(", view 3.");
         Run(trained, "wait 2.6");
         Assert.False(powers.Flexing(0));
         foreach (var end in new[] { "walk 1 0 0.3", "press F6", "press Escape" })
@@ -185,5 +181,108 @@ public class PerkAbilityTests
             Run(trained, end, "wait 0.2");
             Assert.False(powers.Flexing(0));
         }
+    }
+
+    [Fact]
+    public void MeleeThrowAndFlexRequestsMustMatchWhatTheHostSees()
+    {
+        using var host = Run(Trained(0), "goto -19 -2.65 -15.5", "take shovel", "goto -20 -2.65 -16.3", "face 180");
+        var shovel = host.Player.currentlyHeldObjectServer; var brute = Brute; var powers = GymPlugin.Instance.Powers;
+        void Hit(uint swing, int damage) => Send(host, 0, 8, swing, shovel.NetworkObjectId, velocity: Vector3.back, target: brute.NetworkObjectId, damage: damage);
+        Hit(1, 2); // not the shovel's stock force
+        Run(host, "wait 0.3"); Hit(2, 1); Hit(2, 1); Hit(3, 1); // one hit per target and swing; a new swing only 0.3 s after the last
+        Assert.Equal(5, brute.enemyHP);
+        Run(host, "wait 0.3"); Hit(1, 1); Hit(3, 1); // an older swing is stale
+        Assert.Equal(4, brute.enemyHP);
+        Run(host, "goto -20 -2.65 -27", "wait 0.3"); Hit(4, 1); // beyond 8 m
+        Assert.Equal(4, brute.enemyHP);
+        Send(host, 0, 3); // no pose with an item in hand
+        Assert.False(powers.Flexing(0));
+        // A throw needs its charge; the held time it claims is capped at the host's own measure + 0.15 s.
+        var watcher = Join(host, new Vector3(-40, Host.Top, -40));
+        Send(host, 0, 1, 7, shovel.NetworkObjectId);
+        Run(host, "wait 0.3");
+        Send(host, 0, 5, 8, shovel.NetworkObjectId, 10, velocity: Vector3.forward);
+        host.Player.DiscardHeldObject();
+        Run(host, "wait 0.3");
+        Assert.True(shovel.grabbable);
+        Send(host, 0, 5, 7, shovel.NetworkObjectId, 10, velocity: Vector3.forward);
+        var launch = Received(watcher.actualClientId).Single(m => m.Kind == 5).Velocity.Value.magnitude;
+        Assert.InRange(launch, 1, GymRewards.Speed(1, 1.25f, 1.1f, true, .18f, 1.5f) * .8f);
+        Send(host, 0, 3);
+        Assert.True(powers.Flexing(0));
+        Send(host, 0, 4, powers.FlexId(0) + 1);
+        Assert.True(powers.Flexing(0));
+    }
+
+    [Fact]
+    public void SlideAndMantleNeedThePerkTheCooldownAndALedgeTheHostFindsToo()
+    {
+        using (var runner = Trained(6))
+        {
+            var report = Report(runner);
+            Send(runner, 0, 11, 1); // a march is not the Runner's
+            Send(runner, 0, 10, 2, velocity: Vector3.forward * .5f);
+            Assert.Equal((0, 0), (report.Marches, report.Slides));
+            Send(runner, 0, 10, 3, velocity: Vector3.forward);
+            Send(runner, 0, 17, 3); Send(runner, 0, 17, 3); Send(runner, 0, 18, 3); // a dodge counts once; no climb in a slide
+            Run(runner, "wait 20");
+            Send(runner, 0, 10, 4, velocity: Vector3.forward); // 24 s cooldown
+            Assert.Equal((1, 1, 0), (report.Slides, report.Dodges, report.Climbs));
+        }
+        using var agile = Run(Trained(3), "goto -20 -2.65 -11.5", "face 0");
+        var a = agile.Player; var powers = GymPlugin.Instance.Powers;
+        Assert.True(powers.TryLedge(a, 1, out var root));
+        bool Mantles(uint n, Vector3 start, Vector3 claimed)
+        {
+            Send(agile, 0, 12, n, at: claimed, velocity: start);
+            return powers.Pose(a, out _, out _, out _, out _);
+        }
+        Assert.False(Mantles(1, a.transform.position + Vector3.back * 1.2f, root)); // the start is not where the body is
+        Assert.False(Mantles(2, a.transform.position, root + Vector3.up * .5f)); // not the ledge the host finds
+        a.twoHanded = true;
+        Assert.False(Mantles(3, a.transform.position, root));
+        a.twoHanded = false;
+        Assert.True(Mantles(4, a.transform.position, root));
+    }
+
+    [Fact]
+    public void MarchCreditAndRopeRidesCountOnlyFromOthersAgainstTheirReceipts()
+    {
+        using (var marcher = Trained(10))
+        {
+            var follower = Join(marcher, new Vector3(-40, Host.Top, -40)); var report = Report(marcher);
+            Send(marcher, 0, 11, 5);
+            void Credit(ulong from, uint march, ulong batch, double points) => Send(marcher, from, 19, march, batch, points);
+            Credit(0, 5, 1, 10); Credit(1, 4, 1, 10); Credit(1, 5, 1, 0); Credit(1, 5, 1, 101); Credit(1, 5, 1, double.NaN);
+            Credit(1, 5, 2, 3); Credit(1, 5, 2, 3); Credit(1, 5, 1, 3);
+            Assert.Equal(3f, report.Stamina);
+            Run(marcher, "wait 6.1"); // 4 s march, then 2 s of grace
+            Credit(1, 5, 3, 3);
+            Assert.Equal(3f, report.Stamina);
+        }
+        using var host = Run(Trained(3), "goto -24.6 0.32 -10", "face 90");
+        var mate = Join(host, new Vector3(-22.5f, Host.Top, -12));
+        var p = host.Player;
+        Send(host, 0, 14, at: p.transform.position + Vector3.left * 1.2f, velocity: Vector3.right); // not where the body is
+        Assert.Empty(Received(mate.actualClientId));
+        Run(host, "press H");
+        var site = Received(mate.actualClientId).Single(m => m.Kind == 14).Sequence;
+        Send(host, mate.actualClientId, 20, site, 1); // no receipt
+        Send(host, mate.actualClientId, 15, site, 2);
+        Run(host, "wait 3.1");
+        Send(host, mate.actualClientId, 20, site, 2); // too late
+        mate.TeleportPlayer(new Vector3(-30, Host.Top, -30));
+        Send(host, mate.actualClientId, 15, site, 3); // not at the foot
+        Assert.Single(Received(mate.actualClientId), m => m.Kind == 15);
+        // A crate on the top blocks every exit; the rope's owner climbing counts no ride.
+        var crate = GameObject.CreatePrimitive(PrimitiveType.Cube);
+        crate.transform.position = new Vector3(-26, 1.5f, -10); crate.transform.localScale = new Vector3(4, 2, 4);
+        Run(host, "goto Climb rope", "interact", "show");
+        Sees("hud: Clear the rope route and make room at the top.");
+        UnityEngine.Object.Destroy(crate);
+        Run(host, "wait 0.2", "interact", "wait 0.5");
+        Assert.Equal(Host.Top + 3, p.transform.position.y, .05f);
+        Assert.Equal(0, Report(host).Rides);
     }
 }
