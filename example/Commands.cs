@@ -43,6 +43,7 @@ namespace Example
             var a = words.Skip(1).ToArray();
             try
             {
+                if (!(Options.Client && OnClient(verb, a)))
                 switch (verb)
                 {
                     case "land": Land(a[0] == "company" ? null : a[0] == "moon" ? string.Join(" ", a.Skip(1)) is { Length: > 0 } moon ? moon : throw new FormatException() : throw new FormatException()); break;
@@ -271,6 +272,7 @@ namespace Example
                 Print("label: " + (Clean(t.text) is var s && s.Length > 90 ? s.Substring(0, 89) + "…" : s));
             foreach (var (source, clip, volume) in AudioSource.Playing.Where(p => p.clip && (p.source.transform.position - at).magnitude <= 10).OrderBy(p => p.clip.name))
                 Print("sound: " + clip.name + " at " + F(volume) + ", " + F((source.transform.position - at).magnitude) + " m");
+            ShowCrew();
             Print(level.IsValid() ? "ship: landed on " + landing.PlanetName : "ship: in orbit, day " + Round.daysPlayed);
             if (level.IsValid() && level.name == CompanyScene) Print("gym: " + (placed ?? "not placed"));
             Print("player: " + at.ToString("F2") + ", facing " + Mathf.RoundToInt(Player.transform.eulerAngles.y) + ", stamina " + F(Player.sprintMeter) + ", health " + Player.health

@@ -37,6 +37,7 @@ namespace Example
                     default: throw new ArgumentException("unknown argument " + args[i]);
                 }
             }
+            if (o.Client && Array.IndexOf(args, "--name") < 0) o.Name = "Client";
             return o;
         }
     }
@@ -54,7 +55,6 @@ namespace Example
 
         public Host(Options options, TextWriter output)
         {
-            if (options.Client) throw new NotSupportedException("client mode comes with the multiplayer issue");
             Options = options; this.output = output;
             previousLog = EngineLoop.Log;
             EngineLoop.Log = Print;
@@ -77,7 +77,7 @@ namespace Example
 
         public void Frames(int count)
         {
-            for (int i = 0; i < count; i++) EngineLoop.Frame(Step);
+            for (int i = 0; i < count; i++) { Pace(); EngineLoop.Frame(Step); Sync(); }
         }
 
         // The game's project-wide input actions.
@@ -132,12 +132,13 @@ namespace Example
             return go.AddComponent<T>();
         }
 
-        // Host on 127.0.0.1 (port 0: offline), the round with its players, and the game's managers.
+        // Host on 127.0.0.1 (port 0: offline) or join one as a client, the round with its players, and the game's managers.
         void StartSession()
         {
             var network = Make<NetworkManager>("NetworkManager");
-            if (!network.StartHost(Options.Port)) { Dispose(); throw new IOException("Port " + Options.Port + " is busy."); }
-            Print(Options.Port == 0 ? "Hosting offline." : "Hosting on 127.0.0.1:" + Options.Port + ".");
+            if (Options.Client ? !Join(network) : !network.StartHost(Options.Port))
+            { Dispose(); throw new IOException(Options.Client ? "No host on 127.0.0.1:" + Options.Port + "." : "Port " + Options.Port + " is busy."); }
+            Print(Options.Client ? "Joined 127.0.0.1:" + Options.Port + " as client " + network.LocalClientId + "." : Options.Port == 0 ? "Hosting offline." : "Hosting on 127.0.0.1:" + Options.Port + ".");
             var manager = Make<GameNetworkManager>("GameNetworkManager");
             manager.currentSaveFileName = SaveFile;
             var roundObject = new GameObject("StartOfRound");
@@ -149,10 +150,12 @@ namespace Example
             lever.triggerScript = lever.gameObject.AddComponent<InteractTrigger>();
             lever.triggerScript.hoverIcon = new Sprite { name = "Hand icon" };
             lever.triggerScript.interactable = false;
-            // Four player slots as the game keeps them; the host's is the first, the others wait unused.
+            // Four player slots as the game keeps them; the host's is the first, a client's its own, the others wait unused.
+            int local = SlotOf(network.LocalClientId);
             var players = new PlayerControllerB[4];
-            for (int i = 0; i < players.Length; i++) players[i] = MakePlayer(i);
-            Player = manager.localPlayerController = players[0];
+            for (int i = 0; i < players.Length; i++) players[i] = MakePlayer(i, local);
+            Player = manager.localPlayerController = players[local];
+            Player.actualClientId = network.LocalClientId;
             Round.allPlayerScripts = players;
             if (ES3.KeyExists("DaysPlayed", SaveFile)) Round.daysPlayed = ES3.Load<int>("DaysPlayed", SaveFile);
             roundObject.GetComponent<NetworkObject>().Spawn();
@@ -163,19 +166,20 @@ namespace Example
             Make<QuickMenuManager>("QuickMenuManager");
             Make<Canvas>("HUD").gameObject.AddComponent<HUDManager>();
             Make<Camera>("UICamera");
+            Bind(network);
         }
 
-        PlayerControllerB MakePlayer(int slot)
+        PlayerControllerB MakePlayer(int slot, int local)
         {
             var go = new GameObject(slot == 0 ? "Player" : "Player (" + slot + ")");
-            go.transform.position = slot == 0 ? Spawn : ShipAt + new Vector3(0, -50 - slot * 5, 0);
+            go.transform.position = slot == local ? SpawnOf(slot) : ShipAt + new Vector3(0, -50 - slot * 5, 0);
             go.transform.rotation = Quaternion.Euler(0, 90, 0);
             go.AddComponent<NetworkObject>();
             var p = go.AddComponent<PlayerControllerB>();
             p.actualClientId = p.playerClientId = (ulong)slot;
-            p.playerUsername = slot == 0 ? Options.Name : "Player #" + slot;
-            p.isPlayerControlled = slot == 0;
-            p.gameplayCamera.enabled = slot == 0;
+            p.playerUsername = slot == local ? Options.Name : "Player #" + slot;
+            p.isPlayerControlled = slot == local;
+            p.gameplayCamera.enabled = slot == local;
             Rig(p);
             go.GetComponent<NetworkObject>().Spawn();
             return p;

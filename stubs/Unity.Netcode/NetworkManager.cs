@@ -64,9 +64,17 @@ namespace Unity.Netcode
         }
 
         // Stand-in only: connects to a host on 127.0.0.1:port and waits (up to 5 s) for the client id it assigns.
+        // Port 0: client 1 of a simulated host in this process (ReceiveFromFake(ServerClientId, ...); what it sends lands in FakeOutbox).
         public bool StartClient(int port)
         {
             if (IsListening) return false;
+            if (port == 0)
+            {
+                Begin(false, 1); syncHost = 0; syncLocal = Time.unscaledTime;
+                server = new Link { Id = ServerClientId }; Add(ServerClientId); Add(1);
+                var fq = inbox; fq.Enqueue(() => OnClientConnectedCallback?.Invoke(1));
+                return true;
+            }
             var tcp = new TcpClient { NoDelay = true, ReceiveTimeout = 5000 };
             try
             {
@@ -92,7 +100,7 @@ namespace Unity.Netcode
             EngineLoop.FrameStarting -= Pump;
             listener?.Stop(); listener = null;
             foreach (var l in links.Values) l.Tcp?.Close();
-            server?.Tcp.Close(); server = null;
+            server?.Tcp?.Close(); server = null;
             links.Clear(); ConnectedClients.Clear(); ids.Clear();
             foreach (var o in SpawnManager.SpawnedObjects.Values) if (o) o.Unspawned();
             SpawnManager.SpawnedObjects.Clear();
@@ -111,8 +119,9 @@ namespace Unity.Netcode
             OnClientConnectedCallback?.Invoke(id);
             return id;
         }
-        // Stand-in only: a message from a simulated client, delivered to the host's handler on the next frame.
-        public void ReceiveFromFake(ulong sender, string name, byte[] payload) => inbox.Enqueue(() => { if (links.ContainsKey(sender)) Deliver(name, sender, payload); });
+        // Stand-in only: a message from a simulated client (or, on a client of port 0, from its simulated host), delivered on the next frame.
+        public void ReceiveFromFake(ulong sender, string name, byte[] payload) =>
+            inbox.Enqueue(() => { if (IsServer ? links.ContainsKey(sender) : server != null && server.Tcp == null && sender == ServerClientId) Deliver(name, sender, payload); });
 
         void Begin(bool host, ulong id)
         {
