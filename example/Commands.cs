@@ -43,7 +43,7 @@ namespace Example
             var a = words.Skip(1).ToArray();
             try
             {
-                if (!(Options.Client && OnClient(verb, a)))
+                if (!Multiplayer(verb, a))
                 switch (verb)
                 {
                     case "land": Land(a[0] == "company" ? null : a[0] == "moon" ? string.Join(" ", a.Skip(1)) is { Length: > 0 } moon ? moon : throw new FormatException() : throw new FormatException()); break;

@@ -112,17 +112,24 @@ namespace Example
             var net = Network;
             // A client speaks only for itself; a client hears players only from the host.
             if ((net.IsServer ? id != sender : sender != NetworkManager.ServerClientId) || id == net.LocalClientId) return;
+            var p = Mirror(id, name, new Vector3(x, y, z), yaw, (flags & 1) != 0, (flags & 2) != 0, held);
+            if (p && net.IsServer) Send(PlayerMessage, State(p), except: sender);
+        }
+
+        // Another peer's player in its slot (null if the slot is taken); also what a test's simulated client (ConnectFakeClient) uses.
+        public PlayerControllerB Mirror(ulong id, string name, Vector3 at, float yaw = 0, bool controlled = true, bool dead = false, string held = "")
+        {
             var p = Round.allPlayerScripts[SlotOf(id)];
-            if (p.isPlayerControlled && p.actualClientId != id) return; // slot taken
-            if (!p.isPlayerControlled && !p.isPlayerDead && (flags & 1) != 0) Print(name + " joined.");
+            if (p.isPlayerControlled && p.actualClientId != id) return null;
+            if (!p.isPlayerControlled && !p.isPlayerDead && controlled) Print(name + " joined.");
             p.actualClientId = id; p.playerClientId = (ulong)SlotOf(id); p.playerUsername = name;
-            p.transform.position = new Vector3(x, y, z);
+            p.transform.position = at;
             p.transform.rotation = Quaternion.Euler(0, yaw, 0);
-            if ((flags & 2) != 0 && !p.isPlayerDead) p.KillPlayer(Vector3.zero); // the game's kill path on this peer
-            else if ((flags & 2) == 0 && p.isPlayerDead) p.Revive(p.transform.position);
-            p.isPlayerControlled = (flags & 1) != 0;
+            if (dead && !p.isPlayerDead) p.KillPlayer(Vector3.zero); // the game's kill path on this peer
+            else if (!dead && p.isPlayerDead) p.Revive(at);
+            p.isPlayerControlled = controlled;
             Hold(p, held);
-            if (net.IsServer) Send(PlayerMessage, State(p), except: sender);
+            return p;
         }
 
         // A remote player's held item: a placeholder of that name in its hands.
@@ -204,8 +211,17 @@ namespace Example
         }
 
         // What a client does differently: the host flies the ship and keeps the save; money goes into the host's wallet.
-        bool OnClient(string verb, string[] a)
+        // The host's `send NAME TEXT`: TEXT as one string under that message name to every client, as a broken or tampered host would.
+        bool Multiplayer(string verb, string[] a)
         {
+            if (!Options.Client)
+            {
+                if (verb != "send" || a.Length < 2) return false;
+                using (var w = new FastBufferWriter(1024, Allocator.Temp, 1 << 20)) { w.WriteValueSafe(string.Join(" ", a.Skip(1))); Send(a[0], w); }
+                Frames(2);
+                Print("Sent " + a[0] + " to " + (Network.ConnectedClientsIds.Count - 1) + " client(s).");
+                return true;
+            }
             switch (verb)
             {
                 case "land": case "leave": case "endday": case "save": case "resetsave": Print("Only the host can do that."); return true;
