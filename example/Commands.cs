@@ -258,6 +258,7 @@ namespace Example
             {
                 foreach (var t in canvas.GetComponentsInChildren<Text>()) if (t.enabled && seen.Add(t) && Clean(t.text).Length > 0) Print("hud: " + Clean(t.text));
                 foreach (var t in canvas.GetComponentsInChildren<TMP_Text>()) if (t.enabled && seen.Add(t) && Clean(t.text).Length > 0) Print("hud: " + Clean(t.text));
+                if (KeyRow(canvas) is string keys) Print("hud keys: " + keys);
             }
             foreach (string label in GUI.Drawn) Print("gui: " + Clean(label.Substring(0, label.LastIndexOf(" @ ("))));
             foreach (var plugin in Plugins)
@@ -270,7 +271,8 @@ namespace Example
                 .OrderBy(t => (t.transform.position - eye).magnitude))
                 Print("label: " + (Clean(t.text) is var s && s.Length > 90 ? s.Substring(0, 89) + "…" : s));
             foreach (var (source, clip, volume) in AudioSource.Playing.Where(p => p.clip && (p.source.transform.position - at).magnitude <= 10).OrderBy(p => p.clip.name))
-                Print("sound: " + clip.name + " at " + F(volume) + ", " + F((source.transform.position - at).magnitude) + " m");
+                Print("sound: " + clip.name + " at " + F(volume) + ", " + F((source.transform.position - at).magnitude) + " m" + (source.clip == clip ? ", " + F(source.time) + " of " + F(clip.length) + " s" : ""));
+            ShowGym(eye);
             Print(level.IsValid() ? "ship: landed on " + landing.PlanetName : "ship: in orbit, day " + Round.daysPlayed);
             if (level.IsValid() && level.name == CompanyScene) Print("gym: " + (placed ?? "not placed"));
             Print("player: " + at.ToString("F2") + ", facing " + Mathf.RoundToInt(Player.transform.eulerAngles.y) + ", stamina " + F(Player.sprintMeter) + ", health " + Player.health

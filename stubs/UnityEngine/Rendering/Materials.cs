@@ -113,6 +113,8 @@ namespace UnityEngine
             pixels = (Color32[])colors.Clone();
         }
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { if (makeNoLongerReadable) isReadable = false; }
+        // Stand-in only: the pixels as shown on screen (readable or not), for the host's view of the HUD.
+        public Color32[] Shown => pixels;
         // Stand-in helper for ImageConversion: takes a decoded size; the pixels stay blank.
         internal void Resize(int w, int h) { width = w; height = h; pixels = null; }
     }
