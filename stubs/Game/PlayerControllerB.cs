@@ -280,7 +280,11 @@ namespace GameNetcodeStuff
             item.isHeld = true; item.playerHeldBy = this; item.parentObject = localItemHolder;
             item.hasHitGround = false; item.reachedFloorTarget = false; item.fallTime = 1f;
             item.transform.SetParent(null, true);
+            Colliders(item, false);
         }
+
+        // A held item's colliders are off, so it neither pushes its holder nor blocks rays.
+        static void Colliders(GrabbableObject item, bool on) { foreach (var c in item.GetComponentsInChildren<Collider>()) c.enabled = on; }
 
         static float ExtraWeight(GrabbableObject item) => item.itemProperties ? Mathf.Max(item.itemProperties.weight - 1f, 0f) : 0f;
 
@@ -292,6 +296,7 @@ namespace GameNetcodeStuff
             if (!item) return;
             carryWeight = Mathf.Max(1f, carryWeight - ExtraWeight(item));
             item.isHeld = false; item.playerHeldBy = null; item.parentObject = null;
+            Colliders(item, true);
             var round = StartOfRound.Instance;
             Vector3 at = placeObject ? parentObjectTo ? parentObjectTo.transform.TransformPoint(placePosition) : placePosition : item.transform.position;
             bool inShip = round && round.shipBounds && round.shipBounds.bounds.Contains(at);
