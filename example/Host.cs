@@ -159,6 +159,7 @@ namespace Example
             Round.allPlayerScripts = players;
             if (ES3.KeyExists("DaysPlayed", SaveFile)) Round.daysPlayed = ES3.Load<int>("DaysPlayed", SaveFile);
             roundObject.GetComponent<NetworkObject>().Spawn();
+            AddLooks();
             Make<RoundManager>("RoundManager");
             Make<SoundManager>("SoundManager");
             Make<IngamePlayerSettings>("IngamePlayerSettings");
@@ -180,7 +181,7 @@ namespace Example
             p.playerUsername = slot == local ? Options.Name : "Player #" + slot;
             p.isPlayerControlled = slot == local;
             p.gameplayCamera.enabled = slot == local;
-            Rig(p);
+            Rig(p.thisPlayerModel, p.transform);
             go.GetComponent<NetworkObject>().Spawn();
             return p;
         }
@@ -188,6 +189,7 @@ namespace Example
         public void Dispose()
         {
             SceneManager.sceneLoaded -= Build;
+            UnityEngine.Rendering.RenderPipelineManager.endCameraRendering -= Drawn;
             EngineLoop.Reset();
             ManualLogSource.Sink = null;
             EngineLoop.Log = previousLog;
