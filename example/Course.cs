@@ -91,7 +91,7 @@ namespace Example
             if (low > 0) Print("Low for " + F(low * Step) + " s (height " + F(least) + ").");
         }
 
-        // show: items lying or flying, enemies and crew ropes within 10 m; the player's height, whether it is held, a view moved out of the eyes.
+        // show: items lying or flying, enemies and crew ropes within 10 m; the player's height and a view moved out of the eyes.
         void ShowCourse(Vector3 at)
         {
             foreach (var i in Object.FindObjectsOfType<GrabbableObject>().Where(i => !i.isHeld && (i.transform.position - at).magnitude <= 10))
@@ -101,7 +101,7 @@ namespace Example
             foreach (var r in Object.FindObjectsOfType<Transform>().Where(t => t.name == "Company Gym crew rope" && (t.position - at).magnitude <= 10))
                 Print("rope: " + r.name + " at " + r.position.ToString("F2"));
             float camera = (Player.gameplayCamera.transform.position - Player.transform.TransformPoint(new Vector3(0, Player.thisController.height - .3f, 0))).magnitude;
-            Print("stance: height " + F(Player.thisController.height) + (Player.disableMoveInput ? ", held" : "") + (camera > .5f ? ", view " + F(camera) + " m from the eyes" : ""));
+            Print("stance: height " + F(Player.thisController.height) + (camera > .5f ? ", view " + F(camera) + " m from the eyes" : ""));
         }
     }
 

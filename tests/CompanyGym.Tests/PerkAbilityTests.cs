@@ -47,8 +47,8 @@ public class PerkAbilityTests : IDisposable
     // A second player as a simulated client of the host (the netcode stand-in's fake client).
     static PlayerControllerB Join(Host host, Vector3 at)
     {
-        var p = host.Round.allPlayerScripts[NetworkManager.Singleton.ConnectFakeClient()];
-        p.isPlayerControlled = true; p.TeleportPlayer(at); host.Frames(2);
+        var p = host.Mirror(NetworkManager.Singleton.ConnectFakeClient(), "Mate", at);
+        host.Frames(2);
         return p;
     }
 
@@ -123,7 +123,7 @@ public class PerkAbilityTests : IDisposable
         var march = Received(follower.actualClientId).Single(m => m.Kind == 11);
         Send(host, follower.actualClientId, 19, march.Sequence, 1, 5);
         var report = Report(host);
-        Assert.Equal((1, 5f, "player:Player #1"), (report.Marches, report.Stamina, report.Followers.Single()));
+        Assert.Equal((1, 5f, "player:Mate"), (report.Marches, report.Stamina, report.Followers.Single()));
         Run(host, "wait 4");
         Assert.Equal(9f, powers.RecoveryDivisor(9, follower));
     }
@@ -152,7 +152,7 @@ public class PerkAbilityTests : IDisposable
         Assert.Equal(Host.Top + 3.07f, exit.Y, .01f);
         mate.TeleportPlayer(new Vector3(exit.X, exit.Y, exit.Z));
         Send(host, mate.actualClientId, 20, site.Sequence, 77);
-        Assert.Equal((1, "player:Player #1"), (Report(host).Rides, Report(host).Riders.Single()));
+        Assert.Equal((1, "player:Mate"), (Report(host).Rides, Report(host).Riders.Single()));
         mate.TeleportPlayer(new Vector3(-40, Host.Top, -40));
         Run(host, "goto Climb rope", "interact", "wait 0.5");
         Assert.Equal(Host.Top + 3, p.transform.position.y, .05f);
