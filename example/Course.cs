@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using GameNetcodeStuff;
+using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -89,6 +90,27 @@ namespace Example
                 if (Player.thisController.height < 2.4f) { low++; least = Mathf.Min(least, Player.thisController.height); }
             }
             if (low > 0) Print("Low for " + F(low * Step) + " s (height " + F(least) + ").");
+        }
+
+        // The game's damage RPC between peers: a client's hit on a player goes to the host, the host's hit on a client's player to
+        // that client, whose player takes it.
+        void BindHits(NetworkManager network)
+        {
+            network.CustomMessagingManager.RegisterNamedMessageHandler("__standin/hit", (sender, r) =>
+            {
+                r.ReadValueSafe(out ulong id); r.ReadValueSafe(out int damage); r.ReadValueSafe(out Vector3 direction); r.ReadValueSafe(out int from);
+                if (network.IsServer) Round.allPlayerScripts.FirstOrDefault(p => p.actualClientId == id && p.isPlayerControlled)?.DamagePlayerFromOtherClientServerRpc(damage, direction, from);
+                else if (sender == NetworkManager.ServerClientId && id == network.LocalClientId) Player.DamagePlayer(damage, true, true, CauseOfDeath.Bludgeoning, 0, false, direction);
+            });
+            PlayerControllerB.Relay = (p, damage, direction, from) =>
+            {
+                ulong to = network.IsServer ? p.actualClientId : NetworkManager.ServerClientId;
+                if (!network.IsListening || network.IsServer && (p == Player || !network.ConnectedClients.ContainsKey(to))) return false;
+                using var w = new FastBufferWriter(32, Allocator.Temp);
+                w.WriteValueSafe(p.actualClientId); w.WriteValueSafe(damage); w.WriteValueSafe(direction); w.WriteValueSafe(from);
+                network.CustomMessagingManager.SendNamedMessage("__standin/hit", to, w);
+                return true;
+            };
         }
 
         // show: items lying or flying, enemies and crew ropes within 10 m; the player's height and a view moved out of the eyes.

@@ -168,6 +168,7 @@ namespace Example
             Make<Canvas>("HUD").gameObject.AddComponent<HUDManager>();
             Make<Camera>("UICamera");
             Bind(network);
+            BindHits(network);
         }
 
         PlayerControllerB MakePlayer(int slot, int local)

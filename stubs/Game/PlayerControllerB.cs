@@ -340,9 +340,16 @@ namespace GameNetcodeStuff
             if (health <= 0) KillPlayer(force, true, causeOfDeath, deathAnimation);
         }
 
+        // Stand-in only: carries the RPC to the host, and from the host to the peer that owns the player (true: carried away).
+        public static System.Func<PlayerControllerB, int, Vector3, int, bool> Relay;
+        static PlayerControllerB() => EngineLoop.Resetting += () => Relay = null;
+
+        // The owner of the player takes the hit.
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void DamagePlayerFromOtherClientServerRpc(int damageAmount, Vector3 hitDirection, int playerWhoHit) =>
-            DamagePlayer(damageAmount, true, true, CauseOfDeath.Bludgeoning, 0, false, hitDirection);
+        public void DamagePlayerFromOtherClientServerRpc(int damageAmount, Vector3 hitDirection, int playerWhoHit)
+        {
+            if (Relay == null || !Relay(this, damageAmount, hitDirection, playerWhoHit)) DamagePlayer(damageAmount, true, true, CauseOfDeath.Bludgeoning, 0, false, hitDirection);
+        }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void KillPlayer(Vector3 bodyVelocity, bool spawnBody = true, CauseOfDeath causeOfDeath = CauseOfDeath.Unknown, int deathAnimation = 0,

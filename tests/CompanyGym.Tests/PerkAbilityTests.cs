@@ -93,7 +93,8 @@ public class PerkAbilityTests : IDisposable
         Assert.True(host.Player.health < 100); // the Brute swings back
         var victim = Join(host, new Vector3(-40, Host.Top, -41.2f));
         Run(host, "goto -40 -2.65 -40", "face 180", "use");
-        Assert.Equal(100 - 80 / 3, victim.health);
+        var hit = NetworkManager.Singleton.FakeOutbox.Single(o => o.Name == "__standin/hit" && o.To == victim.actualClientId).Payload; // to the victim's peer
+        Assert.Equal(80 / 3, BitConverter.ToInt32(hit, 8));
     }
 
     [Fact]
