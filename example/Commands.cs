@@ -204,7 +204,7 @@ namespace Example
             var move = InputSystem.actions.FindAction("Move");
             if (sprint) Keyboard.current.Press(Key.LeftShift);
             move.Feed(new Vector2(right, forward));
-            Frames(Mathf.RoundToInt(seconds / Step));
+            Stride(Mathf.RoundToInt(seconds / Step));
             move.Feed(Vector2.zero);
             if (sprint) Keyboard.current.Release(Key.LeftShift);
             Frames(1);
@@ -221,7 +221,7 @@ namespace Example
                 peak = Mathf.Max(peak, Player.transform.position.y);
                 if (i > 5 && Player.thisController.isGrounded) break;
             }
-            Print("Jumped " + F(peak - start) + " m.");
+            Print("Jumped " + F(lastJump = peak - start) + " m.");
         }
 
         void Grab(string name, float weight)
@@ -275,6 +275,7 @@ namespace Example
             if (level.IsValid() && level.name == CompanyScene) Print("gym: " + (placed ?? "not placed"));
             Print("player: " + at.ToString("F2") + ", facing " + Mathf.RoundToInt(Player.transform.eulerAngles.y) + ", stamina " + F(Player.sprintMeter) + ", health " + Player.health
                 + (Player.isPlayerDead ? ", dead" : "") + (Player.quickMenuManager && Player.quickMenuManager.isMenuOpen ? ", menu open" : "") + (Player.currentlyHeldObjectServer ? ", holding " + Player.currentlyHeldObjectServer.name : ""));
+            ShowBody();
         }
     }
 }

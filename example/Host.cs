@@ -67,7 +67,11 @@ namespace Example
             // Before the plug-in's handlers: a level is built before the plug-in looks at it.
             SceneManager.sceneLoaded += Build;
             AddActions();
-            LoadPlugins(LayOut());
+            var gym = LayOut();
+            // Other mods' assemblies in the plug-in folder load first, so the gym finds what it looks up by name.
+            foreach (string dll in Directory.GetFiles(Paths.PluginPath, "*.dll", SearchOption.AllDirectories))
+                if (Path.GetFileName(dll) != "CompanyGym.dll") LoadPlugins(Assembly.LoadFrom(dll));
+            LoadPlugins(gym);
             Frames(1);
             StartSession();
             Frames(5);

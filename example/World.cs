@@ -39,6 +39,7 @@ namespace Example
                 Box("Quay", null, new Vector3(10, Top - .5f, -50), new Vector3(80, 1, 100), "Colliders");
                 Box("Lower dock", null, new Vector3(65, Top - 1.1f, -50), new Vector3(30, 1, 100), "Colliders");
                 Box("Shipping container", null, new Vector3(15.5f, Top + 1.295f, -85), new Vector3(2.44f, 2.59f, 12.2f), "Room");
+                Playground();
             }
             SceneManager.SetActiveScene(was);
         }

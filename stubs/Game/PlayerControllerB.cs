@@ -105,6 +105,7 @@ namespace GameNetcodeStuff
             serverPlayerPosition = transform.parent ? transform.parent.InverseTransformPoint(transform.position) : transform.position;
             Strides(true);
             Hover();
+            isUnderwater = FaceInWater();
             SetFaceUnderwaterFilters();
         }
 
@@ -144,6 +145,9 @@ namespace GameNetcodeStuff
             if (!thisController.isGrounded || !Physics.Raycast(transform.position + Vector3.up * .5f, Vector3.down, out RaycastHit hit, 1.5f, ~GroundIgnore, QueryTriggerInteraction.Ignore)) return 0f;
             return -Vector3.Dot(new Vector3(hit.normal.x, 0f, hit.normal.z), move);
         }
+
+        // The face inside a trigger on the Water layer.
+        bool FaceInWater() => LayerMask.NameToLayer("Water") is int w and >= 0 && Physics.CheckCapsule(gameplayCamera.transform.position, gameplayCamera.transform.position, .05f, 1 << w, QueryTriggerInteraction.Collide);
 
         internal static int GroundIgnore => LayerMask.NameToLayer("Player") is int l and >= 0 ? 1 << l : 0;
 
@@ -278,9 +282,13 @@ namespace GameNetcodeStuff
             twoHanded = item.itemProperties && item.itemProperties.twoHanded;
             carryWeight += ExtraWeight(item);
             item.isHeld = true; item.playerHeldBy = this; item.parentObject = localItemHolder;
+            Solid(item, false);
             item.hasHitGround = false; item.reachedFloorTarget = false; item.fallTime = 1f;
             item.transform.SetParent(null, true);
         }
+
+        // A held item's colliders are off, so it does not block its holder.
+        static void Solid(GrabbableObject item, bool on) { foreach (var c in item.GetComponentsInChildren<Collider>()) c.enabled = on; }
 
         static float ExtraWeight(GrabbableObject item) => item.itemProperties ? Mathf.Max(item.itemProperties.weight - 1f, 0f) : 0f;
 
@@ -292,6 +300,7 @@ namespace GameNetcodeStuff
             if (!item) return;
             carryWeight = Mathf.Max(1f, carryWeight - ExtraWeight(item));
             item.isHeld = false; item.playerHeldBy = null; item.parentObject = null;
+            Solid(item, true);
             var round = StartOfRound.Instance;
             Vector3 at = placeObject ? parentObjectTo ? parentObjectTo.transform.TransformPoint(placePosition) : placePosition : item.transform.position;
             bool inShip = round && round.shipBounds && round.shipBounds.bounds.Contains(at);
