@@ -280,7 +280,7 @@ namespace Example
             if (level.IsValid() && level.name == CompanyScene) Print("gym: " + (placed ?? "not placed"));
             Print("player: " + at.ToString("F2") + ", facing " + Mathf.RoundToInt(Player.transform.eulerAngles.y) + ", stamina " + F(Player.sprintMeter) + ", health " + Player.health
                 + (Player.isPlayerDead ? ", dead" : "") + (Player.quickMenuManager && Player.quickMenuManager.isMenuOpen ? ", menu open" : "") + (Player.currentlyHeldObjectServer ? ", holding " + Player.currentlyHeldObjectServer.name : ""));
-            ShowBody();
+            ShowMovement();
         }
     }
 }

@@ -36,7 +36,7 @@ namespace Example
                 + ", sprint x" + F(Player.sprintMultiplier) + ".");
         }
 
-        void ShowBody()
+        void ShowMovement()
         {
             var p = Player;
             var step = p.movementAudio ? p.movementAudio.LastOneShot : default;
