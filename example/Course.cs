@@ -13,15 +13,15 @@ namespace Example
 {
     public partial class Host
     {
-        // West of the ship and the gym: x -28..-16, z -20..-8 (free on the quay and on the moons' ground).
+        // West of the ship and the gym, north of the quay's ramp: x -28..-16, z -20..-8 (free on the quay and on the moons' ground).
         void Course()
         {
             Box("Ledge", null, new Vector3(-20, Top + .9f, -10), new Vector3(3, 1.8f, 2), "Colliders"); // stand at (-20, Top, -11.5), face 0
             Box("Loading platform", null, new Vector3(-26, Top + 1.5f, -10), new Vector3(4, 3, 4), "Colliders"); // edge at x -24, face 90
-            Lying("Bottle", new Vector3(-18, Top, -14), 1.2f, true);
-            Lying("Shovel", new Vector3(-19, Top, -14), 1.1f, false);
+            Lying("Bottle", new Vector3(-16, Top, -14), 1.2f, true);
+            Lying("Shovel", new Vector3(-16, Top, -15), 1.1f, false);
             var enemy = new GameObject("Brute");
-            enemy.transform.position = new Vector3(-20, Top, -18);
+            enemy.transform.position = new Vector3(-23, Top, -18);
             enemy.AddComponent<NetworkObject>();
             enemy.AddComponent<Brute>().enemyHP = 6;
             Box("Body", enemy.transform, Vector3.up, new Vector3(1, 2, 1), "Enemies");
@@ -77,19 +77,18 @@ namespace Example
             Print("Used " + item.name + ".");
         }
 
-        // walk's frames, tapping each KEY@SECONDS at its time; says how long the body was lower than standing.
-        void WalkFrames(float seconds, IEnumerable<string> taps)
+        // For a walk's frames (Stride): taps each KEY@SECONDS at its time; after the last, says how long the body was lower than standing.
+        Action<int> Taps(IEnumerable<string> taps, int frames)
         {
             var due = taps.Select(t => t.Split('@')).Select(t => (key: KeyOf(t[0]), frame: Mathf.RoundToInt(Number(t[1]) / Step))).ToList();
-            int frames = Mathf.RoundToInt(seconds / Step), low = 0;
+            int low = 0;
             float least = float.MaxValue;
-            for (int f = 0; f < frames; f++)
+            return f =>
             {
+                if (f > 0 && Player.thisController.height < 2.4f) { low++; least = Mathf.Min(least, Player.thisController.height); }
                 foreach (var t in due) if (t.frame == f) Keyboard.current.Tap(t.key);
-                Frames(1);
-                if (Player.thisController.height < 2.4f) { low++; least = Mathf.Min(least, Player.thisController.height); }
-            }
-            if (low > 0) Print("Low for " + F(low * Step) + " s (height " + F(least) + ").");
+                if (f == frames && low > 0) Print("Low for " + F(low * Step) + " s (height " + F(least) + ").");
+            };
         }
 
         // The game's damage RPC between peers: a client's hit on a player goes to the host, the host's hit on a client's player to

@@ -105,6 +105,7 @@ namespace GameNetcodeStuff
             serverPlayerPosition = transform.parent ? transform.parent.InverseTransformPoint(transform.position) : transform.position;
             Strides(true);
             Hover();
+            isUnderwater = FaceInWater();
             SetFaceUnderwaterFilters();
         }
 
@@ -144,6 +145,9 @@ namespace GameNetcodeStuff
             if (!thisController.isGrounded || !Physics.Raycast(transform.position + Vector3.up * .5f, Vector3.down, out RaycastHit hit, 1.5f, ~GroundIgnore, QueryTriggerInteraction.Ignore)) return 0f;
             return -Vector3.Dot(new Vector3(hit.normal.x, 0f, hit.normal.z), move);
         }
+
+        // The face inside a trigger on the Water layer.
+        bool FaceInWater() => LayerMask.NameToLayer("Water") is int w and >= 0 && Physics.CheckCapsule(gameplayCamera.transform.position, gameplayCamera.transform.position, .05f, 1 << w, QueryTriggerInteraction.Collide);
 
         internal static int GroundIgnore => LayerMask.NameToLayer("Player") is int l and >= 0 ? 1 << l : 0;
 

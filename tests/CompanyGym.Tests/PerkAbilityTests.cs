@@ -75,19 +75,20 @@ public class PerkAbilityTests : IDisposable
     [Fact]
     public void StrongmanChargesAThrowThatFliesLandsAndIsReportedAndSwingsABoostedShovel()
     {
-        using var host = Run(Trained(0), "goto -18 -2.65 -15.5", "face 180", "take bottle", "wait 0.5", "hold G", "wait 0.8", "show");
+        using var host = Run(Trained(0), "goto -16.5 -2.65 -14", "face 90", "take bottle", "wait 0.5", "hold G", "wait 0.8", "show");
         Sees("hud: THROW 50%  •  Release to throw / MUSCLE 1 / 3");
         Run(host, "wait 0.5", "release G", "wait 0.2");
         var bottle = UnityEngine.Object.FindObjectsOfType<GrabbableObject>().First(i => i.name == "Bottle");
         Assert.False(bottle.grabbable); // in flight
         Run(host, "wait 3", "take bottle");
-        Sees("Bottle lies at (-18.00, -2.65, -3"); // on the ground, 16-18 m out
+        Sees("Bottle lies at ("); // out of reach, on the ground 16-18 m east
+        Assert.InRange(bottle.transform.position.x + 16.5f, 16, 18.5f);
         Assert.True(bottle.grabbable && !bottle.isHeld);
         var report = Report(host);
         Assert.Equal((1, "Bottle"), (report.Throws, report.Item));
         Assert.InRange(report.Range, 15.5f, 18);
         // The shovel's stock force 1 becomes 4/3: 1, 1, 2 over three swings (the thirds carry over).
-        Run(host, "goto -19 -2.65 -15.5", "take shovel", "goto -20 -2.65 -16.3", "face 180");
+        Run(host, "goto -16.5 -2.65 -15", "take shovel", "goto -23 -2.65 -16.3", "face 180");
         foreach (int hp in new[] { 5, 4, 2 }) { Run(host, "use", "wait 0.5"); Assert.Equal(hp, Brute.enemyHP); }
         Assert.Equal(3, report.Hits);
         Assert.True(host.Player.health < 100); // the Brute swings back
@@ -100,10 +101,10 @@ public class PerkAbilityTests : IDisposable
     [Fact]
     public void RunnerSlidesThroughTheBruteDodgingItsSwingThenWaitsForTheCooldown()
     {
-        using var host = Run(Trained(6), "goto -20 -2.65 -30", "face 0", "walk 1 0 2.4 sprint LeftAlt@0.6");
+        using var host = Run(Trained(6), "goto -23 -2.65 -32", "face 0", "walk 1 0 2.4 sprint LeftAlt@0.6");
         Sees("Low for 1.20 s (height 1.25).");
         Assert.Equal(100, host.Player.health);
-        Assert.InRange(host.Player.transform.position.z, -11.6f, -11.3f); // past the Brute, up to the ledge
+        Assert.True(host.Player.transform.position.z > -12); // through the Brute
         var report = Report(host);
         Assert.Equal((1, 1), (report.Slides, report.Dodges));
         Run(host, "face 180", "walk 1 0 2.4 sprint LeftAlt@0.6");
@@ -138,10 +139,10 @@ public class PerkAbilityTests : IDisposable
         Run(host, "wait 2.5", "release Space");
         Assert.Equal(Host.Top + 1.8f, p.transform.position.y, .05f);
         Assert.Equal(1, Report(host).Climbs);
-        Run(host, "goto -20 -2.65 -30", "press H", "show", "hold Space", "press H", "release Space", "wait 1", "show");
+        Run(host, "goto -25 -2.65 -30", "press H", "show", "hold Space", "press H", "release Space", "wait 1", "show");
         Sees("hud: Face out over an edge with a clear drop to solid ground.", "hud: Stand on solid ground to rig or pack your rope.");
         var mate = Join(host, new Vector3(-40, Host.Top, -40));
-        Run(host, "goto -24.6 0.32 -10", "face 90", "press H", "goto -20 -2.65 -30", "press H", "show");
+        Run(host, "goto -24.6 0.32 -10", "face 90", "press H", "goto -25 -2.65 -30", "press H", "show");
         Sees("hud: Collect your rope first. You can pack it at either end.");
         var rope = GameObject.Find("Company Gym crew rope");
         Assert.Equal(1, Report(host).Ropes);
@@ -187,7 +188,7 @@ public class PerkAbilityTests : IDisposable
     [Fact]
     public void MeleeThrowAndFlexRequestsMustMatchWhatTheHostSees()
     {
-        using var host = Run(Trained(0), "goto -19 -2.65 -15.5", "take shovel", "goto -20 -2.65 -16.3", "face 180");
+        using var host = Run(Trained(0), "goto -16.5 -2.65 -15", "take shovel", "goto -23 -2.65 -16.3", "face 180");
         var shovel = host.Player.currentlyHeldObjectServer; var brute = Brute; var powers = GymPlugin.Instance.Powers;
         void Hit(uint swing, int damage) => Send(host, 0, 8, swing, shovel.NetworkObjectId, velocity: Vector3.back, target: brute.NetworkObjectId, damage: damage);
         Hit(1, 2); // not the shovel's stock force
@@ -195,7 +196,7 @@ public class PerkAbilityTests : IDisposable
         Assert.Equal(5, brute.enemyHP);
         Run(host, "wait 0.3"); Hit(1, 1); Hit(3, 1); // an older swing is stale
         Assert.Equal(4, brute.enemyHP);
-        Run(host, "goto -20 -2.65 -27", "wait 0.3"); Hit(4, 1); // beyond 8 m
+        Run(host, "goto -23 -2.65 -27", "wait 0.3"); Hit(4, 1); // beyond 8 m
         Assert.Equal(4, brute.enemyHP);
         Send(host, 0, 3); // no pose with an item in hand
         Assert.False(powers.Flexing(0));
