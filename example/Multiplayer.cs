@@ -24,8 +24,8 @@ namespace Example
         float nextState, nextRound;
 
         static NetworkManager Network => NetworkManager.Singleton;
-        // On a port (host or client) the game runs by the wall clock, 50 frames a second, so that the peers keep step.
-        public bool Paced => Options.Port != 0 && Network && Network.IsListening;
+        // While a client is connected (on either side) the game runs by the wall clock, 50 frames a second, so that the peers keep step.
+        public bool Paced => Options.Port != 0 && Network && Network.IsListening && (!Network.IsServer || Network.ConnectedClientsIds.Count > 1);
         // Player slots: the host is 0, clients take 1-3 by id.
         public static int SlotOf(ulong id) => id == 0 ? 0 : (int)((id - 1) % 3) + 1;
         Vector3 SpawnOf(int slot) => Spawn + new Vector3(0, 0, 2 * slot);
