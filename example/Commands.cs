@@ -44,36 +44,38 @@ namespace Example
             try
             {
                 if (!Multiplayer(verb, a))
-                switch (verb)
                 {
-                    case "land": Land(a[0] == "company" ? null : a[0] == "moon" ? string.Join(" ", a.Skip(1)) is { Length: > 0 } moon ? moon : throw new FormatException() : throw new FormatException()); break;
-                    case "leave": Leave(); break;
-                    case "endday": if (level.IsValid()) Leave(); Round.ShipInOrbit(); Frames(5); Print("Day " + Round.daysPlayed + " begins in orbit."); break;
-                    case "wait": Frames(Mathf.RoundToInt(Number(a[0]) / Step)); break;
-                    case "goto": Goto(a, rest); break;
-                    case "face": Face(Number(a[0]), a.Length > 1 ? Number(a[1]) : 0); break;
-                    case "interact": Interact(rest); break;
-                    case "press": Keyboard.current.Tap(KeyOf(a[0])); Frames(2); break;
-                    case "hold": Keyboard.current.Press(KeyOf(a[0])); Frames(1); break;
-                    case "release": Keyboard.current.Release(KeyOf(a[0])); Frames(1); break;
-                    case "button": Button(a[0]); break;
-                    case "walk": Walk(Number(a[0]), Number(a[1]), Number(a[2]), a.Length > 3 && a[3] == "sprint", a.Skip(3).Where(w => w.Contains('@'))); break;
-                    case "jump": Jump(); break;
-                    case "grab": Grab(a[0], a.Length > 1 ? Number(a[1]) : 1); break;
-                    case "take": Take(rest); break;
-                    case "use": Use(); break;
-                    case "drop": Drop(); break;
-                    case "die": Player.KillPlayer(Vector3.zero, true, CauseOfDeath.Unknown); Frames(5); Print(Player.isPlayerDead ? "You died." : "Still alive."); break;
-                    case "credit":
-                        CrewWallet.Credit(Player, (long)Math.Round((decimal)Number(a[0]) * 100));
-                        Frames(2);
-                        Print("Wallet: " + Money(CrewWallet.Balance(Player)) + " BM.");
-                        break;
-                    case "save": GameNetworkManager.Instance.SaveGame(); Frames(1); Print("Saved " + SaveFile + "."); break;
-                    case "resetsave": GameNetworkManager.Instance.ResetSavedGameValues(); Frames(1); Print("Reset " + SaveFile + "."); break;
-                    case "show": if (rest == "body") ShowBody(); else Show(); break;
-                    case "quit": return false;
-                    default: Print(Usage); break;
+                    switch (verb)
+                    {
+                        case "land": Land(a[0] == "company" ? null : a[0] == "moon" ? string.Join(" ", a.Skip(1)) is { Length: > 0 } moon ? moon : throw new FormatException() : throw new FormatException()); break;
+                        case "leave": Leave(); break;
+                        case "endday": if (level.IsValid()) Leave(); Round.ShipInOrbit(); Frames(5); Print("Day " + Round.daysPlayed + " begins in orbit."); break;
+                        case "wait": Frames(Mathf.RoundToInt(Number(a[0]) / Step)); break;
+                        case "goto": Goto(a, rest); break;
+                        case "face": Face(Number(a[0]), a.Length > 1 ? Number(a[1]) : 0); break;
+                        case "interact": Interact(rest); break;
+                        case "press": Keyboard.current.Tap(KeyOf(a[0])); Frames(2); break;
+                        case "hold": Keyboard.current.Press(KeyOf(a[0])); Frames(1); break;
+                        case "release": Keyboard.current.Release(KeyOf(a[0])); Frames(1); break;
+                        case "button": Button(a[0]); break;
+                        case "walk": Walk(Number(a[0]), Number(a[1]), Number(a[2]), a.Length > 3 && a[3] == "sprint", a.Skip(3).Where(w => w.Contains('@'))); break;
+                        case "jump": Jump(); break;
+                        case "grab": Grab(a[0], a.Length > 1 ? Number(a[1]) : 1); break;
+                        case "take": Take(rest); break;
+                        case "use": Use(); break;
+                        case "drop": Drop(); break;
+                        case "die": Player.KillPlayer(Vector3.zero, true, CauseOfDeath.Unknown); Frames(5); Print(Player.isPlayerDead ? "You died." : "Still alive."); break;
+                        case "credit":
+                            CrewWallet.Credit(Player, (long)Math.Round((decimal)Number(a[0]) * 100));
+                            Frames(2);
+                            Print("Wallet: " + Money(CrewWallet.Balance(Player)) + " BM.");
+                            break;
+                        case "save": GameNetworkManager.Instance.SaveGame(); Frames(1); Print("Saved " + SaveFile + "."); break;
+                        case "resetsave": GameNetworkManager.Instance.ResetSavedGameValues(); Frames(1); Print("Reset " + SaveFile + "."); break;
+                        case "show": if (rest == "body") ShowBody(); else Show(); break;
+                        case "quit": return false;
+                        default: Print(Usage); break;
+                    }
                 }
             }
             catch (Exception e) when (e is FormatException || e is IndexOutOfRangeException || e is ArgumentException || e is KeyNotFoundException)
@@ -94,12 +96,8 @@ namespace Example
         void Land(string moon)
         {
             if (level.IsValid()) { Print("Already landed on " + Round.currentLevel.PlanetName + "; leave first."); return; }
-            landing = moon == null ? new SelectableLevel { name = "Company", sceneName = CompanyScene, PlanetName = "Company", planetHasTime = false }
-                : new SelectableLevel { name = moon, sceneName = moon, PlanetName = moon };
-            placed = null;
-            Round.Land(landing);
-            SceneManager.LoadScene(landing.sceneName, LoadSceneMode.Additive);
-            level = SceneManager.GetSceneByName(landing.sceneName);
+            LoadLevel(moon == null ? new SelectableLevel { name = "Company", sceneName = CompanyScene, PlanetName = "Company", planetHasTime = false }
+                : new SelectableLevel { name = moon, sceneName = moon, PlanetName = moon });
             Frames(50);
             Print("Landed on " + landing.PlanetName + ".");
             if (moon == null && placed == null) Print("No gym yet: its spot is not level and free (the plug-in retries every 0.25 s).");
@@ -111,13 +109,30 @@ namespace Example
             if (!level.IsValid()) { Print("Not landed."); return; }
             Round.ShipLeave();
             Frames(5);
-            if (Player.isPlayerDead) Player.Revive(Spawn);
-            else if (!Round.shipBounds.bounds.Contains(Player.transform.position + Vector3.up)) Player.TeleportPlayer(Spawn);
-            SceneManager.UnloadSceneAsync(level);
-            level = default; placed = null;
+            UnloadLevel();
             Round.shipHasLanded = Round.shipIsLeaving = false; Round.inShipPhase = true;
             Frames(2);
             Print("The ship left " + landing.PlanetName + ".");
+        }
+
+        // The ship sets down: the level's scene is loaded (and built as it loads).
+        void LoadLevel(SelectableLevel where)
+        {
+            landing = where;
+            placed = null;
+            Round.Land(landing);
+            SceneManager.LoadScene(landing.sceneName, LoadSceneMode.Additive);
+            level = SceneManager.GetSceneByName(landing.sceneName);
+        }
+
+        // The level's scene is unloaded; a dead player, or one left outside the ship, is back at its spawn aboard.
+        void UnloadLevel()
+        {
+            Vector3 spawn = SpawnOf(SlotOf(Network.LocalClientId));
+            if (Player.isPlayerDead) Player.Revive(spawn);
+            else if (!Round.shipBounds.bounds.Contains(Player.transform.position + Vector3.up)) Player.TeleportPlayer(spawn);
+            SceneManager.UnloadSceneAsync(level);
+            level = default; placed = null;
         }
 
         static bool Matches(InteractTrigger t, string text) =>
@@ -256,9 +271,7 @@ namespace Example
                 if (KeyRow(canvas) is string keys) Print("hud keys: " + keys);
             }
             foreach (string label in GUI.Drawn) Print("gui: " + Clean(label.Substring(0, label.LastIndexOf(" @ ("))));
-            foreach (var plugin in Plugins)
-                foreach (var field in plugin.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public))
-                    if (field.FieldType == typeof(WalletHud) && field.GetValue(plugin) is WalletHud wallet && wallet.Text.Length > 0) Print("wallet: " + Clean(wallet.Text));
+            if (WalletText() is { Length: > 0 } wallet) Print("wallet: " + wallet);
             var ahead = Player.TriggerAhead();
             if (ahead) Print("trigger: " + ahead.name + ": " + Tip(ahead) + (Player.TriggerInReach(out string reason) ? "" : " (" + reason + ")"));
             Vector3 eye = Player.gameplayCamera.transform.position, at = Player.transform.position;

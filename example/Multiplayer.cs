@@ -183,19 +183,12 @@ namespace Example
             r.ReadValueSafe(out bool landed); r.ReadValueSafe(out bool shipPhase); r.ReadValueSafe(out bool leaving); r.ReadValueSafe(out int days);
             if (level.IsValid() && (scene != level.name || shipPhase))
             {
-                if (Player.isPlayerDead) Player.Revive(SpawnOf(SlotOf(Network.LocalClientId)));
-                else if (!Round.shipBounds.bounds.Contains(Player.transform.position + Vector3.up)) Player.TeleportPlayer(SpawnOf(SlotOf(Network.LocalClientId)));
-                SceneManager.UnloadSceneAsync(level);
-                level = default; placed = null;
+                UnloadLevel();
                 Print("The ship left " + landing.PlanetName + ".");
             }
             if (scene.Length > 0 && !level.IsValid() && !shipPhase)
             {
-                landing = new SelectableLevel { name = planet, sceneName = scene, PlanetName = planet, planetHasTime = time };
-                placed = null;
-                Round.Land(landing);
-                SceneManager.LoadScene(scene, LoadSceneMode.Additive);
-                level = SceneManager.GetSceneByName(scene);
+                LoadLevel(new SelectableLevel { name = planet, sceneName = scene, PlanetName = planet, planetHasTime = time });
                 Print("The ship landed on " + planet + ".");
             }
             Round.shipHasLanded = landed; Round.inShipPhase = shipPhase; Round.shipIsLeaving = leaving; Round.daysPlayed = days;
@@ -235,7 +228,7 @@ namespace Example
             return false;
         }
 
-        string WalletText() => Plugins.SelectMany(p => p.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic).Where(f => f.FieldType == typeof(WalletHud)).Select(f => f.GetValue(p)))
+        string WalletText() => Plugins.SelectMany(p => p.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Where(f => f.FieldType == typeof(WalletHud)).Select(f => f.GetValue(p)))
             .OfType<WalletHud>().Select(h => Clean(h.Text)).FirstOrDefault() ?? "";
 
         // The other players as this peer has them, with what the plug-in keeps for each: workout, seat, perk and level.

@@ -64,7 +64,8 @@ namespace GameNetcodeStuff
             lastStep = transform.position;
         }
 
-        static GameObject Child(string name, Transform parent, Vector3 at)
+        // A new object under this parent, at this local position.
+        internal static GameObject Child(string name, Transform parent, Vector3 at)
         {
             var go = new GameObject(name);
             go.transform.SetParent(parent, false);
@@ -88,7 +89,7 @@ namespace GameNetcodeStuff
             if (isCrouching) speed *= .5f;
             speed *= 1f - Mathf.Clamp01(slopeIntensity) * .5f;
             if (isSprinting && sprintMeter < 0.1f) { isSprinting = false; isExhausted = true; }
-            if (isSprinting) sprintMultiplier = Mathf.Lerp(sprintMultiplier, 2.25f, Time.deltaTime * 1.5f);
+            if (isSprinting) sprintMultiplier = Mathf.Lerp(sprintMultiplier, 2.25f, Time.deltaTime);
             else sprintMultiplier = Mathf.Lerp(sprintMultiplier, 1f, Time.deltaTime * 10f);
             Vector3 velocity = move * speed * sprintMultiplier;
             velocity += externalForces * pushPlayerForce;

@@ -31,23 +31,15 @@ public class StartOfRound : NetworkBehaviour
     void Awake()
     {
         Instance = this;
-        if (!elevatorTransform) elevatorTransform = Part("Ship", transform, Vector3.zero).transform;
-        if (!propsContainer) propsContainer = Part("Props", transform, Vector3.zero).transform;
+        if (!elevatorTransform) elevatorTransform = PlayerControllerB.Child("Ship", transform, Vector3.zero).transform;
+        if (!propsContainer) propsContainer = PlayerControllerB.Child("Props", transform, Vector3.zero).transform;
         if (!shipBounds) shipBounds = Bounds("Ship bounds", new Vector3(0, 4, 0), new Vector3(14, 8, 30));
         if (!shipInnerRoomBounds) shipInnerRoomBounds = Bounds("Ship inner room bounds", new Vector3(0, 2.5f, -4), new Vector3(10, 5, 9));
     }
 
-    static GameObject Part(string name, Transform parent, Vector3 at)
-    {
-        var go = new GameObject(name);
-        go.transform.SetParent(parent, false);
-        go.transform.localPosition = at;
-        return go;
-    }
-
     BoxCollider Bounds(string name, Vector3 at, Vector3 size)
     {
-        var box = Part(name, elevatorTransform, at).AddComponent<BoxCollider>();
+        var box = PlayerControllerB.Child(name, elevatorTransform, at).AddComponent<BoxCollider>();
         box.isTrigger = true; box.size = size;
         return box;
     }

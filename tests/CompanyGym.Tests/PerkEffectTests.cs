@@ -9,55 +9,57 @@ using Galtavo.Economy;
 using GameNetcodeStuff;
 using HarmonyLib;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using Xunit;
 
 // Perk effects through the game methods the plug-in rewrites, measured on the example's quay (runway, ramp, pool).
-public class PerkEffectTests : IDisposable
+public class PerkEffectTests : HostTest
 {
     static readonly Vector3 Runway = new Vector3(-25, Host.Top, -95), Ramp = Host.RampFoot + new Vector3(0, .2f, .5f);
-    static readonly double Slower = Math.Log(10) / (Math.Log(10) + .3);
 
     class Body { public float Walk, Loaded, LoadedCost, Sprint, Cost, FirstStep, Ramp, Jump, Volume, Range, Loudness, Air, Fov; }
 
-    readonly string game = Path.Combine(Path.GetTempPath(), "company-gym-" + Guid.NewGuid().ToString("N"));
-    readonly StringWriter log = new StringWriter();
-    Host h;
-
-    Host Start()
-    {
-        h?.Dispose();
-        h = new Host(new Options { Game = game, Port = 0 }, log);
-        h.Run("land company");
-        return h;
-    }
-
-    public void Dispose()
-    {
-        h?.Dispose();
-        if (Directory.Exists(game)) Directory.Delete(game, true);
-    }
+    void Land() { Start(); Run("land company"); }
 
     static void Near(double expected, double actual, double relative = .01) => Assert.Equal(expected, actual, 1e-4 + Math.Abs(expected) * relative);
 
     // `walk ARGS` from a rested stand at `at`, facing north: ground covered and stamina spent (with the frame of rest after it).
     (float distance, float cost) Walk(string args, Vector3? at = null)
     {
-        var p = h.Player;
+        var p = Host.Player;
         p.TeleportPlayer(at ?? Runway, true, 0);
         p.sprintMultiplier = p.sprintMeter = 1;
-        h.Frames(2);
+        Host.Frames(2);
         Vector3 from = p.transform.position;
-        h.Run("walk " + args);
+        Run("walk " + args);
         Vector3 d = p.transform.position - from;
         float spent = 1 - p.sprintMeter;
         p.sprintMeter = .5f;
-        h.Frames(1);
+        Host.Frames(1);
         return (new Vector2(d.x, d.z).magnitude, spent + p.sprintMeter - .5f);
+    }
+
+    // Seconds of sprinting from a rested stand until 90% of the sprint multiplier (2.25) is reached.
+    float TimeTo90PercentSprint()
+    {
+        var p = Host.Player;
+        p.TeleportPlayer(Runway, true, 0);
+        p.sprintMultiplier = p.sprintMeter = 1;
+        Host.Frames(2);
+        var move = InputSystem.actions.FindAction("Move");
+        Keyboard.current.Press(Key.LeftShift);
+        move.Feed(new Vector2(0, 1));
+        int frames = 0;
+        for (; p.sprintMultiplier < 1 + .9f * 1.25f && frames < 500; frames++) Host.Frames(1);
+        move.Feed(Vector2.zero);
+        Keyboard.current.Release(Key.LeftShift);
+        Host.Frames(1);
+        return frames * Host.Step;
     }
 
     Body Measure()
     {
-        var p = h.Player;
+        var p = Host.Player;
         var b = new Body { Walk = Walk("1 0 .5").distance, Volume = p.movementAudio.LastOneShot.volume };
         var noise = RoundManager.Instance.noises.Last();
         (b.Range, b.Loudness) = (noise.range, noise.loudness);
@@ -65,17 +67,17 @@ public class PerkEffectTests : IDisposable
         b.Ramp = Walk("1 0 .5 sprint", Ramp).distance;
         Walk("1 0 .02 sprint");
         b.FirstStep = p.sprintMultiplier - 1;
-        h.Run("jump");
-        b.Jump = float.Parse(log.ToString().Split("Jumped ").Last().Split(' ')[0], System.Globalization.CultureInfo.InvariantCulture);
+        Run("jump");
+        b.Jump = float.Parse(Log.ToString().Split("Jumped ").Last().Split(' ')[0], System.Globalization.CultureInfo.InvariantCulture);
         p.TeleportPlayer(Host.Pool);
         p.drowningTimer = 1;
-        h.Run("wait 2");
+        Run("wait 2");
         b.Air = p.drowningTimer;
         b.Fov = p.gameplayCamera.fieldOfView;
-        h.Run("grab box 2");
+        Run("grab box 2");
         b.Loaded = Walk("1 0 .5").distance;
         b.LoadedCost = Walk("1 0 .5 sprint").cost;
-        h.Run("drop");
+        Run("drop");
         return b;
     }
 
@@ -83,25 +85,24 @@ public class PerkEffectTests : IDisposable
     void Train(GymPerk perk)
     {
         var campaign = (GymCampaign)AccessTools.Field(typeof(GymPlugin), "campaign").GetValue(GymPlugin.Instance);
-        for (int tier = 0; tier < 3; tier++) campaign.Complete(CrewWallet.Key(h.Player), GymRules.Bays[(int)perk - 9, tier]);
-        h.Frames(5);
-        Assert.Equal(3, GymPlugin.Instance.LevelOf(h.Player.actualClientId));
+        for (int tier = 0; tier < 3; tier++) campaign.Complete(CrewWallet.Key(Host.Player), GymRules.Bays[(int)perk - 9, tier]);
+        Host.Frames(5);
+        Assert.Equal(3, GymPlugin.Instance.LevelOf(Host.Player.actualClientId));
     }
 
     [Fact]
     public void PatchesApplyAndAnAgilePlayerJumpsHigherWithQuieterSteps()
     {
-        Start();
-        Assert.True(GymPlugin.Instance.enabled);
+        Land();
         var untrained = Measure();
         // A walkie-talkie in hand, switched on, passes the footsteps to another one.
         var held = new GameObject("Walkie").AddComponent<WalkieTalkie>();
         var other = new GameObject("Other walkie").AddComponent<WalkieTalkie>();
         held.isBeingUsed = other.isBeingUsed = true;
-        h.Player.GrabObject(held);
+        Host.Player.GrabObject(held);
         Walk("1 0 .5");
         float radio = other.thisAudio.LastOneShot.volume;
-        h.Player.DiscardHeldObject();
+        Host.Player.DiscardHeldObject();
         Train(GymPerk.Agile);
         var agile = Measure();
         Near(untrained.Jump * 1.3, agile.Jump, .02);
@@ -109,7 +110,7 @@ public class PerkEffectTests : IDisposable
         Near(untrained.Range * .55, agile.Range);
         Near(untrained.Loudness * .55, agile.Loudness);
         Near(untrained.Loaded * 2 / 2.15, agile.Loaded);
-        h.Player.GrabObject(held);
+        Host.Player.GrabObject(held);
         Walk("1 0 .5");
         Near(radio * .55, other.thisAudio.LastOneShot.volume);
     }
@@ -117,7 +118,7 @@ public class PerkEffectTests : IDisposable
     [Fact]
     public void StrongmanWalksSlowerButFeelsLessOfTheLoad()
     {
-        Start();
+        Land();
         var untrained = Measure();
         Train(GymPerk.Strongman);
         var strong = Measure();
@@ -130,7 +131,7 @@ public class PerkEffectTests : IDisposable
     [Fact]
     public void RunnerSprintsFasterAtAHigherCostAndLosesLessUphill()
     {
-        Start();
+        Land();
         var untrained = Measure();
         Assert.InRange(untrained.Ramp / untrained.Sprint, .8, .86);
         Train(GymPerk.Runner);
@@ -144,21 +145,23 @@ public class PerkEffectTests : IDisposable
     [Fact]
     public void DistancePaysLessStaminaStaysUnderWaterLongerAndSpeedsUpSlower()
     {
-        Start();
+        Land();
         var untrained = Measure();
+        float ramp = TimeTo90PercentSprint();
         Train(GymPerk.Distance);
         var distance = Measure();
         Near(untrained.Cost * .48, distance.Cost);
         Near((1 - untrained.Air) / 2, 1 - distance.Air);
-        Near(untrained.FirstStep * Slower, distance.FirstStep);
+        // The Distance poster's "Time to 90% sprint" at level 3: +0.3 s, within two frames.
+        Assert.Equal(ramp + .3, TimeTo90PercentSprint(), 2 * Host.Step);
     }
 
     [Fact]
     public void CoffeeDoublesTheSprintAndWidensTheView()
     {
-        Start();
+        Land();
         var before = Measure();
-        foreach (string line in new[] { "credit 2", "goto coffee", "interact", "wait 8" }) h.Run(line);
+        Run("credit 2", "goto coffee", "interact", "wait 8");
         var coffee = Measure();
         Near(before.Sprint * 2, coffee.Sprint);
         Near(before.Fov + 12, coffee.Fov);
@@ -169,7 +172,7 @@ public class PerkEffectTests : IDisposable
     [Fact]
     public void AnUntrainedPlayerMovesAsWithoutThePatches()
     {
-        Start();
+        Land();
         var patched = Measure();
         ((Harmony)AccessTools.Field(typeof(GymPlugin), "harmony").GetValue(GymPlugin.Instance)).UnpatchSelf();
         Assert.True(Harmony.GetPatchInfo(AccessTools.Method(typeof(PlayerControllerB), "Update"))?.Transpilers.Count is null or 0);
@@ -194,17 +197,16 @@ public class PerkEffectTests : IDisposable
                 var il = type.DefineMethod(method, MethodAttributes.Public | MethodAttributes.Static, typeof(int), new[] { typeof(int) }).GetILGenerator();
                 il.Emit(OpCodes.Ldarg_0); il.Emit(OpCodes.Ldsfld, extra); il.Emit(OpCodes.Add); il.Emit(OpCodes.Ret);
                 type.CreateType();
-                Directory.CreateDirectory(Path.Combine(game, "BepInEx", "plugins", "HealthCap"));
-                assembly.Save(Path.Combine(game, "BepInEx", "plugins", "HealthCap", "HealthCap.dll"));
+                Directory.CreateDirectory(Path.Combine(Game, "BepInEx", "plugins", "HealthCap"));
+                assembly.Save(Path.Combine(Game, "BepInEx", "plugins", "HealthCap", "HealthCap.dll"));
             }
-            Start();
+            Land();
             // A static the test sets: 0 (as absent) for every later start in this process.
             var cap = AccessTools.TypeByName(typeName)?.GetField("Extra");
             cap?.SetValue(null, present ? 25 : 0);
             try
             {
-                foreach (string line in new[] { "goto Read stats", "interact", "wait 1", "show" }) h.Run(line);
-                Assert.Contains(present ? "label: HP   100 / 125" : "label: HP   100 / 100", log.ToString());
+                Assert.Contains(present ? "label: HP   100 / 125" : "label: HP   100 / 100", Run("goto Read stats", "interact", "wait 1", "show"));
             }
             finally { cap?.SetValue(null, 0); }
         }

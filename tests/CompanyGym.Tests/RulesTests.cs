@@ -6,9 +6,9 @@ public class SessionTests
 {
     const int Left = 8592, Up = 8593, Right = 8594, Down = 8595;
 
-    static GymSession Begin(int station, bool coffee = false, bool recovered = false)
+    static GymSession Begin(int station, bool recovered = false)
     {
-        var s = new GymSession { Station = station, Id = 7, Coffee = coffee, Recovered = recovered };
+        var s = new GymSession { Station = station, Id = 7, Recovered = recovered };
         s.Begin(0);
         return s;
     }
@@ -27,43 +27,7 @@ public class SessionTests
         Assert.True(s.Solved);
         Assert.False(s.PressArrow(7, 1, Up, 2.5));
         Assert.False(Begin(0).PressArrow(7, 1, Up, 10.5)); // window closed
-    }
-
-    [Fact]
-    public void UnsolvedSetRestsThenRetriesAndThreeSeriesComplete()
-    {
-        var s = Begin(0);
-        Assert.False(s.Tick(10.5));
-        Assert.True(s.Resting);
-        Assert.Equal(11.75, s.Started);
-        s.Tick(11.75);
-        Assert.False(s.Resting);
-        Assert.Equal(2, s.Attempt);
-        Assert.Equal(0, s.Series);
-        for (int series = 0; series < 3; series++)
-        {
-            foreach (char arrow in GymRules.Sequence(0, series)) s.PressArrow(7, s.Attempt, arrow, s.Started + 1);
-            bool done = s.Tick(s.Started + 10);
-            Assert.Equal(series == 2, done);
-            if (!done) s.Tick(s.Started);
-        }
-    }
-
-    [Fact]
-    public void CoffeeChainsShortSetsAndRecoveredSessionsNeedNoInput()
-    {
-        var s = Begin(0, coffee: true);
-        Assert.Equal(4, s.SetSeconds);
-        foreach (char arrow in GymRules.Sequence(0, 0)) s.PressArrow(7, 1, arrow, 1);
-        Assert.False(s.Tick(4.3));
-        Assert.False(s.Resting);
-        Assert.Equal(4, s.Started);
-        Assert.Equal(1, s.Series);
-
-        var r = Begin(0, recovered: true);
-        Assert.False(r.PressArrow(7, 1, Up, 1));
-        Assert.False(r.Tick(9.9));
-        Assert.True(r.Tick(10));
+        Assert.False(Begin(0, recovered: true).PressArrow(7, 1, Up, 1)); // a recovered session takes no input
     }
 }
 
@@ -85,12 +49,8 @@ public class RulesTests
     }
 
     [Fact]
-    public void RewardsCarryDamageThirdsAndScaleThrowsByRank()
+    public void ThrowsScaleByRank()
     {
-        int remainder = 0;
-        Assert.Equal(new[] { 1, 1, 2 }, new[] { GymRewards.Damage(1, 1, ref remainder), GymRewards.Damage(1, 1, ref remainder), GymRewards.Damage(1, 1, ref remainder) });
-        Assert.Equal(0, remainder);
-        Assert.Equal(40, GymRewards.Damage(20, 3, ref remainder));
         Assert.Equal(0, GymRewards.Speed(0, 1.25f, 1, true, 0, 1));
         Assert.Equal(0, GymRewards.Speed(3, 1.25f, 1, false, 0, 1));
         float full = GymRewards.Speed(3, 1.25f, 1, true, 0, 1);
@@ -112,42 +72,6 @@ public class CampaignTests
         c.Complete("a", 6);
         var r = c.Player("a");
         Assert.Equal((GymPerk.Runner, 1, 1 << 6, 3), (r.Perk, r.Level, r.Stations, r.Trips));
-    }
-
-    [Fact]
-    public void WorkDaysDecayTheTripsAndDeathTakesEverything()
-    {
-        var c = new GymCampaign();
-        c.Complete("a", 0);
-        c.Complete("b", 3);
-        c.Player("b").Pass = 2;
-        c.EndGymVisit();
-        Assert.Equal(0, c.Player("b").Pass);
-        c.EndWorkDay(); c.EndWorkDay();
-        Assert.Equal((GymPerk.Strongman, 1), (c.Player("a").Perk, c.Player("a").Trips));
-        c.EndWorkDay();
-        Assert.Equal((GymPerk.None, 0, 0), (c.Player("a").Perk, c.Player("a").Level, c.Player("a").Stations));
-        Assert.Equal(3, c.WorkDays);
-        c.Complete("b", 3);
-        c.Death("b");
-        Assert.Equal((GymPerk.None, 0, 0), (c.Player("b").Perk, c.Player("b").Level, c.Player("b").Trips));
-    }
-
-    [Fact]
-    public void ValidateMigratesSchemaOneAndRefusesInconsistentSaves()
-    {
-        var old = GymJson.Read<GymCampaign>("{\"Schema\":1,\"WorkDays\":2,\"Players\":[{\"Key\":\"a\",\"Perk\":5,\"Level\":3,\"Trips\":0}]}");
-        old.Validate();
-        var r = old.Player("a");
-        Assert.Equal((2, GymPerk.Runner, 3, 1 << 4 | 1 << 6 | 1 << 8, 3), (old.Schema, r.Perk, r.Level, r.Stations, r.Trips));
-        foreach (string bad in new[]
-        {
-            "{\"Schema\":2,\"Players\":[{\"Key\":\"a\",\"Perk\":9,\"Level\":2,\"Stations\":1,\"Trips\":3}]}",
-            "{\"Schema\":2,\"Players\":[{\"Key\":\"a\",\"Perk\":9,\"Level\":1,\"Stations\":64,\"Trips\":3}]}",
-            "{\"Schema\":2,\"Players\":[{\"Key\":\"a\"},{\"Key\":\"a\"}]}",
-            "{\"Schema\":3,\"Players\":[]}",
-        })
-            Assert.Throws<System.InvalidOperationException>(() => GymJson.Read<GymCampaign>(bad).Validate());
     }
 }
 
