@@ -24,8 +24,6 @@ namespace BepInEx
     public class PluginInfo
     {
         public BepInPlugin Metadata { get; set; }
-        public BaseUnityPlugin Instance { get; set; }
-        public string Location { get; set; }
         public override string ToString() => $"{Metadata?.Name} {Metadata?.Version}";
     }
 
@@ -64,7 +62,7 @@ namespace BepInEx.Bootstrap
         public static PluginInfo Register(BaseUnityPlugin plugin)
         {
             var meta = (BepInPlugin)Attribute.GetCustomAttribute(plugin.GetType(), typeof(BepInPlugin));
-            var info = new PluginInfo { Metadata = meta, Instance = plugin, Location = plugin.GetType().Assembly.Location };
+            var info = new PluginInfo { Metadata = meta };
             PluginInfos[meta.GUID] = info;
             return info;
         }
@@ -73,7 +71,7 @@ namespace BepInEx.Bootstrap
 
 namespace BepInEx.Logging
 {
-    [Flags] public enum LogLevel { None = 0, Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32, All = 63 }
+    [Flags] public enum LogLevel { None = 0, Error = 2, Warning = 4, Info = 16, Debug = 32 }
 
     public class ManualLogSource
     {
@@ -88,10 +86,8 @@ namespace BepInEx.Logging
             Console.Out.WriteLine(line);
             Sink?.Invoke(line);
         }
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
         public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }

@@ -22,29 +22,25 @@ namespace BepInEx.Configuration
 
     public class ConfigDescription
     {
-        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null)
         {
             Description = description ?? throw new ArgumentNullException(nameof(description));
-            AcceptableValues = acceptableValues; Tags = tags;
+            AcceptableValues = acceptableValues;
         }
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
         public static ConfigDescription Empty { get; } = new ConfigDescription("");
     }
 
     public abstract class AcceptableValueBase
     {
-        protected AcceptableValueBase(Type valueType) => ValueType = valueType;
-        public Type ValueType { get; }
         public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
         public abstract string ToDescriptionString();
     }
 
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
+        public AcceptableValueRange(T minValue, T maxValue)
         {
             if (maxValue.CompareTo(minValue) < 0) throw new ArgumentException("minValue has to be lower than maxValue");
             MinValue = minValue; MaxValue = maxValue;
@@ -52,7 +48,6 @@ namespace BepInEx.Configuration
         public virtual T MinValue { get; }
         public virtual T MaxValue { get; }
         public override object Clamp(object value) => MinValue.CompareTo(value) > 0 ? MinValue : MaxValue.CompareTo(value) < 0 ? MaxValue : value;
-        public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
         public override string ToDescriptionString() => FormattableString.Invariant($"# Acceptable value range: From {MinValue} to {MaxValue}");
     }
 
@@ -94,7 +89,6 @@ namespace BepInEx.Configuration
         internal ConfigEntry(ConfigFile configFile, ConfigDefinition definition, T defaultValue, ConfigDescription configDescription)
             : base(configFile, definition, typeof(T), defaultValue, configDescription) => value = ClampValue(defaultValue);
 
-        public event EventHandler SettingChanged;
         public T Value
         {
             get => value;
@@ -104,7 +98,6 @@ namespace BepInEx.Configuration
                 if (Equals(this.value, value)) return;
                 this.value = value;
                 ConfigFile.OnSettingChanged();
-                SettingChanged?.Invoke(this, EventArgs.Empty);
             }
         }
         public override object BoxedValue { get => Value; set => Value = (T)value; }
@@ -147,7 +140,6 @@ namespace BepInEx.Configuration
         readonly BepInPlugin owner;
         bool loading;
 
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
             ConfigFilePath = Path.GetFullPath(configPath); owner = ownerMetadata;
@@ -156,7 +148,6 @@ namespace BepInEx.Configuration
         }
 
         public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; } = true;
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
             Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description));
@@ -172,11 +163,11 @@ namespace BepInEx.Configuration
                 try { entry.SetSerializedValue(stored); } finally { loading = false; }
             }
             entries[configDefinition] = entry;
-            if (SaveOnConfigSet) Save();
+            Save();
             return entry;
         }
 
-        internal void OnSettingChanged() { if (SaveOnConfigSet && !loading) Save(); }
+        internal void OnSettingChanged() { if (!loading) Save(); }
 
         public void Reload()
         {

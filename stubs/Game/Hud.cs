@@ -11,9 +11,6 @@ public class HUDManager : MonoBehaviour
 {
     public static HUDManager Instance;
     public TextMeshProUGUI[] controlTipLines;
-    // Stand-in: what the local player is typing, and the sent messages.
-    public string chatText = "";
-    public readonly List<string> chatMessages = new List<string>();
     ActionHook openChat, submitChat;
 
     static HUDManager() { EngineLoop.Resetting += () => Instance = null; }
@@ -50,7 +47,7 @@ public class HUDManager : MonoBehaviour
     {
         var p = Local;
         if (!ActionHook.Pressed(context) || !p || p.isPlayerDead || p.isTypingChat || p.inTerminalMenu) return;
-        p.isTypingChat = true; chatText = "";
+        p.isTypingChat = true;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -59,8 +56,6 @@ public class HUDManager : MonoBehaviour
         var p = Local;
         if (!ActionHook.Pressed(context) || !p || !p.isTypingChat) return;
         p.isTypingChat = false;
-        if (!string.IsNullOrWhiteSpace(chatText)) chatMessages.Add(p.playerUsername + ": " + chatText.Trim());
-        chatText = "";
     }
 }
 
@@ -116,9 +111,6 @@ public class PlayerActions
         public InputAction Look => this["Look"];
         public InputAction Sprint => this["Sprint"];
         public InputAction Crouch => this["Crouch"];
-        public InputAction Jump => this["Jump"];
-        public InputAction Interact => this["Interact"];
-        public InputAction Discard => this["Discard"];
     }
 }
 

@@ -112,7 +112,6 @@ public class WalkieTalkie : GrabbableObject
 public class DepositItemsDesk : NetworkBehaviour
 {
     public Collider triggerCollider;
-    public readonly List<GrabbableObject> itemsOnCounter = new List<GrabbableObject>();
 
     public void PlaceItemOnCounter(PlayerControllerB playerWhoTriggered)
     {
@@ -120,7 +119,6 @@ public class DepositItemsDesk : NetworkBehaviour
         if (!item || !triggerCollider) return;
         Bounds b = triggerCollider.bounds;
         playerWhoTriggered.DiscardHeldObject(true, null, new Vector3(b.center.x, b.min.y, b.center.z), false);
-        itemsOnCounter.Add(item);
     }
 }
 

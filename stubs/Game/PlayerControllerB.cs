@@ -22,7 +22,6 @@ namespace GameNetcodeStuff
             isInsideFactory, jetpackControls, disablingJetpackControls, isSinking, inVehicleAnimation, activatingItem,
             isGrabbingObjectAnimation, isHoldingObject, twoHanded, isSprinting, isCrouching, isExhausted, isFallingFromJump,
             isUnderwater;
-        public CauseOfDeath causeOfDeath;
         public float movementSpeed = 4.5f, gravity = 26f, fallValue, fallValueUncapped, drowningTimer = 1f, grabDistance = 3f;
         public Vector2 moveInputVector;
         // Stand-in: a shove from enemy contact, scaled by pushPlayerForce and fading out.
@@ -373,14 +372,14 @@ namespace GameNetcodeStuff
         {
             var players = StartOfRound.Instance ? StartOfRound.Instance.allPlayerScripts : null;
             var p = players != null && playerId >= 0 && playerId < players.Length && players[playerId] ? players[playerId] : this;
-            p.isPlayerDead = true; p.isPlayerControlled = false; p.health = 0; p.causeOfDeath = (CauseOfDeath)causeOfDeath;
+            p.isPlayerDead = true; p.isPlayerControlled = false; p.health = 0;
             p.isSprinting = p.isJumping = false;
         }
 
         // Stand-in: brings a dead player back (a new round), at the given place.
         public void Revive(Vector3 at)
         {
-            isPlayerDead = false; isPlayerControlled = true; health = 100; sprintMeter = 1f; drowningTimer = 1f; causeOfDeath = CauseOfDeath.Unknown;
+            isPlayerDead = false; isPlayerControlled = true; health = 100; sprintMeter = 1f; drowningTimer = 1f;
             TeleportPlayer(at);
         }
     }

@@ -6,7 +6,7 @@ using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.Audio;
 
-public enum CauseOfDeath { Unknown, Bludgeoning, Gravity, Blast, Strangulation, Suffocation, Mauling, Gunshots, Crushing, Drowning, Abandoned, Electrocution }
+public enum CauseOfDeath { Unknown, Bludgeoning, Gravity, Blast, Strangulation, Suffocation, Mauling, Gunshots, Crushing, Drowning }
 
 public class SelectableLevel : Object
 {
@@ -97,9 +97,7 @@ public class GameNetworkManager : MonoBehaviour
 
 public struct AudibleNoise
 {
-    public Vector3 position;
-    public float range, loudness, time;
-    public int id;
+    public float range, loudness;
 }
 
 public class RoundManager : NetworkBehaviour
@@ -116,7 +114,7 @@ public class RoundManager : NetworkBehaviour
     public void PlayAudibleNoise(Vector3 noisePosition, float noiseRange = 10f, float noiseLoudness = .5f, int timesPlayedInSameSpot = 0,
         bool noiseIsInsideClosedShip = false, int noiseID = 0)
     {
-        noises.Add(new AudibleNoise { position = noisePosition, range = noiseRange, loudness = noiseLoudness, time = Time.time, id = noiseID });
+        noises.Add(new AudibleNoise { range = noiseRange, loudness = noiseLoudness });
         if (noises.Count > 64) noises.RemoveAt(0);
     }
 }

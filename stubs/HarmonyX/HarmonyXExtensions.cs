@@ -56,7 +56,7 @@ public static class HarmonyXExtensions
         lock (manipulators)
             list = manipulators.TryGetValue(__originalMethod, out var entries) ? entries.Select(e => e.method).ToArray() : [];
         if (list.Length == 0) return instructions;
-        ILContext context = new(__originalMethod, instructions);
+        ILContext context = new(instructions);
         foreach (MethodInfo m in list) ((System.Action<ILContext>)m.CreateDelegate(typeof(System.Action<ILContext>)))(context);
         return context.ToCode(generator);
     }

@@ -23,12 +23,10 @@ public class ILContext
     readonly Dictionary<Instruction, List<Emit.Label>> labels = new();
     readonly Dictionary<Instruction, List<ExceptionBlock>> blocks = new();
 
-    public MethodBase Method { get; }
     public Collection<Instruction> Instrs { get; } = new();
 
-    internal ILContext(MethodBase method, IEnumerable<CodeInstruction> code)
+    internal ILContext(IEnumerable<CodeInstruction> code)
     {
-        Method = method;
         Dictionary<Emit.Label, Instruction> targets = new();
         foreach (CodeInstruction c in code)
         {
@@ -92,7 +90,6 @@ public class ILCursor
     public Collection<Instruction> Instrs => Context.Instrs;
     public int Index { get; set; }
     public Instruction Next => Index < Instrs.Count ? Instrs[Index] : null;
-    public Instruction Prev => Index > 0 ? Instrs[Index - 1] : null;
 
     public ILCursor(ILContext context) => Context = context;
 

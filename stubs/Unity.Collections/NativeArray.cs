@@ -3,7 +3,7 @@ using System;
 
 namespace Unity.Collections
 {
-    public enum Allocator { Invalid, None, Temp, TempJob, Persistent, AudioKernel }
+    public enum Allocator { Invalid, None, Temp }
 
     public struct NativeArray<T> : IDisposable where T : struct
     {

@@ -13,9 +13,7 @@ namespace Unity.Netcode
     {
         readonly BufferState b;
         public FastBufferWriter(int size, Allocator allocator, int maxSize = -1) { b = new BufferState { Data = new byte[size], Max = maxSize < size ? size : maxSize }; }
-        public int Position => b.Position;
         public int Length => Math.Max(b.Position, b.Length);
-        public int Capacity => b.Data.Length;
         public byte[] ToArray() => b.Data.AsSpan(0, Length).ToArray();
         public void Dispose() { }
 
@@ -46,7 +44,6 @@ namespace Unity.Netcode
         readonly BufferState b;
         public FastBufferReader(byte[] buffer, Allocator copyAllocator, int length = -1, int offset = 0)
         { b = new BufferState { Data = buffer.AsSpan(offset, length < 0 ? buffer.Length - offset : length).ToArray() }; b.Length = b.Data.Length; }
-        public FastBufferReader(FastBufferWriter writer, Allocator copyAllocator, int length = -1, int offset = 0) : this(writer.ToArray(), copyAllocator, length, offset) { }
         public int Position => b.Position;
         public int Length => b.Length;
         public void Dispose() { }

@@ -15,8 +15,6 @@ namespace Unity.Netcode
         public const ulong ServerClientId = 0;
         public static NetworkManager Singleton { get; private set; }
         public bool IsServer { get; private set; }
-        public bool IsClient { get; private set; }
-        public bool IsHost => IsServer && IsClient;
         public bool IsListening { get; private set; }
         public ulong LocalClientId { get; private set; }
         public NetworkTime ServerTime => new NetworkTime(30, !IsListening ? 0 : IsServer ? Time.unscaledTime - started : syncHost + (Time.unscaledTime - syncLocal));
@@ -105,7 +103,7 @@ namespace Unity.Netcode
             foreach (var o in SpawnManager.SpawnedObjects.Values) if (o) o.Unspawned();
             SpawnManager.SpawnedObjects.Clear();
             inbox = new ConcurrentQueue<Action>();
-            IsServer = IsClient = IsListening = false; LocalClientId = 0;
+            IsServer = IsListening = false; LocalClientId = 0;
         }
 
         // Host only: drops a client (socket or simulated); raises OnClientDisconnectCallback.
@@ -127,12 +125,12 @@ namespace Unity.Netcode
         {
             Shutdown();
             Singleton = this;
-            IsServer = host; IsClient = IsListening = true; LocalClientId = id;
+            IsServer = host; IsListening = true; LocalClientId = id;
             FakeOutbox.Clear(); nextClient = 0; lastTick = 0;
             EngineLoop.FrameStarting += Pump;
         }
 
-        void Add(ulong id) { ConnectedClients[id] = new NetworkClient { ClientId = id }; ids.Add(id); }
+        void Add(ulong id) { ConnectedClients[id] = new NetworkClient(); ids.Add(id); }
 
         void Pump()
         {

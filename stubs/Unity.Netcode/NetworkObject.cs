@@ -11,7 +11,7 @@ namespace Unity.Netcode
         public double Time { get; }
     }
 
-    public class NetworkClient { public ulong ClientId; public NetworkObject PlayerObject; }
+    public class NetworkClient { }
 
     public class NetworkSpawnManager
     {
@@ -41,7 +41,6 @@ namespace Unity.Netcode
             Spawns.SpawnedObjects[networkObjectId] = this;
             NetworkObjectId = networkObjectId; OwnerClientId = ownerClientId; IsSpawned = true;
         }
-        public void ChangeOwnership(ulong newOwnerClientId) => OwnerClientId = newOwnerClientId;
         public void Despawn(bool destroy = true)
         {
             if (IsSpawned && NetworkManager.Singleton && NetworkManager.Singleton.SpawnManager.SpawnedObjects.TryGetValue(NetworkObjectId, out var o) && o == this)
@@ -58,11 +57,8 @@ namespace Unity.Netcode
         public NetworkManager NetworkManager => NetworkManager.Singleton;
         public NetworkObject NetworkObject => GetComponentInParent<NetworkObject>();
         public bool IsServer => NetworkManager && NetworkManager.IsServer;
-        public bool IsClient => NetworkManager && NetworkManager.IsClient;
-        public bool IsHost => NetworkManager && NetworkManager.IsHost;
         public bool IsOwner => NetworkObject is var o && o && o.IsOwner;
         public bool IsSpawned => NetworkObject is var o && o && o.IsSpawned;
         public ulong NetworkObjectId => NetworkObject is var o && o ? o.NetworkObjectId : 0;
-        public ulong OwnerClientId => NetworkObject is var o && o ? o.OwnerClientId : 0;
     }
 }

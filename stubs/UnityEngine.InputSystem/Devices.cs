@@ -30,7 +30,6 @@ namespace UnityEngine.InputSystem
         }
 
         internal ButtonControl Find(string name) => controls.Find(c => string.Equals(c.name, name, StringComparison.OrdinalIgnoreCase));
-        public abstract void MakeCurrent();
     }
 
     // Stand-in only: Press/Release/Tap queue a change applied at the next EngineLoop.FrameStarting (Tap releases a frame later).
@@ -50,15 +49,12 @@ namespace UnityEngine.InputSystem
 
         public KeyControl this[Key key] => key > Key.None && key <= Key.IMESelected ? keys[(int)key] : throw new ArgumentOutOfRangeException(nameof(key));
         public KeyControl eKey => this[Key.E];
-        public KeyControl fKey => this[Key.F];
-        public KeyControl spaceKey => this[Key.Space];
         public KeyControl escapeKey => this[Key.Escape];
-        public KeyControl upArrowKey => this[Key.UpArrow];
         public KeyControl downArrowKey => this[Key.DownArrow];
         public KeyControl leftArrowKey => this[Key.LeftArrow];
         public KeyControl rightArrowKey => this[Key.RightArrow];
 
-        public override void MakeCurrent() => current = this;
+        public void MakeCurrent() => current = this;
         public void Press(Key key) => this[key].Press();
         public void Release(Key key) => this[key].Release();
         public void Tap(Key key) => this[key].Tap();
@@ -82,9 +78,7 @@ namespace UnityEngine.InputSystem
         }
 
         public ButtonControl this[GamepadButton button] => buttons[button];
-        public override void MakeCurrent() => current = this;
-        public void Press(GamepadButton button) => this[button].Press();
-        public void Release(GamepadButton button) => this[button].Release();
+        public void MakeCurrent() => current = this;
         public void Tap(GamepadButton button) => this[button].Tap();
     }
 }
@@ -94,11 +88,9 @@ namespace UnityEngine.InputSystem.Controls
     public class ButtonControl : InputControl
     {
         internal bool down;
-        internal int pressFrame = -1, releaseFrame = -1;
+        internal int pressFrame = -1;
         public bool isPressed => down;
         public bool wasPressedThisFrame => pressFrame == InputSystem.frame;
-        public bool wasReleasedThisFrame => releaseFrame == InputSystem.frame;
-        public float ReadValue() => down ? 1 : 0;
 
         // Stand-in only (see Keyboard).
         public void Press() => InputSystem.Queue(this, true, 0);

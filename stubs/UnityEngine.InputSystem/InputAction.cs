@@ -5,7 +5,7 @@ using UnityEngine.InputSystem.Controls;
 
 namespace UnityEngine.InputSystem
 {
-    public enum InputActionPhase { Disabled, Waiting, Started, Performed, Canceled }
+    public enum InputActionPhase { Disabled, Waiting, Started, Performed }
 
     public class InputAction : IDisposable
     {
@@ -16,7 +16,7 @@ namespace UnityEngine.InputSystem
         public string name { get; }
         public InputActionType type { get; }
         public bool enabled { get; private set; }
-        public event Action<CallbackContext> started, performed, canceled;
+        public event Action<CallbackContext> performed;
 
         public InputAction(string name = null, InputActionType type = InputActionType.Value, string binding = null)
         {
@@ -33,19 +33,18 @@ namespace UnityEngine.InputSystem
 
         public void Enable() { if (!enabled) { enabled = true; InputSystem.enabledActions.Add(this); } }
         public void Disable() { enabled = false; driver = null; InputSystem.enabledActions.Remove(this); }
-        public void Dispose() { Disable(); started = performed = canceled = null; }
+        public void Dispose() { Disable(); performed = null; }
 
         // Key bindings read 1 while any bound control is held; a value fed by the host (Feed) wins when it has the asked type.
         public TValue ReadValue<TValue>() where TValue : struct =>
             !enabled ? default : fed is TValue v ? v : (object)(Held() ? 1f : 0f) is TValue f ? f : default;
         public bool IsPressed() => enabled && (Held() || Magnitude(fed) >= .5f);
-        public bool WasPressedThisFrame() => enabled && Controls().Exists(c => c.wasPressedThisFrame);
 
-        // Stand-in only: sets the action's value (e.g. a Vector2 for Move/Look) at once; raises performed, or canceled for a zero value.
+        // Stand-in only: sets the action's value (e.g. a Vector2 for Move/Look) at once; raises performed for a non-zero value.
         public void Feed<TValue>(TValue value) where TValue : struct
         {
             fed = value;
-            if (enabled) (Magnitude(fed) > 0 ? performed : canceled)?.Invoke(new CallbackContext(this, null, Magnitude(fed) > 0 ? InputActionPhase.Performed : InputActionPhase.Canceled, fed));
+            if (enabled && Magnitude(fed) > 0) performed?.Invoke(new CallbackContext(this, null, InputActionPhase.Performed, fed));
         }
 
         static float Magnitude(object v) => v is float f ? Math.Abs(f) : v is Vector2 v2 ? v2.magnitude : v is bool b && b ? 1 : 0;
@@ -65,13 +64,13 @@ namespace UnityEngine.InputSystem
         }
 
         // A bound control changed (main thread, during FrameStarting). PassThrough performs on press and release;
-        // Button/Value start and perform on press and cancel on release of the control that started them.
+        // Button/Value perform on press, and again only after the control that performed is released.
         internal void Changed(ButtonControl c)
         {
             if (!enabled || !Controls().Contains(c)) return;
             if (type == InputActionType.PassThrough) Raise(performed, InputActionPhase.Performed, c, c.down ? 1f : 0f);
-            else if (c.down && driver == null) { driver = c; Raise(started, InputActionPhase.Started, c, 1f); Raise(performed, InputActionPhase.Performed, c, 1f); }
-            else if (!c.down && driver == c) { driver = null; Raise(canceled, InputActionPhase.Canceled, c, 0f); }
+            else if (c.down && driver == null) { driver = c; Raise(performed, InputActionPhase.Performed, c, 1f); }
+            else if (!c.down && driver == c) driver = null;
         }
 
         void Raise(Action<CallbackContext> handler, InputActionPhase phase, InputControl c, float value) => handler?.Invoke(new CallbackContext(this, c, phase, value));
@@ -84,9 +83,7 @@ namespace UnityEngine.InputSystem
             public InputAction action { get; }
             public InputControl control { get; }
             public InputActionPhase phase { get; }
-            public bool started => phase == InputActionPhase.Started;
             public bool performed => phase == InputActionPhase.Performed;
-            public bool canceled => phase == InputActionPhase.Canceled;
 
             // Public here so a host or test can call a game's *_performed(context) method directly.
             public CallbackContext(InputAction action, InputControl control, InputActionPhase phase, object value)
@@ -152,7 +149,7 @@ namespace UnityEngine.InputSystem
             {
                 if (c.down == down) continue;
                 c.down = down;
-                if (down) c.pressFrame = frame; else c.releaseFrame = frame;
+                if (down) c.pressFrame = frame;
                 foreach (var a in enabledActions.ToArray()) a.Changed(c);
             }
         }

@@ -34,8 +34,6 @@ namespace UnityEngine
             return new Vector3((c.x / c.w + 1) / 2, (c.y / c.w + 1) / 2, v.z);
         }
 
-        // The first enabled camera tagged "MainCamera" on an active object.
-        public static Camera main => Active().FirstOrDefault(c => c.CompareTag("MainCamera"));
         internal static Camera[] Active() => FindObjectsOfType<Camera>().Where(c => c.enabled).OrderBy(c => c.depth).ToArray();
     }
 }

@@ -1,7 +1,7 @@
 // Stand-in for the Unity engine (UnityEngine): Canvas and fonts keep their settings; nothing is drawn.
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera }
 
     public sealed class Canvas : Behaviour
     {
@@ -13,13 +13,12 @@ namespace UnityEngine
 
     public class Font : Object
     {
-        public Font() { }
         public Font(string name) { this.name = name; }
         public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new Font(fontname);
     }
 
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum FontStyle { Normal, Bold }
+    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter }
     public enum HorizontalWrapMode { Wrap, Overflow }
-    public enum VerticalWrapMode { Truncate, Overflow }
+    public enum VerticalWrapMode { Truncate }
 }

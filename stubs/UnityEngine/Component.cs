@@ -18,7 +18,6 @@ namespace UnityEngine
         public Transform transform => gameObject.tr;
         internal override string GetName() => gameObject.name;
         internal override void SetName(string value) => gameObject.name = value;
-        public string tag { get => gameObject.tag; set => gameObject.tag = value; }
         public bool CompareTag(string tag) => gameObject.CompareTag(tag);
 
         // A component made with `new` gets a GameObject of its own on first use.
@@ -30,14 +29,10 @@ namespace UnityEngine
             return m_go;
         }
 
-        public Component GetComponent(Type type) => gameObject.GetComponent(type);
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public T[] GetComponents<T>() => gameObject.GetComponents<T>();
-        public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>(bool includeInactive = false) => gameObject.GetComponentInParent<T>(includeInactive);
-        public void SendMessage(string methodName, SendMessageOptions options = SendMessageOptions.RequireReceiver) => gameObject.SendMessage(methodName, options);
     }
 
     public partial class Behaviour : Component
@@ -103,32 +98,15 @@ namespace UnityEngine
         }
 
         public Coroutine StartCoroutine(IEnumerator routine) => EngineLoop.Start(this, routine);
-        public void StopCoroutine(Coroutine routine) => EngineLoop.Stop(routine);
-        public void StopCoroutine(IEnumerator routine) => EngineLoop.Stop(this, routine);
-        public void StopAllCoroutines() => EngineLoop.StopAll(this);
     }
 
-    public class YieldInstruction { }
-
-    public sealed class Coroutine : YieldInstruction
+    public sealed class Coroutine
     {
         internal MonoBehaviour owner;
-        internal IEnumerator root;
         internal readonly Stack<IEnumerator> stack = new();
-        internal object wait;
-        internal int frame, tick;
-        internal double due;
+        internal int frame;
         internal bool done;
     }
-
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        internal readonly float seconds;
-        public WaitForSeconds(float seconds) => this.seconds = seconds;
-    }
-
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
 
     // Orders the frame loop's calls: lower first, then by creation.
     [AttributeUsage(AttributeTargets.Class)]

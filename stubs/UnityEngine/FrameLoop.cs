@@ -17,7 +17,6 @@ namespace UnityEngine
         static readonly Dictionary<Type, int> order = new();
         static readonly List<Coroutine> routines = new();
         static readonly List<(Object obj, double due)> doomed = new();
-        static int fixedTick, endTick;
 
         static readonly Action<string> Out = s => Console.Out.WriteLine(s);
         // Where Debug.Log and friends print; by default Console.Out (warnings and errors: Console.Error).
@@ -69,22 +68,18 @@ namespace UnityEngine
                 {
                     Send(all, Msg.FixedUpdate);
                     Loop.Run(typeof(PlayerLoop.FixedUpdate));
-                    fixedTick++;
-                    Resume(1);
                 }
                 finally { Time.inFixed = false; }
             }
             Loop.Run(typeof(PlayerLoop.PreUpdate));
             Send(all, Msg.Update);
-            Resume(0);
+            Resume();
             Loop.Run(typeof(PlayerLoop.Update));
             Send(all, Msg.LateUpdate);
             Loop.Run(typeof(PlayerLoop.PreLateUpdate));
             RenderPipelineManager.Render(Camera.Active());
             Send(all, Msg.OnGUI);
             Loop.Run(typeof(PlayerLoop.PostLateUpdate));
-            endTick++;
-            Resume(2);
             for (var now = Take(); now.Length > 0; now = Take())
                 foreach (var d in now) Object.Kill(d.obj);
             FrameEnded?.Invoke();
@@ -126,7 +121,7 @@ namespace UnityEngine
                 Debug.LogError("Coroutine couldn't be started because the the game object '" + m.name + "' is inactive!");
                 return null;
             }
-            var c = new Coroutine { owner = m, root = routine };
+            var c = new Coroutine { owner = m };
             c.stack.Push(routine);
             routines.Add(c);
             Step(c);
@@ -144,31 +139,20 @@ namespace UnityEngine
                 catch (Exception e) { Debug.LogException(e); break; }
                 if (!more) { c.stack.Pop(); continue; }
                 if (top.Current is IEnumerator inner) { c.stack.Push(inner); continue; }
-                c.wait = top.Current;
                 c.frame = Time.frameCount;
-                c.tick = c.wait is WaitForFixedUpdate ? fixedTick : endTick;
-                if (c.wait is WaitForSeconds w) c.due = Time.now + w.seconds;
                 return;
             }
             Stop(c);
         }
 
-        // phase 0: after Update, 1: after each FixedUpdate step, 2: end of frame.
-        static void Resume(int phase)
+        // After Update: a coroutine that yielded in an earlier frame goes on.
+        static void Resume()
         {
             foreach (var c in routines.ToArray())
             {
                 if (c.done) continue;
                 if (!c.owner) { Stop(c); continue; }
-                bool go = c.wait switch
-                {
-                    WaitForFixedUpdate => phase == 1 && c.tick < fixedTick,
-                    WaitForEndOfFrame => phase == 2 && c.tick < endTick,
-                    WaitForSeconds => phase == 0 && c.frame < Time.frameCount && Time.now >= c.due - 1e-6,
-                    Coroutine other => phase == 0 && other.done,
-                    _ => phase == 0 && c.frame < Time.frameCount
-                };
-                if (go) Step(c);
+                if (c.frame < Time.frameCount) Step(c);
             }
         }
 
@@ -178,7 +162,6 @@ namespace UnityEngine
             c.done = true;
             routines.Remove(c);
         }
-        internal static void Stop(MonoBehaviour m, IEnumerator routine) => Stop(routines.Find(c => c.owner == m && c.root == routine));
         internal static void StopAll(MonoBehaviour m) { foreach (var c in routines.ToArray()) if (c.owner == m) Stop(c); }
     }
 
@@ -193,9 +176,7 @@ namespace UnityEngine
         public static float unscaledTime => (float)unscaledNow;
         public static float unscaledDeltaTime { get; internal set; }
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedTime => (float)fixedNow;
         public static int frameCount { get; internal set; }
-        public static float realtimeSinceStartup => (float)unscaledNow;
         public static float timeScale { get; set; } = 1;
 
         internal static void Reset()
@@ -210,8 +191,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => EngineLoop.Write(message?.ToString() ?? "Null", false);
-        public static void LogWarning(object message) => EngineLoop.Write(message?.ToString() ?? "Null", true);
         public static void LogError(object message) => EngineLoop.Write(message?.ToString() ?? "Null", true);
         public static void LogException(Exception exception) => EngineLoop.Write(exception?.ToString(), true);
     }

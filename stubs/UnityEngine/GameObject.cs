@@ -17,7 +17,6 @@ namespace UnityEngine
         int lay;
         public string tag { get; set; } = "Untagged";
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
@@ -31,7 +30,6 @@ namespace UnityEngine
         }
 
         public Transform transform => tr;
-        public Scene scene => new Scene(tr.root.m_go.home);
         public int layer
         {
             get => lay;
@@ -77,7 +75,6 @@ namespace UnityEngine
 
         public Component GetComponent(Type type) => comps.FirstOrDefault(type.IsInstanceOfType);
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
-        public T[] GetComponents<T>() => comps.OfType<T>().ToArray();
         public bool TryGetComponent<T>(out T component) => (component = GetComponent<T>()) != null;
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)

@@ -16,7 +16,6 @@ namespace UnityEngine
         public void Encapsulate(Vector3 p) => SetMinMax(Vector3.Min(min, p), Vector3.Max(max, p));
         public void Encapsulate(Bounds b) { Encapsulate(b.center - b.extents); Encapsulate(b.center + b.extents); }
         public void Expand(float amount) => m_Extents += new Vector3(amount, amount, amount) * .5f;
-        public void Expand(Vector3 amount) => m_Extents += amount * .5f;
         public bool Contains(Vector3 p)
         {
             Vector3 lo = min, hi = max;
@@ -27,8 +26,6 @@ namespace UnityEngine
             Vector3 lo = min, hi = max, blo = b.min, bhi = b.max;
             return lo.x <= bhi.x && hi.x >= blo.x && lo.y <= bhi.y && hi.y >= blo.y && lo.z <= bhi.z && hi.z >= blo.z;
         }
-        public static bool operator ==(Bounds a, Bounds b) => a.center == b.center && a.extents == b.extents;
-        public static bool operator !=(Bounds a, Bounds b) => !(a == b);
         public bool Equals(Bounds o) => m_Center.Equals(o.m_Center) && m_Extents.Equals(o.m_Extents);
         public override bool Equals(object o) => o is Bounds b && Equals(b);
         public override int GetHashCode() => HashCode.Combine(m_Center, m_Extents);
@@ -39,22 +36,10 @@ namespace UnityEngine
     {
         float m_XMin, m_YMin, m_Width, m_Height;
         public Rect(float x, float y, float width, float height) { m_XMin = x; m_YMin = y; m_Width = width; m_Height = height; }
-        public Rect(Vector2 position, Vector2 size) : this(position.x, position.y, size.x, size.y) { }
-        public static Rect zero => default;
         public float x { get => m_XMin; set => m_XMin = value; }
         public float y { get => m_YMin; set => m_YMin = value; }
         public float width { get => m_Width; set => m_Width = value; }
         public float height { get => m_Height; set => m_Height = value; }
-        public Vector2 position { get => new(m_XMin, m_YMin); set { m_XMin = value.x; m_YMin = value.y; } }
-        public Vector2 size { get => new(m_Width, m_Height); set { m_Width = value.x; m_Height = value.y; } }
-        public Vector2 center => new(m_XMin + m_Width / 2, m_YMin + m_Height / 2);
-        public float xMin { get => m_XMin; set { float r = xMax; m_XMin = value; m_Width = r - value; } }
-        public float yMin { get => m_YMin; set { float t = yMax; m_YMin = value; m_Height = t - value; } }
-        public float xMax { get => m_XMin + m_Width; set => m_Width = value - m_XMin; }
-        public float yMax { get => m_YMin + m_Height; set => m_Height = value - m_YMin; }
-        public bool Contains(Vector2 p) => p.x >= xMin && p.x < xMax && p.y >= yMin && p.y < yMax;
-        public static bool operator ==(Rect a, Rect b) => a.Equals(b);
-        public static bool operator !=(Rect a, Rect b) => !a.Equals(b);
         public bool Equals(Rect o) => m_XMin.Equals(o.m_XMin) && m_YMin.Equals(o.m_YMin) && m_Width.Equals(o.m_Width) && m_Height.Equals(o.m_Height);
         public override bool Equals(object o) => o is Rect r && Equals(r);
         public override int GetHashCode() => HashCode.Combine(m_XMin, m_YMin, m_Width, m_Height);

@@ -18,7 +18,6 @@ namespace UnityEngine
         }
 
         public static void DrawTexture(Rect position, Texture image) { }
-        public static void Label(Rect position, string text) => Label(position, text, skin.label);
         public static void Label(Rect position, string text, GUIStyle style)
         {
             if (!string.IsNullOrEmpty(text)) Drawn.Add(System.FormattableString.Invariant($"{text} @ ({position.x}, {position.y}, {position.width}, {position.height})"));
@@ -28,8 +27,6 @@ namespace UnityEngine
     public sealed class GUISkin
     {
         public GUIStyle label { get; set; } = new GUIStyle { wordWrap = true, richText = true };
-        public GUIStyle box { get; set; } = new GUIStyle { alignment = TextAnchor.UpperCenter };
-        public GUIStyle button { get; set; } = new GUIStyle { alignment = TextAnchor.MiddleCenter };
     }
 
     public class GUIStyleState

@@ -7,10 +7,6 @@ namespace UnityEngine
     public struct Matrix4x4 : IEquatable<Matrix4x4>
     {
         public float m00, m10, m20, m30, m01, m11, m21, m31, m02, m12, m22, m32, m03, m13, m23, m33;
-        public Matrix4x4(Vector4 c0, Vector4 c1, Vector4 c2, Vector4 c3) : this()
-        {
-            SetColumn(0, c0); SetColumn(1, c1); SetColumn(2, c2); SetColumn(3, c3);
-        }
         public float this[int i]
         {
             get => (uint)i < 16 ? Unsafe.Add(ref m00, i) : throw new IndexOutOfRangeException("Invalid matrix index!");
@@ -20,9 +16,6 @@ namespace UnityEngine
         public static Matrix4x4 zero => default;
         public static Matrix4x4 identity { get { var m = default(Matrix4x4); m.m00 = m.m11 = m.m22 = m.m33 = 1; return m; } }
         public Vector4 GetColumn(int i) => new(this[0, i], this[1, i], this[2, i], this[3, i]);
-        public Vector4 GetRow(int i) => new(this[i, 0], this[i, 1], this[i, 2], this[i, 3]);
-        public void SetColumn(int i, Vector4 v) { for (int r = 0; r < 4; r++) this[r, i] = v[r]; }
-        public void SetRow(int i, Vector4 v) { for (int c = 0; c < 4; c++) this[i, c] = v[c]; }
         public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
         {
             var m = default(Matrix4x4);
@@ -36,14 +29,6 @@ namespace UnityEngine
             var o = default(Vector4);
             for (int r = 0; r < 4; r++) o[r] = m[r, 0] * v.x + m[r, 1] * v.y + m[r, 2] * v.z + m[r, 3] * v.w;
             return o;
-        }
-        public static bool operator ==(Matrix4x4 a, Matrix4x4 b) => a.GetColumn(0) == b.GetColumn(0) && a.GetColumn(1) == b.GetColumn(1) && a.GetColumn(2) == b.GetColumn(2) && a.GetColumn(3) == b.GetColumn(3);
-        public static bool operator !=(Matrix4x4 a, Matrix4x4 b) => !(a == b);
-        public Vector3 MultiplyPoint(Vector3 p)
-        {
-            Vector3 v = MultiplyPoint3x4(p);
-            float w = 1 / (m30 * p.x + m31 * p.y + m32 * p.z + m33);
-            return v * w;
         }
         public Vector3 MultiplyPoint3x4(Vector3 p) => MultiplyVector(p) + new Vector3(m03, m13, m23);
         public Vector3 MultiplyVector(Vector3 v) => new(m00 * v.x + m01 * v.y + m02 * v.z, m10 * v.x + m11 * v.y + m12 * v.z, m20 * v.x + m21 * v.y + m22 * v.z);
@@ -59,14 +44,7 @@ namespace UnityEngine
             m.m03 = pos.x; m.m13 = pos.y; m.m23 = pos.z;
             return m;
         }
-        public static Matrix4x4 Translate(Vector3 v) => TRS(v, Quaternion.identity, Vector3.one);
         public static Matrix4x4 Rotate(Quaternion q) => TRS(Vector3.zero, q, Vector3.one);
-        public static Matrix4x4 Scale(Vector3 s) => TRS(Vector3.zero, Quaternion.identity, s);
-        public Matrix4x4 transpose
-        {
-            get { var m = default(Matrix4x4); for (int r = 0; r < 4; r++) for (int c = 0; c < 4; c++) m[c, r] = this[r, c]; return m; }
-        }
-        public static Matrix4x4 Inverse(Matrix4x4 m) => m.inverse;
         // General inverse by Gauss-Jordan with partial pivoting; a singular matrix gives zero.
         public Matrix4x4 inverse
         {

@@ -8,12 +8,7 @@ namespace UnityEngine
         // The engine's built-in layers, then from 6 the game's layers the plug-in asks for.
         static readonly string[] names = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "Player", "Room", "InteractableObject",
             "Colliders", "Terrain", "MiscLevelGeometry", "MapHazards", "HUD", "Visor", "HelmetVisor", "MapRadar", "Enemies", "Props", "PlayerRagdoll" };
-        int mask;
-        public int value { get => mask; set => mask = value; }
-        public static implicit operator int(LayerMask mask) => mask.mask;
-        public static implicit operator LayerMask(int intVal) => new LayerMask { mask = intVal };
         public static int NameToLayer(string layerName) => string.IsNullOrEmpty(layerName) ? -1 : Array.IndexOf(names, layerName);
-        public static string LayerToName(int layer) => layer >= 0 && layer < names.Length ? names[layer] : "";
         public static int GetMask(params string[] layerNames)
         {
             int m = 0;

@@ -9,7 +9,7 @@ using UnityEngine.SceneManagement;
 namespace UnityEngine
 {
     [Flags]
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+    public enum HideFlags { None = 0, HideAndDontSave = 61 }
 
     public partial class Object
     {
@@ -42,7 +42,6 @@ namespace UnityEngine
         // Components copied with a GameObject have references into the copied hierarchy remapped afterwards.
         protected internal virtual Object Duplicate() => (Object)MemberwiseClone();
 
-        public static Object Instantiate(Object original) => Copy(original);
         public static T Instantiate<T>(T original) where T : Object => (T)Copy(original);
 
         static Object Copy(Object o)
@@ -118,7 +117,6 @@ namespace UnityEngine
         public static void Destroy(Object obj) => Destroy(obj, 0f);
         // Deferred: the object stays usable until the end of the frame (or until delay seconds of game time passed).
         public static void Destroy(Object obj, float t) { if (obj) EngineLoop.Defer(obj, t); }
-        public static void DestroyImmediate(Object obj) => Kill(obj);
 
         internal static void Kill(Object o)
         {

@@ -35,8 +35,6 @@ namespace UnityEngine
             float m = MathF.Sqrt(Dot(q, q));
             return m < Mathf.Epsilon ? identity : new Quaternion(q.x / m, q.y / m, q.z / m, q.w / m);
         }
-        public void Normalize() => this = Normalize(this);
-        public Quaternion normalized => Normalize(this);
         // Rotates around Z, then X, then Y: q = qy * qx * qz.
         public static Quaternion Euler(float x, float y, float z)
         {
@@ -145,12 +143,6 @@ namespace UnityEngine
             }
             return Normalize(new Quaternion(a.x * wa + b.x * wb, a.y * wa + b.y * wb, a.z * wa + b.z * wb, a.w * wa + b.w * wb));
         }
-        public static Quaternion Lerp(Quaternion a, Quaternion b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
-        public static Quaternion LerpUnclamped(Quaternion a, Quaternion b, float t)
-        {
-            float s = Dot(a, b) < 0 ? -t : t, r = 1 - t;
-            return Normalize(new Quaternion(a.x * r + b.x * s, a.y * r + b.y * s, a.z * r + b.z * s, a.w * r + b.w * s));
-        }
         public static Quaternion RotateTowards(Quaternion from, Quaternion to, float maxDegreesDelta)
         {
             float angle = Angle(from, to);
@@ -160,7 +152,6 @@ namespace UnityEngine
         public override bool Equals(object o) => o is Quaternion q && Equals(q);
         public override int GetHashCode() => HashCode.Combine(x, y, z, w);
         public override string ToString() => ToString(null, null);
-        public string ToString(string format) => ToString(format, null);
         public string ToString(string format, IFormatProvider p) => Vector3.Fmt(format, p, "F5", x, y, z, w);
     }
 }

@@ -5,11 +5,7 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public class AsyncOperation : YieldInstruction
-    {
-        public bool isDone => true;
-        public float progress => 1;
-    }
+    public class AsyncOperation { }
 }
 
 namespace UnityEngine.SceneManagement
@@ -101,7 +97,6 @@ namespace UnityEngine.SceneManagement
             sceneLoaded?.Invoke(new Scene(s), mode);
         }
 
-        public static AsyncOperation UnloadSceneAsync(string sceneName) => UnloadSceneAsync(GetSceneByName(sceneName));
         public static AsyncOperation UnloadSceneAsync(Scene scene)
         {
             if (!scene.isLoaded || scene.d == kept || scenes.Count < 2) return null;

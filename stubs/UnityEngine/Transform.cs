@@ -58,23 +58,9 @@ namespace UnityEngine
             if (par is not null) position = par.InverseTransformPoint(position);
             return Unscale(Quaternion.Inverse(lr) * (position - lp));
         }
-        public Vector3 InverseTransformVector(Vector3 vector)
-        {
-            if (par is not null) vector = par.InverseTransformVector(vector);
-            return Unscale(Quaternion.Inverse(lr) * vector);
-        }
         public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
         Vector3 Unscale(Vector3 v) => new Vector3(Div(v.x, ls.x), Div(v.y, ls.y), Div(v.z, ls.z));
         static float Div(float a, float b) => b == 0 ? 0 : a / b;
-
-        public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
-        public void LookAt(Transform target, Vector3 worldUp) => LookAt(target.position, worldUp);
-        public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
-        public void LookAt(Vector3 worldPosition, Vector3 worldUp)
-        {
-            var d = worldPosition - position;
-            if (d != Vector3.zero) rotation = Quaternion.LookRotation(d, worldUp);
-        }
 
         public Transform parent { get => par; set => SetParent(value, true); }
         public Transform root { get { var t = this; while (t.par is not null) t = t.par; return t; } }
@@ -100,7 +86,6 @@ namespace UnityEngine
         }
         internal string Path() => par is null ? name : par.Path() + "/" + name;
 
-        public void SetParent(Transform p) => SetParent(p, true);
         // With worldPositionStays the world position, rotation and (as far as TRS allows) scale are kept.
         public void SetParent(Transform p, bool worldPositionStays)
         {

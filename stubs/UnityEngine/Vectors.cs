@@ -10,16 +10,9 @@ namespace UnityEngine
         public const float kEpsilon = 1e-5f;
         public float x, y;
         public Vector2(float x, float y) { this.x = x; this.y = y; }
-        public float this[int i]
-        {
-            get => (uint)i < 2 ? Unsafe.Add(ref x, i) : throw new IndexOutOfRangeException("Invalid Vector2 index!");
-            set { if ((uint)i >= 2) throw new IndexOutOfRangeException("Invalid Vector2 index!"); Unsafe.Add(ref x, i) = value; }
-        }
         public static Vector2 zero => new(0, 0);
         public static Vector2 one => new(1, 1);
         public static Vector2 up => new(0, 1);
-        public static Vector2 down => new(0, -1);
-        public static Vector2 left => new(-1, 0);
         public static Vector2 right => new(1, 0);
         public float sqrMagnitude => x * x + y * y;
         public float magnitude => MathF.Sqrt(x * x + y * y);
@@ -29,19 +22,12 @@ namespace UnityEngine
         public static Vector2 LerpUnclamped(Vector2 a, Vector2 b, float t) => new(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t);
         public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
-        public static Vector2 operator -(Vector2 a) => new(-a.x, -a.y);
         public static Vector2 operator *(Vector2 a, float d) => new(a.x * d, a.y * d);
-        public static Vector2 operator *(float d, Vector2 a) => new(a.x * d, a.y * d);
         public static Vector2 operator /(Vector2 a, float d) => new(a.x / d, a.y / d);
-        public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < kEpsilon * kEpsilon;
-        public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
-        public static implicit operator Vector2(Vector3 v) => new(v.x, v.y);
-        public static implicit operator Vector3(Vector2 v) => new(v.x, v.y, 0);
         public bool Equals(Vector2 o) => x.Equals(o.x) && y.Equals(o.y);
         public override bool Equals(object o) => o is Vector2 v && Equals(v);
         public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2);
         public override string ToString() => ToString(null, null);
-        public string ToString(string format) => ToString(format, null);
         public string ToString(string format, IFormatProvider p) => Vector3.Fmt(format, p, "F2", x, y);
     }
 
@@ -56,7 +42,6 @@ namespace UnityEngine
             get => (uint)i < 3 ? Unsafe.Add(ref x, i) : throw new IndexOutOfRangeException("Invalid Vector3 index!");
             set { if ((uint)i >= 3) throw new IndexOutOfRangeException("Invalid Vector3 index!"); Unsafe.Add(ref x, i) = value; }
         }
-        public void Set(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
         public static Vector3 zero => new(0, 0, 0);
         public static Vector3 one => new(1, 1, 1);
         public static Vector3 up => new(0, 1, 0);
@@ -68,7 +53,6 @@ namespace UnityEngine
         public float sqrMagnitude => x * x + y * y + z * z;
         public float magnitude => MathF.Sqrt(x * x + y * y + z * z);
         public Vector3 normalized => Normalize(this);
-        public void Normalize() => this = Normalize(this);
         public static Vector3 Normalize(Vector3 v) { float m = v.magnitude; return m > kEpsilon ? v / m : zero; }
         public static float SqrMagnitude(Vector3 v) => v.sqrMagnitude;
         public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
@@ -78,7 +62,6 @@ namespace UnityEngine
         public static Vector3 LerpUnclamped(Vector3 a, Vector3 b, float t) => new(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t);
         public static Vector3 MoveTowards(Vector3 c, Vector3 t, float d) { var v = t - c; float m = v.magnitude; return m <= d || m == 0 ? t : c + v / m * d; }
         public static Vector3 Scale(Vector3 a, Vector3 b) => new(a.x * b.x, a.y * b.y, a.z * b.z);
-        public void Scale(Vector3 s) { x *= s.x; y *= s.y; z *= s.z; }
         public static Vector3 Reflect(Vector3 d, Vector3 n) => -2f * Dot(n, d) * n + d;
         public static Vector3 ProjectOnPlane(Vector3 v, Vector3 n) { float s = Dot(n, n); return s < Mathf.Epsilon ? v : v - n * Dot(v, n) / s; }
         public static float Angle(Vector3 a, Vector3 b)
@@ -114,11 +97,8 @@ namespace UnityEngine
 
     public struct Vector4 : IEquatable<Vector4>, IFormattable
     {
-        public const float kEpsilon = 1e-5f;
         public float x, y, z, w;
         public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
-        public Vector4(float x, float y, float z) : this(x, y, z, 0) { }
-        public Vector4(float x, float y) : this(x, y, 0, 0) { }
         public float this[int i]
         {
             get => (uint)i < 4 ? Unsafe.Add(ref x, i) : throw new IndexOutOfRangeException("Invalid Vector4 index!");
@@ -126,28 +106,17 @@ namespace UnityEngine
         }
         public static Vector4 zero => new(0, 0, 0, 0);
         public static Vector4 one => new(1, 1, 1, 1);
-        public float sqrMagnitude => Dot(this, this);
-        public float magnitude => MathF.Sqrt(Dot(this, this));
-        public static float Dot(Vector4 a, Vector4 b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
         public static Vector4 Lerp(Vector4 a, Vector4 b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
         public static Vector4 LerpUnclamped(Vector4 a, Vector4 b, float t) => a + (b - a) * t;
         public static Vector4 operator +(Vector4 a, Vector4 b) => new(a.x + b.x, a.y + b.y, a.z + b.z, a.w + b.w);
         public static Vector4 operator -(Vector4 a, Vector4 b) => new(a.x - b.x, a.y - b.y, a.z - b.z, a.w - b.w);
-        public static Vector4 operator -(Vector4 a) => new(-a.x, -a.y, -a.z, -a.w);
         public static Vector4 operator *(Vector4 a, float d) => new(a.x * d, a.y * d, a.z * d, a.w * d);
-        public static Vector4 operator *(float d, Vector4 a) => a * d;
-        public static Vector4 operator /(Vector4 a, float d) => new(a.x / d, a.y / d, a.z / d, a.w / d);
-        public static bool operator ==(Vector4 a, Vector4 b) => (a - b).sqrMagnitude < kEpsilon * kEpsilon;
-        public static bool operator !=(Vector4 a, Vector4 b) => !(a == b);
         public static implicit operator Vector4(Vector3 v) => new(v.x, v.y, v.z, 0);
         public static implicit operator Vector3(Vector4 v) => new(v.x, v.y, v.z);
-        public static implicit operator Vector4(Vector2 v) => new(v.x, v.y, 0, 0);
-        public static implicit operator Vector2(Vector4 v) => new(v.x, v.y);
         public bool Equals(Vector4 o) => x.Equals(o.x) && y.Equals(o.y) && z.Equals(o.z) && w.Equals(o.w);
         public override bool Equals(object o) => o is Vector4 v && Equals(v);
         public override int GetHashCode() => HashCode.Combine(x, y, z, w);
         public override string ToString() => ToString(null, null);
-        public string ToString(string format) => ToString(format, null);
         public string ToString(string format, IFormatProvider p) => Vector3.Fmt(format, p, "F2", x, y, z, w);
     }
 

@@ -19,7 +19,6 @@ namespace UnityEngine
 
         // offsetSamples counts sample frames (one value per channel each), as in Unity.
         public bool SetData(float[] data, int offsetSamples) => Copy(data, this.data, offsetSamples, true);
-        public bool GetData(float[] data, int offsetSamples) => Copy(this.data, data, offsetSamples, false);
 
         bool Copy(float[] from, float[] to, int offsetSamples, bool set)
         {
@@ -46,6 +45,6 @@ namespace UnityEngine
     }
 
     public enum AudioRolloffMode { Logarithmic, Linear, Custom }
-    public enum AudioSourceCurveType { CustomRolloff, SpatialBlend, ReverbZoneMix, Spread }
-    public enum AudioType { UNKNOWN = 0, ACC = 1, AIFF = 2, MPEG = 13, OGGVORBIS = 14, WAV = 20 }
+    public enum AudioSourceCurveType { CustomRolloff }
+    public enum AudioType { UNKNOWN = 0, OGGVORBIS = 14 }
 }

@@ -12,7 +12,7 @@ namespace UnityEngine.Audio
         public AudioMixer() => AddGroup(null);
         public AudioMixerGroup AddGroup(string name)
         {
-            var g = new AudioMixerGroup { name = name == null ? "Master" : name, audioMixer = this, path = name == null ? "Master" : "Master/" + name };
+            var g = new AudioMixerGroup { name = name == null ? "Master" : name, path = name == null ? "Master" : "Master/" + name };
             groups.Add(g);
             return g;
         }
@@ -25,6 +25,5 @@ namespace UnityEngine.Audio
     public class AudioMixerGroup : Object
     {
         internal string path;
-        public AudioMixer audioMixer { get; internal set; }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine): AudioSource keeping play state (nothing is heard), AnimationCurve, Keyframe.
+// Stand-in for the Unity engine (UnityEngine): AudioSource keeping play state (nothing is heard, custom curves are not kept), AnimationCurve, Keyframe.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -12,11 +12,10 @@ namespace UnityEngine
         double pos, startAt;
         bool playing;
         readonly List<(AudioClip clip, float volumeScale, double time, double elapsed)> shots = new List<(AudioClip, float, double, double)>();
-        readonly AnimationCurve[] curves = new AnimationCurve[4];
         static readonly List<AudioSource> active = new List<AudioSource>();
 
         public float volume = 1, pitch = 1, spatialBlend, dopplerLevel = 1, spread, reverbZoneMix = 1, minDistance = 1, maxDistance = 500;
-        public bool loop, playOnAwake = true, mute;
+        public bool loop, playOnAwake = true;
         public int priority = 128;
         public AudioRolloffMode rolloffMode;
         public AudioMixerGroup outputAudioMixerGroup;
@@ -63,7 +62,7 @@ namespace UnityEngine
 
         public void Stop() { playing = false; pos = 0; shots.Clear(); }
 
-        public void SetCustomCurve(AudioSourceCurveType type, AnimationCurve curve) => curves[(int)type] = curve;
+        public void SetCustomCurve(AudioSourceCurveType type, AnimationCurve curve) { }
 
         void Start(double at)
         {
@@ -105,28 +104,11 @@ namespace UnityEngine
 
     public struct Keyframe
     {
-        public float time, value, inTangent, outTangent;
-        public Keyframe(float time, float value) { this.time = time; this.value = value; inTangent = outTangent = 0; }
+        public Keyframe(float time, float value) { }
     }
 
     public class AnimationCurve
     {
-        public Keyframe[] keys;
-        public AnimationCurve(params Keyframe[] keys) { this.keys = (Keyframe[])keys.Clone(); Array.Sort(this.keys, (a, b) => a.time.CompareTo(b.time)); }
-
-        // Cubic Hermite between keys (Unity's curve form), clamped outside the first and last key.
-        public float Evaluate(float t)
-        {
-            if (keys.Length == 0) return 0;
-            if (t <= keys[0].time) return keys[0].value;
-            for (int i = 1; i < keys.Length; i++)
-            {
-                Keyframe a = keys[i - 1], b = keys[i];
-                if (t > b.time) continue;
-                float d = b.time - a.time, u = (t - a.time) / d, u2 = u * u, u3 = u2 * u;
-                return (2 * u3 - 3 * u2 + 1) * a.value + (u3 - 2 * u2 + u) * d * a.outTangent + (-2 * u3 + 3 * u2) * b.value + (u3 - u2) * d * b.inTangent;
-            }
-            return keys[keys.Length - 1].value;
-        }
+        public AnimationCurve(params Keyframe[] keys) { }
     }
 }

@@ -29,7 +29,7 @@ namespace UnityEngine.Networking
                 catch (Exception e) { Fail(Result.DataProcessingError, e.Message); }
                 isDone = true;
             }
-            return new UnityWebRequestAsyncOperation(this);
+            return new UnityWebRequestAsyncOperation();
         }
 
         void Fail(Result r, string text) { result = r; error = text; }
@@ -38,11 +38,7 @@ namespace UnityEngine.Networking
         public void Dispose() { downloadHandler?.Dispose(); downloadHandler = null; }
     }
 
-    public class UnityWebRequestAsyncOperation : AsyncOperation
-    {
-        public UnityWebRequest webRequest { get; }
-        internal UnityWebRequestAsyncOperation(UnityWebRequest request) => webRequest = request;
-    }
+    public class UnityWebRequestAsyncOperation : AsyncOperation { }
 
     public abstract class DownloadHandler : IDisposable
     {

@@ -5,7 +5,7 @@ namespace UnityEngine
 {
     public class CharacterController : Collider
     {
-        public float radius = .5f, slopeLimit = 45, stepOffset = .3f, skinWidth = .08f, minMoveDistance = .001f;
+        public float radius = .5f, slopeLimit = 45, stepOffset = .3f;
         public float height { get; set; } = 2;
         public Vector3 center { get; set; }
         public bool isGrounded;

@@ -11,15 +11,13 @@ namespace UnityEngine
         public Vector3 point, normal;
         public float distance;
         public Collider collider;
-        public Transform transform => collider ? collider.transform : null;
     }
 
     public class PhysicMaterial : Object { }
 
     public class Rigidbody : Component
     {
-        public bool isKinematic, useGravity = true;
-        public Vector3 velocity;
+        public bool isKinematic;
     }
 
     public class Collider : Component

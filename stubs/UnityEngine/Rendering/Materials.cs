@@ -28,17 +28,16 @@ namespace UnityEngine
     public class Material : Object
     {
         Dictionary<string, object> values = new();
-        HashSet<string> keywords = new();
         public Material(Shader shader) { this.shader = shader; }
         public Material(Material source)
         {
             shader = source.shader; name = source.name;
-            values = new(source.values); keywords = new(source.keywords);
+            values = new(source.values);
         }
         protected internal override Object Duplicate()
         {
             var m = (Material)base.Duplicate();
-            m.values = new(values); m.keywords = new(keywords);
+            m.values = new(values);
             return m;
         }
         public Shader shader { get; set; }
@@ -47,29 +46,26 @@ namespace UnityEngine
         public void SetColor(string name, Color value) => values[name] = value;
         public Color GetColor(string name) => values.TryGetValue(name, out var v) && v is Color c ? c : default;
         public void SetTexture(string name, Texture value) => values[name] = value;
-        public Texture GetTexture(string name) => values.TryGetValue(name, out var v) ? v as Texture : null;
         public void SetFloat(string name, float value) => values[name] = value;
         public void SetInt(string name, int value) => values[name] = (float)value;
         // Scale and offset live in the texture's "_ST" vector, as in Unity: (scale.x, scale.y, offset.x, offset.y).
         public void SetTextureScale(string name, Vector2 value) { var st = ST(name); st.x = value.x; st.y = value.y; values[name + "_ST"] = st; }
         public void SetTextureOffset(string name, Vector2 value) { var st = ST(name); st.z = value.x; st.w = value.y; values[name + "_ST"] = st; }
         Vector4 ST(string name) => values.TryGetValue(name + "_ST", out var v) ? (Vector4)v : new Vector4(1, 1, 0, 0);
-        public void EnableKeyword(string keyword) => keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => keywords.Remove(keyword);
+        public void EnableKeyword(string keyword) { }
         public int FindPass(string passName) => shader ? Array.FindIndex(shader.passes, p => string.Equals(p, passName, StringComparison.OrdinalIgnoreCase)) : -1;
     }
 
     public sealed class MaterialPropertyBlock
     {
-        readonly Dictionary<string, object> values = new();
-        public void Clear() => values.Clear();
-        public void SetTexture(string name, Texture value) => values[name] = value;
+        public void Clear() { }
+        public void SetTexture(string name, Texture value) { }
     }
 
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2 }
+    public enum TextureFormat { RGB24 = 3, RGBA32 = 4 }
+    public enum FilterMode { Point, Bilinear }
+    public enum TextureWrapMode { Repeat, Clamp }
+    public enum RenderTextureFormat { ARGB32 = 0 }
     public enum RenderTextureReadWrite { Default, Linear, sRGB }
 
     public class Texture : Object
@@ -83,21 +79,16 @@ namespace UnityEngine
 
     public sealed class Texture2D : Texture
     {
-        static Texture2D white, black;
+        static Texture2D white;
         Color32[] pixels;
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
-        { this.width = width; this.height = height; format = textureFormat; this.mipChain = mipChain; }
-        public TextureFormat format { get; private set; }
-        internal bool mipChain;
-        public bool isReadable { get; private set; } = true;
+        { this.width = width; this.height = height; }
         public static Texture2D whiteTexture => white ? white : white = Solid("UnityWhite", 255);
-        public static Texture2D blackTexture => black ? black : black = Solid("UnityBlack", 0);
         static Texture2D Solid(string name, byte v)
         {
             var t = new Texture2D(4, 4) { name = name };
             t.SetPixels32(Array.ConvertAll(new int[16], _ => new Color32(v, v, v, 255)));
-            t.Apply(false, true);
             return t;
         }
         public void SetPixel(int x, int y, Color color)
@@ -112,8 +103,8 @@ namespace UnityEngine
             if (colors == null || colors.Length != width * height) throw new ArgumentException("Texture2D.SetPixels32: size of data does not match the texture");
             pixels = (Color32[])colors.Clone();
         }
-        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { if (makeNoLongerReadable) isReadable = false; }
-        // Stand-in only: the pixels as shown on screen (readable or not), for the host's view of the HUD.
+        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
+        // Stand-in only: the pixels as shown on screen, for the host's view of the HUD.
         public Color32[] Shown => pixels;
         // Stand-in helper for ImageConversion: takes a decoded size; the pixels stay blank.
         internal void Resize(int w, int h) { width = w; height = h; pixels = null; }
@@ -129,7 +120,6 @@ namespace UnityEngine
             int w = System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(data.AsSpan(16)), h = System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(data.AsSpan(20));
             if (w <= 0 || h <= 0) return false;
             tex.Resize(w, h);
-            tex.Apply(tex.mipChain, markNonReadable);
             return true;
         }
     }
@@ -137,9 +127,7 @@ namespace UnityEngine
     public sealed class RenderTexture : Texture
     {
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite)
-        { this.width = width; this.height = height; this.depth = depth; this.format = format; }
-        public int depth;
-        public RenderTextureFormat format;
+        { this.width = width; this.height = height; }
         public TextureDimension dimension = TextureDimension.Tex2D;
         public bool Create() => true;
         public void Release() { }
@@ -147,13 +135,13 @@ namespace UnityEngine
 
     public sealed class Sprite : Object { }
 
-    public enum LightType { Spot, Directional, Point, Rectangle, Disc }
-    public enum LightShadows { None, Hard, Soft }
+    public enum LightType { Spot, Directional, Point }
+    public enum LightShadows { None }
 
     public sealed class Light : Behaviour
     {
         public LightType type = LightType.Point;
-        public float spotAngle = 30f, range = 10f, intensity = 1f;
+        public float spotAngle = 30f, range = 10f;
         public Color color = Color.white;
         public LightShadows shadows;
     }
