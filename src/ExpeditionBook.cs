@@ -156,7 +156,8 @@ namespace CompanyGym
             page.SlideSuccess = shield.Slides > 0 ?
                 (float)shield.Dodges / shield.Slides : 0;
             // The crew card switches to mantles when nobody rode a rope but someone climbed.
-            bool mantles = crew && rider.Rides == 0 && rider.Climbs > 0;
+            bool mantles = crew && rider.Rides == 0 && members.Any(m => m.Climbs > 0);
+            if (mantles) rider = Focus(r => r.Climbs, r => r.Ropes);
             page.Cards = new[]
             {
                 new ReportCard(

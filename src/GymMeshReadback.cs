@@ -27,7 +27,8 @@ internal static class GymMeshReadback
             var data=new byte[buffer.count*buffer.stride];
             buffer.GetData(data); streams[i]=data;
         }
-        var mesh=new Mesh{name="CompanyGym_Readable_"+source.name, indexFormat=source.indexFormat};
+        // The copy takes absolute indices, so past 65535 vertices it needs 32-bit ones.
+        var mesh=new Mesh{name="CompanyGym_Readable_"+source.name, indexFormat=source.vertexCount>65535?IndexFormat.UInt32:source.indexFormat};
         var count=source.vertexCount;
         var pos=Attribute(source,streams,VertexAttribute.Position)??throw new InvalidOperationException("Missing position buffer: "+source.name);
         mesh.vertices=pos.Select(p=>new Vector3(p.x,p.y,p.z)).ToArray();
@@ -82,7 +83,8 @@ internal static class GymMeshReadback
             mesh.boneWeights=native;
         }
         else if(source.isReadable&&source.boneWeights.Length==count)mesh.boneWeights=source.boneWeights;
-        else mesh.boneWeights=TransferWeights(mesh.vertices,renderer,fallback,fallbackMesh);
+        else try{mesh.boneWeights=TransferWeights(mesh.vertices,renderer,fallback,fallbackMesh);}
+        catch{UnityEngine.Object.Destroy(mesh);throw;}
         mesh.bounds=source.bounds;
         return mesh;
     }

@@ -71,7 +71,7 @@ namespace CompanyGym
             float t = phase * 2 - 1, lift = Mathf.Sin(Mathf.PI * t);
             // This swing curve goes 0 to 1 with zero speed at both ends, so the foot returns
             // forward smoothly while the lift peaks mid-swing.
-            float run = t - Mathf.Sin(2 * Mathf.PI * t) / Mathf.PI;
+            float run = t - Mathf.Sin(2 * Mathf.PI * t) / (2 * Mathf.PI);
             return new Vector3(side * .18f, .38f + .29f * lift * lift, StrideLength * (run - .5f));
         }
 

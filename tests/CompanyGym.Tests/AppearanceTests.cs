@@ -103,4 +103,18 @@ public class AppearanceTests : HostTest
         }
         finally { straight.Dispose(); }
     }
+
+    // A body mesh that is not readable is copied from its buffers: a 16-bit one reaches past vertex 65535 through a
+    // sub-mesh's base vertex, and the copy keeps every vertex and index.
+    [Fact]
+    public void AReadbackKeepsA16BitMeshWhoseSubMeshReachesPastVertex65535()
+    {
+        var source = new Mesh { vertices = new Vector3[70000], subMeshCount = 2 };
+        source.SetTriangles(new[] { 0, 1, 2 }, 0);
+        source.SetTriangles(new[] { 0, 1, 2 }, 1, true, 69000);
+        source.UploadMeshData(true);
+        Mesh copy = GymMeshReadback.Read(source, null, null);
+        Assert.Equal(70000, copy.vertexCount);
+        Assert.Equal(new[] { 69000, 69001, 69002 }, copy.GetIndices(1));
+    }
 }
