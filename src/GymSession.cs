@@ -14,7 +14,7 @@ namespace CompanyGym
         public double Started;
         public int Steps, Inputs;
         public bool Coffee, Recovered, Mistake, Solved, Resting;
-        public double SetSeconds => Coffee && !Recovered ? 4.0 : 10.0;
+        public double SetSeconds => Coffee && !Recovered ? 4.0 : GymRules.SeriesSeconds;
         public int Tempo => Coffee ? 5 : (Recovered ? 3 : 1);
         internal double EntryGraceUntil { get; private set; }
         internal void Begin(double now)
@@ -46,7 +46,7 @@ namespace CompanyGym
             }
             if (now < Started + SetSeconds) return false;
             // Returns true only when the third set is solved.
-            if (Solved && ++Series == 3) return true;
+            if (Solved && ++Series == GymRules.SeriesCount) return true;
             Steps = 0; Mistake = false;
             if (Coffee && Solved)
             {
@@ -57,7 +57,7 @@ namespace CompanyGym
                 return false;
             }
             // Unsolved sets keep Series and are retried after a 1.25 s rest.
-            Resting = true; Started = now + 1.25;
+            Resting = true; Started = now + GymRules.RestSeconds;
             return false;
         }
     }
