@@ -41,7 +41,7 @@ public sealed class GymPlugin : BaseUnityPlugin
     internal readonly Dictionary<ulong, GymAppearance> Looks = new();
     private readonly List<ulong> staleAppearances = new();
     private readonly Dictionary<ulong, GymRecord> records = new();
-    public GymSession[] Sessions { get; private set; } = new GymSession[12];
+    public GymSession[] Sessions { get; private set; } = new GymSession[GymRules.StationCount];
     internal NetworkManager network;
     private CustomMessagingManager messenger;
     internal GymWorld World;
@@ -423,7 +423,7 @@ public sealed class GymPlugin : BaseUnityPlugin
             if (key is null) { SendNotice(sender, T("Synchronizowanie postępu… spróbuj za chwilę.", "Synchronizing progress… try again shortly.")); return; }
             if ((player.transform.position - World.InteractAt(station)).sqrMagnitude > 16f) { Logger.LogDebug("Workout start rejected: too far, client=" + sender + ", position=" + player.transform.position + ", station=" + station); return; }
             var record = campaign.Player(key);
-            if ((record.Stations & (1 << station)) != 0 && record.Trips == 3)
+            if ((record.Stations & (1 << station)) != 0 && record.Trips == GymRules.PerkTrips)
             {
                 SendWorkoutNotice(sender, station, record, WorkoutNotice.Directions);
                 return;
@@ -495,16 +495,16 @@ public sealed class GymPlugin : BaseUnityPlugin
             reader.ReadValueSafe(out string json, false);
             var snapshot = GymJson.Read<GymSnapshot>(json);
             // Reject the whole message before applying any part of it.
-            if (snapshot is null || snapshot.Protocol != 12 || snapshot.Balance < 0 || snapshot.Epoch < epoch || snapshot.Sessions is null || snapshot.Sessions.Count > 12
+            if (snapshot is null || snapshot.Protocol != GymSnapshot.CurrentProtocol || snapshot.Balance < 0 || snapshot.Epoch < epoch || snapshot.Sessions is null || snapshot.Sessions.Count > GymRules.StationCount
                 || snapshot.Players is null || snapshot.Players.Count > 256) return;
-            if (snapshot.FinishedSets != null && (snapshot.FinishedSets.Length != 12 || Array.Exists(snapshot.FinishedSets, n => n >= 3))) return;
+            if (snapshot.FinishedSets != null && (snapshot.FinishedSets.Length != GymRules.StationCount || Array.Exists(snapshot.FinishedSets, n => n >= GymRules.SeriesCount))) return;
             foreach (var state in snapshot.Players)
-                if (state is null || state.Pass is < 0 or > 3 || state.Level is < 0 or > 3
+                if (state is null || state.Pass is < 0 or > 3 || state.Level is < 0 or > GymRules.MaxLevel
                     || state.Level != GymRules.Count(state.Completed) || (state.Completed & ~GymRules.Mask(state.Perk)) != 0
-                    || (state.Perk == GymPerk.None) != (state.Level == 0) || state.Completed < 0 || state.Completed >= 1 << 12
+                    || (state.Perk == GymPerk.None) != (state.Level == 0) || state.Completed < 0 || state.Completed >= 1 << GymRules.StationCount
                     || !GymCampaign.ValidPerk(state.Perk, state.Trips))
                     return;
-            var sessions = new GymSession[12];
+            var sessions = new GymSession[GymRules.StationCount];
             var active = new HashSet<ulong>();
             foreach (var session in snapshot.Sessions)
             {
@@ -1095,9 +1095,9 @@ public sealed class GymPlugin : BaseUnityPlugin
         int typeMask = mask & GymRules.Mask(type);
         bool completed = (typeMask & (1 << station)) != 0;
         string level = RankName(type, GymRules.Count(typeMask) + (completed ? 0 : 1));
-        if (completed && trips >= 3) return T("Już zaliczone. ", "Already completed. ") + NextWorkout(station, mask, pass);
+        if (completed && trips >= GymRules.PerkTrips) return T("Już zaliczone. ", "Already completed. ") + NextWorkout(station, mask, pass);
         string result = completed
-            ? T("Odnów sylwetkę: ", "Renew build: ") + trips + " → " + 3 + T(" wyprawy", " trips")
+            ? T("Odnów sylwetkę: ", "Renew build: ") + trips + " → " + GymRules.PerkTrips + T(" wyprawy", " trips")
             : (mask != 0 && typeMask == 0 ? T("Po ukończeniu: ", "On completion: ") + RankName(current, GymRules.Count(mask)) + " → " : T("Nagroda: ", "Reward: ")) + level + (typeMask == 0 ? " · " + AbilityName(type) : "");
         string progress = sets > 0 ? T("Wznów od serii ", "Resume at set ") + (sets + 1) + T(" z 3", " of 3") : completed ? "" : T("Ukończ 3 serie", "Finish 3 sets");
         string reward = (progress.Length > 0 ? progress + "\n" : "") + result;
@@ -1144,7 +1144,7 @@ public sealed class GymPlugin : BaseUnityPlugin
     {
         if (network.IsServer || sender != NetworkManager.ServerClientId || r.Length - r.Position != 13) return;
         r.ReadValueSafe(out byte kind); r.ReadValueSafe(out int station); r.ReadValueSafe(out int mask); r.ReadValueSafe(out int pass);
-        if (kind > (int)WorkoutNotice.Purchased || pass is < 0 or > 3 || mask is < 0 or >= (1 << 12)
+        if (kind > (int)WorkoutNotice.Purchased || pass is < 0 or > 3 || mask is < 0 or >= (1 << GymRules.StationCount)
             || (kind >= (int)WorkoutNotice.Included ? station is < 1 or > 3 : !GymRules.ValidStation(station) || (kind != (int)WorkoutNotice.Pass && ((mask & 1 << station) == 0 || (mask & ~GymRules.Mask(GymRules.Types[station])) != 0)))) return;
         ShowWorkoutNotice(station, mask, pass, (WorkoutNotice)kind);
     }
