@@ -85,7 +85,7 @@ public sealed class GymPlugin : BaseUnityPlugin
     internal void SelectPass(int tier) => SendCommand(6, tier, 0, 0, 0);
 
     internal int RadioVolumePercent => receivedLayout && network && !network.IsServer ? receivedRadioPercent : radioVolumePercent.Value;
-    internal void AdjustRadioVolume(int delta) => SendCommand(RadioVolumeCommand, 9, 0, delta, 0);
+    internal void AdjustRadioVolume(int delta) => SendCommand(RadioVolumeCommand, (int)Facility.Stereo, 0, delta, 0);
     internal float EffortVolume => effortVolume.Value;
     internal float EquipmentVolume => equipmentVolume.Value;
     internal bool MusicEnabled => musicEnabled.Value;
@@ -403,10 +403,10 @@ public sealed class GymPlugin : BaseUnityPlugin
             if (player && player.isPlayerControlled && !player.isPlayerDead && Ready && landing == epoch) BuyPass(player, station);
             return;
         }
-        if (action == 4 || action == 5 || action == 8)
+        if (action == 4 || action == 5 || action == RadioVolumeCommand)
         {
-            if (action == 8 && (station != (int)Facility.Stereo || (attempt != 10 && attempt != -10))) return;
-            if (player && player.isPlayerControlled && !player.isPlayerDead && Ready && landing == epoch) HandleFacility(player, station, action == 5, action == 8 ? attempt : 0);
+            if (action == RadioVolumeCommand && (station != (int)Facility.Stereo || (attempt != 10 && attempt != -10))) return;
+            if (player && player.isPlayerControlled && !player.isPlayerDead && Ready && landing == epoch) HandleFacility(player, station, action == 5, action == RadioVolumeCommand ? attempt : 0);
             return;
         }
         if (!player || !player.isPlayerControlled || player.isPlayerDead || !Ready || landing != epoch || !GymRules.ValidStation(station))
@@ -534,7 +534,7 @@ public sealed class GymPlugin : BaseUnityPlugin
             receivedRadioPercent = snapshot.RadioPercent;
             receivedRadioBase = snapshot.RadioBase;
             Array.Copy(snapshot.Occupants, occupants, snapshot.Occupants.Length);
-            occupants[11] = snapshot.HandWasher;
+            occupants[(int)Facility.Washbasin] = snapshot.HandWasher;
             HandWashStarted = snapshot.HandWashStarted;
             coffeeClients.Clear();
             foreach (ulong id in snapshot.Coffee) coffeeClients.Add(id);
