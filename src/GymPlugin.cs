@@ -641,8 +641,8 @@ public sealed class GymPlugin : BaseUnityPlugin
         var languageMigration = Config.Bind("Display", "LanguageRevision", 0, "English-default migration marker.");
         if (languageMigration.Value < 1) { language.Value = "en"; languageMigration.Value = 1; }
         musicEnabled = Config.Bind("Music", "Enabled", true, "Play the Quota FM radio near the stations. Local setting.");
-        musicVolume = Config.Bind<float>("Music", "Volume", 0.28f, new ConfigDescription("Base radio level shared with the crew when hosting.", new AcceptableValueRange<float>(0, 1)));
-        radioVolumePercent = Config.Bind<int>("Music", "TerminalVolumePercent", 90, new ConfigDescription("Shared gym computer volume, saved by the host.", new AcceptableValueRange<int>(0, 100)));
+        musicVolume = Config.Bind<float>("Music", "Volume", GymSnapshot.DefaultRadioBase, new ConfigDescription("Base radio level shared with the crew when hosting.", new AcceptableValueRange<float>(0, 1)));
+        radioVolumePercent = Config.Bind<int>("Music", "TerminalVolumePercent", GymSnapshot.DefaultRadioPercent, new ConfigDescription("Shared gym computer volume, saved by the host.", new AcceptableValueRange<int>(0, 100)));
         effortVolume = Config.Bind<float>("Workout sounds", "Volume", 0.7f, new ConfigDescription("Local workout breath and grunt volume. Set to zero to mute.", new AcceptableValueRange<float>(0, 1)));
         equipmentVolume = Config.Bind<float>("Workout sounds", "EquipmentVolume", 0.65f, new ConfigDescription("Local volume of gym equipment, motors and workout footfalls. Set to zero to mute.", new AcceptableValueRange<float>(0, 1)));
         RopeKey = Config.Bind("Rewards", "RopeKey", UnityEngine.InputSystem.Key.H, "Athlete: press at a ledge to rig your rope, or at either end to pack it.");
