@@ -1135,8 +1135,7 @@ public sealed class GymPlugin : BaseUnityPlugin
     {
         if (id == network.LocalClientId) { ShowWorkoutNotice(station, record.Stations, record.Pass, kind); return; }
         using var w = new FastBufferWriter(16, Allocator.Temp, -1);
-        byte code = (byte)kind;
-        w.WriteValueSafe(code); w.WriteValueSafe(station); w.WriteValueSafe(record.Stations); w.WriteValueSafe(record.Pass);
+        w.WriteValueSafe((byte)kind); w.WriteValueSafe(station); w.WriteValueSafe(record.Stations); w.WriteValueSafe(record.Pass);
         messenger.SendNamedMessage(WorkoutMessage, id, w, NetworkDelivery.ReliableSequenced);
     }
 
