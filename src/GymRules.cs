@@ -310,13 +310,13 @@ public static class GymRules
             // whole file.
             if (Schema != 2 || WorkDays < 0 || Players == null || Players.Count > 1024)
                 throw new InvalidOperationException("Unsupported or invalid gym save.");
-            var names = new HashSet<string>(StringComparer.Ordinal);
+            var keys = new HashSet<string>(StringComparer.Ordinal);
             foreach (var player in Players)
             {
                 // Keys must be unique by ordinal comparison. Stations must belong to the record's
                 // perk and fit in twelve bits, Level must equal their count, and trips must pass
                 // ValidPerk.
-                if (player == null || string.IsNullOrEmpty(player.Key) || !names.Add(player.Key) ||
+                if (player == null || string.IsNullOrEmpty(player.Key) || !keys.Add(player.Key) ||
                     player.Pass < 0 || player.Pass > 3 || player.Level < 0 || player.Level > GymRules.MaxLevel ||
                     player.Level != GymRules.Count(player.Stations) ||
                     (player.Stations & ~GymRules.Mask(player.Perk)) != 0 ||
