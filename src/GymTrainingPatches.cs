@@ -64,13 +64,13 @@ internal static class GymTrainingPatches
     /// Mathf.Lerp clamps t, so a full bonus makes the weight felt exactly 1. For example,
     /// carryWeight 1.4 with a bonus of 0.5 gives 1.2.
     /// </summary>
-    internal static float EffortWeight(PlayerControllerB p) => Mathf.Lerp(p.carryWeight, 1f, Bonus(p, GymPerk.Strongman, 100));
+    internal static float EffortWeight(PlayerControllerB p) => Mathf.Lerp(p.carryWeight, 1f, Bonus(p, GymPerk.Strongman, GymBonus.WeightRelief));
 
     internal static float Weight(PlayerControllerB p)
     {
         // Agile adds weight in proportion to the load above 1. For example, carryWeight 1.4 with a
         // bonus of 0.15 adds 0.06.
-        float liftEffect = (p.carryWeight - 1f) * Bonus(p, GymPerk.Agile, 15);
+        float liftEffect = (p.carryWeight - 1f) * Bonus(p, GymPerk.Agile, GymBonus.LoadPenalty);
         return (p.isSprinting ? p.carryWeight : EffortWeight(p)) + liftEffect;
     }
 
@@ -78,21 +78,21 @@ internal static class GymTrainingPatches
     /// Jump height grows with the square of launch speed, so the square root makes height scale by
     /// 1 + bonus. A bonus of 0.3 gives force ×1.14 and height ×1.3.
     /// </summary>
-    internal static float JumpForce(PlayerControllerB p) => p.jumpForce * Mathf.Sqrt(1f + Bonus(p, GymPerk.Agile, 30));
+    internal static float JumpForce(PlayerControllerB p) => p.jumpForce * Mathf.Sqrt(1f + Bonus(p, GymPerk.Agile, GymBonus.JumpHeight));
 
     internal static float SprintCost(float cost, PlayerControllerB p)
     {
         // Only one of these terms is nonzero, because Rank honours a single perk. Runner makes
         // sprinting costlier and Distance makes it cheaper.
-        return cost * (1f + Bonus(p, GymPerk.Runner, 12) - Bonus(p, GymPerk.Distance, 52));
+        return cost * (1f + Bonus(p, GymPerk.Runner, GymBonus.SprintExpense) - Bonus(p, GymPerk.Distance, GymBonus.StaminaSaving));
     }
 
-    internal static float DiveTime(float original, PlayerControllerB p) => original * (1f + Bonus(p, GymPerk.Distance, 100));
+    internal static float DiveTime(float original, PlayerControllerB p) => original * (1f + Bonus(p, GymPerk.Distance, GymBonus.UnderwaterTime));
 
     internal static float Movement(float original, PlayerControllerB p)
     {
-        if (p.isSprinting) return original * (1f + Bonus(p, GymPerk.Runner, 21)) * (GymPlugin.Instance.HasCoffee(p.actualClientId) ? 2f : 1f);
-        return p.isCrouching ? original : original * (1f - Bonus(p, GymPerk.Strongman, 15));
+        if (p.isSprinting) return original * (1f + Bonus(p, GymPerk.Runner, GymBonus.Sprint)) * (GymPlugin.Instance.HasCoffee(p.actualClientId) ? 2f : 1f);
+        return p.isCrouching ? original : original * (1f - Bonus(p, GymPerk.Strongman, GymBonus.WalkPenalty));
     }
 
     private static float ViewTarget(PlayerControllerB p) => p.targetFOV + (GymPlugin.Instance.HasCoffee(p.actualClientId) ? 12f : 0f);
@@ -101,10 +101,10 @@ internal static class GymTrainingPatches
     {
         // Applies only when a slope slows a sprint. Runner pulls the slowed speed back toward the
         // flat-ground speed.
-        return p.isSprinting && speed < flat ? Mathf.Lerp(speed, flat, Bonus(p, GymPerk.Runner, 45)) : speed;
+        return p.isSprinting && speed < flat ? Mathf.Lerp(speed, flat, Bonus(p, GymPerk.Runner, GymBonus.SlopeRelief)) : speed;
     }
 
-    internal static float StepVolume(float original, PlayerControllerB p) => original * (1f - Bonus(p, GymPerk.Agile, 45));
+    internal static float StepVolume(float original, PlayerControllerB p) => original * (1f - Bonus(p, GymPerk.Agile, GymBonus.QuietSteps));
 
     internal static float Accelerate(float current, float target, float dt, PlayerControllerB p)
     {
