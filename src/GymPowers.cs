@@ -73,11 +73,11 @@ namespace CompanyGym
             return ability;
         }
 
-        internal float ChargeAmount => charging ? Mathf.Clamp01((Time.unscaledTime - chargeStarted - .35f) / .9f) : 0f;
+        internal float ChargeAmount => charging ? Mathf.Clamp01((Time.unscaledTime - chargeStarted - GymRewards.ChargeThreshold) / .9f) : 0f;
         internal bool Charging => charging;
         internal bool Sliding(GameNetcodeStuff.PlayerControllerB p) => Current(p) is { Start.Kind: Slide };
         internal int PoseOf(ulong id) => flexes.TryGetValue(id, out var p) ? p.HitId : -1;
-        internal bool Flexing(ulong actor) { return flexes.TryGetValue(actor, out var p) && plugin.Now >= p.Time && plugin.Now < p.Time + 3.5; }
+        internal bool Flexing(ulong actor) { return flexes.TryGetValue(actor, out var p) && plugin.Now >= p.Time && plugin.Now < p.Time + GymRewards.FlexSeconds; }
         internal bool MarchReady(GameNetcodeStuff.PlayerControllerB p) => Active && GymTrainingPatches.Rank(p, GymPerk.Distance) > 0 && ReadyAt(marchReady, p.actualClientId);
         internal double FlexStart(ulong actor) => flexes.TryGetValue(actor, out var p) ? p.Time : -100d;
         internal uint FlexId(ulong actor) => flexes.TryGetValue(actor, out var p) ? p.Sequence : 0u;
@@ -497,7 +497,7 @@ namespace CompanyGym
                     }
                 }
                 actorIds.Clear();
-                foreach (var pair in flexes) if (!CanFlex(plugin.FindPlayer(pair.Key)) || plugin.Now > pair.Value.Time + 3.5) actorIds.Add(pair.Key);
+                foreach (var pair in flexes) if (!CanFlex(plugin.FindPlayer(pair.Key)) || plugin.Now > pair.Value.Time + GymRewards.FlexSeconds) actorIds.Add(pair.Key);
                 foreach (ulong id in actorIds) Broadcast(new PowerMessage { Kind = 4, Actor = id, Sequence = flexes[id].Sequence }, true);
                 if (Time.unscaledTime >= nextSync)
                 {
@@ -560,7 +560,7 @@ namespace CompanyGym
             var item = charging; float held = Time.unscaledTime - chargeStarted; uint id = chargeId; charging = null; dropAction = null;
             // Under 0.35 s, or without the perk, the release is a normal drop or counter
             // placement. The server is told to cancel the charge.
-            if (!Strong(p) || held < .35f)
+            if (!Strong(p) || held < GymRewards.ChargeThreshold)
             {
                 Send(new PowerMessage { Kind = 2, Sequence = id });
                 var desk = UnityEngine.Object.FindObjectOfType<DepositItemsDesk>();
@@ -655,9 +655,9 @@ namespace CompanyGym
                 // Example: a claim of 2 s after 1.0 s on the server becomes 1.15 s, then Damage
                 // 1150.
                 double held = Math.Min(m.Time, plugin.Now - c.Start + .15);
-                if (held < .35f) return;
+                if (held < GymRewards.ChargeThreshold) return;
                 // Damage carries held milliseconds, capped at 1250. Launch divides by 1000 again.
-                m.Damage = (int)(Math.Min(1.25, held) * 1000d);
+                m.Damage = (int)(Math.Min(GymRewards.FullCharge, held) * 1000d);
                 m.Time = plugin.Now;
                 // The launch happens later in Tick, once the discarded item shows as no longer
                 // held.
@@ -667,12 +667,12 @@ namespace CompanyGym
             {
                 if (!CanFlex(p) || Flexing(sender)) return;
                 int previous = previousPose.TryGetValue(sender, out int last) ? last : -1;
-                for (int offset = 1; offset <= 12; offset++)
+                for (int offset = 1; offset <= GymRules.StationCount; offset++)
                 {
                     // Poses cycle through the completed workout bits 0 to 11, starting after the
                     // last one shown and wrapping at 12. Example: last 3 with bits 1 and 5 set
                     // picks 5, then 1. With no bits set nothing is sent.
-                    int id = (previous + offset) % 12;
+                    int id = (previous + offset) % GymRules.StationCount;
                     if ((plugin.CompletedOf(sender) & 1 << id) == 0) continue;
                     previousPose[sender] = id;
                     Broadcast(new PowerMessage { Kind = 3, HitId = id, Actor = sender, Sequence = ++sequence, Time = plugin.Now, Position = new PowerVector(p.transform.position) });
