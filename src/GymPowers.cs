@@ -147,8 +147,8 @@ namespace CompanyGym
             if (abilities.TryGetValue(m.Actor, out var existing) && existing.Start.Sequence == m.Sequence) return;
             double end = m.Time + Duration(m.Kind, m.Damage);
             // Cooldowns run from the server start time: 24 s for a slide and 45 s for a march.
-            if (m.Kind == Slide) slideReady[m.Actor] = m.Time + 24d;
-            if (m.Kind == March) marchReady[m.Actor] = m.Time + 45d;
+            if (m.Kind == Slide) slideReady[m.Actor] = m.Time + GymBonus.SlideCooldown;
+            if (m.Kind == March) marchReady[m.Actor] = m.Time + GymBonus.MarchCooldown;
             abilities[m.Actor] = new Ability { Start = m, End = end };
             var local = GymPlugin.LocalPlayer;
             if (!local || local.actualClientId != m.Actor) return;
@@ -157,7 +157,7 @@ namespace CompanyGym
             bool launched = pending == m.Sequence; pending = 0; localStopping = false;
             // A start that has already expired, such as a late snapshot, changes nothing locally.
             if (plugin.Now >= end) return;
-            if (launched && (m.Kind == Slide || m.Kind == Mantle)) local.sprintMeter = Mathf.Max(0f, local.sprintMeter - .06f);
+            if (launched && (m.Kind == Slide || m.Kind == Mantle)) local.sprintMeter = Mathf.Max(0f, local.sprintMeter - GymBonus.AbilityCost);
             // MantleStep interpolates from this position, so it has to be recorded when the start
             // arrives.
             if (m.Kind == Mantle) { usedLedge = true; mantleOrigin = local.transform.position; }
@@ -272,7 +272,7 @@ namespace CompanyGym
             // one attempt.
             if (jumpAction == null || !jumpAction.IsPressed()) { if (grounded) usedLedge = false; return; }
             // 0.06 is the stamina a mantle costs in ApplyMobility.
-            if (usedLedge || p.twoHanded || p.isCrouching || p.sprintMeter < .06f) return;
+            if (usedLedge || p.twoHanded || p.isCrouching || p.sprintMeter < GymBonus.AbilityCost) return;
             // For a mantle, the Velocity slot carries the start position and Position carries the
             // ledge root. HandleMobility and Pose read them the same way.
             if (TryLedge(p, rank, out var root)) RequestAbility(Mantle, p.transform.position, root);
@@ -292,7 +292,7 @@ namespace CompanyGym
                     // Sliding moves 20% faster than native, and that extra distance is booked as
                     // debt to be repaid after the slide. Example: 3 s at a native 5 m/s books 5 ×
                     // 0.2 × 3 = 3 m.
-                    distanceDebt += native.magnitude * .2f * Time.deltaTime;
+                    distanceDebt += native.magnitude * GymBonus.SlideGain * Time.deltaTime;
                     return ability.Start.Velocity.Value * speed;
                 }
             }
@@ -301,7 +301,7 @@ namespace CompanyGym
             {
                 // Repayment takes at most 40% of native speed, so the player never drops below 60%
                 // of native. Example: 3 m of debt at 5 m/s walks at 3 m/s for 1.5 s.
-                float cancel = Mathf.Min(distanceDebt, native.magnitude * .4f * Time.deltaTime);
+                float cancel = Mathf.Min(distanceDebt, native.magnitude * GymBonus.RecoveryLoss * Time.deltaTime);
                 distanceDebt -= cancel; return native - native.normalized * (cancel / Time.deltaTime);
             }
             return native;
