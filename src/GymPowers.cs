@@ -411,12 +411,12 @@ namespace CompanyGym
 
         internal bool MantleStep(GameNetcodeStuff.PlayerControllerB p, Vector3 native, out Vector3 step)
         {
-            step = native; var a = Current(p);
-            if (a is not { Start.Kind: Mantle } || p != currentOwner) return false;
+            step = native; var ability = Current(p);
+            if (ability is not { Start.Kind: Mantle } || p != currentOwner) return false;
             // t is taken one frame ahead so the step moves toward where the body should be at the
             // end of this frame. It is clamped to 0..1.
-            float t = Mathf.Clamp01((float)((plugin.Now - a.Start.Time + Time.deltaTime) / MantleTime));
-            var target = a.Start.Position.Value; var approach = mantleOrigin; approach.y = target.y;
+            float t = Mathf.Clamp01((float)((plugin.Now - ability.Start.Time + Time.deltaTime) / MantleTime));
+            var target = ability.Start.Position.Value; var approach = mantleOrigin; approach.y = target.y;
             // Approach keeps the start's x and z at the ledge height. The body first rises
             // straight up while t goes from 0.12 to 0.65, then moves across onto the ledge from
             // 0.65 to 0.93. With MantleTime 3 s that is a rise from 0.36 s to 1.95 s and a
@@ -429,9 +429,9 @@ namespace CompanyGym
 
         internal bool Pose(GameNetcodeStuff.PlayerControllerB p, out int kind, out Vector3 target, out Vector3 forward, out float phase)
         {
-            var a = Current(p); kind = a?.Start.Kind ?? 0; target = a?.Start.Position.Value ?? default(Vector3);
-            forward = kind == Mantle ? Flat(target - a.Start.Velocity.Value).normalized : Vector3.zero;
-            phase = kind == Mantle ? Mathf.Clamp01((float)((plugin.Now - a.Start.Time) / MantleTime)) : 0f;
+            var ability = Current(p); kind = ability?.Start.Kind ?? 0; target = ability?.Start.Position.Value ?? default(Vector3);
+            forward = kind == Mantle ? Flat(target - ability.Start.Velocity.Value).normalized : Vector3.zero;
+            phase = kind == Mantle ? Mathf.Clamp01((float)((plugin.Now - ability.Start.Time) / MantleTime)) : 0f;
             return kind == Slide || kind == Mantle;
         }
 
