@@ -1266,22 +1266,22 @@ namespace CompanyGym
         {
             if (!cordMaterial) cordMaterial = RopeMaterial(new Color(.92f, .48f, .09f));
             if (!anchorMaterial) anchorMaterial = RopeMaterial(new Color(.23f, .25f, .28f));
-            var root = new GameObject("Company Gym crew rope"); Vector3 bottom = site.Position.Value, top = site.Velocity.Value;
-            root.transform.position = top; Vector3 away = Flat(top - bottom).normalized, across = Vector3.Cross(Vector3.up, away);
-            Vector3 midAnchor = bottom + Vector3.up * .14f, cord = new Vector3(top.x, midAnchor.y, top.z) - away * .2f, pack = top + Vector3.up * .24f - away * .2f;
-            Strand(root.transform, bottom + .1f * across, midAnchor, .055f, anchorMaterial);
-            Strand(root.transform, midAnchor, bottom - .1f * across, .055f, anchorMaterial);
+            var root = new GameObject("Company Gym crew rope"); Vector3 top = site.Position.Value, bottom = site.Velocity.Value;
+            root.transform.position = bottom; Vector3 away = Flat(bottom - top).normalized, across = Vector3.Cross(Vector3.up, away);
+            Vector3 midAnchor = top + Vector3.up * .14f, cord = new Vector3(bottom.x, midAnchor.y, bottom.z) - away * .2f, pack = bottom + Vector3.up * .24f - away * .2f;
+            Strand(root.transform, top + .1f * across, midAnchor, .055f, anchorMaterial);
+            Strand(root.transform, midAnchor, top - .1f * across, .055f, anchorMaterial);
             Strand(root.transform, midAnchor, cord, .033f, cordMaterial);
             Strand(root.transform, cord, pack, .033f, cordMaterial);
             // Up to four coils are drawn, each only while it stays below the cord end.
             for (int i = 0; i < 4 && pack.y + i * .19f + .09f < cord.y; i++)
                 Strand(root.transform, pack + Vector3.up * (i * .19f), pack + Vector3.up * (i * .19f + .085f), .058f, anchorMaterial);
             var use = new GameObject("Climb crew rope"); use.transform.SetParent(root.transform, false);
-            use.transform.position = top + Vector3.up * Mathf.Min(1.1f, (bottom.y - top.y) * .5f) - away * .2f;
+            use.transform.position = bottom + Vector3.up * Mathf.Min(1.1f, (top.y - bottom.y) * .5f) - away * .2f;
             use.layer = LayerMask.NameToLayer("InteractableObject"); use.tag = "InteractTrigger";
             var box = use.AddComponent<BoxCollider>(); box.isTrigger = true;
             // The trigger is at most 1.95 m tall.
-            box.size = new Vector3(.48f, Mathf.Min(1.95f, bottom.y - top.y), .48f);
+            box.size = new Vector3(.48f, Mathf.Min(1.95f, top.y - bottom.y), .48f);
             var trigger = use.AddComponent<InteractTrigger>();
             trigger.oneHandedItemAllowed = trigger.twoHandedItemAllowed = true;
             trigger.specialCharacterAnimation = false;
