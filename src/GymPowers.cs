@@ -732,9 +732,8 @@ namespace CompanyGym
             // The throw is aimed 0.18 higher before normalizing.
             throwDirection = (throwDirection + Vector3.up * .18f).normalized;
             Vector3 chest = p.transform.position + Vector3.up * 1.55f;
-            int mask = geometryMask;
             Vector3 safeOffset = throwDirection * .65f;
-            if (Physics.SphereCast(chest, .18f, throwDirection, out var clear, .65f, mask, QueryTriggerInteraction.Ignore))
+            if (Physics.SphereCast(chest, .18f, throwDirection, out var clear, .65f, geometryMask, QueryTriggerInteraction.Ignore))
                 safeOffset = throwDirection * Mathf.Max(0f, clear.distance - .05f);
             Vector3 position = chest + safeOffset;
             // Speed scales with the square root of gravity over 9.81 and never drops below 1.
