@@ -60,7 +60,7 @@ namespace CompanyGym
         Vector3 lastClearPosition;
 
         static bool IsMobility(int kind) => kind is >= Slide and <= StopAbility;
-        static GymPerk BuildFor(int kind) => kind == March ? GymPerk.Distance : kind == Slide ? GymPerk.Runner : GymPerk.Agile;
+        static GymPerk PerkFor(int kind) => kind == March ? GymPerk.Distance : kind == Slide ? GymPerk.Runner : GymPerk.Agile;
         static float Duration(int kind, int rank) => kind == March ? GymBonus.MarchSeconds(rank) : kind == Slide ? GymBonus.SlideSeconds(rank) : MantleTime;
         bool ReadyAt(Dictionary<ulong, double> times, ulong id) => !times.TryGetValue(id, out var value) || plugin.Now >= value;
 
@@ -69,7 +69,7 @@ namespace CompanyGym
             // An ability counts only while unexpired and while its perk rank is above zero. On the
             // local owner it is hidden as soon as a stop has been sent, before the server confirms
             // the stop.
-            if (!p || !abilities.TryGetValue(p.actualClientId, out var ability) || ability.End <= plugin.Now || p == currentOwner && localStopping || GymTrainingPatches.Rank(p, BuildFor(ability.Start.Kind)) == 0) return null;
+            if (!p || !abilities.TryGetValue(p.actualClientId, out var ability) || ability.End <= plugin.Now || p == currentOwner && localStopping || GymTrainingPatches.Rank(p, PerkFor(ability.Start.Kind)) == 0) return null;
             return ability;
         }
 
@@ -109,7 +109,7 @@ namespace CompanyGym
                 if (abilities.TryGetValue(id, out var active) && active.Start.Sequence == m.Sequence) Broadcast(new PowerMessage { Actor = id, Kind = StopAbility, Sequence = m.Sequence, Time = plugin.Now });
                 return;
             }
-            int rank = GymTrainingPatches.Rank(p, BuildFor(m.Kind));
+            int rank = GymTrainingPatches.Rank(p, PerkFor(m.Kind));
             if (rank == 0 || !Eligible(p) || Current(p) != null || !m.Position.Valid || !m.Velocity.Valid) return;
             if (m.Kind == Slide && (!ReadyAt(slideReady, id) || m.Velocity.Value.sqrMagnitude < .5f)) return;
             if (m.Kind == March && !ReadyAt(marchReady, id)) return;
@@ -172,7 +172,7 @@ namespace CompanyGym
             {
                 if (pair.Value.End <= plugin.Now) continue;
                 var p = plugin.FindPlayer(pair.Key);
-                if (GymTrainingPatches.Rank(p, BuildFor(pair.Value.Start.Kind)) == 0 || !Eligible(p)) actorIds.Add(pair.Key);
+                if (GymTrainingPatches.Rank(p, PerkFor(pair.Value.Start.Kind)) == 0 || !Eligible(p)) actorIds.Add(pair.Key);
             }
             foreach (ulong id in actorIds) Broadcast(new PowerMessage { Kind = StopAbility, Actor = id, Sequence = abilities[id].Start.Sequence, Time = plugin.Now });
         }
