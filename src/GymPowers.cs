@@ -55,7 +55,7 @@ namespace CompanyGym
         readonly Dictionary<ulong, RideReceipt> approvedRides = new();
         readonly Dictionary<uint, CrewRope> ropes = new();
         Material cordMaterial, anchorMaterial;
-        GameNetcodeStuff.PlayerControllerB currentOwner;
+        PlayerControllerB currentOwner;
         CharacterController slideBody;
         Vector3 lastClearPosition;
 
@@ -64,7 +64,7 @@ namespace CompanyGym
         static float Duration(int kind, int rank) => kind == March ? GymBonus.MarchSeconds(rank) : kind == Slide ? GymBonus.SlideSeconds(rank) : MantleTime;
         bool ReadyAt(Dictionary<ulong, double> times, ulong id) => !times.TryGetValue(id, out var value) || plugin.Now >= value;
 
-        Ability Current(GameNetcodeStuff.PlayerControllerB p)
+        Ability Current(PlayerControllerB p)
         {
             // An ability counts only while unexpired and while its perk rank is above zero. On the
             // local owner it is hidden as soon as a stop has been sent, before the server confirms
@@ -75,14 +75,14 @@ namespace CompanyGym
 
         internal float ChargeAmount => charging ? Mathf.Clamp01((Time.unscaledTime - chargeStarted - GymRewards.ChargeThreshold) / .9f) : 0f;
         internal bool Charging => charging;
-        internal bool Sliding(GameNetcodeStuff.PlayerControllerB p) => Current(p) is { Start.Kind: Slide };
+        internal bool Sliding(PlayerControllerB p) => Current(p) is { Start.Kind: Slide };
         internal int PoseOf(ulong id) => flexes.TryGetValue(id, out var p) ? p.HitId : -1;
         internal bool Flexing(ulong actor) { return flexes.TryGetValue(actor, out var p) && plugin.Now >= p.Time && plugin.Now < p.Time + GymRewards.FlexSeconds; }
-        internal bool MarchReady(GameNetcodeStuff.PlayerControllerB p) => Active && GymTrainingPatches.Rank(p, GymPerk.Distance) > 0 && ReadyAt(marchReady, p.actualClientId);
+        internal bool MarchReady(PlayerControllerB p) => Active && GymTrainingPatches.Rank(p, GymPerk.Distance) > 0 && ReadyAt(marchReady, p.actualClientId);
         internal double FlexStart(ulong actor) => flexes.TryGetValue(actor, out var p) ? p.Time : -100d;
         internal uint FlexId(ulong actor) => flexes.TryGetValue(actor, out var p) ? p.Sequence : 0u;
 
-        bool Eligible(GameNetcodeStuff.PlayerControllerB p) => Free(p) && p.jetpackControls is not true && p.disablingJetpackControls is not true && !p.isSinking && p.inVehicleAnimation is not true && plugin.SessionFor(p.actualClientId) == null && plugin.SeatOf(p.actualClientId) < 0;
+        bool Eligible(PlayerControllerB p) => Free(p) && p.jetpackControls is not true && p.disablingJetpackControls is not true && !p.isSinking && p.inVehicleAnimation is not true && plugin.SessionFor(p.actualClientId) == null && plugin.SeatOf(p.actualClientId) < 0;
         void RequestAbility(int kind, Vector3 direction, Vector3 position)
         {
             // Only one request is in flight at a time. After 1 s without an answer a new one may
@@ -92,7 +92,7 @@ namespace CompanyGym
             Send(new PowerMessage { Kind = kind, Sequence = pending, Velocity = new PowerVector(direction), Position = new PowerVector(position) });
         }
 
-        void CancelAbility(GameNetcodeStuff.PlayerControllerB p, Ability active)
+        void CancelAbility(PlayerControllerB p, Ability active)
         {
             // localStopping makes this fire once per ability. ApplyMobility clears it on the next
             // start.
@@ -101,7 +101,7 @@ namespace CompanyGym
             Send(new PowerMessage { Kind = StopAbility, Sequence = active.Start.Sequence });
         }
 
-        void HandleMobility(GameNetcodeStuff.PlayerControllerB p, PowerMessage m)
+        void HandleMobility(PlayerControllerB p, PowerMessage m)
         {
             ulong id = p.actualClientId;
             if (m.Kind == StopAbility)
@@ -194,14 +194,14 @@ namespace CompanyGym
             runningTime = distanceDebt = 0f; usedLedge = localStopping = false; pending = 0; jumpAction = null;
         }
 
-        internal void JumpStarted(GameNetcodeStuff.PlayerControllerB p)
+        internal void JumpStarted(PlayerControllerB p)
         {
             if (p != GymPlugin.LocalPlayer) return;
             var ability = Current(p);
             if (ability is { Start.Kind: March } or { Start.Kind: Slide }) CancelAbility(p, ability);
         }
 
-        internal void StaminaUpdated(GameNetcodeStuff.PlayerControllerB p, float before)
+        internal void StaminaUpdated(PlayerControllerB p, float before)
         {
             if (!Active || p != GymPlugin.LocalPlayer) return;
             // A march starts at the moment sprinting empties stamina, from above zero to zero or
@@ -209,9 +209,9 @@ namespace CompanyGym
             if (before > 0f && p.sprintMeter <= 0f && p.isSprinting && Eligible(p) && MarchReady(p)) RequestAbility(March, Vector3.zero, p.transform.position);
         }
 
-        internal bool MarchFor(GameNetcodeStuff.PlayerControllerB walker) => MarchLeader(walker) != null;
+        internal bool MarchFor(PlayerControllerB walker) => MarchLeader(walker) != null;
 
-        Ability MarchLeader(GameNetcodeStuff.PlayerControllerB walker)
+        Ability MarchLeader(PlayerControllerB walker)
         {
             if (!walker || walker.isSprinting || walker.isPlayerDead || abilities.Count == 0) return null;
             // Only followers within 4 m (16 squared) qualify. At equal distance the lower actor id
@@ -237,9 +237,9 @@ namespace CompanyGym
             return best;
         }
 
-        static bool CancelDirection(GameNetcodeStuff.PlayerControllerB p) { var keyboard = Keyboard.current; return Mathf.Abs(p.moveInputVector.x) > .2f || p.moveInputVector.y < -.2f || (keyboard != null && (keyboard.leftArrowKey.isPressed || keyboard.rightArrowKey.isPressed || keyboard.downArrowKey.isPressed)); }
+        static bool CancelDirection(PlayerControllerB p) { var keyboard = Keyboard.current; return Mathf.Abs(p.moveInputVector.x) > .2f || p.moveInputVector.y < -.2f || (keyboard != null && (keyboard.leftArrowKey.isPressed || keyboard.rightArrowKey.isPressed || keyboard.downArrowKey.isPressed)); }
 
-        void TickMobility(GameNetcodeStuff.PlayerControllerB p)
+        void TickMobility(PlayerControllerB p)
         {
             // Enemy colliders ignored during a slide are restored as soon as the slide ends.
             // Overlap is resolved only for a living player.
@@ -278,7 +278,7 @@ namespace CompanyGym
             if (TryLedge(p, rank, out var root)) RequestAbility(Mantle, p.transform.position, root);
         }
 
-        internal Vector3 MoveVelocity(GameNetcodeStuff.PlayerControllerB p, Vector3 native)
+        internal Vector3 MoveVelocity(PlayerControllerB p, Vector3 native)
         {
             if (!Active || p != GymPlugin.LocalPlayer) return native;
             var ability = Current(p);
@@ -308,7 +308,7 @@ namespace CompanyGym
         }
 
         static bool EnemyBody(Collider collider) => collider.GetComponentInParent<EnemyAI>() || collider.GetComponentInParent<EnemyAICollisionDetect>();
-        void MakeRoomForSlide(GameNetcodeStuff.PlayerControllerB p, Vector3 direction, float speed)
+        void MakeRoomForSlide(PlayerControllerB p, Vector3 direction, float speed)
         {
             var body = p.thisController;
             if (slideBody != body) { ReleaseEnemyBodies(false); slideBody = body; lastClearPosition = p.transform.position; }
@@ -358,14 +358,14 @@ namespace CompanyGym
         /// </summary>
         bool Stable(Collider c) => c && !c.attachedRigidbody && !c.GetComponentInParent<GrabbableObject>() && !c.GetComponentInParent<DoorLock>() && !c.GetComponentInParent<EnemyAI>() && !c.GetComponentInParent<Animator>();
 
-        bool HasLedgeSupport(GameNetcodeStuff.PlayerControllerB p, Vector3 root)
+        bool HasLedgeSupport(PlayerControllerB p, Vector3 root)
         {
             float feet = p.thisController.center.y - p.thisController.height * .5f;
             // The ground must lie within 0.13 m below the feet and be walkable.
             return Physics.Raycast(root + Vector3.up * (feet + .12f), Vector3.down, out var hit, .25f, geometryMask, QueryTriggerInteraction.Ignore) && Stable(hit.collider) && Vector3.Angle(hit.normal, Vector3.up) < p.thisController.slopeLimit;
         }
 
-        bool LandingClear(GameNetcodeStuff.PlayerControllerB p, Vector3 at)
+        bool LandingClear(PlayerControllerB p, Vector3 at)
         {
             var controller = p.thisController;
             float radius = controller.radius * .93f; Vector3 center = at + controller.center, parts = Vector3.up * (controller.height * .5f - controller.radius);
@@ -374,8 +374,8 @@ namespace CompanyGym
             return !Physics.CheckCapsule(center - parts + Vector3.up * .04f, center + parts, radius, geometryMask, QueryTriggerInteraction.Ignore);
         }
 
-        internal bool TryLedge(GameNetcodeStuff.PlayerControllerB p, int rank, out Vector3 root) { return TryLedgeFrom(p, rank, p.transform.position, Flat(p.transform.forward).normalized, out root); }
-        bool TryLedgeFrom(GameNetcodeStuff.PlayerControllerB p, int rank, Vector3 origin, Vector3 direction, out Vector3 root)
+        internal bool TryLedge(PlayerControllerB p, int rank, out Vector3 root) { return TryLedgeFrom(p, rank, p.transform.position, Flat(p.transform.forward).normalized, out root); }
+        bool TryLedgeFrom(PlayerControllerB p, int rank, Vector3 origin, Vector3 direction, out Vector3 root)
         {
             root = default; var controller = p.thisController;
             Vector3 feet = origin + controller.center - Vector3.up * (controller.height * .5f);
@@ -409,7 +409,7 @@ namespace CompanyGym
                 && !Physics.CapsuleCast(approach + controller.center - parts, approach + controller.center + parts, clearanceRadius, (root - approach).normalized, (root - approach).magnitude, geometryMask, QueryTriggerInteraction.Ignore);
         }
 
-        internal bool MantleStep(GameNetcodeStuff.PlayerControllerB p, Vector3 native, out Vector3 step)
+        internal bool MantleStep(PlayerControllerB p, Vector3 native, out Vector3 step)
         {
             step = native; var ability = Current(p);
             if (ability is not { Start.Kind: Mantle } || p != currentOwner) return false;
@@ -427,7 +427,7 @@ namespace CompanyGym
             step = current - p.transform.position; p.fallValue = p.fallValueUncapped = 0f; return true;
         }
 
-        internal bool Pose(GameNetcodeStuff.PlayerControllerB p, out int kind, out Vector3 target, out Vector3 forward, out float phase)
+        internal bool Pose(PlayerControllerB p, out int kind, out Vector3 target, out Vector3 forward, out float phase)
         {
             var ability = Current(p); kind = ability?.Start.Kind ?? 0; target = ability?.Start.Position.Value ?? default(Vector3);
             forward = kind == Mantle ? Flat(target - ability.Start.Velocity.Value).normalized : Vector3.zero;
@@ -442,7 +442,7 @@ namespace CompanyGym
         /// Free holds only for a living player outside menus, chat, ladders and special animations.
         /// The quick menu counts only for the local player.
         /// </summary>
-        static bool Free(GameNetcodeStuff.PlayerControllerB p) => p && p.isPlayerControlled && !p.isPlayerDead && !p.inTerminalMenu && !p.inSpecialMenu && !p.isTypingChat && !p.isClimbingLadder && !p.inSpecialInteractAnimation && !p.inAnimationWithEnemy && (p != GymPlugin.LocalPlayer || !p.quickMenuManager || !p.quickMenuManager.isMenuOpen);
+        static bool Free(PlayerControllerB p) => p && p.isPlayerControlled && !p.isPlayerDead && !p.inTerminalMenu && !p.inSpecialMenu && !p.isTypingChat && !p.isClimbingLadder && !p.inSpecialInteractAnimation && !p.inAnimationWithEnemy && (p != GymPlugin.LocalPlayer || !p.quickMenuManager || !p.quickMenuManager.isMenuOpen);
 
         internal void Bind(NetworkManager network)
         {
@@ -533,18 +533,18 @@ namespace CompanyGym
         /// A pose lasts only while the player stays within about 0.16 m (0.025 squared) of where it
         /// started.
         /// </summary>
-        bool CanFlex(GameNetcodeStuff.PlayerControllerB p) => Free(p) && plugin.LevelOf(p.actualClientId) > 0 && !p.currentlyHeldObjectServer && plugin.SessionFor(p.actualClientId) == null && p.isSprinting is not true && p.isFallingFromJump is not true && p.performingEmote is not true && p.isCrouching is not true && (!flexes.TryGetValue(p.actualClientId, out var state) || (p.transform.position - state.Position.Value).sqrMagnitude < .025f);
-        static bool Strong(GameNetcodeStuff.PlayerControllerB p) => GymTrainingPatches.Rank(p, GymPerk.Strongman) > 0;
-        static bool CanThrow(GameNetcodeStuff.PlayerControllerB p, GrabbableObject item) => item.itemProperties && item.grabbable && p.jetpackControls is not true && p.disablingJetpackControls is not true;
+        bool CanFlex(PlayerControllerB p) => Free(p) && plugin.LevelOf(p.actualClientId) > 0 && !p.currentlyHeldObjectServer && plugin.SessionFor(p.actualClientId) == null && p.isSprinting is not true && p.isFallingFromJump is not true && p.performingEmote is not true && p.isCrouching is not true && (!flexes.TryGetValue(p.actualClientId, out var state) || (p.transform.position - state.Position.Value).sqrMagnitude < .025f);
+        static bool Strong(PlayerControllerB p) => GymTrainingPatches.Rank(p, GymPerk.Strongman) > 0;
+        static bool CanThrow(PlayerControllerB p, GrabbableObject item) => item.itemProperties && item.grabbable && p.jetpackControls is not true && p.disablingJetpackControls is not true;
         static bool IsWorkShovel(GrabbableObject item) => item is Shovel && item.itemProperties && (item.itemProperties.spawnPrefab && string.Equals(item.itemProperties.spawnPrefab.name, "Shovel", StringComparison.OrdinalIgnoreCase) || string.Equals(item.itemProperties.itemName, "Shovel", StringComparison.OrdinalIgnoreCase));
 
-        internal bool BeginDrop(GameNetcodeStuff.PlayerControllerB p, InputAction.CallbackContext context)
+        internal bool BeginDrop(PlayerControllerB p, InputAction.CallbackContext context)
         {
             // True means the press started a charge or one is already running.
-            if (!Active || !Strong(p) || p != GymPlugin.LocalPlayer || !p.IsOwner || !context.performed || !Free(p) || plugin.LocalTraining || p.activatingItem || (bool)HarmonyLib.AccessTools.Field(typeof(GameNetcodeStuff.PlayerControllerB), "throwingObject").GetValue(p) || p.isGrabbingObjectAnimation || !p.isHoldingObject) return false;
+            if (!Active || !Strong(p) || p != GymPlugin.LocalPlayer || !p.IsOwner || !context.performed || !Free(p) || plugin.LocalTraining || p.activatingItem || (bool)AccessTools.Field(typeof(PlayerControllerB), "throwingObject").GetValue(p) || p.isGrabbingObjectAnimation || !p.isHoldingObject) return false;
             var item = p.currentlyHeldObjectServer;
             if (!item || !CanThrow(p, item) || !item.IsSpawned || ShipBuildModeManager.Instance && ShipBuildModeManager.Instance.InBuildMode) return false;
-            if ((float)AccessTools.Field(typeof(GameNetcodeStuff.PlayerControllerB), "timeSinceSwitchingSlots").GetValue(p) < .2f) return false;
+            if ((float)AccessTools.Field(typeof(PlayerControllerB), "timeSinceSwitchingSlots").GetValue(p) < .2f) return false;
             var desk = UnityEngine.Object.FindObjectOfType<DepositItemsDesk>();
             // Items over the deposit counter are not charged, so the normal drop still places
             // them.
@@ -555,7 +555,7 @@ namespace CompanyGym
             return true;
         }
 
-        void ReleaseCharge(GameNetcodeStuff.PlayerControllerB p)
+        void ReleaseCharge(PlayerControllerB p)
         {
             var item = charging; float held = Time.unscaledTime - chargeStarted; uint id = chargeId; charging = null; dropAction = null;
             // Under 0.35 s, or without the perk, the release is a normal drop or counter
@@ -726,7 +726,7 @@ namespace CompanyGym
             else Attach(flight, flight.Position);
         }
 
-        void Launch(GameNetcodeStuff.PlayerControllerB p, GrabbableObject item, Charge c)
+        void Launch(PlayerControllerB p, GrabbableObject item, Charge c)
         {
             Vector3 throwDirection = c.Pending.Velocity.Value.normalized;
             // The throw is aimed 0.18 higher before normalizing.
@@ -847,7 +847,7 @@ namespace CompanyGym
             if (f.Anchor) UnityEngine.Object.Destroy(f.Anchor.gameObject);
         }
 
-        internal bool SendMelee(EnemyAI enemy, GameNetcodeStuff.PlayerControllerB victim, int damage, Vector3 direction, bool sound, int hitId)
+        internal bool SendMelee(EnemyAI enemy, PlayerControllerB victim, int damage, Vector3 direction, bool sound, int hitId)
         {
             var scope = GymPowerPatches.Current;
             if (!Active || scope == null || !Strong(scope.Actor) || !IsWorkShovel(scope.Weapon) || scope.Actor != GymPlugin.LocalPlayer
@@ -859,13 +859,13 @@ namespace CompanyGym
             return true;
         }
 
-        void Melee(ulong sender, GameNetcodeStuff.PlayerControllerB p, PowerMessage m)
+        void Melee(ulong sender, PlayerControllerB p, PowerMessage m)
         {
             var weapon = p.currentlyHeldObjectServer;
             if (!weapon || weapon.NetworkObjectId != m.Item || !Strong(p) || !IsWorkShovel(weapon) || !m.Velocity.Valid || m.Damage < 1 || m.Damage > 100
                 || !net.SpawnManager.SpawnedObjects.TryGetValue(m.Target, out var targetObject)) return;
             var enemy = targetObject.GetComponent<EnemyAI>();
-            var player = targetObject.GetComponent<GameNetcodeStuff.PlayerControllerB>();
+            var player = targetObject.GetComponent<PlayerControllerB>();
             if (m.PlayerTarget ? !player || player == p || player.isPlayerDead : !enemy || enemy.isEnemyDead) return;
             // The target must be within 8 m (64 squared).
             if ((targetObject.transform.position - p.transform.position).sqrMagnitude > 64f) return;
@@ -928,7 +928,7 @@ namespace CompanyGym
             messages = null; net = null; charges.Clear(); flexes.Clear(); previousPose.Clear(); swings.Clear(); finished.Clear(); flightBuffer.Clear(); actorIds.Clear();
         }
 
-        internal bool BlockSlideHit(GameNetcodeStuff.PlayerControllerB p, bool damaging)
+        internal bool BlockSlideHit(PlayerControllerB p, bool damaging)
         {
             var ability = Current(p);
             if (ability is not { Start.Kind: Slide }) return false;
@@ -938,7 +938,7 @@ namespace CompanyGym
             return true;
         }
 
-        internal void ReachedLedge(GameNetcodeStuff.PlayerControllerB p)
+        internal void ReachedLedge(PlayerControllerB p)
         {
             var ability = Current(p);
             if (ability is { Start.Kind: Mantle } && (p.transform.position - ability.Start.Position.Value).sqrMagnitude < .01f)
@@ -947,7 +947,7 @@ namespace CompanyGym
 
         void ReportOnce(Ability ability, int kind) { if (ability.ReportSent) return; ability.ReportSent = true; Send(new PowerMessage { Kind = kind, Sequence = ability.Start.Sequence }); }
 
-        internal float RecoveryDivisor(float original, GameNetcodeStuff.PlayerControllerB walker)
+        internal float RecoveryDivisor(float original, PlayerControllerB walker)
         {
             var leader = MarchLeader(walker);
             if (walker == GymPlugin.LocalPlayer)
@@ -962,7 +962,7 @@ namespace CompanyGym
             return leader != null ? 4f : original;
         }
 
-        internal float MeasureMarchGain(float gain, GameNetcodeStuff.PlayerControllerB p)
+        internal float MeasureMarchGain(float gain, PlayerControllerB p)
         {
             if (marchSource == null || p != GymPlugin.LocalPlayer) return gain;
             // helped is the stamina gained minus what gain × normalRecoveryRatio would have given,
@@ -1041,7 +1041,7 @@ namespace CompanyGym
 
         int RopeMask => geometryMask | 1 << LayerMask.NameToLayer("InteractableObject");
 
-        void TickRopes(GameNetcodeStuff.PlayerControllerB p)
+        void TickRopes(PlayerControllerB p)
         {
             // When not landed, the server removes every rope with sequence 0 and clients clear
             // locally.
@@ -1079,7 +1079,7 @@ namespace CompanyGym
         bool RopePath(CharacterController body, Vector3 bottom, Vector3 top)
         { Vector3 bend = new Vector3(bottom.x, top.y, bottom.z); return FreePassage(body, bottom, bend) && FreePassage(body, bend, top); }
 
-        bool FindRopeSite(GameNetcodeStuff.PlayerControllerB p, Vector3 at, Vector3 facing, out Vector3 top, out Vector3 bottom)
+        bool FindRopeSite(PlayerControllerB p, Vector3 at, Vector3 facing, out Vector3 top, out Vector3 bottom)
         {
             top = bottom = default; var body = p.thisController; Vector3 direction = Flat(facing).normalized;
             if (direction.sqrMagnitude < .9f || !Surface(at + Vector3.up * .25f, .5f, out var start)) return false;
@@ -1101,17 +1101,17 @@ namespace CompanyGym
             return false;
         }
 
-        static bool AtFoot(GameNetcodeStuff.PlayerControllerB p, CrewRope rope)
+        static bool AtFoot(PlayerControllerB p, CrewRope rope)
         {
             // The player must be on the same side of the factory door as the rope, within 2.35 m
             // horizontally and 1.2 m vertically of the bottom.
             if (p.isInsideFactory != rope.Site.Flag || Flat(p.transform.position - rope.Bottom).sqrMagnitude > UseRadius * UseRadius || Mathf.Abs(p.transform.position.y - rope.Bottom.y) >= 1.2f) return false;
             return p.transform.position.y < rope.Top.y - .45f;
         }
-        bool BottomAccessible(GameNetcodeStuff.PlayerControllerB p, CrewRope rope)
+        bool BottomAccessible(PlayerControllerB p, CrewRope rope)
         { return AtFoot(p, rope) && Surface(rope.Bottom + Vector3.up * .16f, .32f, out _) && Surface(p.transform.position + Vector3.up * .3f, .8f, out var ground) && FreePassage(p.thisController, ground.point, rope.Bottom); }
 
-        bool ExitAvailable(GameNetcodeStuff.PlayerControllerB p, CrewRope rope, Vector3 probe, out Vector3 exit)
+        bool ExitAvailable(PlayerControllerB p, CrewRope rope, Vector3 probe, out Vector3 exit)
         {
             exit = default;
             if (!Surface(probe + Vector3.up * .3f, .55f, out var landing) || !RopePath(p.thisController, rope.Bottom, landing.point)) return false;
@@ -1121,7 +1121,7 @@ namespace CompanyGym
                     && Mathf.Abs(player.transform.position.y - exit.y) < 1.8f && Flat(player.transform.position - exit).sqrMagnitude < .8f) return false;
             return true;
         }
-        bool FindExit(GameNetcodeStuff.PlayerControllerB p, CrewRope rope, out Vector3 exit)
+        bool FindExit(PlayerControllerB p, CrewRope rope, out Vector3 exit)
         {
             Vector3 direction = Flat(rope.Top - rope.Bottom).normalized, side = Vector3.Cross(Vector3.up, direction);
             // Tries the top, then 1 m further along the rope's direction, then 1 m to either side.
@@ -1137,7 +1137,7 @@ namespace CompanyGym
             return !Physics.Linecast(feet + chest, end + chest, RopeMask, QueryTriggerInteraction.Ignore);
         }
 
-        static Vector3 RopeUserPosition(GameNetcodeStuff.PlayerControllerB p, Vector3 reported)
+        static Vector3 RopeUserPosition(PlayerControllerB p, Vector3 reported)
         {
             Vector3 local = p.transform.position; if (p.IsOwner) return local;
             Vector3 server = p.transform.parent ? p.transform.parent.TransformPoint(p.serverPlayerPosition) : p.serverPlayerPosition;
@@ -1146,7 +1146,7 @@ namespace CompanyGym
             return (server - reported).sqrMagnitude < (local - reported).sqrMagnitude ? server : local;
         }
 
-        void HandleRope(GameNetcodeStuff.PlayerControllerB p, PowerMessage m)
+        void HandleRope(PlayerControllerB p, PowerMessage m)
         {
             if (!GymPlugin.Landed || !Eligible(p) || Current(p) != null) return;
             ulong actor = p.actualClientId;
@@ -1215,7 +1215,7 @@ namespace CompanyGym
             if ((local.transform.position - m.Position.Value).sqrMagnitude < .09f) Send(new PowerMessage { Kind = RopeArrived, Sequence = m.Sequence, Item = m.Item });
         }
 
-        void UseRope(GameNetcodeStuff.PlayerControllerB p, PowerMessage site)
+        void UseRope(PlayerControllerB p, PowerMessage site)
         {
             if (!Active || p != GymPlugin.LocalPlayer || !Eligible(p) || !GymPlugin.Landed) return;
             // Each press gets a new id, so older replies are ignored.
