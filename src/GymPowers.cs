@@ -76,11 +76,11 @@ namespace CompanyGym
         internal float ChargeAmount => charging ? Mathf.Clamp01((Time.unscaledTime - chargeStarted - GymRewards.ChargeThreshold) / .9f) : 0f;
         internal bool Charging => charging;
         internal bool Sliding(PlayerControllerB p) => Current(p) is { Start.Kind: Slide };
-        internal int PoseOf(ulong id) => flexes.TryGetValue(id, out var p) ? p.HitId : -1;
-        internal bool Flexing(ulong actor) { return flexes.TryGetValue(actor, out var p) && plugin.Now >= p.Time && plugin.Now < p.Time + GymRewards.FlexSeconds; }
+        internal int PoseOf(ulong id) => flexes.TryGetValue(id, out var flex) ? flex.HitId : -1;
+        internal bool Flexing(ulong actor) { return flexes.TryGetValue(actor, out var flex) && plugin.Now >= flex.Time && plugin.Now < flex.Time + GymRewards.FlexSeconds; }
         internal bool MarchReady(PlayerControllerB p) => Active && GymTrainingPatches.Rank(p, GymPerk.Distance) > 0 && ReadyAt(marchReady, p.actualClientId);
-        internal double FlexStart(ulong actor) => flexes.TryGetValue(actor, out var p) ? p.Time : -100d;
-        internal uint FlexId(ulong actor) => flexes.TryGetValue(actor, out var p) ? p.Sequence : 0u;
+        internal double FlexStart(ulong actor) => flexes.TryGetValue(actor, out var flex) ? flex.Time : -100d;
+        internal uint FlexId(ulong actor) => flexes.TryGetValue(actor, out var flex) ? flex.Sequence : 0u;
 
         bool Eligible(PlayerControllerB p) => Free(p) && p.jetpackControls is not true && p.disablingJetpackControls is not true && !p.isSinking && p.inVehicleAnimation is not true && plugin.SessionFor(p.actualClientId) == null && plugin.SeatOf(p.actualClientId) < 0;
         void RequestAbility(int kind, Vector3 direction, Vector3 position)
