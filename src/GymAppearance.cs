@@ -473,10 +473,10 @@ internal sealed class GymAppearance : IDisposable
 	private void FlexPose(float blend)
 	{
 		if (!bones.TryGetValue("spine.004", out Transform? head)) return;
-		int shape = GymPlugin.Instance.Powers.PoseOf(Player.actualClientId);
-		if (!GymRules.ValidStation(shape)) return;
+		int pose = GymPlugin.Instance.Powers.PoseOf(Player.actualClientId);
+		if (!GymRules.ValidStation(pose)) return;
 		if (bones.TryGetValue("spine.002", out Transform? chest))
-			chest.rotation = Quaternion.AngleAxis(PoseLean[shape] * blend, Player.transform.right) * chest.rotation;
+			chest.rotation = Quaternion.AngleAxis(PoseLean[pose] * blend, Player.transform.right) * chest.rotation;
 		foreach (HandBones hand in hands)
 			if (hand.Wrist is { } wrist && wrist)
 			{
@@ -489,8 +489,8 @@ internal sealed class GymAppearance : IDisposable
 				}
 				// Hand offsets are in metres from the head along (right, up, forward), with right
 				// mirrored by side, so a positive x points away from the body's centre line.
-				Vector3 shapeHand = side < 0 ? PoseLeft[shape] : PoseRight[shape];
-				Vector3 contact = head.position + right * shapeHand.x + up * shapeHand.y + forward * shapeHand.z;
+				Vector3 poseHand = side < 0 ? PoseLeft[pose] : PoseRight[pose];
+				Vector3 contact = head.position + right * poseHand.x + up * poseHand.y + forward * poseHand.z;
 				SolveLimb(wrist, Vector3.Lerp(wrist.position, contact, blend), right - up * .35f - forward * .08f);
 				for (int j = 0; j < hand.Fingers.Length; j++)
 				{
