@@ -446,23 +446,23 @@ internal sealed class GymAppearance : IDisposable
 	{
 		if (!hand.Wrist || blend <= 0) return;
 		Transform wrist = hand.Wrist;
-		Vector3 localPlam = Vector3.zero;
+		Vector3 localPalm = Vector3.zero;
 		if (hand.PalmFrame(out Vector3 currentCenter, out Vector3 currentFacing, out Vector3 currentNormal) && currentNormal.sqrMagnitude > .5f)
 		{
-			localPlam = wrist.InverseTransformPoint(currentCenter);
+			localPalm = wrist.InverseTransformPoint(currentCenter);
 			// pitch maps the current palm frame onto (forward, side-signed up) while keeping the
 			// wrist's rotation relative to that frame.
 			Quaternion pitch = Quaternion.LookRotation(forward, Vector3.up * side) * Quaternion.Inverse(Quaternion.LookRotation(currentFacing, currentNormal)) * wrist.rotation;
 			wrist.rotation = Quaternion.Slerp(wrist.rotation, pitch, blend);
 		}
-		Vector3 target = Vector3.Lerp(wrist.TransformPoint(localPlam), contact, blend);
+		Vector3 target = Vector3.Lerp(wrist.TransformPoint(localPalm), contact, blend);
 		Vector3 bend = outward - forward * .4f;
-		SolveLimb(wrist, target - wrist.TransformVector(localPlam), bend);
-		Vector3 error = target - wrist.TransformPoint(localPlam);
+		SolveLimb(wrist, target - wrist.TransformVector(localPalm), bend);
+		Vector3 error = target - wrist.TransformPoint(localPalm);
 		if (error.sqrMagnitude > 1e-4f && wrist.parent && wrist.parent.parent)
 		{
 			wrist.parent.parent.position += Vector3.ClampMagnitude(error, .1f * blend);
-			SolveLimb(wrist, target - wrist.TransformVector(localPlam), bend);
+			SolveLimb(wrist, target - wrist.TransformVector(localPalm), bend);
 		}
 	}
 
