@@ -360,10 +360,10 @@ internal sealed class GymAppearance : IDisposable
 		{
 			GymPhysique physique = GymPhysique.For(shape);
 			float progress = level / 3f;
-			// armor is true only when not seated and either not exercising or at one of the listed
+			// grounded is true only when not seated and either not exercising or at one of the listed
 			// stations.
-			bool armor = !seated && (session == null || session.Station == 1 || session.Station == 3 || session.Station == 4 || session.Station == 6 || session.Station == 7 || session.Station == 8 || session.Station == 11);
-			ApplyBuild(physique, progress, meshChanged, armor);
+			bool grounded = !seated && (session == null || session.Station == 1 || session.Station == 3 || session.Station == 4 || session.Station == 6 || session.Station == 7 || session.Station == 8 || session.Station == 11);
+			ApplyBuild(physique, progress, meshChanged, grounded);
 		}
 		// Ride seats finish with their own arm and leg poses and skip the seat, exercise, ability
 		// and flex poses below.
@@ -514,7 +514,7 @@ internal sealed class GymAppearance : IDisposable
 	private int PoseSide(string side, Transform reference) =>
 		bones.TryGetValue("arm." + side + "_upper", out Transform? upper) && bones.TryGetValue("spine", out Transform? spine) ? (Vector3.Dot(upper.position - spine.position, reference.right) < 0 ? -1 : 1) : Side(side);
 
-	private void ApplyBuild(GymPhysique shape, float progress, bool armor, bool grounded)
+	private void ApplyBuild(GymPhysique shape, float progress, bool meshChanged, bool grounded)
 	{
 		void Widen(string name, float girth)
 		{
@@ -546,7 +546,7 @@ internal sealed class GymAppearance : IDisposable
 			rightFoot.parent.localPosition *= longer;
 			if (grounded && bones.TryGetValue("spine", out Transform? hips)) hips.position += Vector3.up * (contact - Mathf.Min(leftFoot.position.y, rightFoot.position.y));
 		}
-		if (armor)
+		if (meshChanged)
 		{
 			foreach (string side in Sides)
 			{
