@@ -337,12 +337,12 @@ internal sealed class GymAppearance : IDisposable
 		foreach (Transform cosmetic in cosmetics) Remember(cosmetic);
 		frameApplied = true;
 		if (session != null && world != null) ExercisePose(session, world, now);
-		bool rideBike = seat == 10;
-		bool rideBoxingFrame = seat == 11;
-		bool suspendedRide = rideBike || rideBoxingFrame;
-		if (suspendedRide)
+		bool drinkingCoffee = seat == 10;
+		bool washingHands = seat == 11;
+		bool standing = drinkingCoffee || washingHands;
+		if (standing)
 		{
-			// Ride seats start from the bind pose rebuilt in the constructor, so the animator's
+			// Standing spots start from the bind pose rebuilt in the constructor, so the animator's
 			// current pose does not carry into the seated alignment.
 			foreach (BoneFrame neutral in this.neutral)
 				if (neutral.Bone)
@@ -351,11 +351,11 @@ internal sealed class GymAppearance : IDisposable
 					neutral.Bone.localRotation = neutral.Rotation;
 					neutral.Bone.localScale = neutral.Scale;
 				}
-			Transform frameBike = world!.Anchor(seat);
-			AlignPose(frameBike, frameBike.TransformPoint(Vector3.up * (rideBoxingFrame ? 1.16f : 1.26f)), rideBoxingFrame ? Quaternion.AngleAxis(24, frameBike.right) : Quaternion.identity, false);
+			Transform spot = world!.Anchor(seat);
+			AlignPose(spot, spot.TransformPoint(Vector3.up * (washingHands ? 1.16f : 1.26f)), washingHands ? Quaternion.AngleAxis(24, spot.right) : Quaternion.identity, false);
 		}
 		float sit = seat == 7 ? GymPlugin.Instance.ToiletPose(now) : 1;
-		if (seated && !suspendedRide) AlignSeat(world!.Anchor(seat), sit, seat == 7);
+		if (seated && !standing) AlignSeat(world!.Anchor(seat), sit, seat == 7);
 		if (level > 0)
 		{
 			GymPhysique physique = GymPhysique.For(shape);
@@ -365,10 +365,10 @@ internal sealed class GymAppearance : IDisposable
 			bool grounded = !seated && (session == null || session.Station == 1 || session.Station == 3 || session.Station == 4 || session.Station == 6 || session.Station == 7 || session.Station == 8 || session.Station == 11);
 			ApplyBuild(physique, progress, meshChanged, grounded);
 		}
-		// Ride seats finish with their own arm and leg poses and skip the seat, exercise, ability
+		// Standing spots finish with their own arm and leg poses and skip the seat, exercise, ability
 		// and flex poses below.
-		if (rideBoxingFrame) { WashHands(world!, (float)(now - GymPlugin.Instance.HandWashStarted)); return; }
-		if (rideBike) { DrinkCoffee(world!, (float)(now - GymPlugin.Instance.CoffeeStarted)); return; }
+		if (washingHands) { WashHands(world!, (float)(now - GymPlugin.Instance.HandWashStarted)); return; }
+		if (drinkingCoffee) { DrinkCoffee(world!, (float)(now - GymPlugin.Instance.CoffeeStarted)); return; }
 		if (seated)
 		{
 			SeatPose(world!.Anchor(seat), sit, seat == 7);
@@ -973,26 +973,26 @@ internal sealed class GymAppearance : IDisposable
 	/// </summary>
 	private void WashHands(GymWorld world, float t)
 	{
-		Transform rack = world.Anchor(11);
+		Transform spot = world.Anchor(11);
 		float step = Phase(t, .06f, .85f) * (1 - Phase(t, 3.72f, 4.43f));
 		float rinse = Phase(t, .88f, 1.22f) * (1 - Phase(t, 2.8f, 3.18f));
 		float tap = Phase(t, .01f, .42f) * (1 - Phase(t, .64f, .95f)) + Phase(t, 3.25f, 3.62f) * (1 - Phase(t, 3.89f, 4.38f));
 		// Oscillates at 13 rad/s, a period of about 0.48 s, and only while rinsing.
 		float dealFingers = Mathf.Sin((t - 1) * 13) * rinse;
-		Vector3 spout = world.Spout - rack.up * .105f;
+		Vector3 spout = world.Spout - spot.up * .105f;
 		foreach (string suffix in Sides)
 		{
-			int side = PoseSide(suffix, rack);
+			int side = PoseSide(suffix, spot);
 			if (bones.TryGetValue("foot." + suffix, out Transform? foot))
 			{
-				SolveLimb(foot, rack.TransformPoint(new Vector3(side * .18f, .13f, side * .045f)), rack.forward);
+				SolveLimb(foot, spot.TransformPoint(new Vector3(side * .18f, .13f, side * .045f)), spot.forward);
 				if (exerciseFeet.TryGetValue(foot, out Quaternion toes)) foot.rotation = toes;
 			}
 			if (!bones.TryGetValue("hand." + suffix, out Transform? hand)) continue;
-			Vector3 rest = rack.TransformPoint(new Vector3(side * .31f, 1.09f, .21f));
-			Vector3 shoulder = spout + side * (rack.right * Mathf.Lerp(.041f, .024f, rinse) + rack.forward * (.054f * dealFingers) + rack.up * (.018f * dealFingers));
+			Vector3 rest = spot.TransformPoint(new Vector3(side * .31f, 1.09f, .21f));
+			Vector3 shoulder = spout + side * (spot.right * Mathf.Lerp(.041f, .024f, rinse) + spot.forward * (.054f * dealFingers) + spot.up * (.018f * dealFingers));
 			float taken = side > 0 ? tap : 0;
-			Vector3 contact = Vector3.Lerp(Vector3.Lerp(rest, shoulder, step), world.TapHandle + rack.up * .022f, taken);
+			Vector3 contact = Vector3.Lerp(Vector3.Lerp(rest, shoulder, step), world.TapHandle + spot.up * .022f, taken);
 			Vector3 localPalm = Vector3.zero;
 			if (bones.TryGetValue("finger2." + suffix, out Transform? first) && bones.TryGetValue("finger5." + suffix, out Transform? last))
 			{
@@ -1002,13 +1002,13 @@ internal sealed class GymAppearance : IDisposable
 				localPalm = hand.InverseTransformPoint(currentCenter) * .8f;
 				if (knuckles.sqrMagnitude > 1e-8f)
 				{
-					Vector3 facing = (rack.forward - rack.right * side * .26f - rack.up * .12f).normalized;
-					Vector3 normal = Quaternion.AngleAxis(10 * dealFingers + 35 * (1 - rinse), rack.forward) * rack.right;
-					normal = Vector3.Lerp(normal, rack.up * side, taken);
+					Vector3 facing = (spot.forward - spot.right * side * .26f - spot.up * .12f).normalized;
+					Vector3 normal = Quaternion.AngleAxis(10 * dealFingers + 35 * (1 - rinse), spot.forward) * spot.right;
+					normal = Vector3.Lerp(normal, spot.up * side, taken);
 					hand.rotation = Quaternion.LookRotation(facing, normal) * Quaternion.Inverse(Quaternion.LookRotation(currentFacing, knuckles)) * hand.rotation;
 				}
 			}
-			SolveLimb(hand, contact - hand.TransformVector(localPalm), rack.right * side * .68f - rack.up * .6f - rack.forward * .2f);
+			SolveLimb(hand, contact - hand.TransformVector(localPalm), spot.right * side * .68f - spot.up * .6f - spot.forward * .2f);
 		}
 	}
 
@@ -1019,27 +1019,27 @@ internal sealed class GymAppearance : IDisposable
 	/// </summary>
 	private void DrinkCoffee(GymWorld world, float time)
 	{
-		Transform bike = world.Anchor(10);
-		// The drinking hand is whichever lies on the -1 side relative to the bike; the other hand
+		Transform spot = world.Anchor(10);
+		// The drinking hand is whichever lies on the -1 side relative to the spot; the other hand
 		// is held at a fixed point.
-		string suffix = PoseSide("L", bike) < 0 ? "L" : "R";
+		string suffix = PoseSide("L", spot) < 0 ? "L" : "R";
 		if (!bones.TryGetValue("hand." + suffix, out Transform? hand)) return;
 		string empty = suffix == "L" ? "R" : "L";
 		if (bones.TryGetValue("hand." + empty, out Transform? idle))
-			SolveLimb(idle, bike.TransformPoint(new Vector3(.34f, 1.06f, .12f)), -bike.up + bike.right * .32f);
+			SolveLimb(idle, spot.TransformPoint(new Vector3(.34f, 1.06f, .12f)), -spot.up + spot.right * .32f);
 		foreach (string side in Sides)
 			if (bones.TryGetValue("foot." + side, out Transform? foot))
-				SolveLimb(foot, bike.TransformPoint(new Vector3(PoseSide(side, bike) * .19f, .13f, .03f)), bike.forward);
+				SolveLimb(foot, spot.TransformPoint(new Vector3(PoseSide(side, spot) * .19f, .13f, .03f)), spot.forward);
 		float reach = Phase(time, 0, .27f), grip = Phase(time, .27f, .78f);
 		float settle = Phase(time, .70f, .95f), give = Phase(time, 1.02f, 1.22f);
 		float quaff = Phase(time, 1.22f, 1.63f), eyes = settle * (1 - give);
 		if (bones.TryGetValue("spine.004", out Transform? head))
-			head.rotation = Quaternion.AngleAxis(-9 * eyes, bike.right) * head.rotation;
-		Vector3 mouth = Helmet.position + bike.forward * .174f + bike.up * .025f - bike.right * .035f;
-		Quaternion raisedCup = bike.rotation * Quaternion.Euler(-57 * eyes, 0, 0);
+			head.rotation = Quaternion.AngleAxis(-9 * eyes, spot.right) * head.rotation;
+		Vector3 mouth = Helmet.position + spot.forward * .174f + spot.up * .025f - spot.right * .035f;
+		Quaternion raisedCup = spot.rotation * Quaternion.Euler(-57 * eyes, 0, 0);
 		Vector3 mouthToCup = raisedCup * new Vector3(0, .15f, -.057f);
 		Vector3 liftedHeel = mouth - mouthToCup;
-		Vector3 tableGrip = bike.TransformPoint(new Vector3(-.26f, 1.13f, .31f));
+		Vector3 tableGrip = spot.TransformPoint(new Vector3(-.26f, 1.13f, .31f));
 		Vector3 grasped = Vector3.Lerp(Vector3.Lerp(world.CupOnTray, liftedHeel, grip), tableGrip, give);
 		Vector3 handGrip = grasped + raisedCup * new Vector3(-.1f, .082f, 0);
 		Vector3 localPalm = Vector3.zero;
@@ -1056,7 +1056,7 @@ internal sealed class GymAppearance : IDisposable
 			}
 		}
 		float liquid = reach * (1 - quaff);
-		SolveLimb(hand, Vector3.Lerp(hand.position, handGrip - hand.TransformVector(localPalm), liquid), -bike.up - bike.right * .65f);
+		SolveLimb(hand, Vector3.Lerp(hand.position, handGrip - hand.TransformVector(localPalm), liquid), -spot.up - spot.right * .65f);
 		// While held, the cup follows where the palm actually ended up after IK rather than the
 		// requested point.
 		if (time >= .27f && time < 1.22f)
@@ -1064,17 +1064,17 @@ internal sealed class GymAppearance : IDisposable
 		for (int finger = 2; finger <= 5; finger++)
 		{
 			if (bones.TryGetValue("finger" + finger + "." + suffix, out Transform? root))
-				root.rotation = Quaternion.AngleAxis(46 * liquid, bike.up) * root.rotation;
+				root.rotation = Quaternion.AngleAxis(46 * liquid, spot.up) * root.rotation;
 			if (bones.TryGetValue("finger" + finger + "." + suffix + ".001", out Transform? tip))
-				tip.rotation = Quaternion.AngleAxis(38 * liquid, bike.up) * tip.rotation;
+				tip.rotation = Quaternion.AngleAxis(38 * liquid, spot.up) * tip.rotation;
 		}
 		if (time > 1.22f)
 		{
 			float place = Mathf.InverseLerp(1.22f, 1.64f, time);
-			grasped = Vector3.Lerp(tableGrip, bike.TransformPoint(new Vector3(.21f, .065f, .25f)), place);
+			grasped = Vector3.Lerp(tableGrip, spot.TransformPoint(new Vector3(.21f, .065f, .25f)), place);
 			// This adds an arc over the set-down: 0.99 × p × (1 - p) peaks at about 0.25 m at p =
 			// 0.5.
-			grasped += bike.up * (.99f * place * (1 - place));
+			grasped += spot.up * (.99f * place * (1 - place));
 			raisedCup *= Quaternion.Euler(23 * place, 0, -101 * place);
 		}
 		world.Cup.SetPositionAndRotation(grasped, raisedCup);
