@@ -252,8 +252,8 @@ internal sealed class GymAppearance : IDisposable
 		GymPerk shape = level > 0 ? (GymPerk)GymPlugin.Instance.PerkOf(Player.actualClientId) : 0;
 		if (!GymRules.IsType(shape)) level = 0;
 		int seat = world != null ? GymPlugin.Instance.SeatOf(Player.actualClientId) : -1;
-		// Seat index 6 does not count as seated.
-		bool seated = seat >= 0 && seat != 6;
+		// The shower does not count as seated.
+		bool seated = seat >= 0 && seat != (int)Facility.Shower;
 		bool meshChanged = false;
 		foreach (Skin target in skins)
 		{
@@ -337,8 +337,8 @@ internal sealed class GymAppearance : IDisposable
 		foreach (Transform cosmetic in cosmetics) Remember(cosmetic);
 		frameApplied = true;
 		if (session != null && world != null) ExercisePose(session, world, now);
-		bool drinkingCoffee = seat == 10;
-		bool washingHands = seat == 11;
+		bool drinkingCoffee = seat == (int)Facility.Coffee;
+		bool washingHands = seat == (int)Facility.Washbasin;
 		bool standing = drinkingCoffee || washingHands;
 		if (standing)
 		{
@@ -354,8 +354,8 @@ internal sealed class GymAppearance : IDisposable
 			Transform spot = world!.Anchor(seat);
 			AlignPose(spot, spot.TransformPoint(Vector3.up * (washingHands ? 1.16f : 1.26f)), washingHands ? Quaternion.AngleAxis(24, spot.right) : Quaternion.identity, false);
 		}
-		float sit = seat == 7 ? GymPlugin.Instance.ToiletPose(now) : 1;
-		if (seated && !standing) AlignSeat(world!.Anchor(seat), sit, seat == 7);
+		float sit = seat == (int)Facility.Toilet ? GymPlugin.Instance.ToiletPose(now) : 1;
+		if (seated && !standing) AlignSeat(world!.Anchor(seat), sit, seat == (int)Facility.Toilet);
 		if (level > 0)
 		{
 			GymPhysique physique = GymPhysique.For(shape);
@@ -371,7 +371,7 @@ internal sealed class GymAppearance : IDisposable
 		if (drinkingCoffee) { DrinkCoffee(world!, (float)(now - GymPlugin.Instance.CoffeeStarted)); return; }
 		if (seated)
 		{
-			SeatPose(world!.Anchor(seat), sit, seat == 7);
+			SeatPose(world!.Anchor(seat), sit, seat == (int)Facility.Toilet);
 		}
 		else if (session != null && world != null)
 		{
@@ -973,7 +973,7 @@ internal sealed class GymAppearance : IDisposable
 	/// </summary>
 	private void WashHands(GymWorld world, float t)
 	{
-		Transform spot = world.Anchor(11);
+		Transform spot = world.Anchor((int)Facility.Washbasin);
 		float step = Phase(t, .06f, .85f) * (1 - Phase(t, 3.72f, 4.43f));
 		float rinse = Phase(t, .88f, 1.22f) * (1 - Phase(t, 2.8f, 3.18f));
 		float tap = Phase(t, .01f, .42f) * (1 - Phase(t, .64f, .95f)) + Phase(t, 3.25f, 3.62f) * (1 - Phase(t, 3.89f, 4.38f));
@@ -1019,7 +1019,7 @@ internal sealed class GymAppearance : IDisposable
 	/// </summary>
 	private void DrinkCoffee(GymWorld world, float time)
 	{
-		Transform spot = world.Anchor(10);
+		Transform spot = world.Anchor((int)Facility.Coffee);
 		// The drinking hand is whichever lies on the -1 side relative to the spot; the other hand
 		// is held at a fixed point.
 		string suffix = PoseSide("L", spot) < 0 ? "L" : "R";
