@@ -394,9 +394,9 @@ internal sealed class GymAppearance : IDisposable
 	{
 		Transform root = Player.transform;
 		if (!bones.TryGetValue("spine", out Transform? spine)) return;
-		// kind 10 uses a fixed crouch in place of the phase-driven pose below and ignores target,
+		// Slide uses a fixed crouch in place of the phase-driven pose below and ignores target,
 		// forward and phase.
-		if (kind == 10)
+		if (kind == GymPowers.Slide)
 		{
 			spine.position -= Vector3.up * .65f;
 			if (bones.TryGetValue("spine.002", out Transform? trunk)) trunk.rotation = Quaternion.AngleAxis(-22, root.right) * trunk.rotation;
