@@ -380,12 +380,12 @@ internal sealed class GymAppearance : IDisposable
 		}
 		else if (level > 0 && GymPlugin.Instance.Powers.Pose(Player, out int power, out Vector3 powerTarget, out Vector3 forward, out float phase))
 			AbilityPose(power, powerTarget, forward, phase);
-		else if (level > 0 && now >= flexStarted && now < flexStarted + 3.5)
+		else if (level > 0 && now >= flexStarted && now < flexStarted + GymRewards.FlexSeconds)
 		{
 			// This is an envelope over the 3.5 s window that ramps in over the first 0.35 s and
 			// out over the last 0.35 s. At 0.1 s in, blend is 0.1 / 0.35 ≈ 0.29; from 0.35 s to
 			// 3.15 s it is 1.
-			float flex = Mathf.Clamp01((float)(now - flexStarted) / .35f) * Mathf.Clamp01((float)(flexStarted + 3.5 - now) / .35f);
+			float flex = Mathf.Clamp01((float)(now - flexStarted) / .35f) * Mathf.Clamp01((float)(flexStarted + GymRewards.FlexSeconds - now) / .35f);
 			FlexPose(flex);
 		}
 	}
