@@ -359,7 +359,7 @@ internal sealed class GymAppearance : IDisposable
 		if (level > 0)
 		{
 			GymPhysique physique = GymPhysique.For(shape);
-			float progress = level / 3f;
+			float progress = level / (float)GymRules.MaxLevel;
 			// grounded is true only when not seated and either not exercising or at one of the listed
 			// stations.
 			bool grounded = !seated && (session == null || session.Station == 1 || session.Station == 3 || session.Station == 4 || session.Station == 6 || session.Station == 7 || session.Station == 8 || session.Station == 11);
@@ -631,7 +631,7 @@ internal sealed class GymAppearance : IDisposable
 			}
 		}
 		Vector3[] offsets = GymPhysique.For(shape).Offsets(vertices, weights, binds, renderer.bones);
-		Mesh[] levels = new Mesh[3];
+		Mesh[] levels = new Mesh[GymRules.MaxLevel];
 		for (int level = 1; level <= levels.Length; level++)
 		{
 			Vector3[] current = new Vector3[vertices.Length];
