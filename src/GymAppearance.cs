@@ -249,7 +249,7 @@ internal sealed class GymAppearance : IDisposable
 		if (!Player || Player.isPlayerDead) return;
 		// The perk is read only when the level is positive. A perk that GymRules.IsType rejects
 		// drops the level to 0, so neither sculpting nor the build is applied.
-		GymPerk shape = level > 0 ? (GymPerk)GymPlugin.Instance.PerkOf(Player.actualClientId) : 0;
+		GymPerk shape = level > 0 ? GymPlugin.Instance.PerkOf(Player.actualClientId) : 0;
 		if (!GymRules.IsType(shape)) level = 0;
 		int seat = world != null ? GymPlugin.Instance.SeatOf(Player.actualClientId) : -1;
 		// The shower does not count as seated.
