@@ -1024,23 +1024,23 @@ internal sealed class GymAppearance : IDisposable
 		// is held at a fixed point.
 		string suffix = PoseSide("L", spot) < 0 ? "L" : "R";
 		if (!bones.TryGetValue("hand." + suffix, out Transform? hand)) return;
-		string empty = suffix == "L" ? "R" : "L";
-		if (bones.TryGetValue("hand." + empty, out Transform? idle))
+		string idleSuffix = suffix == "L" ? "R" : "L";
+		if (bones.TryGetValue("hand." + idleSuffix, out Transform? idle))
 			SolveLimb(idle, spot.TransformPoint(new Vector3(.34f, 1.06f, .12f)), -spot.up + spot.right * .32f);
 		foreach (string side in Sides)
 			if (bones.TryGetValue("foot." + side, out Transform? foot))
 				SolveLimb(foot, spot.TransformPoint(new Vector3(PoseSide(side, spot) * .19f, .13f, .03f)), spot.forward);
-		float reach = Phase(time, 0, .27f), grip = Phase(time, .27f, .78f);
+		float reach = Phase(time, 0, .27f), lift = Phase(time, .27f, .78f);
 		float settle = Phase(time, .70f, .95f), give = Phase(time, 1.02f, 1.22f);
-		float quaff = Phase(time, 1.22f, 1.63f), eyes = settle * (1 - give);
+		float setDown = Phase(time, 1.22f, 1.63f), tilt = settle * (1 - give);
 		if (bones.TryGetValue("spine.004", out Transform? head))
-			head.rotation = Quaternion.AngleAxis(-9 * eyes, spot.right) * head.rotation;
+			head.rotation = Quaternion.AngleAxis(-9 * tilt, spot.right) * head.rotation;
 		Vector3 mouth = Helmet.position + spot.forward * .174f + spot.up * .025f - spot.right * .035f;
-		Quaternion raisedCup = spot.rotation * Quaternion.Euler(-57 * eyes, 0, 0);
+		Quaternion raisedCup = spot.rotation * Quaternion.Euler(-57 * tilt, 0, 0);
 		Vector3 mouthToCup = raisedCup * new Vector3(0, .15f, -.057f);
-		Vector3 liftedHeel = mouth - mouthToCup;
+		Vector3 cupAtMouth = mouth - mouthToCup;
 		Vector3 tableGrip = spot.TransformPoint(new Vector3(-.26f, 1.13f, .31f));
-		Vector3 grasped = Vector3.Lerp(Vector3.Lerp(world.CupOnTray, liftedHeel, grip), tableGrip, give);
+		Vector3 grasped = Vector3.Lerp(Vector3.Lerp(world.CupOnTray, cupAtMouth, lift), tableGrip, give);
 		Vector3 handGrip = grasped + raisedCup * new Vector3(-.1f, .082f, 0);
 		Vector3 localPalm = Vector3.zero;
 		if (bones.TryGetValue("finger2." + suffix, out Transform? first) && bones.TryGetValue("finger5." + suffix, out Transform? last))
@@ -1052,11 +1052,11 @@ internal sealed class GymAppearance : IDisposable
 			if (knuckles.sqrMagnitude > 1e-8f)
 			{
 				Quaternion roll = Quaternion.LookRotation(raisedCup * Vector3.forward, raisedCup * Vector3.right) * Quaternion.Inverse(Quaternion.LookRotation(currentFacing, knuckles)) * hand.rotation;
-				hand.rotation = Quaternion.Slerp(hand.rotation, roll, reach * (1 - quaff));
+				hand.rotation = Quaternion.Slerp(hand.rotation, roll, reach * (1 - setDown));
 			}
 		}
-		float liquid = reach * (1 - quaff);
-		SolveLimb(hand, Vector3.Lerp(hand.position, handGrip - hand.TransformVector(localPalm), liquid), -spot.up - spot.right * .65f);
+		float hold = reach * (1 - setDown);
+		SolveLimb(hand, Vector3.Lerp(hand.position, handGrip - hand.TransformVector(localPalm), hold), -spot.up - spot.right * .65f);
 		// While held, the cup follows where the palm actually ended up after IK rather than the
 		// requested point.
 		if (time >= .27f && time < 1.22f)
@@ -1064,9 +1064,9 @@ internal sealed class GymAppearance : IDisposable
 		for (int finger = 2; finger <= 5; finger++)
 		{
 			if (bones.TryGetValue("finger" + finger + "." + suffix, out Transform? root))
-				root.rotation = Quaternion.AngleAxis(46 * liquid, spot.up) * root.rotation;
+				root.rotation = Quaternion.AngleAxis(46 * hold, spot.up) * root.rotation;
 			if (bones.TryGetValue("finger" + finger + "." + suffix + ".001", out Transform? tip))
-				tip.rotation = Quaternion.AngleAxis(38 * liquid, spot.up) * tip.rotation;
+				tip.rotation = Quaternion.AngleAxis(38 * hold, spot.up) * tip.rotation;
 		}
 		if (time > 1.22f)
 		{
