@@ -974,11 +974,11 @@ internal sealed class GymAppearance : IDisposable
 	private void WashHands(GymWorld world, float t)
 	{
 		Transform spot = world.Anchor((int)Facility.Washbasin);
-		float step = Phase(t, .06f, .85f) * (1 - Phase(t, 3.72f, 4.43f));
+		float reach = Phase(t, .06f, .85f) * (1 - Phase(t, 3.72f, 4.43f));
 		float rinse = Phase(t, .88f, 1.22f) * (1 - Phase(t, 2.8f, 3.18f));
 		float tap = Phase(t, .01f, .42f) * (1 - Phase(t, .64f, .95f)) + Phase(t, 3.25f, 3.62f) * (1 - Phase(t, 3.89f, 4.38f));
 		// Oscillates at 13 rad/s, a period of about 0.48 s, and only while rinsing.
-		float dealFingers = Mathf.Sin((t - 1) * 13) * rinse;
+		float scrub = Mathf.Sin((t - 1) * 13) * rinse;
 		Vector3 spout = world.Spout - spot.up * .105f;
 		foreach (string suffix in Sides)
 		{
@@ -990,9 +990,9 @@ internal sealed class GymAppearance : IDisposable
 			}
 			if (!bones.TryGetValue("hand." + suffix, out Transform? hand)) continue;
 			Vector3 rest = spot.TransformPoint(new Vector3(side * .31f, 1.09f, .21f));
-			Vector3 shoulder = spout + side * (spot.right * Mathf.Lerp(.041f, .024f, rinse) + spot.forward * (.054f * dealFingers) + spot.up * (.018f * dealFingers));
-			float taken = side > 0 ? tap : 0;
-			Vector3 contact = Vector3.Lerp(Vector3.Lerp(rest, shoulder, step), world.TapHandle + spot.up * .022f, taken);
+			Vector3 underSpout = spout + side * (spot.right * Mathf.Lerp(.041f, .024f, rinse) + spot.forward * (.054f * scrub) + spot.up * (.018f * scrub));
+			float onTap = side > 0 ? tap : 0;
+			Vector3 contact = Vector3.Lerp(Vector3.Lerp(rest, underSpout, reach), world.TapHandle + spot.up * .022f, onTap);
 			Vector3 localPalm = Vector3.zero;
 			if (bones.TryGetValue("finger2." + suffix, out Transform? first) && bones.TryGetValue("finger5." + suffix, out Transform? last))
 			{
@@ -1003,8 +1003,8 @@ internal sealed class GymAppearance : IDisposable
 				if (knuckles.sqrMagnitude > 1e-8f)
 				{
 					Vector3 facing = (spot.forward - spot.right * side * .26f - spot.up * .12f).normalized;
-					Vector3 normal = Quaternion.AngleAxis(10 * dealFingers + 35 * (1 - rinse), spot.forward) * spot.right;
-					normal = Vector3.Lerp(normal, spot.up * side, taken);
+					Vector3 normal = Quaternion.AngleAxis(10 * scrub + 35 * (1 - rinse), spot.forward) * spot.right;
+					normal = Vector3.Lerp(normal, spot.up * side, onTap);
 					hand.rotation = Quaternion.LookRotation(facing, normal) * Quaternion.Inverse(Quaternion.LookRotation(currentFacing, knuckles)) * hand.rotation;
 				}
 			}
