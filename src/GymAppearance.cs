@@ -405,23 +405,23 @@ internal sealed class GymAppearance : IDisposable
 			return;
 		}
 		CharacterController body = Player.thisController;
-		// up is the horizontal axis perpendicular to forward. It serves as the lean axis and
+		// right is the horizontal axis perpendicular to forward. It serves as the lean axis and
 		// spreads the hands apart.
-		Vector3 up = Vector3.Cross(Vector3.up, forward);
-		Vector3 head = target - forward * (body.radius + .06f) + Vector3.up * (body.center.y - body.height * .5f - .025f);
+		Vector3 right = Vector3.Cross(Vector3.up, forward);
+		Vector3 gripCenter = target - forward * (body.radius + .06f) + Vector3.up * (body.center.y - body.height * .5f - .025f);
 		// raised rises between phase 0.12 and 0.55 and falls between 0.7 and 1.
 		float raised = Mathf.SmoothStep(0, 1, Mathf.InverseLerp(.12f, .55f, phase)) * (1 - Mathf.SmoothStep(0, 1, Mathf.InverseLerp(.7f, 1, phase)));
 		spine.position -= Vector3.up * (.49f * raised);
 		if (bones.TryGetValue("spine.002", out Transform? upperSpine))
-			upperSpine.rotation = Quaternion.AngleAxis(31 * raised, up) * upperSpine.rotation;
+			upperSpine.rotation = Quaternion.AngleAxis(31 * raised, right) * upperSpine.rotation;
 		for (int hand = 0; hand < hands.Length; hand++)
 		{
 			int side = Side(Sides[hand]);
 			// The second hand lags by 0.035 of phase in both its rise and its return.
 			float delay = hand * .035f;
-			float row = Mathf.SmoothStep(0, 1, Mathf.InverseLerp(delay, .13f + delay, phase)) * (1 - Mathf.SmoothStep(0, 1, Mathf.InverseLerp(.56f + delay, .85f + delay, phase)));
-			Vector3 grip = head + up * (side * .27f);
-			PlantHand(hands[hand], grip, forward, up * side, side, row);
+			float plant = Mathf.SmoothStep(0, 1, Mathf.InverseLerp(delay, .13f + delay, phase)) * (1 - Mathf.SmoothStep(0, 1, Mathf.InverseLerp(.56f + delay, .85f + delay, phase)));
+			Vector3 grip = gripCenter + right * (side * .27f);
+			PlantHand(hands[hand], grip, forward, right * side, side, plant);
 			// The first-person arms are posed only for the local player, and only when their wrist
 			// differs from the body's. Their three arm bones are remembered first because they are
 			// not in the body snapshot.
@@ -430,7 +430,7 @@ internal sealed class GymAppearance : IDisposable
 				Remember(viewWrist.parent.parent);
 				Remember(viewWrist.parent);
 				Remember(viewWrist);
-				PlantHand(viewHands[hand], grip, forward, up * side, side, row);
+				PlantHand(viewHands[hand], grip, forward, right * side, side, plant);
 			}
 			if (bones.TryGetValue("foot." + Sides[hand], out Transform? foot))
 				SolveLimb(foot, foot.position + (Vector3.up * (hand == 0 ? .54f : .27f) + forward * (hand == 0 ? .36f : .15f)) * raised, forward);
