@@ -734,10 +734,10 @@ internal sealed class GymAppearance : IDisposable
 				Vector3 rest = seat.TransformPoint(new Vector3(side * .23f, Mathf.Lerp(1.06f, toilet ? .84f : .79f, sit), Mathf.Lerp(.46f, .36f, sit)));
 				if (toilet && bones.TryGetValue("finger2." + suffix, out Transform? first) && bones.TryGetValue("finger5." + suffix, out Transform? last))
 				{
-					Vector3 dimensions = (first.position + last.position) * .5f - hand.position;
-					Vector3 knuckles = Vector3.Cross(dimensions, last.position - first.position);
-					if (dimensions.sqrMagnitude > 1e-5f && knuckles.sqrMagnitude > 1e-6f)
-						hand.rotation = Quaternion.LookRotation(seat.forward - side * .23f * seat.right, side * seat.up) * Quaternion.Inverse(Quaternion.LookRotation(dimensions, knuckles)) * hand.rotation;
+					Vector3 currentFacing = (first.position + last.position) * .5f - hand.position;
+					Vector3 knuckles = Vector3.Cross(currentFacing, last.position - first.position);
+					if (currentFacing.sqrMagnitude > 1e-5f && knuckles.sqrMagnitude > 1e-6f)
+						hand.rotation = Quaternion.LookRotation(seat.forward - side * .23f * seat.right, side * seat.up) * Quaternion.Inverse(Quaternion.LookRotation(currentFacing, knuckles)) * hand.rotation;
 				}
 				SolveLimb(hand, rest, -seat.up + side * .35f * seat.right);
 			}
