@@ -344,12 +344,12 @@ internal sealed class GymAppearance : IDisposable
 		{
 			// Standing spots start from the bind pose rebuilt in the constructor, so the animator's
 			// current pose does not carry into the seated alignment.
-			foreach (BoneFrame neutral in this.neutral)
-				if (neutral.Bone)
+			foreach (BoneFrame saved in neutral)
+				if (saved.Bone)
 				{
-					neutral.Bone.localPosition = neutral.Position;
-					neutral.Bone.localRotation = neutral.Rotation;
-					neutral.Bone.localScale = neutral.Scale;
+					saved.Bone.localPosition = saved.Position;
+					saved.Bone.localRotation = saved.Rotation;
+					saved.Bone.localScale = saved.Scale;
 				}
 			Transform spot = world!.Anchor(seat);
 			AlignPose(spot, spot.TransformPoint(Vector3.up * (washingHands ? 1.16f : 1.26f)), washingHands ? Quaternion.AngleAxis(24, spot.right) : Quaternion.identity, false);
@@ -659,12 +659,12 @@ internal sealed class GymAppearance : IDisposable
 		int station = session.Station;
 		Transform rack = world.Stations[station];
 		float cycle = GymWorld.Repetition(session, now);
-		foreach (BoneFrame neutral in this.neutral)
-			if (neutral.Bone)
+		foreach (BoneFrame saved in neutral)
+			if (saved.Bone)
 			{
-				neutral.Bone.localPosition = neutral.Position;
-				neutral.Bone.localRotation = neutral.Rotation;
-				neutral.Bone.localScale = neutral.Scale;
+				saved.Bone.localPosition = saved.Position;
+				saved.Bone.localRotation = saved.Rotation;
+				saved.Bone.localScale = saved.Scale;
 			}
 		Quaternion hinge = Quaternion.identity;
 		Vector3 hip = world.Point(station, new Vector3(0, 1.26f, 0));
