@@ -40,7 +40,7 @@ internal static class GymMeshReadback
         if(color!=null)mesh.colors=color.Select(p=>new Color(p.x,p.y,p.z,p.w)).ToArray();
         for(var n=0;n<8;n++)
         {
-            var attr=(VertexAttribute)(VertexAttribute.TexCoord0+n);
+            var attr=VertexAttribute.TexCoord0+n;
             var uv=Attribute(source,streams,attr); if(uv==null)continue;
             if(source.GetVertexAttributeDimension(attr)==2)mesh.SetUVs(n,uv.Select(p=>new Vector2(p.x,p.y)).ToArray());
             else mesh.SetUVs(n,uv);
