@@ -18,9 +18,9 @@ namespace CompanyGym
             if (session == null || session.Resting) return 0;
             float full = (float)session.SetSeconds * session.Tempo;
             float t = Mathf.Clamp((float)(now - session.Started) * session.Tempo, 0, full);
-            float left = full - t, pedal = t < .32f ? t * t / .64f :
+            float left = full - t, distance = t < .32f ? t * t / .64f :
                 left < .32f ? full - .32f - left * left / .64f : t - .16f;
-            return count * pedal / 9.68f;
+            return count * distance / 9.68f;
         }
 
         internal static float PedalCycles(GymSession session, double now) => Cycles(session, now, 7);
