@@ -89,11 +89,11 @@ internal sealed class ShowerMosaic : CustomPass
             // factor keeps the screen size. For example, distance 2 and push 0.265 give ×0.8675.
             if (!camera.orthographic) diameter *= 1f - push / distance;
             Vector3 half = (view.right + view.up) * (diameter * 0.5f);
-            Vector3 a = camera.WorldToViewportPoint(point - half), b = camera.WorldToViewportPoint(point + half);
-            if (b.x <= 0f || b.y <= 0f || a.x >= 1f || a.y >= 1f) continue;
+            Vector3 min = camera.WorldToViewportPoint(point - half), max = camera.WorldToViewportPoint(point + half);
+            if (max.x <= 0f || max.y <= 0f || min.x >= 1f || min.y >= 1f) continue;
             // The scale and offset use the blit layout: size in xy and origin in zw.
-            Vector4 crop = new((b.x - a.x) * scale.x, (b.y - a.y) * scale.y, a.x * scale.x,
-                (SystemInfo.graphicsUVStartsAtTop ? 1f - b.y : a.y) * scale.y);
+            Vector4 crop = new((max.x - min.x) * scale.x, (max.y - min.y) * scale.y, min.x * scale.x,
+                (SystemInfo.graphicsUVStartsAtTop ? 1f - max.y : min.y) * scale.y);
             Downsample(ctx.cmd, ctx.cameraColorBuffer, sample, crop);
             Downsample(ctx.cmd, sample, tiles[i], new Vector4(1f, 1f, 0f, 0f));
             planes[i] = Matrix4x4.TRS(point, view.rotation, new Vector3(diameter, diameter, 1f));
