@@ -9,7 +9,7 @@ namespace CompanyGym
     // source is spatialised at its station or at the player's helmet.
     internal sealed class GymEffortAudio : IDisposable
     {
-        private const int Stations = 12, Sprint = 6, Beam = 7, Box = 8,
+        private const int Stations = GymRules.StationCount, Sprint = 6, Beam = 7, Box = 8,
             Row = 9, Bike = 10, Elliptical = 11;
 
         private sealed class StationSound
@@ -263,7 +263,7 @@ namespace CompanyGym
             float visibleSet = Mathf.Clamp01(
                     (float)((now - session.Started) / session.SetSeconds)),
                 progress = session.Recovered ? visibleSet :
-                    (session.Series + visibleSet) / 3f;
+                    (session.Series + visibleSet) / GymRules.SeriesCount;
             // The final rep of a metabolic lift gets a heavy clip. Player parity picks the clip
             // and how far into it playback starts.
             bool deadlift = !mask && metabolic &&
@@ -292,7 +292,7 @@ namespace CompanyGym
             // Kept on the state so the tick can rescale it when the volume setting changes.
             // Release draws play at .65 of it, and take scales it .97 to 1.03.
             state.VoiceLevel =
-                (session.Station == 7 ? .32f :
+                (session.Station == Beam ? .32f :
                     lift ? .54f : .50f) +
                 .15f * progress;
             state.VoiceLevel *= mask ? .65f : 1; state.VoiceLevel *= .97f + .03f * take;
