@@ -245,18 +245,18 @@ namespace CompanyGym
             // earlier, wrapped into [0, 1).
             float target = (sound.BreathPhase + (metabolic ? takeCycle % cadence : 0)) / cadence,
                 release = Mathf.Repeat(target - .46f, 1);
-            int inhale = Crossing(before / cadence, cycles / cadence, target),
-                exhale = Crossing(before / cadence, cycles / cadence, release);
-            if (inhale < 0 && exhale < 0) return;
+            int targetCrossing = Crossing(before / cadence, cycles / cadence, target),
+                releaseCrossing = Crossing(before / cadence, cycles / cadence, release);
+            if (targetCrossing < 0 && releaseCrossing < 0) return;
 
             // If both points are crossed in the same tick, the target crossing wins and the
             // quieter draw is skipped.
-            bool mask = inhale < 0;
-            int phase = mask ? exhale : inhale;
+            bool releaseDraw = targetCrossing < 0;
+            int phase = releaseDraw ? releaseCrossing : targetCrossing;
             uint draw = session.Id + (uint)session.Player + (uint)session.Attempt;
             // The take varies with run, player, attempt and phase, and release draws are offset by
             // 2 in TakeOrder.
-            int take = TakeOrder[(draw + (uint)phase + (mask ? 2u : 0u)) %
+            int take = TakeOrder[(draw + (uint)phase + (releaseDraw ? 2u : 0u)) %
                 (uint)TakeOrder.Length];
             // Before recovery, progress spans three series. Series 1 at half its set gives (1 +
             // .5) / 3 = .5.
@@ -266,16 +266,16 @@ namespace CompanyGym
                     (session.Series + visibleSet) / GymRules.SeriesCount;
             // The final rep of a metabolic lift gets a heavy clip. Player parity picks the clip
             // and how far into it playback starts.
-            bool deadlift = !mask && metabolic &&
+            bool heavy = !releaseDraw && metabolic &&
                 Mathf.FloorToInt(cycles) == takeCycle;
             string breath; float delay = 0;
-            if (deadlift)
+            if (heavy)
             {
-                bool alternate = session.Player % 2 == 0;
-                breath = alternate ? "Heavy" : "HeavyAlt";
-                delay = alternate ? .285f : .365f;
+                bool evenPlayer = session.Player % 2 == 0;
+                breath = evenPlayer ? "Heavy" : "HeavyAlt";
+                delay = evenPlayer ? .285f : .365f;
             }
-            else if (mask)
+            else if (releaseDraw)
                 breath = (machine ? RunDraw : MaskDraw)[take];
             else if (machine)
                 breath = (progress > .58f ? RunHard : RunPuff)[take];
@@ -295,7 +295,7 @@ namespace CompanyGym
                 (session.Station == Beam ? .32f :
                     lift ? .54f : .50f) +
                 .15f * progress;
-            state.VoiceLevel *= mask ? .65f : 1; state.VoiceLevel *= .97f + .03f * take;
+            state.VoiceLevel *= releaseDraw ? .65f : 1; state.VoiceLevel *= .97f + .03f * take;
             AudioSource voice = Source(ref state.Voice, helmet, mixer);
             voice.pitch = .965f + .018f * (session.Player % 4) + .009f * take;
             voice.volume = gain * state.VoiceLevel;
