@@ -241,7 +241,7 @@ namespace CompanyGym
         {
             if (s.Recovered) return plugin.T("Trening w toku","Workout in progress");
             // Series is expected in 0..3; filled marks count finished sets.
-            string stars = new string('●',s.Series)+new string('○',3-s.Series);
+            string stars = new string('●',s.Series)+new string('○',GymRules.SeriesCount-s.Series);
             // While resting after a solved set, Series has already advanced, so this shows the
             // finished count rather than the next set number.
             string heading = s.Resting && s.Solved
@@ -260,11 +260,11 @@ namespace CompanyGym
                     +Math.Max(0,Math.Ceiling(session.Started-plugin.Now))+" s.";
             if (session.Solved)
             {
-                bool last = session.Series+1==3;
+                bool last = session.Series+1==GymRules.SeriesCount;
                 // Mirrors Tick: the next set starts 1.25 s after the window closes unless this is
                 // the last set or coffee chains it. With Started 10, SetSeconds 10 and now 15,
                 // that is 21.25, shown as 7 s.
-                double next = session.Started+session.SetSeconds+(last || session.Coffee?0:1.25);
+                double next = session.Started+session.SetSeconds+(last || session.Coffee?0:GymRules.RestSeconds);
                 return plugin.T("Strzałki poprawne. ","Sequence complete. ")
                     +(last?plugin.T("Nagroda za ","Reward in "):plugin.T("Następna seria ruszy sama za ","Next set starts automatically in "))
                     +Math.Max(0,Math.Ceiling(next-plugin.Now))+" s.";
