@@ -96,11 +96,11 @@ namespace CompanyGym
             // E or Escape leaves a seat, except seat 10. The seat must still match SeatOf, and
             // 0.45 s must have passed since entering, so a press in the first moments does not
             // stand the player straight back up.
-            if (locked == player && lockedSeat >= 0 && lockedSeat != 10 && plugin.SeatOf(player.actualClientId) == lockedSeat && Time.unscaledTime - seatEntered > 0.45f &&
+            if (locked == player && lockedSeat >= 0 && lockedSeat != (int)Facility.Coffee && plugin.SeatOf(player.actualClientId) == lockedSeat && Time.unscaledTime - seatEntered > 0.45f &&
                 ((Keyboard.current?.eKey.wasPressedThisFrame ?? false) || (Keyboard.current?.escapeKey.wasPressedThisFrame ?? false))) plugin.LeaveSeat();
             // On seat 6 the look input turns an orbit offset instead of the player. Yaw wraps into
             // 0..360 and pitch stays within ±80. Flip and invert settings are honoured.
-            if (locked == player && lockedSeat == 6 && !player.quickMenuManager.isMenuOpen)
+            if (locked == player && lockedSeat == (int)Facility.Shower && !player.quickMenuManager.isMenuOpen)
             {
                 var settings = IngamePlayerSettings.Instance;
                 // Example: a sensitivity of 10 gives a scale of 0.08, so a 50-unit delta turns 4
@@ -152,7 +152,7 @@ namespace CompanyGym
                 menu = player.inSpecialMenu;
                 visorEnabled = player.visorCamera && player.visorCamera.enabled;
                 // The orbit offset resets only when entering seat 6.
-                if (seat == 6) showerLook = Vector2.zero;
+                if (seat == (int)Facility.Shower) showerLook = Vector2.zero;
                 cursorEnabled = player.cursorIcon && player.cursorIcon.enabled;
                 if (player.cursorTip) controlTips[player.cursorTip] = player.cursorTip.enabled;
                 // Arrow keys are live only in a session that is not Recovered. Release disables
@@ -266,18 +266,18 @@ namespace CompanyGym
             Vector3 eye = seated ? anchorTransform.TransformPoint(new Vector3(0.91f, 1.63f, 2.4f)) : lockedFlex ? locked.transform.TransformPoint(new Vector3(2.2f, 1.8f, 3)) : plugin.World.CameraPoint(session.Station, height);
             // Seats 4 and 5 share one camera placed between their two anchors, whichever of the
             // two is taken.
-            bool sideMachine = lockedSeat == 4 || lockedSeat == 5;
-            if (lockedSeat == 6)
+            bool sideMachine = lockedSeat == (int)Facility.ChairLeft || lockedSeat == (int)Facility.ChairRight;
+            if (lockedSeat == (int)Facility.Shower)
             {
                 targetPoint = anchorTransform.TransformPoint(new Vector3(0, 1.536f, 0));
                 eye = anchorTransform.TransformPoint(new Vector3(0.88f, 2.1248f, 2.55f));
             }
-            if (lockedSeat == 11)
+            if (lockedSeat == (int)Facility.Washbasin)
             {
                 targetPoint = anchorTransform.TransformPoint(new Vector3(0, 1.42f, .42f));
                 eye = anchorTransform.TransformPoint(new Vector3(-1.66f, 1.95f, .86f));
             }
-            if (lockedSeat == 10)
+            if (lockedSeat == (int)Facility.Coffee)
             {
                 // The target drops 0.36 as coffee time runs from 1.22 s to 1.7 s, smoothed.
                 // Example: at 1.46 s the lerp gives 0.5, so the target sits 0.18 lower.
@@ -287,8 +287,8 @@ namespace CompanyGym
             }
             if (sideMachine)
             {
-                var leftAnchor = plugin.World.Anchor(4);
-                var rightAnchor = plugin.World.Anchor(5);
+                var leftAnchor = plugin.World.Anchor((int)Facility.ChairLeft);
+                var rightAnchor = plugin.World.Anchor((int)Facility.ChairRight);
                 targetPoint = (leftAnchor.position + rightAnchor.position) * .5f + Vector3.up * 1.16f;
                 eye = targetPoint + leftAnchor.right * 2.93f + Vector3.up * .4f;
             }
@@ -299,7 +299,7 @@ namespace CompanyGym
             var rotation = Quaternion.LookRotation(targetPoint - eye, Vector3.up);
             // DeltaAngle turns a pitch of 350° into -10° before the orbit offset is added and the
             // result clamped to ±85.
-            if (lockedSeat == 6)
+            if (lockedSeat == (int)Facility.Shower)
                 rotation = Quaternion.Euler(Mathf.Clamp(Mathf.DeltaAngle(0, rotation.eulerAngles.x) + showerLook.y, -85f, 85f), rotation.eulerAngles.y + showerLook.x, 0);
             camera.transform.SetPositionAndRotation(eye, rotation);
             // Adds the layers of the player model and cosmetics. The mask is restored next frame.
@@ -353,7 +353,7 @@ namespace CompanyGym
             }
             // Seats other than 10 and 11 step the player off along the anchor's own axis, lifted
             // 0.06 m.
-            if (locked && !locked.isPlayerDead && locked.isPlayerControlled && plugin.Ready && lockedSeat >= 0 && lockedSeat != 10 && lockedSeat != 11)
+            if (locked && !locked.isPlayerDead && locked.isPlayerControlled && plugin.Ready && lockedSeat >= 0 && lockedSeat != (int)Facility.Coffee && lockedSeat != (int)Facility.Washbasin)
             {
                 var anchor = plugin.World.Anchor(lockedSeat);
                 Vector3 exit = lockedSeat >= 6 ? Vector3.forward * 1.14f : lockedSeat < 4 ? Vector3.forward * 0.9f : Vector3.right * 0.88f;
