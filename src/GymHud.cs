@@ -266,7 +266,7 @@ namespace CompanyGym
             Vector3 eye = seated ? anchorTransform.TransformPoint(new Vector3(0.91f, 1.63f, 2.4f)) : lockedFlex ? locked.transform.TransformPoint(new Vector3(2.2f, 1.8f, 3)) : plugin.World.CameraPoint(session.Station, height);
             // Seats 4 and 5 share one camera placed between their two anchors, whichever of the
             // two is taken.
-            bool sideMachine = lockedSeat == (int)Facility.ChairLeft || lockedSeat == (int)Facility.ChairRight;
+            bool onChair = lockedSeat == (int)Facility.ChairLeft || lockedSeat == (int)Facility.ChairRight;
             if (lockedSeat == (int)Facility.Shower)
             {
                 targetPoint = anchorTransform.TransformPoint(new Vector3(0, 1.536f, 0));
@@ -285,7 +285,7 @@ namespace CompanyGym
                 targetPoint = anchorTransform.TransformPoint(new Vector3(-0.07f, 1.59f - .36f * lift, .23f));
                 eye = anchorTransform.TransformPoint(new Vector3(1.65f, 1.89f, .55f));
             }
-            if (sideMachine)
+            if (onChair)
             {
                 var leftAnchor = plugin.World.Anchor((int)Facility.ChairLeft);
                 var rightAnchor = plugin.World.Anchor((int)Facility.ChairRight);
