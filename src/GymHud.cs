@@ -28,7 +28,7 @@ namespace CompanyGym
         private PlayerControllerB locked;
         private uint lockedRun;
         private bool lockedFlex;
-        private bool move, look, special, menu, visorEnabled, cursorEnabled;
+        private bool moveDisabled, lookDisabled, inSpecialAnimation, inSpecialMenu, visorEnabled, cursorEnabled;
         private string notice = "";
         private float noticeUntil;
         private GUIStyle title, body, small, number;
@@ -146,10 +146,10 @@ namespace CompanyGym
                 seatEntered = Time.unscaledTime;
                 lockedStation = seated || flexing ? -1 : session.Station;
                 lockedRun = runId;
-                move = player.disableMoveInput;
-                look = player.disableLookInput;
-                special = player.inSpecialInteractAnimation;
-                menu = player.inSpecialMenu;
+                moveDisabled = player.disableMoveInput;
+                lookDisabled = player.disableLookInput;
+                inSpecialAnimation = player.inSpecialInteractAnimation;
+                inSpecialMenu = player.inSpecialMenu;
                 visorEnabled = player.visorCamera && player.visorCamera.enabled;
                 // The orbit offset resets only when entering seat 6.
                 if (seat == (int)Facility.Shower) showerLook = Vector2.zero;
@@ -329,10 +329,10 @@ namespace CompanyGym
             RestoreCamera();
             if (locked)
             {
-                locked.disableMoveInput = move;
-                locked.disableLookInput = look;
-                locked.inSpecialInteractAnimation = special;
-                locked.inSpecialMenu = menu;
+                locked.disableMoveInput = moveDisabled;
+                locked.disableLookInput = lookDisabled;
+                locked.inSpecialInteractAnimation = inSpecialAnimation;
+                locked.inSpecialMenu = inSpecialMenu;
                 if (locked.visorCamera) locked.visorCamera.enabled = visorEnabled && !locked.isPlayerDead;
                 if (locked.cursorIcon) locked.cursorIcon.enabled = cursorEnabled;
             }
