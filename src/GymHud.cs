@@ -31,7 +31,7 @@ namespace CompanyGym
         private bool moveDisabled, lookDisabled, inSpecialAnimation, inSpecialMenu, visorEnabled, cursorEnabled;
         private string notice = "";
         private float noticeUntil;
-        private GUIStyle title, body, small, number;
+        private GUIStyle title, body, small, large;
         private Vector3 cameraPosition;
         private Quaternion cameraRotation;
         private int cameraMask;
@@ -394,7 +394,7 @@ namespace CompanyGym
             body.normal.textColor = Color.white;
             small = new GUIStyle(body) { fontSize = 14 };
             small.normal.textColor = new Color(.72f, .8f, .81f);
-            number = new GUIStyle(body) { fontSize = 34, fontStyle = FontStyle.Bold, richText = true };
+            large = new GUIStyle(body) { fontSize = 34, fontStyle = FontStyle.Bold, richText = true };
         }
 
         private static void Rect(float x, float y, float w, float h, Color color)
@@ -438,7 +438,7 @@ namespace CompanyGym
                     GUI.Label(new Rect(x + 12, y + 10, 336, 38), plugin.Polish ? GymRules.NamesPl[session.Station] : GymRules.NamesEn[session.Station], title);
                     GUI.Label(new Rect(x + 12, y + 49, 336, 30), GymDisplay.SetHeading(plugin, session), body);
                     double timeLeft = Math.Max(0, session.Started + session.SetSeconds - plugin.Now);
-                    display.DrawFallback(plugin, session, x, y, number);
+                    display.DrawFallback(plugin, session, x, y, large);
                     GUI.Label(new Rect(x + 12, y + 140, 336, 50), GymDisplay.Feedback(plugin, session), body);
                     Rect(x + 20, y + 205, 320, 9, new Color(.18f, .23f, .24f));
                     // The bar shows the fraction of the set left, stays empty while resting, and
