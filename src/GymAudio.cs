@@ -17,12 +17,12 @@ namespace CompanyGym
             {
                 // Two bytes per sample, and an odd trailing byte is ignored; 48000 bytes give
                 // 24000 samples, one second.
-                float[] f = new float[s.Length / 2];
-                for (int i = 0; i < f.Length; i++)
-                    f[i] = r.ReadInt16() * Pcm16ToFloat;
+                float[] samples = new float[s.Length / 2];
+                for (int i = 0; i < samples.Length; i++)
+                    samples[i] = r.ReadInt16() * Pcm16ToFloat;
                 // This rate must match the resource data, or playback pitch and speed shift.
-                AudioClip clip = AudioClip.Create(label, f.Length, 1, 24000, false);
-                clip.SetData(f, 0);
+                AudioClip clip = AudioClip.Create(label, samples.Length, 1, 24000, false);
+                clip.SetData(samples, 0);
                 return clip;
             }
         }
