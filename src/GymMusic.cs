@@ -99,7 +99,7 @@ namespace CompanyGym
             // For example, MusicVolume .4 and RadioVolumePercent 90 give .768 × .85 × 1 ≈ .65.
             // Clamp01 caps the first factor for volumes above about .52.
             float gain = plugin.MusicEnabled ? Mathf.Clamp01(plugin.MusicVolume * RadioGain) *
-                .85f * (plugin.RadioVolumePercent / 90f) : 0;
+                .85f * (plugin.RadioVolumePercent / (float)GymSnapshot.DefaultRadioPercent) : 0;
             // Volume moves at 1.92 per second, so a full fade takes about .52 s.
             float step = Mathf.Max(0, dt) * RadioGain;
             if (gain == 0 || !Load(track))
