@@ -131,11 +131,11 @@ namespace CompanyGym
             // gain.
             var ear = listener && listener.gameplayCamera ? listener.gameplayCamera.transform.position : Source.transform.position;
             // Volume is shared by inverse squared distance, and the +1 avoids dividing by zero at
-            // a speaker. For example, at 1 m from Source and 3 m from Other, near = 2 and far =
+            // a speaker. For example, at 1 m from Source and 3 m from Other, toSource = 2 and toOther =
             // 10, so Source gets 10/12 ≈ .83.
-            float near = 1f + Vector3.SqrMagnitude(ear - Source.transform.position);
-            float far = 1f + Vector3.SqrMagnitude(ear - Other.transform.position);
-            float sourcePower = far / (near + far);
+            float toSource = 1f + Vector3.SqrMagnitude(ear - Source.transform.position);
+            float toOther = 1f + Vector3.SqrMagnitude(ear - Other.transform.position);
+            float sourcePower = toOther / (toSource + toOther);
             Source.volume = Mathf.MoveTowards(Source.volume, gain * sourcePower, step);
             Other.volume = Mathf.MoveTowards(Other.volume, gain * (1 - sourcePower), step);
         }
