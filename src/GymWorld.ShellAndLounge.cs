@@ -24,7 +24,7 @@ namespace CompanyGym
 			// Each step mirrors one side: num is −1 or +1.
 			foreach (float num in array2)
 			{
-				float num2 = num * 12.75f;
+				float num2 = num * HallHalfWidth;
 				Part("Gable wall", num2, 2.23f, 0f, 0.19f, 4.46f, 14.15f, shell, collider: true);
 				Part("Gable kick plate", num2 - num * 0.11f, 0.48f, 0f, 0.065f, 0.96f, 14f, dark);
 				Part("Gable service rail", num2 - num * 0.14f, 1.43f, 0f, 0.07f, 0.13f, 13.92f, steel);
@@ -49,7 +49,7 @@ namespace CompanyGym
 				}
 				Part("Facade marker", num * 4.4f, 2.35f, -7.19f, 0.1f, 0.86f, 0.09f, porcelain);
 				Part("Entrance dado", num3, 0.51f, -7.12f, 11.3f, 1.02f, 0.09f, steel);
-				for (int m = 2; (float)m < 12.75f; m++)
+				for (int m = 2; (float)m < HallHalfWidth; m++)
 				{
 					Part("Front seam", num * (float)m, 2.5f, -7.12f, 0.035f, 3.94f, 0.06f, steel);
 				}
