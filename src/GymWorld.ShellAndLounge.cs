@@ -45,13 +45,13 @@ namespace CompanyGym
 				Part("Facade belt", num3, 2.29f, -7.145f, 11.28f, 0.125f, 0.075f, zonePaint[0]);
 				for (int l = 0; l < 3; l++)
 				{
-					Part("Louver blade", num3, 3.28f + (float)l * 0.13f, -7.19f, 2.42f, 0.065f, 0.12f, steel);
+					Part("Louver blade", num3, 3.28f + l * 0.13f, -7.19f, 2.42f, 0.065f, 0.12f, steel);
 				}
 				Part("Facade marker", num * 4.4f, 2.35f, -7.19f, 0.1f, 0.86f, 0.09f, porcelain);
 				Part("Entrance dado", num3, 0.51f, -7.12f, 11.3f, 1.02f, 0.09f, steel);
-				for (int m = 2; (float)m < HallHalfWidth; m++)
+				for (int m = 2; m < HallHalfWidth; m++)
 				{
-					Part("Front seam", num * (float)m, 2.5f, -7.12f, 0.035f, 3.94f, 0.06f, steel);
+					Part("Front seam", num * m, 2.5f, -7.12f, 0.035f, 3.94f, 0.06f, steel);
 				}
 				Part("Portal jamb", num * 1.6f, 1.6f, -7.08f, 0.17f, 3.2f, 0.42f, yellow, collider: true);
 				Part("Roof fascia", 0f, 4.56f, num * 7.21f, 26.05f, 0.36f, 0.12f, dark);
@@ -85,7 +85,7 @@ namespace CompanyGym
 			for (int num7 = -6; num7 <= 6; num7++)
 			{
 				// There are 13 mullions, 2.075 m apart, spanning ±12.45.
-				Part("Window mullion", (float)num7 * 12.45f / 6f, 3.61f, 7f, 0.095f, 0.98f, 0.21f, steel, collider: true);
+				Part("Window mullion", num7 * 12.45f / 6f, 3.61f, 7f, 0.095f, 0.98f, 0.21f, steel, collider: true);
 			}
 			// The glazing has only a collider on the Room layer and no mesh.
 			Transform obj = Group(hall, "Clerestory glazing", new Vector3(0f, 3.61f, 7f));
@@ -190,16 +190,16 @@ namespace CompanyGym
 		{
 			int num = ((zone % 2 == 0) ? (-1) : 1);
 			int num2 = ((zone >= 2) ? 1 : (-1));
-			float num3 = (float)num * 6f;
-			float num4 = (float)num2 * 4f;
+			float num3 = num * 6f;
+			float num4 = num2 * 4f;
 			Material material = zonePaint[zone];
-			Part("Bay floor border", (float)num * 6.875f, 0.006f, num4 - (float)num2 * 1.84f, 11.15f, 0.008f, 0.085f, material);
-			Part("Low bay divider", (float)num * 1.42f, 0.32f, (float)num2 * ((zone == 1) ? 4.34f : 4.84f), 0.14f, 0.64f, (zone == 1) ? 2.22f : 3.22f, steel, collider: true);
-			Part("Divider coping", (float)num * 1.42f, 0.67f, (float)num2 * ((zone == 1) ? 4.34f : 4.84f), 0.2f, 0.06f, (zone == 1) ? 2.24f : 3.24f, material);
+			Part("Bay floor border", num * 6.875f, 0.006f, num4 - num2 * 1.84f, 11.15f, 0.008f, 0.085f, material);
+			Part("Low bay divider", num * 1.42f, 0.32f, num2 * ((zone == 1) ? 4.34f : 4.84f), 0.14f, 0.64f, (zone == 1) ? 2.22f : 3.22f, steel, collider: true);
+			Part("Divider coping", num * 1.42f, 0.67f, num2 * ((zone == 1) ? 4.34f : 4.84f), 0.2f, 0.06f, (zone == 1) ? 2.24f : 3.24f, material);
 			float num5 = ((num2 < 0) ? 3f : 2.54f);
-			Transform obj = Group(hall, "Training poster " + zone.ToString(), new Vector3(num3, num5, (float)num2 * 6.67f));
+			Transform obj = Group(hall, "Training poster " + zone.ToString(), new Vector3(num3, num5, num2 * 6.67f));
 			// Posters on the −Z wall are turned 180° so the print faces into the hall.
-			obj.localRotation = Quaternion.Euler(0f, (float)((num2 < 0) ? 180 : 0), 0f);
+			obj.localRotation = Quaternion.Euler(0f, (num2 < 0) ? 180 : 0, 0f);
 			Box(obj, "Poster frame", Vector3.zero, new Vector3(7.42f, 2.38f, 0.075f), dark);
 			Material val = Mat(Color.white, 0f, 0.18f);
 			Shader val2 = Shader.Find("HDRP/Unlit");
@@ -214,7 +214,7 @@ namespace CompanyGym
 			// The atlas holds four prints in 2×2 halves. The 0.499 height and 0.0005 offset keep
 			// sampling clear of the neighbouring half.
 			val.SetTextureScale(text, new Vector2(0.15886134f, 0.499f));
-			val.SetTextureOffset(text, new Vector2((float)(zone % 2) * 0.5f + 0.0005f, ((zone < 2) ? 0.5f : 0f) + 0.0005f));
+			val.SetTextureOffset(text, new Vector2((zone % 2) * 0.5f + 0.0005f, ((zone < 2) ? 0.5f : 0f) + 0.0005f));
 			if (flag)
 			{
 				// HDRP Unlit samples _UnlitColorMap only when this keyword is on.
@@ -319,7 +319,7 @@ namespace CompanyGym
 					tapSound.clip = washClip;
 					// The seek is clamped to the last sample so rounding cannot push it out of
 					// range. For example, 1.5 s at 44100 Hz gives sample 66150.
-					tapSound.timeSamples = Mathf.Min((int)(elapsed * (float)washClip.frequency), washClip.samples - 1);
+					tapSound.timeSamples = Mathf.Min((int)(elapsed * washClip.frequency), washClip.samples - 1);
 					tapSound.Play();
 				}
 			}
@@ -380,8 +380,8 @@ namespace CompanyGym
 		private Transform BuildSpeaker(int side)
 		{
 			// side is −1 or +1. The yaw of −side·78° turns each cabinet toward the hall's centre.
-			Transform obj = Group(hall, "Quota FM loudspeaker", new Vector3((float)(side * 6), 3.12f, (float)side * 0.65f));
-			obj.localRotation = Quaternion.Euler(8f, (float)(-side * 78), 0f);
+			Transform obj = Group(hall, "Quota FM loudspeaker", new Vector3(side * 6, 3.12f, side * 0.65f));
+			obj.localRotation = Quaternion.Euler(8f, -side * 78, 0f);
 			Box(obj, "Wall bracket", new Vector3(0f, 0.59f, 0f), new Vector3(0.095f, 1.16f, 0.14f), steel);
 			Box(obj, "Cabinet", Vector3.zero, new Vector3(0.68f, 1.06f, 0.42f), dark);
 			float[] array = new float[2] { -0.18f, 0.29f };
@@ -426,8 +426,8 @@ namespace CompanyGym
 			Part("Bathroom return", 1.82f, 1.8f, 7.48f, 0.14f, 3.6f, 0.96f, enamel, collider: true);
 			for (int num3 = -1; num3 <= 1; num3++)
 			{
-				Part("Galley luminaire", (float)num3 * 3.72f, 3.53f, 10.72f, 1.8f, 0.07f, 0.14f, porcelain);
-				AddLight(new Vector3((float)num3 * 3.72f, 3.06f, 10.8f), 1750f, 6f, fill: true, null);
+				Part("Galley luminaire", num3 * 3.72f, 3.53f, 10.72f, 1.8f, 0.07f, 0.14f, porcelain);
+				AddLight(new Vector3(num3 * 3.72f, 3.06f, 10.8f), 1750f, 6f, fill: true, null);
 			}
 			Transform val = Part("Staff room sign", 0f, 2.93f, 6.86f, 2.65f, 0.36f, 0.08f, dark);
 			Text(val, plugin.T("ZAPLECZE", "CREW LOUNGE"), new Vector3(0f, 0f, -0.048f), 0.19f, Color.white, false, 2.4f);
@@ -464,7 +464,7 @@ namespace CompanyGym
 				{
 					// The rear posts (z −0.19) are 1 m tall to carry the backrest, and the front
 					// ones are 0.48 m.
-					Box(obj, "Chair frame", new Vector3((float)num * (width * 0.5f - 0.07f), (num2 < 0f) ? 0.5f : 0.24f, num2), new Vector3(0.06f, (num2 < 0f) ? 1f : 0.48f, 0.06f), steel);
+					Box(obj, "Chair frame", new Vector3(num * (width * 0.5f - 0.07f), (num2 < 0f) ? 0.5f : 0.24f, num2), new Vector3(0.06f, (num2 < 0f) ? 1f : 0.48f, 0.06f), steel);
 				}
 			}
 			Control(id, obj, new Vector3(0f, 0.72f, 0.13f), new Vector3(width, 0.65f, 0.49f), "Usiądź", "Sit");
