@@ -18,94 +18,87 @@ namespace CompanyGym
 		private void BuildShell()
 		{
 			// These X positions are shared by the frame columns and the roof beams.
-			float[] array = new float[4] { -12.57f, -3.65f, 3.65f, 12.57f };
+			float[] frameX = new float[4] { -12.57f, -3.65f, 3.65f, 12.57f };
 			Part("Roof", 0f, 4.58f, 0f, 26.05f, 0.23f, 14.5f, shell, collider: true);
-			float[] array2 = new float[2] { -1f, 1f };
-			// Each step mirrors one side: num is −1 or +1.
-			foreach (float num in array2)
+			// Each step mirrors one side: side is −1 or +1.
+			foreach (float side in new float[2] { -1f, 1f })
 			{
-				float num2 = num * HallHalfWidth;
-				Part("Gable wall", num2, 2.23f, 0f, 0.19f, 4.46f, 14.15f, shell, collider: true);
-				Part("Gable kick plate", num2 - num * 0.11f, 0.48f, 0f, 0.065f, 0.96f, 14f, dark);
-				Part("Gable service rail", num2 - num * 0.14f, 1.43f, 0f, 0.07f, 0.13f, 13.92f, steel);
+				float wallX = side * HallHalfWidth;
+				Part("Gable wall", wallX, 2.23f, 0f, 0.19f, 4.46f, 14.15f, shell, collider: true);
+				Part("Gable kick plate", wallX - side * 0.11f, 0.48f, 0f, 0.065f, 0.96f, 14f, dark);
+				Part("Gable service rail", wallX - side * 0.14f, 1.43f, 0f, 0.07f, 0.13f, 13.92f, steel);
 				for (int j = -6; j <= 6; j += 2)
 				{
-					Part("Internal wall rib", num2 - num * 0.12f, 2.62f, j, 0.1f, 3.55f, 0.075f, steel);
+					Part("Internal wall rib", wallX - side * 0.12f, 2.62f, j, 0.1f, 3.55f, 0.075f, steel);
 				}
 				// The seams sit on the outer face (+0.115), while the ribs above sit on the inner
 				// face.
 				for (int k = -6; k <= 6; k++)
 				{
-					Part("Folded seam", num2 + num * 0.115f, 2.2f, k, 0.08f, 4.42f, 0.047f, steel);
+					Part("Folded seam", wallX + side * 0.115f, 2.2f, k, 0.08f, 4.42f, 0.047f, steel);
 				}
-				float num3 = num * 14.35f * 0.5f;
+				float wingX = side * 14.35f * 0.5f;
 				// The wing is centred at ±7.175 and is 11.3 wide, so it spans 1.525–12.825. That
 				// leaves a 3.05 m doorway between the jambs at ±1.6.
-				Part("Entrance wing", num3, 2.23f, -7f, 11.3f, 4.46f, 0.18f, shell, collider: true);
-				Part("Facade belt", num3, 2.29f, -7.145f, 11.28f, 0.125f, 0.075f, zonePaint[0]);
+				Part("Entrance wing", wingX, 2.23f, -7f, 11.3f, 4.46f, 0.18f, shell, collider: true);
+				Part("Facade belt", wingX, 2.29f, -7.145f, 11.28f, 0.125f, 0.075f, zonePaint[0]);
 				for (int l = 0; l < 3; l++)
 				{
-					Part("Louver blade", num3, 3.28f + l * 0.13f, -7.19f, 2.42f, 0.065f, 0.12f, steel);
+					Part("Louver blade", wingX, 3.28f + l * 0.13f, -7.19f, 2.42f, 0.065f, 0.12f, steel);
 				}
-				Part("Facade marker", num * 4.4f, 2.35f, -7.19f, 0.1f, 0.86f, 0.09f, porcelain);
-				Part("Entrance dado", num3, 0.51f, -7.12f, 11.3f, 1.02f, 0.09f, steel);
+				Part("Facade marker", side * 4.4f, 2.35f, -7.19f, 0.1f, 0.86f, 0.09f, porcelain);
+				Part("Entrance dado", wingX, 0.51f, -7.12f, 11.3f, 1.02f, 0.09f, steel);
 				for (int m = 2; m < HallHalfWidth; m++)
 				{
-					Part("Front seam", num * m, 2.5f, -7.12f, 0.035f, 3.94f, 0.06f, steel);
+					Part("Front seam", side * m, 2.5f, -7.12f, 0.035f, 3.94f, 0.06f, steel);
 				}
-				Part("Portal jamb", num * 1.6f, 1.6f, -7.08f, 0.17f, 3.2f, 0.42f, yellow, collider: true);
-				Part("Roof fascia", 0f, 4.56f, num * 7.21f, 26.05f, 0.36f, 0.12f, dark);
-				float[] array3 = array;
-				foreach (float num4 in array3)
+				Part("Portal jamb", side * 1.6f, 1.6f, -7.08f, 0.17f, 3.2f, 0.42f, yellow, collider: true);
+				Part("Roof fascia", 0f, 4.56f, side * 7.21f, 26.05f, 0.36f, 0.12f, dark);
+				foreach (float x in frameX)
 				{
-					Part("Frame column", num4, 2.22f, num * 6.83f, 0.15f, 4.44f, 0.19f, steel);
+					Part("Frame column", x, 2.22f, side * 6.83f, 0.15f, 4.44f, 0.19f, steel);
 				}
 			}
-			float[] array4 = array;
-			foreach (float z in array4)
+			foreach (float x in frameX)
 			{
-				Part("Roof beam", z, 4.33f, 0f, 0.17f, 0.25f, 13.8f, steel);
+				Part("Roof beam", x, 4.33f, 0f, 0.17f, 0.25f, 13.8f, steel);
 			}
 			Part("Rear weather band", 0f, 2.86f, 7.13f, 25.68f, 0.16f, 0.075f, steel);
-			float[] array5 = new float[2] { -8.8f, 8.8f };
-			foreach (float num5 in array5)
+			foreach (float x in new float[2] { -8.8f, 8.8f })
 			{
-				Part("Quay guide lamp", num5, 3.15f, 7.14f, 0.42f, 0.14f, 0.11f, porcelain);
-				AddLight(new Vector3(num5, 3f, 7.75f), 420f, 5f, fill: false, null);
+				Part("Quay guide lamp", x, 3.15f, 7.14f, 0.42f, 0.14f, 0.11f, porcelain);
+				AddLight(new Vector3(x, 3f, 7.75f), 420f, 5f, fill: false, null);
 			}
-			float[] array6 = new float[2] { -1f, 1f };
-			foreach (float num6 in array6)
+			foreach (float side in new float[2] { -1f, 1f })
 			{
 				// The sills end 1.36 m from centre. This leaves the 2.72 m gap that the service
 				// door lintel fills.
-				Part("Clerestory sill", num6 * (14.11f * 0.5f), 1.57f, 7f, 11.39f, 3.14f, 0.2f, shell, collider: true);
+				Part("Clerestory sill", side * (14.11f * 0.5f), 1.57f, 7f, 11.39f, 3.14f, 0.2f, shell, collider: true);
 			}
 			Part("Service door lintel", 0f, 2.96f, 7f, 2.72f, 0.36f, 0.2f, shell, collider: true);
 			Part("Clerestory head", 0f, 4.28f, 7f, 25.5f, 0.38f, 0.2f, shell, collider: true);
-			for (int num7 = -6; num7 <= 6; num7++)
+			for (int i = -6; i <= 6; i++)
 			{
 				// There are 13 mullions, 2.075 m apart, spanning ±12.45.
-				Part("Window mullion", num7 * 12.45f / 6f, 3.61f, 7f, 0.095f, 0.98f, 0.21f, steel, collider: true);
+				Part("Window mullion", i * 12.45f / 6f, 3.61f, 7f, 0.095f, 0.98f, 0.21f, steel, collider: true);
 			}
 			// The glazing has only a collider on the Room layer and no mesh.
-			Transform obj = Group(hall, "Clerestory glazing", new Vector3(0f, 3.61f, 7f));
-			obj.gameObject.layer = LayerMask.NameToLayer("Room");
-			obj.gameObject.AddComponent<BoxCollider>().size = new Vector3(25.5f, 0.97f, 0.08f);
+			Transform glazing = Group(hall, "Clerestory glazing", new Vector3(0f, 3.61f, 7f));
+			glazing.gameObject.layer = LayerMask.NameToLayer("Room");
+			glazing.gameObject.AddComponent<BoxCollider>().size = new Vector3(25.5f, 0.97f, 0.08f);
 			Part("Portal header", 0f, 3.79f, -7f, 3.14f, 1.34f, 0.2f, shell, collider: true);
 			Part("Door canopy", 0f, 3.2f, -7.57f, 4.35f, 0.15f, 1.34f, steel, collider: true);
 			Part("Entry light strip", 0f, 3.11f, -7.68f, 3.1f, 0.03f, 0.09f, porcelain);
-			Transform val = Part("Company Gym sign", 0f, 3.86f, -7.18f, 6.55f, 0.94f, 0.16f, dark);
-			Text(val, "COMPANY GYM", new Vector3(0f, 0.02f, -0.093f), 0.62f, new Color(1f, 0.84f, 0.49f), false);
-			float[] array7 = new float[2] { -1.25f, 1.25f };
-			foreach (float num8 in array7)
+			Transform sign = Part("Company Gym sign", 0f, 3.86f, -7.18f, 6.55f, 0.94f, 0.16f, dark);
+			Text(sign, "COMPANY GYM", new Vector3(0f, 0.02f, -0.093f), 0.62f, new Color(1f, 0.84f, 0.49f), false);
+			foreach (float x in new float[2] { -1.25f, 1.25f })
 			{
-				Part("Entrance lane", num8, 0.012f, -7.62f, 0.08f, 0.017f, 1.72f, yellow);
+				Part("Entrance lane", x, 0.012f, -7.62f, 0.08f, 0.017f, 1.72f, yellow);
 			}
 			AddLight(new Vector3(0f, 3.02f, -7.81f), 1250f, 7f, fill: false, null);
-			float[] array8 = new float[2] { -5.75f, 5.75f };
-			foreach (float num9 in array8)
+			foreach (float x in new float[2] { -5.75f, 5.75f })
 			{
-				AddLight(new Vector3(num9, 2.53f, 0f), 625f, 9f, fill: true, null);
+				AddLight(new Vector3(x, 2.53f, 0f), 625f, 9f, fill: true, null);
 			}
 		}
 
