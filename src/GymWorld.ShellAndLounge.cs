@@ -108,19 +108,18 @@ namespace CompanyGym
 		/// </summary>
 		private GameObject BuildStationLamp(Transform station)
 		{
-			Transform obj = Group(station, "Overhead work lamp", new Vector3(0f, 4.14f, 0.14f));
-			float[] array = new float[2] { -0.45f, 0.45f };
-			foreach (float num in array)
+			Transform lamp = Group(station, "Overhead work lamp", new Vector3(0f, 4.14f, 0.14f));
+			foreach (float x in new float[2] { -0.45f, 0.45f })
 			{
-				Box(obj, "Mounting bracket", new Vector3(num, 0.18f, 0f), new Vector3(0.06f, 0.34f, 0.1f), steel);
+				Box(lamp, "Mounting bracket", new Vector3(x, 0.18f, 0f), new Vector3(0.06f, 0.34f, 0.1f), steel);
 			}
-			Box(obj, "Lamp housing", Vector3.zero, new Vector3(1.32f, 0.17f, 0.46f), dark);
-			Box(obj, "Lens frame", new Vector3(0f, -0.09f, 0f), new Vector3(1.22f, 0.045f, 0.38f), steel);
-			Box(obj, "Unlit lens", new Vector3(0f, -0.116f, 0f), new Vector3(1.14f, 0.015f, 0.3f), rubber);
-			Transform val = Group(obj, "Light and diffuser", new Vector3(0f, -0.13f, 0f));
-			Box(val, "Illuminated lens", Vector3.zero, new Vector3(1.14f, 0.012f, 0.3f), porcelain);
-			AddLight(new Vector3(0f, -0.04f, 0f), 2200f, 5.7f, fill: false, val, 56f);
-			return val.gameObject;
+			Box(lamp, "Lamp housing", Vector3.zero, new Vector3(1.32f, 0.17f, 0.46f), dark);
+			Box(lamp, "Lens frame", new Vector3(0f, -0.09f, 0f), new Vector3(1.22f, 0.045f, 0.38f), steel);
+			Box(lamp, "Unlit lens", new Vector3(0f, -0.116f, 0f), new Vector3(1.14f, 0.015f, 0.3f), rubber);
+			Transform lit = Group(lamp, "Light and diffuser", new Vector3(0f, -0.13f, 0f));
+			Box(lit, "Illuminated lens", Vector3.zero, new Vector3(1.14f, 0.012f, 0.3f), porcelain);
+			AddLight(new Vector3(0f, -0.04f, 0f), 2200f, 5.7f, fill: false, lit, 56f);
+			return lit.gameObject;
 		}
 
 		/// <summary>
@@ -129,21 +128,21 @@ namespace CompanyGym
 		/// </summary>
 		private void AddLight(Vector3 location, float lumens, float range, bool fill = false, Transform parent = null, float spotAngle = 135f)
 		{
-			Transform obj = Group((parent != null) ? parent : hall, "Work light", location);
-			Light val = obj.gameObject.AddComponent<Light>();
+			Transform lamp = Group((parent != null) ? parent : hall, "Work light", location);
+			Light light = lamp.gameObject.AddComponent<Light>();
 			// This turns local forward to −Y so spots shine straight down.
-			obj.localRotation = Quaternion.Euler(90f, 0f, 0f);
-			val.type = fill ? LightType.Point : LightType.Spot;
-			val.spotAngle = spotAngle;
-			val.color = new Color(1f, 0.94f, 0.85f);
-			val.range = range;
-			val.shadows = LightShadows.None;
-			HDAdditionalLightData val2 = obj.gameObject.AddComponent<HDAdditionalLightData>();
+			lamp.localRotation = Quaternion.Euler(90f, 0f, 0f);
+			light.type = fill ? LightType.Point : LightType.Spot;
+			light.spotAngle = spotAngle;
+			light.color = new Color(1f, 0.94f, 0.85f);
+			light.range = range;
+			light.shadows = LightShadows.None;
+			HDAdditionalLightData lightData = lamp.gameObject.AddComponent<HDAdditionalLightData>();
 			// HDRP intensity is given in lumens, so the range and cone do not change the total
 			// output.
-			val2.SetIntensity(lumens, LightUnit.Lumen);
-			val2.volumetricDimmer = 0f;
-			val2.innerSpotPercent = 67f;
+			lightData.SetIntensity(lumens, LightUnit.Lumen);
+			lightData.volumetricDimmer = 0f;
+			lightData.innerSpotPercent = 67f;
 		}
 
 		private void LoadPosters()
@@ -163,15 +162,15 @@ namespace CompanyGym
 					posterAtlas.anisoLevel = 4;
 				}
 			}
-			Color val = new Color(0.1f, 0.15f, 0.16f);
-			posterPaper = Mat(val, 0f, 0.12f);
-			Shader val2 = Shader.Find("HDRP/Unlit");
+			Color paperColor = new Color(0.1f, 0.15f, 0.16f);
+			posterPaper = Mat(paperColor, 0f, 0.12f);
+			Shader unlit = Shader.Find("HDRP/Unlit");
 			// If HDRP/Unlit is found, the paper ignores scene lighting, and _UnlitColor carries
 			// its tint. Otherwise it keeps Mat's shader.
-			if (val2 != null)
+			if (unlit != null)
 			{
-				posterPaper.shader = val2;
-				posterPaper.SetColor("_UnlitColor", val);
+				posterPaper.shader = unlit;
+				posterPaper.SetColor("_UnlitColor", paperColor);
 			}
 		}
 
