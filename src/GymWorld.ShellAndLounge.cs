@@ -180,45 +180,45 @@ namespace CompanyGym
 		/// </summary>
 		private void BuildBay(int zone)
 		{
-			int num = ((zone % 2 == 0) ? (-1) : 1);
-			int num2 = ((zone >= 2) ? 1 : (-1));
-			float num3 = num * 6f;
-			float num4 = num2 * 4f;
+			int xSign = ((zone % 2 == 0) ? (-1) : 1);
+			int zSign = ((zone >= 2) ? 1 : (-1));
+			float centerX = xSign * 6f;
+			float centerZ = zSign * 4f;
 			Material material = zonePaint[zone];
-			Part("Bay floor border", num * 6.875f, 0.006f, num4 - num2 * 1.84f, 11.15f, 0.008f, 0.085f, material);
-			Part("Low bay divider", num * 1.42f, 0.32f, num2 * ((zone == 1) ? 4.34f : 4.84f), 0.14f, 0.64f, (zone == 1) ? 2.22f : 3.22f, steel, collider: true);
-			Part("Divider coping", num * 1.42f, 0.67f, num2 * ((zone == 1) ? 4.34f : 4.84f), 0.2f, 0.06f, (zone == 1) ? 2.24f : 3.24f, material);
-			float num5 = ((num2 < 0) ? 3f : 2.54f);
-			Transform obj = Group(hall, "Training poster " + zone.ToString(), new Vector3(num3, num5, num2 * 6.67f));
+			Part("Bay floor border", xSign * 6.875f, 0.006f, centerZ - zSign * 1.84f, 11.15f, 0.008f, 0.085f, material);
+			Part("Low bay divider", xSign * 1.42f, 0.32f, zSign * ((zone == 1) ? 4.34f : 4.84f), 0.14f, 0.64f, (zone == 1) ? 2.22f : 3.22f, steel, collider: true);
+			Part("Divider coping", xSign * 1.42f, 0.67f, zSign * ((zone == 1) ? 4.34f : 4.84f), 0.2f, 0.06f, (zone == 1) ? 2.24f : 3.24f, material);
+			float posterHeight = ((zSign < 0) ? 3f : 2.54f);
+			Transform poster = Group(hall, "Training poster " + zone.ToString(), new Vector3(centerX, posterHeight, zSign * 6.67f));
 			// Posters on the −Z wall are turned 180° so the print faces into the hall.
-			obj.localRotation = Quaternion.Euler(0f, (num2 < 0) ? 180 : 0, 0f);
-			Box(obj, "Poster frame", Vector3.zero, new Vector3(7.42f, 2.38f, 0.075f), dark);
-			Material val = Mat(Color.white, 0f, 0.18f);
-			Shader val2 = Shader.Find("HDRP/Unlit");
-			bool flag = val2 != null;
-			if (flag)
+			poster.localRotation = Quaternion.Euler(0f, (zSign < 0) ? 180 : 0, 0f);
+			Box(poster, "Poster frame", Vector3.zero, new Vector3(7.42f, 2.38f, 0.075f), dark);
+			Material print = Mat(Color.white, 0f, 0.18f);
+			Shader unlit = Shader.Find("HDRP/Unlit");
+			bool hasUnlit = unlit != null;
+			if (hasUnlit)
 			{
-				val.shader = val2;
-				val.SetColor("_UnlitColor", Color.white);
+				print.shader = unlit;
+				print.SetColor("_UnlitColor", Color.white);
 			}
-			string text = (flag ? "_UnlitColorMap" : "_BaseColorMap");
-			val.SetTexture(text, posterAtlas);
+			string mapName = (hasUnlit ? "_UnlitColorMap" : "_BaseColorMap");
+			print.SetTexture(mapName, posterAtlas);
 			// The atlas holds four prints in 2×2 halves. The 0.499 height and 0.0005 offset keep
 			// sampling clear of the neighbouring half.
-			val.SetTextureScale(text, new Vector2(0.15886134f, 0.499f));
-			val.SetTextureOffset(text, new Vector2((zone % 2) * 0.5f + 0.0005f, ((zone < 2) ? 0.5f : 0f) + 0.0005f));
-			if (flag)
+			print.SetTextureScale(mapName, new Vector2(0.15886134f, 0.499f));
+			print.SetTextureOffset(mapName, new Vector2((zone % 2) * 0.5f + 0.0005f, ((zone < 2) ? 0.5f : 0f) + 0.0005f));
+			if (hasUnlit)
 			{
 				// HDRP Unlit samples _UnlitColorMap only when this keyword is on.
-				val.EnableKeyword("_UNLIT_COLOR_MAP");
+				print.EnableKeyword("_UNLIT_COLOR_MAP");
 			}
-			Primitive(obj, "Poster paper", PrimitiveType.Quad, new Vector3(0f, 0f, -0.041f), new Vector3(7.3f, 2.28f, 1f), posterPaper);
+			Primitive(poster, "Poster paper", PrimitiveType.Quad, new Vector3(0f, 0f, -0.041f), new Vector3(7.3f, 2.28f, 1f), posterPaper);
 			// The print's left edge, −2.488 − 1.162 = −3.65, lines up with the paper's left edge.
 			// It sits 5 mm in front of the paper to avoid z-fighting.
-			Primitive(obj, "Screen print", PrimitiveType.Quad, new Vector3(-2.4879885f, 0f, -0.046f), new Vector3(2.3240235f, 2.28f, 1f), val);
-			float num6 = 1.1620117f;
-			float num7 = 4.6759768f;
-			BuildPosterTable(obj, zone, num6, num7);
+			Primitive(poster, "Screen print", PrimitiveType.Quad, new Vector3(-2.4879885f, 0f, -0.046f), new Vector3(2.3240235f, 2.28f, 1f), print);
+			float tableCenter = 1.1620117f;
+			float tableWidth = 4.6759768f;
+			BuildPosterTable(poster, zone, tableCenter, tableWidth);
 		}
 
 		private void BuildHandWash(Transform basin, Material water)
