@@ -229,14 +229,14 @@ namespace CompanyGym
 			tapLever = Group(basin, "Mixer lever", new Vector3(0.16f, 1.2f, 0.075f));
 			Pipe(basin, new Vector3(0.16f, 1.11f, 0.075f), tapLever.localPosition, 0.032f, chrome);
 			Box(tapLever, "Tap handle", new Vector3(0f, 0f, -0.043f), new Vector3(0.047f, 0.028f, 0.125f), chrome);
-			Vector3 vector = new Vector3(0f, 1.375f, 0.015f);
+			Vector3 spout = new Vector3(0f, 1.375f, 0.015f);
 			tapSound = BathroomSource(basin, "Tap audio", 0.39f);
-			tapSound.transform.localPosition = vector;
+			tapSound.transform.localPosition = spout;
 			tapSound.minDistance = 1.45f;
 			tapSound.maxDistance = 7f;
 			// It shares the spout point with the tap audio and stays hidden until a wash opens the
 			// tap.
-			basinStream = Group(basin, "Running tap", vector);
+			basinStream = Group(basin, "Running tap", spout);
 			Primitive(basinStream, "Water column", PrimitiveType.Cylinder, Vector3.down * 0.127f, new Vector3(0.017f, 0.127f, 0.017f), water);
 			streamGlint = Primitive(basinStream, "Falling bead", PrimitiveType.Sphere, Vector3.zero, new Vector3(0.025f, 0.045f, 0.025f), water);
 			basinStream.gameObject.SetActive(false);
@@ -248,35 +248,35 @@ namespace CompanyGym
 		/// </summary>
 		private void UpdateBasin(double now)
 		{
-			bool flag = plugin.Occupant(Facility.Washbasin) != ulong.MaxValue;
+			bool washing = plugin.Occupant(Facility.Washbasin) != ulong.MaxValue;
 			// This is only meaningful while someone is washing. UpdateTapSound reads it only in
 			// that case, and the envelope below ignores it otherwise.
-			float num = (float)(now - plugin.HandWashStarted);
-			UpdateTapSound(flag, num);
-			// This keeps running for one extra pass after a wash ends. That pass uses num2 = 0 to
+			float elapsed = (float)(now - plugin.HandWashStarted);
+			UpdateTapSound(washing, elapsed);
+			// This keeps running for one extra pass after a wash ends. That pass uses open = 0 to
 			// put the lever back to identity and hide the stream, and later frames are then
 			// skipped.
-			if (flag || basinStream.gameObject.activeSelf || tapLever.localRotation != Quaternion.identity)
+			if (washing || basinStream.gameObject.activeSelf || tapLever.localRotation != Quaternion.identity)
 			{
 				// The tap opens over 0.47–0.67 s and closes over 3.67–3.89 s, both with a
 				// smoothstep. For example, at 0.57 s the value is 0.5, so the lever sits at 13.5°.
-				float num2 = (flag ? (Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.47f, 0.67f, num)) * (1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(3.67f, 3.89f, num)))) : 0f);
-				tapLever.localRotation = Quaternion.Euler(27f * num2, 0f, 0f);
+				float open = (washing ? (Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.47f, 0.67f, elapsed)) * (1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(3.67f, 3.89f, elapsed)))) : 0f);
+				tapLever.localRotation = Quaternion.Euler(27f * open, 0f, 0f);
 				// Below this threshold the stream is hidden so a near-closed tap shows no sliver
 				// of water.
-				bool flag2 = num2 > 0.015f;
-				if (basinStream.gameObject.activeSelf != flag2)
+				bool flowing = open > 0.015f;
+				if (basinStream.gameObject.activeSelf != flowing)
 				{
-					basinStream.gameObject.SetActive(flag2);
+					basinStream.gameObject.SetActive(flowing);
 				}
-				if (flag2)
+				if (flowing)
 				{
 					// Only the X and Z scale change, so a partly open tap gives a thinner column
 					// of the same length.
-					basinStream.localScale = new Vector3(num2, 1f, num2);
+					basinStream.localScale = new Vector3(open, 1f, open);
 					// The bead falls from 0.027 to 0.224 below the spout 4.7 times a second. This
 					// stays inside the column, which spans 0 to 0.254 down.
-					streamGlint.localPosition = Vector3.down * Mathf.Lerp(0.027f, 0.224f, Mathf.Repeat(num * 4.7f, 1f));
+					streamGlint.localPosition = Vector3.down * Mathf.Lerp(0.027f, 0.224f, Mathf.Repeat(elapsed * 4.7f, 1f));
 				}
 			}
 		}
