@@ -224,7 +224,7 @@ namespace CompanyGym
 		private void BuildHandWash(Transform basin, Material water)
 		{
 			// This is the spot where a player stands while washing, 0.74 m in front of the basin.
-			anchors[11] = Group(basin, "Standing at basin", Vector3.back * 0.74f);
+			anchors[(int)Facility.Washbasin] = Group(basin, "Standing at basin", Vector3.back * 0.74f);
 			Control(Facility.Washbasin, basin, new Vector3(0f, 1.18f, -0.19f), new Vector3(0.88f, 0.48f, 0.43f), "Umyj ręce", "Wash hands");
 			tapLever = Group(basin, "Mixer lever", new Vector3(0.16f, 1.2f, 0.075f));
 			Pipe(basin, new Vector3(0.16f, 1.11f, 0.075f), tapLever.localPosition, 0.032f, chrome);
