@@ -329,19 +329,19 @@ namespace CompanyGym
 
 		private Transform Fixture(string name, float x, float z, float yaw = 0f)
 		{
-			Transform obj = Group(hall, name, new Vector3(x, 0f, z));
-			obj.localRotation = Quaternion.Euler(0f, yaw, 0f);
-			return obj;
+			Transform fixture = Group(hall, name, new Vector3(x, 0f, z));
+			fixture.localRotation = Quaternion.Euler(0f, yaw, 0f);
+			return fixture;
 		}
 
 		private void Control(Facility f, Transform parent, Vector3 at, Vector3 size, string pl, string en)
 		{
-			InteractTrigger val = TerminalControl(parent, f.ToString() + " interaction", at, size, pl, en);
+			InteractTrigger trigger = TerminalControl(parent, f.ToString() + " interaction", at, size, pl, en);
 			// Triggers are stored by the Facility value, which UsePoint reads back.
-			amenities[(int)f] = val;
+			amenities[(int)f] = trigger;
 			// Only the local player's use is forwarded, so each client reports its own
 			// interactions.
-			val.onInteract.AddListener(delegate(PlayerControllerB p)
+			trigger.onInteract.AddListener(delegate(PlayerControllerB p)
 			{
 				if (p == GymPlugin.LocalPlayer)
 				{
@@ -352,21 +352,21 @@ namespace CompanyGym
 
 		private InteractTrigger TerminalControl(Transform parent, string name, Vector3 at, Vector3 size, string pl, string en)
 		{
-			GameObject obj = Group(parent, name, at).gameObject;
-			obj.layer = LayerMask.NameToLayer("InteractableObject");
-			obj.tag = "InteractTrigger";
-			BoxCollider obj2 = obj.AddComponent<BoxCollider>();
-			obj2.isTrigger = true;
-			obj2.size = size;
-			InteractTrigger obj3 = obj.AddComponent<InteractTrigger>();
-			obj3.hoverTip = plugin.T(pl, en) + " [E]";
-			obj3.twoHandedItemAllowed = true;
-			obj3.interactCooldown = true;
-			obj3.cooldownTime = 0.35f;
+			GameObject control = Group(parent, name, at).gameObject;
+			control.layer = LayerMask.NameToLayer("InteractableObject");
+			control.tag = "InteractTrigger";
+			BoxCollider box = control.AddComponent<BoxCollider>();
+			box.isTrigger = true;
+			box.size = size;
+			InteractTrigger trigger = control.AddComponent<InteractTrigger>();
+			trigger.hoverTip = plugin.T(pl, en) + " [E]";
+			trigger.twoHandedItemAllowed = true;
+			trigger.interactCooldown = true;
+			trigger.cooldownTime = 0.35f;
 			// The event is replaced before Control adds its listener. Replacing it after that
 			// would drop the listener.
-			obj3.onInteract = new InteractEvent();
-			return obj3;
+			trigger.onInteract = new InteractEvent();
+			return trigger;
 		}
 
 		private Transform BuildSpeaker(int side)
