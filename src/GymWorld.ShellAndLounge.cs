@@ -372,21 +372,20 @@ namespace CompanyGym
 		private Transform BuildSpeaker(int side)
 		{
 			// side is −1 or +1. The yaw of −side·78° turns each cabinet toward the hall's centre.
-			Transform obj = Group(hall, "Quota FM loudspeaker", new Vector3(side * 6, 3.12f, side * 0.65f));
-			obj.localRotation = Quaternion.Euler(8f, -side * 78, 0f);
-			Box(obj, "Wall bracket", new Vector3(0f, 0.59f, 0f), new Vector3(0.095f, 1.16f, 0.14f), steel);
-			Box(obj, "Cabinet", Vector3.zero, new Vector3(0.68f, 1.06f, 0.42f), dark);
-			float[] array = new float[2] { -0.18f, 0.29f };
-			foreach (float num in array)
+			Transform speaker = Group(hall, "Quota FM loudspeaker", new Vector3(side * 6, 3.12f, side * 0.65f));
+			speaker.localRotation = Quaternion.Euler(8f, -side * 78, 0f);
+			Box(speaker, "Wall bracket", new Vector3(0f, 0.59f, 0f), new Vector3(0.095f, 1.16f, 0.14f), steel);
+			Box(speaker, "Cabinet", Vector3.zero, new Vector3(0.68f, 1.06f, 0.42f), dark);
+			foreach (float y in new float[2] { -0.18f, 0.29f })
 			{
-				float num2 = ((num < 0f) ? 0.47f : 0.22f);
-				Transform obj2 = Primitive(obj, "Woofer surround", PrimitiveType.Cylinder, new Vector3(0f, num, 0.222f), new Vector3(num2, 0.024f, num2), steel);
+				float size = ((y < 0f) ? 0.47f : 0.22f);
+				Transform surround = Primitive(speaker, "Woofer surround", PrimitiveType.Cylinder, new Vector3(0f, y, 0.222f), new Vector3(size, 0.024f, size), steel);
 				// The cylinder is tipped 90° so its flat face points forward.
-				obj2.localRotation = Quaternion.Euler(90f, 0f, 0f);
-				Transform obj3 = Primitive(obj, "Cone", PrimitiveType.Sphere, new Vector3(0f, num, 0.239f), new Vector3(num2 * 0.81f, num2 * 0.81f, 0.062f), rubber);
-				Box(obj, "Mesh rib", obj3.localPosition + Vector3.forward * 0.035f, new Vector3(num2 * 0.8f, 0.017f, 0.014f), dark);
+				surround.localRotation = Quaternion.Euler(90f, 0f, 0f);
+				Transform cone = Primitive(speaker, "Cone", PrimitiveType.Sphere, new Vector3(0f, y, 0.239f), new Vector3(size * 0.81f, size * 0.81f, 0.062f), rubber);
+				Box(speaker, "Mesh rib", cone.localPosition + Vector3.forward * 0.035f, new Vector3(size * 0.8f, 0.017f, 0.014f), dark);
 			}
-			return obj;
+			return speaker;
 		}
 
 		private void BuildLounge()
@@ -397,43 +396,41 @@ namespace CompanyGym
 			leaf = Mat(new Color(0.13f, 0.4f, 0.17f), 0.02f, 0.31f);
 			amber = Luminous(new Color(1f, 0.57f, 0.17f), 1.1f);
 			Part("Galley floor", 0f, -0.26f, 10.56f, 11.7f, 0.52f, 7.12f, enamel, collider: true);
-			float[] array = new float[2] { -5.83f, 5.83f };
-			foreach (float num in array)
+			foreach (float x in new float[2] { -5.83f, 5.83f })
 			{
-				Part("Annex side", num, 1.8f, 10.54f, 0.19f, 3.6f, 7.12f, shell, collider: true);
-				Part("Annex girder", num, -0.76f, 10.6f, 0.36f, 0.65f, 7.27f, steel);
+				Part("Annex side", x, 1.8f, 10.54f, 0.19f, 3.6f, 7.12f, shell, collider: true);
+				Part("Annex girder", x, -0.76f, 10.6f, 0.36f, 0.65f, 7.27f, steel);
 				// The pile is centred at −47 and is 93 tall, so it runs from −93.5 up to 0.5.
-				Part("Annex pile", num, -47f, 13.65f, 0.57f, 93f, 0.57f, steel);
+				Part("Annex pile", x, -47f, 13.65f, 0.57f, 93f, 0.57f, steel);
 			}
 			Part("Back wall", 0f, 1.8f, 14f, 11.85f, 3.6f, 0.19f, shell, collider: true);
-			float[] array2 = new float[2] { -4.28f, 4.28f };
-			foreach (float num2 in array2)
+			foreach (float x in new float[2] { -4.28f, 4.28f })
 			{
-				Part("Promenade lamp housing", num2, 2.57f, 14.13f, 0.58f, 0.18f, 0.17f, steel);
-				Part("Promenade diffuser", num2, 2.49f, 14.2f, 0.46f, 0.045f, 0.12f, porcelain);
-				AddLight(new Vector3(num2, 2.37f, 14.45f), 650f, 4.6f, fill: false, null);
+				Part("Promenade lamp housing", x, 2.57f, 14.13f, 0.58f, 0.18f, 0.17f, steel);
+				Part("Promenade diffuser", x, 2.49f, 14.2f, 0.46f, 0.045f, 0.12f, porcelain);
+				AddLight(new Vector3(x, 2.37f, 14.45f), 650f, 4.6f, fill: false, null);
 			}
 			Part("Annex roof", 0f, 3.68f, 10.56f, 12.05f, 0.19f, 7.29f, shell, collider: true);
 			Part("Bathroom wall", 1.82f, 1.8f, 11.97f, 0.14f, 3.6f, 4f, enamel, collider: true);
 			Part("Bathroom return", 1.82f, 1.8f, 7.48f, 0.14f, 3.6f, 0.96f, enamel, collider: true);
-			for (int num3 = -1; num3 <= 1; num3++)
+			for (int i = -1; i <= 1; i++)
 			{
-				Part("Galley luminaire", num3 * 3.72f, 3.53f, 10.72f, 1.8f, 0.07f, 0.14f, porcelain);
-				AddLight(new Vector3(num3 * 3.72f, 3.06f, 10.8f), 1750f, 6f, fill: true, null);
+				Part("Galley luminaire", i * 3.72f, 3.53f, 10.72f, 1.8f, 0.07f, 0.14f, porcelain);
+				AddLight(new Vector3(i * 3.72f, 3.06f, 10.8f), 1750f, 6f, fill: true, null);
 			}
-			Transform val = Part("Staff room sign", 0f, 2.93f, 6.86f, 2.65f, 0.36f, 0.08f, dark);
-			Text(val, plugin.T("ZAPLECZE", "CREW LOUNGE"), new Vector3(0f, 0f, -0.048f), 0.19f, Color.white, false, 2.4f);
+			Transform sign = Part("Staff room sign", 0f, 2.93f, 6.86f, 2.65f, 0.36f, 0.08f, dark);
+			Text(sign, plugin.T("ZAPLECZE", "CREW LOUNGE"), new Vector3(0f, 0f, -0.048f), 0.19f, Color.white, false, 2.4f);
 			Seat(Facility.StrongmanBench, -12.25f, -3.95f, 90f, 2.15f);
 			Seat(Facility.SprinterBench, 12.25f, -3.95f, -90f, 2.15f);
 			Seat(Facility.EnduranceBench, -12.25f, 3.95f, 90f, 2.15f);
 			Seat(Facility.AcrobatBench, 12.25f, 3.95f, -90f, 2.15f);
-			Transform val2 = Fixture("Recovery poster", -12.6f, 0f, 90f);
-			Transform val3 = Box(val2, "Enamel sign", new Vector3(0f, 2.29f, 0f), new Vector3(2.55f, 1.19f, 0.075f), dark);
-			Text(val3, plugin.T("CZAS NA ODDECH", "TAKE A BREATHER"), new Vector3(0f, 0.27f, 0.042f), 0.23f, new Color(1f, 0.72f, 0.29f), true, 2.26f);
-			Text(val3, plugin.T("Odpocznij po treningu.\nWrócisz silniejszy.", "Rest after a workout.\nCome back stronger."), new Vector3(0f, -0.16f, 0.042f), 0.29f, Color.white, true, 2.2f);
-			Transform obj = Fixture("Waste bin", -12.07f, 1.58f, 0f);
-			Primitive(obj, "Galvanized bin", PrimitiveType.Cylinder, new Vector3(0f, 0.36f, 0f), new Vector3(0.53f, 0.36f, 0.53f), steel, collider: true);
-			Primitive(obj, "Bin opening", PrimitiveType.Cylinder, new Vector3(0f, 0.73f, 0f), new Vector3(0.42f, 0.012f, 0.42f), dark);
+			Transform recoveryPoster = Fixture("Recovery poster", -12.6f, 0f, 90f);
+			Transform enamelSign = Box(recoveryPoster, "Enamel sign", new Vector3(0f, 2.29f, 0f), new Vector3(2.55f, 1.19f, 0.075f), dark);
+			Text(enamelSign, plugin.T("CZAS NA ODDECH", "TAKE A BREATHER"), new Vector3(0f, 0.27f, 0.042f), 0.23f, new Color(1f, 0.72f, 0.29f), true, 2.26f);
+			Text(enamelSign, plugin.T("Odpocznij po treningu.\nWrócisz silniejszy.", "Rest after a workout.\nCome back stronger."), new Vector3(0f, -0.16f, 0.042f), 0.29f, Color.white, true, 2.2f);
+			Transform bin = Fixture("Waste bin", -12.07f, 1.58f, 0f);
+			Primitive(bin, "Galvanized bin", PrimitiveType.Cylinder, new Vector3(0f, 0.36f, 0f), new Vector3(0.53f, 0.36f, 0.53f), steel, collider: true);
+			Primitive(bin, "Bin opening", PrimitiveType.Cylinder, new Vector3(0f, 0.73f, 0f), new Vector3(0.42f, 0.012f, 0.42f), dark);
 			BuildGalley();
 			BuildBathroom();
 			BuildPersonalStatTerminal();
@@ -443,23 +440,21 @@ namespace CompanyGym
 
 		private void Seat(Facility id, float x, float z, float yaw, float width)
 		{
-			Transform obj = Fixture(id.ToString(), x, z, yaw);
+			Transform seat = Fixture(id.ToString(), x, z, yaw);
 			// The bench's Facility value doubles as its anchor index.
-			anchors[(int)id] = obj;
-			Box(obj, "Seat", new Vector3(0f, 0.53f, 0f), new Vector3(width, 0.12f, 0.54f), maple, collider: true);
-			Box(obj, "Back", new Vector3(0f, 0.91f, -0.26f), new Vector3(width, 0.38f, 0.09f), maple, collider: true);
-			int[] array = new int[2] { -1, 1 };
-			foreach (int num in array)
+			anchors[(int)id] = seat;
+			Box(seat, "Seat", new Vector3(0f, 0.53f, 0f), new Vector3(width, 0.12f, 0.54f), maple, collider: true);
+			Box(seat, "Back", new Vector3(0f, 0.91f, -0.26f), new Vector3(width, 0.38f, 0.09f), maple, collider: true);
+			foreach (int side in new int[2] { -1, 1 })
 			{
-				float[] array2 = new float[2] { -0.19f, 0.19f };
-				foreach (float num2 in array2)
+				foreach (float postZ in new float[2] { -0.19f, 0.19f })
 				{
 					// The rear posts (z −0.19) are 1 m tall to carry the backrest, and the front
 					// ones are 0.48 m.
-					Box(obj, "Chair frame", new Vector3(num * (width * 0.5f - 0.07f), (num2 < 0f) ? 0.5f : 0.24f, num2), new Vector3(0.06f, (num2 < 0f) ? 1f : 0.48f, 0.06f), steel);
+					Box(seat, "Chair frame", new Vector3(side * (width * 0.5f - 0.07f), (postZ < 0f) ? 0.5f : 0.24f, postZ), new Vector3(0.06f, (postZ < 0f) ? 1f : 0.48f, 0.06f), steel);
 				}
 			}
-			Control(id, obj, new Vector3(0f, 0.72f, 0.13f), new Vector3(width, 0.65f, 0.49f), "Usiądź", "Sit");
+			Control(id, seat, new Vector3(0f, 0.72f, 0.13f), new Vector3(width, 0.65f, 0.49f), "Usiądź", "Sit");
 		}
 	}
 }
