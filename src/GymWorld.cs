@@ -170,8 +170,8 @@ namespace CompanyGym
 			const int segments = 32;
 			// Five rings of 33 vertices (the seam is duplicated for UVs), then two cap centres:
 			// 165 for the top and 166 for the bottom.
-			int rings = heights.Length, adjacent = rings * (segments + 1);
-			Vector3[] vertices = new Vector3[adjacent + 2];
+			int rings = heights.Length, ringVertexCount = rings * (segments + 1);
+			Vector3[] vertices = new Vector3[ringVertexCount + 2];
 			Vector2[] uvs = new Vector2[vertices.Length];
 			List<int> triangles = new List<int>();
 			for (int r = 0; r < rings; r++) for (int s = 0; s <= segments; s++)
@@ -183,12 +183,12 @@ namespace CompanyGym
 				vertices[index] = new Vector3(Mathf.Sign(cos) * Mathf.Pow(Mathf.Abs(cos), .7f) * halfWidths[r], heights[r], .021f + Mathf.Sign(sin) * Mathf.Pow(Mathf.Abs(sin), .7f) * halfDepths[r]);
 				uvs[index] = new Vector2((float)s / segments, (heights[r] - .73f) * .73f);
 				if (s == segments) continue;
-				if (r == 0) triangles.AddRange(new[] { adjacent + 1, index, index + 1 });
-				if (r == rings - 1) triangles.AddRange(new[] { adjacent, index + 1, index });
+				if (r == 0) triangles.AddRange(new[] { ringVertexCount + 1, index, index + 1 });
+				if (r == rings - 1) triangles.AddRange(new[] { ringVertexCount, index + 1, index });
 				else { int above = index + segments + 1; triangles.AddRange(new[] { index, above, index + 1, index + 1, above, above + 1 }); }
 			}
-			vertices[adjacent] = new Vector3(0, heights[rings - 1], .02f);
-			vertices[adjacent + 1] = new Vector3(0, heights[0], .02f);
+			vertices[ringVertexCount] = new Vector3(0, heights[rings - 1], .02f);
+			vertices[ringVertexCount + 1] = new Vector3(0, heights[0], .02f);
 			Mesh mesh = new Mesh { name = "Opaque pixel cover", vertices = vertices, uv = uvs, triangles = triangles.ToArray() };
 			mesh.RecalculateNormals(); mesh.RecalculateBounds(); temporaryMeshes.Add(mesh);
 			GameObject cylinder = Group(bather, "Privacy mosaic", Vector3.zero).gameObject;
