@@ -84,13 +84,13 @@ namespace CompanyGym
 		{
 			bather = Group(shower, "Bather", Vector3.zero);
 			Material skin = Mat(new Color(.58f, .375f, .27f), 0f, .16f), hair = Mat(new Color(.065f, .045f, .035f), 0f, .1f);
-			Material normal = Mat(Color.white, 0f, .1f);
+			Material mosaicMaterial = Mat(Color.white, 0f, .1f);
 			mosaic = new Texture2D(32, 32, TextureFormat.RGB24, false) { filterMode = FilterMode.Point, wrapMode = TextureWrapMode.Repeat };
 			var random = new System.Random(317);
 			for (int y = 0; y < 32; y++) for (int x = 0; x < 32; x++)
 					mosaic.SetPixel(x, y, Color.Lerp(new Color(.43f, .3f, .25f), new Color(.83f, .63f, .49f), (float)random.NextDouble()));
 			mosaic.Apply(false, true);
-			normal.SetTexture("_BaseColorMap", mosaic);
+			mosaicMaterial.SetTexture("_BaseColorMap", mosaic);
 			// The resource is read strictly in order: the bones, the eye centre, the vertices,
 			// then three index lists, one per submesh.
 			using (var stream = typeof(GymWorld).Assembly.GetManifestResourceStream(female ? "CompanyGym.BatherFemale" : "CompanyGym.Bather")) using (var reader = new BinaryReader(stream))
@@ -138,11 +138,11 @@ namespace CompanyGym
 				mesh.RecalculateNormals(); mesh.RecalculateBounds();
 				bathSkin = bather.gameObject.AddComponent<SkinnedMeshRenderer>();
 				// Material order follows the submesh order: skin, mosaic, hair.
-				bathSkin.sharedMaterials = new[] { skin, normal, hair };
+				bathSkin.sharedMaterials = new[] { skin, mosaicMaterial, hair };
 				bathSkin.bones = washRig; bathSkin.rootBone = washRig[0]; bathSkin.sharedMesh = mesh; bathSkin.updateWhenOffscreen = true;
 				bathSkin.localBounds = new Bounds(Vector3.up * .96f, new Vector3(1.8f, 2.25f, 1.5f));
 			}
-			if (!female) ModestyCover(normal);
+			if (!female) ModestyCover(mosaicMaterial);
 			ShowerMosaic.Attach(bather, washRig[0], washRig[1]);
 			Material eyeWhite = Mat(new Color(.72f, .68f, .57f), 0f, .32f);
 			for (int side = -1; side <= 1; side += 2)
