@@ -391,12 +391,12 @@ namespace CompanyGym
 				Part("Pier cap beam", x, -.74f, 0, .55f, .52f, 16.6f, steel, false);
 				foreach (float pileZ in new[] { .95f, 7.65f }) Part("Marine pile", x, -47f, pileZ, .68f, 93f, .68f, steel, false);
 			}
-			foreach (float side in new[] { .95f, 7.65f }) Part("Edge girder", 0, -1.05f, side, Width - .6f, .65f, .34f, dark, false);
+			foreach (float girderZ in new[] { .95f, 7.65f }) Part("Edge girder", 0, -1.05f, girderZ, Width - .6f, .65f, .34f, dark, false);
 			Vector3 northWest = new Vector3(-14.07f, 0f, 8.31f), northEast = new Vector3(14.07f, 0f, 8.31f);
 			Vector3 southWest = new Vector3(-14.07f, 0f, -8.31f), southEast = new Vector3(14.07f, 0f, -8.31f);
-			Vector3 annexCorner = new Vector3(7.33f, 0f, 8.31f), railEnd = new Vector3(7.33f, 0f, 15.7f), railMid = new Vector3(-1f, 1f, 1f);
-			Vector3 mid = Vector3.Scale(annexCorner, railMid), end = Vector3.Scale(railEnd, railMid);
-			EdgeRail(northWest, mid); EdgeRail(mid, end); EdgeRail(end, railEnd); EdgeRail(railEnd, annexCorner); EdgeRail(annexCorner, northEast);
+			Vector3 annexCorner = new Vector3(7.33f, 0f, 8.31f), railEnd = new Vector3(7.33f, 0f, 15.7f), flipX = new Vector3(-1f, 1f, 1f);
+			Vector3 mirroredCorner = Vector3.Scale(annexCorner, flipX), mirroredEnd = Vector3.Scale(railEnd, flipX);
+			EdgeRail(northWest, mirroredCorner); EdgeRail(mirroredCorner, mirroredEnd); EdgeRail(mirroredEnd, railEnd); EdgeRail(railEnd, annexCorner); EdgeRail(annexCorner, northEast);
 			// The south edge gets a rail only at the harbour site.
 			EdgeRail(southWest, northWest); EdgeRail(southEast, northEast); if (IsHarbourSite()) EdgeRail(southWest, southEast);
 		}
