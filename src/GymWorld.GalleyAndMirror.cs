@@ -257,17 +257,16 @@ internal sealed partial class GymWorld : IDisposable
     // glass. A camera mirrored behind the glass uses an off-centre frustum.
     private void BuildMirror()
     {
-        const float width = 3.24f, height = 2.53f;
         var mount = Fixture("Full length mirror", 12.54f, 0f, -90f);
-        Box(mount, "Mirror backing", new Vector3(0f, 1.48f, 0f), new Vector3(width + 0.12f, height + 0.12f, 0.07f), dark);
+        Box(mount, "Mirror backing", new Vector3(0f, 1.48f, 0f), new Vector3(MirrorWidth + 0.12f, MirrorHeight + 0.12f, 0.07f), dark);
         foreach (int side in new[] { -1, 1 })
         {
-            Box(mount, "Mirror upright", new Vector3(side * (width / 2f + 0.024f), 1.48f, 0.044f),
-                new Vector3(0.048f, height + 0.10f, 0.048f), chrome);
-            Box(mount, "Mirror edge", new Vector3(0f, 1.48f + side * (height / 2f + 0.024f), 0.044f),
-                new Vector3(width, 0.048f, 0.048f), chrome);
+            Box(mount, "Mirror upright", new Vector3(side * (MirrorWidth / 2f + 0.024f), 1.48f, 0.044f),
+                new Vector3(0.048f, MirrorHeight + 0.10f, 0.048f), chrome);
+            Box(mount, "Mirror edge", new Vector3(0f, 1.48f + side * (MirrorHeight / 2f + 0.024f), 0.044f),
+                new Vector3(MirrorWidth, 0.048f, 0.048f), chrome);
         }
-        Box(mount, "Mirror light", new Vector3(0f, 2.77f, 0.08f), new Vector3(width - 0.08f, 0.048f, 0.043f), porcelain);
+        Box(mount, "Mirror light", new Vector3(0f, 2.77f, 0.08f), new Vector3(MirrorWidth - 0.08f, 0.048f, 0.043f), porcelain);
         // A light just in front of the mirror, above head height.
         AddLight(new Vector3(11.95f, 2.58f, 0f), 2700f, 6f, true, null, 135f);
         glass = Group(mount, "Silvered glass", new Vector3(0f, 1.48f, 0.055f));
