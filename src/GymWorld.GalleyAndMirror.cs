@@ -12,13 +12,13 @@ internal sealed partial class GymWorld : IDisposable
 {
     private void BuildGalley()
     {
-        var bracket = Fixture("Break table", -3.65f, 10.5f, 0f);
-        Box(bracket, "Tabletop", new Vector3(0f, 0.87f, 0f),
+        var table = Fixture("Break table", -3.65f, 10.5f, 0f);
+        Box(table, "Tabletop", new Vector3(0f, 0.87f, 0f),
             new Vector3(1.45f, 0.12f, 1.13f), maple, collider: true);
         foreach (float x in new[] { -0.55f, 0.55f })
         {
             foreach (float z in new[] { -0.42f, 0.42f })
-                Box(bracket, "Table leg", new Vector3(x, 0.42f, z), new Vector3(0.08f, 0.84f, 0.08f), steel, collider: true);
+                Box(table, "Table leg", new Vector3(x, 0.42f, z), new Vector3(0.08f, 0.84f, 0.08f), steel, collider: true);
         }
         // The chairs face each other, 1.1 m either side of the table centre at z 10.5.
         Seat(Facility.ChairLeft, -3.65f, 9.4f, 0f, 0.56f);
@@ -48,7 +48,7 @@ internal sealed partial class GymWorld : IDisposable
         Control(Facility.Coffee, coffee, new Vector3(0f, 0.43f, -0.20f), new Vector3(0.67f, 0.75f, 0.36f),
             "Przyspiesz swój trening\nEspresso · 2 BM · 4 sekundy na serię",
             "Speed up your workout\nEspresso · 2 BM · 4 seconds per set");
-        GalleyFinish(bracket, counter);
+        GalleyFinish(table, counter);
         CoffeePoster();
 
         var fridge = Fixture("Refrigerator", -4.94f, 13.32f, 0f);
