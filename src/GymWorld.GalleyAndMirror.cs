@@ -350,7 +350,7 @@ internal sealed partial class GymWorld : IDisposable
         // The camera sits eye.z behind the glass, so this near plane lies 0.045 in front of the
         // glass. Geometry closer to the glass than that is clipped from the reflection.
         float near = eye.z + 0.045f;
-        float distance = near / eye.z;
+        float scale = near / eye.z;
         mirrorCamera.nearClipPlane = near;
         mirrorCamera.farClipPlane = near + 45f;
         // The frustum is the glass seen from the mirrored eye, moved out to the near plane: glass
@@ -358,11 +358,11 @@ internal sealed partial class GymWorld : IDisposable
         // 1.045, so left is (-1.62 - 0.5) * 1.045 = -2.215 and right is (1.62 - 0.5) * 1.045 =
         // 1.170.
         mirrorCamera.projectionMatrix = Matrix4x4.Frustum(
-            (-halfWidth - eye.x) * distance, (halfWidth - eye.x) * distance,
-            (-halfHeight - eye.y) * distance, (halfHeight - eye.y) * distance,
+            (-halfWidth - eye.x) * scale, (halfWidth - eye.x) * scale,
+            (-halfHeight - eye.y) * scale, (halfHeight - eye.y) * scale,
             near, near + 45f);
         // Include the layer of the player's body model.
-        int bodyLayer = player.thisPlayerModel ? 1 << player.thisPlayerModel.gameObject.layer : 0;
+        int bodyMask = player.thisPlayerModel ? 1 << player.thisPlayerModel.gameObject.layer : 0;
         // Pick a layer the player's camera does not draw, so a body moved there
         // shows only in the mirror.
         if (reflectionLayer < 0 || (primary.cullingMask & (1 << reflectionLayer)) != 0)
@@ -377,7 +377,7 @@ internal sealed partial class GymWorld : IDisposable
         // & binds tighter than |, so the hidden layers are removed from the gameplay and body
         // layers first, and the reflection layer is added back after. The reflection layer is
         // therefore always drawn, even if it is also a hidden layer.
-        mirrorCamera.cullingMask = (primary.cullingMask | bodyLayer) & ~mirrorHiddenLayers | (1 << reflectionLayer);
+        mirrorCamera.cullingMask = (primary.cullingMask | bodyMask) & ~mirrorHiddenLayers | (1 << reflectionLayer);
         mirrorCamera.enabled = true;
     }
 
