@@ -140,9 +140,9 @@ Material Mat(Color color, float metallic, float smooth)
 		else
 		{
 			PlayerControllerB local = GymPlugin.LocalPlayer;
-			Material room = (local && local.thisPlayerModel) ? local.thisPlayerModel.sharedMaterial : null;
-			if (!room) throw new System.InvalidOperationException("No shader or player material available for the gym.");
-			m = new Material(room);
+			Material playerMaterial = (local && local.thisPlayerModel) ? local.thisPlayerModel.sharedMaterial : null;
+			if (!playerMaterial) throw new System.InvalidOperationException("No shader or player material available for the gym.");
+			m = new Material(playerMaterial);
 		}
 		int id = materials.Count;
 		materials.Add(m);
@@ -261,13 +261,13 @@ void Bench(Transform t, bool back)
 		// tank recess.
 		Box(t, "Hip cushion", new Vector3(0f, 0.56f, -0.42f), new Vector3(0.78f, 0.13f, 0.58f), red);
 		Box(t, "Head cushion", new Vector3(0f, 0.6f, 0.98f), new Vector3(0.68f, 0.13f, 0.45f), red);
-		foreach (float z in new[] { -0.36f, 0.36f }) Box(t, "Tank recess side cushion", new Vector3(z, 0.56f, 0.32f), new Vector3(0.14f, 0.13f, 0.9f), red);
+		foreach (float x in new[] { -0.36f, 0.36f }) Box(t, "Tank recess side cushion", new Vector3(x, 0.56f, 0.32f), new Vector3(0.14f, 0.13f, 0.9f), red);
 		Box(t, "Oxygen tank recess", new Vector3(0f, 0.39f, 0.34f), new Vector3(0.62f, 0.05f, 0.95f), rubber);
 		}
-		foreach (float x in new[] { -0.53f, 0.53f })
+		foreach (float z in new[] { -0.53f, 0.53f })
 		{
-		Pipe(t, new Vector3(0f, 0.05f, x), new Vector3(0f, 0.5f, x), 0.045f, steel);
-		Pipe(t, new Vector3(-0.36f, 0.06f, x), new Vector3(0.36f, 0.06f, x), 0.035f, steel);
+		Pipe(t, new Vector3(0f, 0.05f, z), new Vector3(0f, 0.5f, z), 0.045f, steel);
+		Pipe(t, new Vector3(-0.36f, 0.06f, z), new Vector3(0.36f, 0.06f, z), 0.035f, steel);
 		}
 		if (back) Box(t, "Seat back", new Vector3(0f, 1.03f, -0.3f), new Vector3(0.5f, 0.95f, 0.14f), red);
 	}
