@@ -38,24 +38,24 @@ sealed internal partial class GymWorld : System.IDisposable
 	readonly AudioClip[] bathroomClips = new AudioClip[3];
 	double lastVisit = -1;
 
-internal readonly Transform[] Stations = new Transform[12];
-	readonly Transform[] soundOrigins = new Transform[12];
-	readonly Transform[] equipment = new Transform[12];
-	readonly Transform[,] dumbbells = new Transform[12, 2];
+internal readonly Transform[] Stations = new Transform[GymRules.StationCount];
+	readonly Transform[] soundOrigins = new Transform[GymRules.StationCount];
+	readonly Transform[] equipment = new Transform[GymRules.StationCount];
+	readonly Transform[,] dumbbells = new Transform[GymRules.StationCount, 2];
 	readonly Transform[] beltTreads = new Transform[12];
 	readonly Transform[] crankArms = new Transform[2];
 	float lastBeltTravel = float.NaN;
 	int shownSteps = -1;
 	readonly Transform[] ellipticalSleeves = new Transform[2], ellipticalArms = new Transform[2];
-	readonly InteractTrigger[] triggers=new InteractTrigger[12];
-	readonly TMP_Text[] stationStatus = new TMP_Text[12];
-	readonly Transform[] stationProgress = new Transform[12];
-	readonly GameObject[] stationLights = new GameObject[12];
-	readonly GameObject[] stationScreens = new GameObject[12];
-	readonly int[] lastSets = new int[12];
+	readonly InteractTrigger[] triggers=new InteractTrigger[GymRules.StationCount];
+	readonly TMP_Text[] stationStatus = new TMP_Text[GymRules.StationCount];
+	readonly Transform[] stationProgress = new Transform[GymRules.StationCount];
+	readonly GameObject[] stationLights = new GameObject[GymRules.StationCount];
+	readonly GameObject[] stationScreens = new GameObject[GymRules.StationCount];
+	readonly int[] lastSets = new int[GymRules.StationCount];
 	readonly List<Material> materials = new();
 	readonly GymEffortAudio effort = new();
-	readonly string[] personalTips = new string[12];
+	readonly string[] personalTips = new string[GymRules.StationCount];
 	int lastCompleted = -1, lastPass = -1, lastTrips = -1;
 
 internal GymWorld(GymPlugin owner, Scene scene, Vector3 position, float yaw)
@@ -550,7 +550,7 @@ void RenderBelt(float travel)
 				// done is a bitmask with one bit per station, and bit s marks station s completed.
 				bool complete = (done & (1 << s)) != 0;
 				// A station takes three sets. One set done shows the meter at a third.
-				FillMeter(stationProgress[s], complete ? 1f : setsNow / 3f);
+				FillMeter(stationProgress[s], complete ? 1f : setsNow / (float)GymRules.SeriesCount);
 				bool open = pass >= tier;
 				// The lamp lights only on an open station the player has not completed.
 				stationLights[s].SetActive(open && !complete);
