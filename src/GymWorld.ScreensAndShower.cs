@@ -24,27 +24,27 @@ internal sealed partial class GymWorld : IDisposable
         reportView = Group(terminal, "Crew report", Vector3.zero);
         reportScope = DisplayLabel(reportView, "Expedition and crew member", 0f, .308f, 1.96f, .135f, .99f, Pixel.Mist, "");
         emptyView = Group(reportView, "Awaiting expeditions", Vector3.zero);
-        ScreenArt e = new();
-        e.Rect(0f, -.13f, 1.96f, .79f, Pixel.Panel, .075f);
-        e.Rect(-.637f, -.13f, .56f, .615f, Pixel.Teal, .063f);
-        e.Arc(-.637f, -.13f, .145f, 0f, 360f, .013f, Pixel.Aqua, 32);
-        e.Arc(-.637f, -.13f, .214f, 22f, 229f, .008f, Pixel.Mist, 20);
-        e.Line(-.849f, -.242f, -.419f, -.035f, .019f, Pixel.Aqua);
-        e.Rect(-.473f, .011f, .039f, .039f, Pixel.Chalk, 0f);
-        MountArt(emptyView, "Expedition orbit", e, .059f);
+        ScreenArt orbit = new();
+        orbit.Rect(0f, -.13f, 1.96f, .79f, Pixel.Panel, .075f);
+        orbit.Rect(-.637f, -.13f, .56f, .615f, Pixel.Teal, .063f);
+        orbit.Arc(-.637f, -.13f, .145f, 0f, 360f, .013f, Pixel.Aqua, 32);
+        orbit.Arc(-.637f, -.13f, .214f, 22f, 229f, .008f, Pixel.Mist, 20);
+        orbit.Line(-.849f, -.242f, -.419f, -.035f, .019f, Pixel.Aqua);
+        orbit.Rect(-.473f, .011f, .039f, .039f, Pixel.Chalk, 0f);
+        MountArt(emptyView, "Expedition orbit", orbit, .059f);
         reportEmpty = DisplayLabel(emptyView, "Empty report", .325f, -.13f, 1.2f, .53f, 1.04f, Pixel.Chalk, "");
         reportEmpty.enableWordWrapping = true;
         reportTiles = Group(reportView, "Metrics", Vector3.zero);
-        ScreenArt a = new();
+        ScreenArt panels = new();
         for (int i = 0; i < 4; i++)
         {
             // The tiles form a 2×2 grid: 0 top left, 1 top right, 2 bottom left, 3 bottom right.
             float x = i % 2 == 0 ? -.498f : .498f, y = i < 2 ? .010f : -.433f;
-            a.Rect(x, y, .974f, .425f, Pixel.Rule, .048f);
-            a.Rect(x, y, .966f, .417f, Pixel.Panel, .046f);
-            a.Rect(x - .346f, y + .134f, .245f, .124f, Shade(i), .025f);
-            a.Icon(i, x - .351f, y + .134f, .077f, Bright(i));
-            a.Line(x - .465f, y - .033f, x - .465f, y + .059f, .012f, Bright(i));
+            panels.Rect(x, y, .974f, .425f, Pixel.Rule, .048f);
+            panels.Rect(x, y, .966f, .417f, Pixel.Panel, .046f);
+            panels.Rect(x - .346f, y + .134f, .245f, .124f, Shade(i), .025f);
+            panels.Icon(i, x - .351f, y + .134f, .077f, Bright(i));
+            panels.Line(x - .465f, y - .033f, x - .465f, y + .059f, .012f, Bright(i));
             metricHeadings[i] = DisplayLabel(reportTiles, "Metric heading " + i, x + .121f, y + .132f, .665f, .115f, .87f, Pixel.Chalk, "", true);
             // Tile 1 gets a narrower value so it ends near x .575, clear of the slide meter and
             // ticks placed from .568 to .932.
@@ -55,9 +55,9 @@ internal sealed partial class GymWorld : IDisposable
             metricDetails[i] = DisplayLabel(reportTiles, "Metric detail " + i, x, y - .118f, .880f, .148f, .74f, Pixel.Mist, "");
             metricDetails[i].alignment = TextAlignmentOptions.MidlineLeft;
         }
-        a.Rect(.750f, .014f, .364f, .027f, Pixel.Rule, 0);
-        for (int m = 0; m < 5; m++) a.Rect(.568f + m * .091f, -.016f, .006f, m % 2 == 0 ? .020f : .011f, Pixel.Mist, 0);
-        MountArt(reportTiles, "Metric panels", a, .059f);
+        panels.Rect(.750f, .014f, .364f, .027f, Pixel.Rule, 0);
+        for (int m = 0; m < 5; m++) panels.Rect(.568f + m * .091f, -.016f, .006f, m % 2 == 0 ? .020f : .011f, Pixel.Mist, 0);
+        MountArt(reportTiles, "Metric panels", panels, .059f);
         slideFill = Meter(reportTiles, "Slide success", .568f, .014f, .364f, .027f, Pixel.Lime, .062f);
         reportView.gameObject.SetActive(false);
         for (int i = 0; i < 3; i++)
@@ -239,14 +239,14 @@ internal sealed partial class GymWorld : IDisposable
     private void BuildStationDisplay(Transform plate, int station)
     {
         int zone = ZoneOf(station);
-        ScreenArt a = new();
-        a.Rect(0f, 0f, .845f, .382f, Pixel.Night, .038f);
-        a.Rect(-.318f, .062f, .165f, .188f, Shade(zone), .032f);
-        a.Icon(zone, -.318f, .062f, .068f, Bright(zone));
-        a.Rect(.087f, -.03f, .587f, .008f, Pixel.Rule, 0);
-        a.Rect(0f, -.152f, .754f, .014f, Pixel.Rule, 0f);
-        for (int i = 0; i < 3; i++) a.Rect(-.377f + i * .251f, -.170f, .011f, .016f, Pixel.Mist, 0f);
-        MountArt(plate, "Station display graphics", a, .042f);
+        ScreenArt art = new();
+        art.Rect(0f, 0f, .845f, .382f, Pixel.Night, .038f);
+        art.Rect(-.318f, .062f, .165f, .188f, Shade(zone), .032f);
+        art.Icon(zone, -.318f, .062f, .068f, Bright(zone));
+        art.Rect(.087f, -.03f, .587f, .008f, Pixel.Rule, 0);
+        art.Rect(0f, -.152f, .754f, .014f, Pixel.Rule, 0f);
+        for (int i = 0; i < 3; i++) art.Rect(-.377f + i * .251f, -.170f, .011f, .016f, Pixel.Mist, 0f);
+        MountArt(plate, "Station display graphics", art, .042f);
         DisplayLabel(plate, "Exercise", .083f, .071f, .598f, .137f, 1.02f, Pixel.Chalk, (plugin.Polish ? GymRules.NamesPl : GymRules.NamesEn)[station], true);
         stationStatus[station] = DisplayLabel(plate, "Status", .083f, -.082f, .598f, .088f, .79f, Pixel.Lime, "");
         stationProgress[station] = Meter(plate, "Set progress", -.377f, -.152f, .754f, .014f, Bright(zone), .046f);
