@@ -444,7 +444,7 @@ internal sealed partial class GymWorld : IDisposable
             row++;
         }
 
-        art.Rect(center, -.786f, width, .624f, Pixel.Panel, TrayHeight);
+        art.Rect(center, -.786f, width, .624f, Pixel.Panel, .076f);
         art.Rect(left + .232f, -.786f, .373f, .501f, shade, .069f);
         art.Icon(bay, left + .232f, -.780f, .151f, bright);
         DisplayLabel(board, "Ability", center + .229f, -.761f, width - .59f, .53f, 1.21f,
