@@ -257,7 +257,7 @@ internal sealed partial class GymWorld : IDisposable
         Text(sign, plugin.T("NATRYSKI", "SHOWERS"), new Vector3(0f, 0f, .03f), .18f, Color.white, true, 1.21f);
 
         Transform s = Fixture("Shower", 4.42f, 12.77f, 180f);
-        anchors[6] = s;
+        anchors[(int)Facility.Shower] = s;
         Box(s, "Shower tray", new Vector3(0f, .038f, 0f), new Vector3(1.78f, TrayHeight, 1.74f), enamel);
         Box(s, "Drain", new Vector3(.37f, .08f, .42f), new Vector3(.22f, .012f, .22f), steel, false);
         Box(s, "Tiled splashback", new Vector3(0f, 1.73f, -.89f), new Vector3(1.96f, 3.46f, .1f), enamel);

@@ -266,7 +266,7 @@ namespace CompanyGym
         private void BuildToilet()
         {
             Transform toilet = Fixture("WC", 2.82f, 13.1f, 180f);
-            anchors[7] = toilet;
+            anchors[(int)Facility.Toilet] = toilet;
             Material porcelain = Mat(new Color(0.83f, 0.84f, 0.78f), 0, 0.74f);
             Material rim = Mat(new Color(0.22f, 0.28f, 0.26f), 0, 0.55f);
             // Close-coupled cistern and porcelain front; the wider closed lid makes it
