@@ -409,10 +409,10 @@ internal sealed partial class GymWorld : IDisposable
 
         // The effect column takes 46% of the width, and three equal rank columns share the rest.
         // Width 3 gives 1.38 and .54.
-        float effectWidth = width * .46f, rankWidth = (width - effectWidth) / 3f;
+        float effectWidth = width * .46f, rankWidth = (width - effectWidth) / GymRules.MaxLevel;
         DisplayLabel(board, "Effect heading", left + effectWidth * .5f + .055f, .501f, effectWidth - .17f, .153f, 1.04f,
             Pixel.Mist, plugin.T("EFEKT", "EFFECT"), true, false);
-        for (int rank = 0; rank < 3; rank++)
+        for (int rank = 0; rank < GymRules.MaxLevel; rank++)
         {
             float x = left + effectWidth + (rank + .5f) * rankWidth;
             art.Rect(x, .50f, rankWidth - .052f, .218f, shade, .04f);
@@ -432,7 +432,7 @@ internal sealed partial class GymWorld : IDisposable
             art.Rect(left + .022f, y, .026f, .130f, stat.Penalty ? Pixel.Orange : bright, 0f);
             DisplayLabel(board, "Effect " + row, left + effectWidth * .5f + .045f, y, effectWidth - .13f, .164f, 1.21f,
                 stat.Penalty ? Pixel.Rose : Pixel.Chalk, (stat.Penalty ? plugin.T("Kara · ", "Penalty · ") : "") + stat.Name(plugin.Polish), false, false);
-            for (int rank = 1; rank <= 3; rank++)
+            for (int rank = 1; rank <= GymRules.MaxLevel; rank++)
             {
                 // These are the rank column centres; they match the headings' (rank + .5) with
                 // rank running 0 to 2.

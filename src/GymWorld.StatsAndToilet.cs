@@ -226,13 +226,13 @@ namespace CompanyGym
 
             GymPerk perk = plugin.PerkOf(id);
             int level = plugin.LevelOf(id);
-            statsSummary.text = GymRules.TypeName(perk, plugin.Polish) + "  " + level + "/" + 3;
+            statsSummary.text = GymRules.TypeName(perk, plugin.Polish) + "  " + level + "/" + GymRules.MaxLevel;
             statsTripsLeft.text = plugin.T("Pozostałe wyprawy: ", "Expeditions left: ") + trips;
             statsHealth.text = "HP   " + hp + " / " + maxHp;
             // Max(1, …) avoids division by zero. For example, 50 / 100 HP fills half the bar.
             FillMeter(healthFill, (float)hp / Mathf.Max(1, maxHp));
             // Level runs 0 to 3. For example, level 2 fills 0.667 of the bar.
-            FillMeter(rankFill, level / 3f);
+            FillMeter(rankFill, level / (float)GymRules.MaxLevel);
             if (!rows) return;
             if (!GymRules.IsType(perk))
             {
