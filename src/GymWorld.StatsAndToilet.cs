@@ -78,8 +78,8 @@ namespace CompanyGym
             // With no keyboard key bound, only the gamepad name is shown. Otherwise it shows, for
             // example, "Left Alt / right stick".
             if (key == Key.None) return pad;
-            string altKey = key == Key.LeftAlt ? plugin.T("lewy Alt", "Left Alt") : key.ToString();
-            return altKey + " / " + pad;
+            string keyName = key == Key.LeftAlt ? plugin.T("lewy Alt", "Left Alt") : key.ToString();
+            return keyName + " / " + pad;
         }
 
         // ------------------------------------------------------------------
@@ -155,11 +155,11 @@ namespace CompanyGym
             // The cooldown keeps one press from opening and immediately closing the screen.
             statsButton.interactCooldown = true;
             statsButton.cooldownTime = 0.4f;
-            StartMatchLever levelControl = UnityEngine.Object.FindObjectOfType<StartMatchLever>();
+            StartMatchLever lever = UnityEngine.Object.FindObjectOfType<StartMatchLever>();
             // The hover icon is borrowed from the lever only if one exists. Otherwise it is left
             // unset.
-            if (levelControl && levelControl.triggerScript)
-                statsButton.hoverIcon = levelControl.triggerScript.hoverIcon;
+            if (lever && lever.triggerScript)
+                statsButton.hoverIcon = lever.triggerScript.hoverIcon;
             statsButton.hoverTip = plugin.T("Twoje statystyki", "Your stats") + " [E]";
             statsButton.onInteract = new InteractEvent();
             statsButton.onInteract.AddListener(player =>
