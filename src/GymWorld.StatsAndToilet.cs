@@ -44,7 +44,7 @@ namespace CompanyGym
                         "Slide past a monster or through turret fire. Explosions still\n" +
                         "hurt. Your slide recharges in {1} s."), PosterButton(
                         plugin.SlideKey.Value, plugin.SlideButton.Value),
-                        24f);
+                        GymBonus.SlideCooldown);
                 case GymPerk.Distance:
                     return string.Format(plugin.T(
                         "W marszu odzyskujesz staminę tak szybko jak na postoju.\n" +
@@ -55,7 +55,7 @@ namespace CompanyGym
                         "Crew walking within 4 m behind you recover just as fast.\n" +
                         "The march starts automatically when your stamina runs out.\n" +
                         "Jumping or sprinting ends it. Cooldown: {0} s."),
-                        45f);
+                        GymBonus.MarchCooldown);
                 case GymPerk.Agile:
                     return string.Format(plugin.T(
                         "Podciąganie — skocz w stronę krawędzi z wolną ręką.\n" +
