@@ -243,7 +243,7 @@ namespace CompanyGym
 
             // This maps the build perk onto a zero-based row of BayStats and GymRules.Bays. It is
             // only valid after the IsType check above.
-            int type = (int)perk - 9;
+            int type = (int)perk - (int)GymPerk.Strongman;
             StringBuilder bonuses = new StringBuilder();
             foreach (StatRow row in BayStats[type])
             {
