@@ -389,7 +389,7 @@ namespace CompanyGym
                 lastVisit = -1;
             }
             else if (lastVisit != plugin.ToiletStarted &&
-                     now >= plugin.ToiletStarted + 0.78)
+                     now >= plugin.ToiletStarted + GymPlugin.ToiletTransition)
             {
                 lastVisit = plugin.ToiletStarted;
                 // The mixer group is copied on every play so the source follows the game's current
@@ -402,7 +402,7 @@ namespace CompanyGym
                 // stays in sync. For example, 2.0 s after the start it plays from 1.22 s. Past the
                 // clip's end, nothing plays.
                 float elapsed = Mathf.Max(0,
-                    (float)(now - lastVisit - 0.78));
+                    (float)(now - lastVisit - GymPlugin.ToiletTransition));
                 if (elapsed < toiletSound.clip.length)
                 {
                     toiletSound.time = elapsed;
