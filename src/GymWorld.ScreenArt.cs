@@ -48,15 +48,15 @@ internal sealed partial class GymWorld : System.IDisposable
                 int first = vertices.Count;
                 // Centre of the ink's column in a strip of phosphors.Length columns, so sampling
                 // stays inside that colour: Chalk (5) gives 5.5 / 14 ≈ 0.393.
-                var pixels = (int)ink + .5f;
-                pixels /= phosphors.Length;
+                var u = (int)ink + .5f;
+                u /= phosphors.Length;
                 // Each polygon sits 0.000006 lower in z than the one before, so overlapping shapes
                 // keep a fixed stacking order by drawing sequence instead of fighting in depth.
                 depth -= 0.000006f;
                 foreach (var point in points)
                 {
                     vertices.Add(new Vector3(point.x, point.y, depth));
-                    uv.Add(new Vector2(pixels, .5f));
+                    uv.Add(new Vector2(u, .5f));
                 }
                 // Fan triangulation from the first point. Points must outline a convex shape in
                 // order, and fewer than three points add no triangles.
@@ -205,9 +205,9 @@ internal sealed partial class GymWorld : System.IDisposable
             // probe stays out of these queries. ComputePenetration is given the pose explicitly.
             var box = new GameObject("CompanyGym placement probe") { layer = 2 };
             box.transform.position = Vector3.up * 1000;
-            var obstruction = box.AddComponent<BoxCollider>();
-            obstruction.isTrigger = true;
-            obstruction.size = new Vector3(Width, 3.3f, Depth);
+            var probe = box.AddComponent<BoxCollider>();
+            probe.isTrigger = true;
+            probe.size = new Vector3(Width, 3.3f, Depth);
             // Registers the new collider with the physics scene before it is queried.
             Physics.SyncTransforms();
             try
@@ -216,9 +216,9 @@ internal sealed partial class GymWorld : System.IDisposable
                 // which keeps the floor under the box out of the test.
                 var probeCenter = position + Vector3.up * 1.75f;
                 // Touching is tolerated; only penetration deeper than 5 mm blocks the spot.
-                foreach (var other in Physics.OverlapBox(probeCenter, obstruction.size / 2, rotation, layers,
+                foreach (var other in Physics.OverlapBox(probeCenter, probe.size / 2, rotation, layers,
                                                          QueryTriggerInteraction.Ignore))
-                    if (Physics.ComputePenetration(obstruction, probeCenter, rotation, other,
+                    if (Physics.ComputePenetration(probe, probeCenter, rotation, other,
                                                    other.transform.position, other.transform.rotation,
                                                    out _, out var depth) && depth > .005f) return false;
                 return true;
@@ -286,10 +286,10 @@ internal sealed partial class GymWorld : System.IDisposable
                 var part = GymBonus.Part(rank, percent);
                 if (unit == StatUnit.Melee)
                 {
-                    var damage = 0;
+                    var remainder = 0;
                     // Melee shows the change against a base damage of 3, as returned by
                     // GymRewards.Damage.
-                    part = GymRewards.Damage(3, rank, ref damage) / 3f - 1;
+                    part = GymRewards.Damage(3, rank, ref remainder) / 3f - 1;
                 }
                 var value = part * 100;
                 // Signed, with one optional decimal: 0.14 prints "+14%", and exactly zero prints
