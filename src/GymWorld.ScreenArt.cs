@@ -118,9 +118,8 @@ internal sealed partial class GymWorld : System.IDisposable
                 if (bay == 0)
                 {
                     Stroke(-.92f, -.42f, .92f, .42f, .14f);
-                    foreach (float side_ in new[] { -1f, 1f })
+                    foreach (float side in new[] { -1f, 1f })
                     {
-                        var side = side_;
                         var plateX = side * .53f;
                         var plateY = side * .24f;
                         Stroke(plateX - .19f, plateY + .43f, plateX + .19f, plateY - .43f, .26f);
