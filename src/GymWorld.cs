@@ -318,9 +318,9 @@ namespace CompanyGym
 			float bestDistance = 0f;
 			for (int i = 0; i < CameraAngles.Length; i++)
 			{
-				Vector2 angle = station == (int)Facility.Coffee && i == 0 ? new Vector2(1.98f, 2.3f) :
+				Vector2 angle = station == 10 && i == 0 ? new Vector2(1.98f, 2.3f) :
 					station == 8 && i == 0 ? new Vector2(-.85f, 3.45f) : CameraAngles[i];
-				Vector3 offset = station == (int)Facility.Toilet ? new Vector3(angle.x * side, 2.2f, -angle.y * .72f) : new Vector3(angle.x * side, .95f, angle.y);
+				Vector3 offset = station == 7 ? new Vector3(angle.x * side, 2.2f, -angle.y * .72f) : new Vector3(angle.x * side, .95f, angle.y);
 				Vector3 direction = equipment.TransformDirection(offset);
 				float length = direction.magnitude;
 				// The first view with no obstacle wins outright.
